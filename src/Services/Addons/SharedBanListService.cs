@@ -1,0 +1,90 @@
+using System.Text.Json;
+
+namespace ValnoVik.Services.Addons;
+
+public sealed class SharedBanEntry
+{
+    public string Player { get; set; } = "";
+    public string Reason { get; set; } = "";
+    public string AddedBy { get; set; } = "";
+    public DateTimeOffset AddedUtc { get; set; } = DateTimeOffset.UtcNow;
+}
+
+/// <summary>
+/// Operator ban list shared between servers, stored as a JSON file.
+/// </summary>
+public sealed class SharedBanListService
+{
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private readonly string _file;
+    private readonly object _sync = new();
+
+    public SharedBanListService(string file)
+    {
+        _file = file;
+    }
+
+    public static SharedBanListService ForDataRoot(string dataRoot) => new(Path.Combine(dataRoot, "shared-bans.json"));
+
+    public List<SharedBanEntry> GetAll()
+    {
+        lock (_sync)
+        {
+            try
+            {
+                // A missing file and malformed JSON both yield an empty list; other IO errors
+                // propagate.
+                return File.Exists(_file)
+                    ? JsonSerializer.Deserialize<List<SharedBanEntry>>(File.ReadAllText(_file)) ?? new List<SharedBanEntry>()
+                    : new List<SharedBanEntry>();
+            }
+            catch (JsonException)
+            {
+                return new List<SharedBanEntry>();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Player names are matched case-insensitively after trimming, so re-adding a name replaces its
+    /// entry and resets AddedUtc.
+    /// </summary>
+    public bool AddOrUpdate(string player, string reason, string addedBy)
+    {
+        player = (player ?? "").Trim();
+        if (player.Length == 0) return false;
+
+        lock (_sync)
+        {
+            // The lock is re-entrant, so GetAll can take it again inside this block.
+            var all = GetAll();
+            all.RemoveAll(e => string.Equals(e.Player, player, StringComparison.OrdinalIgnoreCase));
+            all.Add(new SharedBanEntry { Player = player, Reason = (reason ?? "").Trim(), AddedBy = addedBy ?? "" });
+            Save(all);
+            return true;
+        }
+    }
+
+    public bool Remove(string player)
+    {
+        lock (_sync)
+        {
+            var all = GetAll();
+            var removed = all.RemoveAll(e => string.Equals(e.Player, (player ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+            // Nothing is written when no entry matched, leaving the file untouched.
+            if (removed > 0) Save(all);
+            return removed > 0;
+        }
+    }
+
+    private void Save(List<SharedBanEntry> all)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
+        // Writing to a temp file and then moving it over the target means readers see either the
+        // old list or the whole new one.
+        var tmp = _file + ".tmp";
+        // Entries are saved sorted by player name, ignoring case.
+        File.WriteAllText(tmp, JsonSerializer.Serialize(all.OrderBy(e => e.Player, StringComparer.OrdinalIgnoreCase).ToList(), Json));
+        File.Move(tmp, _file, overwrite: true);
+    }
+}
