@@ -1,4 +1,3 @@
-using ValnoVik.Common;
 using ValnoVik.Models;
 using ValnoVik.Services;
 

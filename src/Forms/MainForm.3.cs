@@ -5,8 +5,6 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text.Json;
 using ValnoVik.Models;
-using ValnoVik.Processes;
-using ValnoVik.Serverless;
 using ValnoVik.Services;
 
 namespace ValnoVik.Forms;

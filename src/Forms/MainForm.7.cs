@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using ValnoVik.Engine;
 using Microsoft.Win32;
 using ValnoVik.Models;
 using ValnoVik.Services;

@@ -1,5 +1,6 @@
 using ValnoVik.Models;
 using ValnoVik.Services;
+using Timer = System.Windows.Forms.Timer;
 
 namespace ValnoVik.Forms
 {

@@ -1,4 +1,5 @@
 using System.Threading;
+using Timer = System.Threading.Timer;
 using ValnoVik.Models;
 using ValnoVik.Services.GameTools;
 

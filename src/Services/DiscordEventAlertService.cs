@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Channels;
 using ValnoVik.Models;
+using Timer = System.Threading.Timer;
 
 namespace ValnoVik.Services;
 

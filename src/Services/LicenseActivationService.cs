@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Mail;
 using ValnoVik.Models;
-using ValnoVik.Utilities;
 
 namespace ValnoVik.Services;
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using ValnoVik.Models;
-using ValnoVik.Services.Game;
 
 namespace ValnoVik.Services.GameTools;
 

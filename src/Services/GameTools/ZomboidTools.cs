@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using ValnoVik.Models;
-using ValnoVik.Services.Utilities;
 
 namespace ValnoVik.Services.GameTools;
 /// <summary>Fonctions outillage Project Zomboid: ini, mods/workshop et assistant crash.</summary>
