@@ -595,7 +595,7 @@ public sealed class ConfigTemplateService
     /// </summary>
     private static JsonNode? GetJsonNode(JsonNode root, string path)
     {
-        var parts = path.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = path.SplitTrimmed('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         JsonNode? current = root;
 
         foreach (var part in parts)
@@ -619,7 +619,7 @@ public sealed class ConfigTemplateService
     /// </summary>
     private static void SetJsonNode(JsonNode root, string path, JsonNode? value)
     {
-        var parts = path.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = path.SplitTrimmed('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         if (parts.Length == 0 || root is not JsonObject current)
         {

@@ -26,7 +26,7 @@ public sealed class CronSchedule
     {
         schedule = null;
         error = "";
-        string[] parts = (expression ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] parts = (expression ?? "").SplitTrimmed(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (parts.Length != 5)
         {
             error = "A cron expression needs 5 fields: minute hour day-of-month month day-of-week (e.g. \"0 4 * * *\").";

@@ -673,7 +673,7 @@ public sealed class MaintenanceService : IDisposable
         string playerText = await _playerQuery.GetPlayerTextAsync(server, cancellationToken).ConfigureAwait(false);
         // Expects text like "3/20"; anything before the slash that does not parse as a number
         // yields null, meaning unknown.
-        string current = playerText.Split('/', StringSplitOptions.TrimEntries)[0];
+        string current = playerText.SplitTrimmed('/', StringSplitOptions.TrimEntries)[0];
         return int.TryParse(current, out int players) ? players : null;
     }
 

@@ -1278,7 +1278,7 @@ public sealed class ModManagerService
                     // Listed folders are emptied of managed files before the staged files move in,
                     // so files added after the snapshot do not survive the rollback. Without
                     // folders.txt nothing is cleared and the restore only overwrites.
-                    foreach (var folder in foldersText.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                    foreach (var folder in foldersText.SplitTrimmed('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
                         var full2 = ResolveInside(server, folder, "");
                         if (Directory.Exists(full2))

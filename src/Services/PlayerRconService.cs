@@ -572,7 +572,7 @@ namespace ValnoVik.Services
                 return [];
             }
 
-            return names.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            return names.SplitTrimmed(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .Select(name => CreatePlayer(name, name, string.Empty, name))
                 .ToList();
@@ -613,7 +613,7 @@ namespace ValnoVik.Services
                     continue;
                 }
 
-                var columns = line.Split(',', StringSplitOptions.TrimEntries);
+                var columns = line.SplitTrimmed(',', StringSplitOptions.TrimEntries);
                 if (columns.Length < 2)
                 {
                     continue;
@@ -727,7 +727,7 @@ namespace ValnoVik.Services
         {
             return text.Replace("\r\n", "\n", StringComparison.Ordinal)
                 .Replace('\r', '\n')
-                .Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+                .SplitTrimmed('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static RconPlayer CreatePlayer(string name, string id, string address, string details)

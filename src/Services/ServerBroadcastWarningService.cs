@@ -67,7 +67,7 @@ public sealed class ServerBroadcastWarningService
         }
 
         return raw
-            .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .SplitTrimmed(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             .Select(value => int.TryParse(value, out var parsed) ? parsed : -1)
             .Where(seconds => seconds > 0)
             .Distinct()

@@ -61,7 +61,7 @@ public static class ServerMetadataService
     public static IEnumerable<string> ParseTags(string tagsText)
     {
         return tagsText
-            .Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .SplitTrimmed([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Where(tag => !string.IsNullOrWhiteSpace(tag))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(tag => tag);

@@ -273,7 +273,7 @@ public static class MinecraftTools
     /// <summary>The Bedrock ban list — kept aside of allowlist.json (which works as a whitelist there).</summary>
     public static IReadOnlyList<string> GetBedrockBans(ServerInstance server) =>
         GameToolSupport.Setting(server, BedrockBanListKey, "")
-            .Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .SplitTrimmed('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     public static void SetBedrockBans(ServerInstance server, IEnumerable<string> names)
     {

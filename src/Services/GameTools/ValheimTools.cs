@@ -90,7 +90,7 @@ public static class ValheimTools
 
     /// <summary>"key:value;key:value" to the valid pairs.</summary>
     public static IReadOnlyList<(string Key, string Value)> ParseModifiers(string text) =>
-        text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        text.SplitTrimmed([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(p => p.Split(':', 2))
             .Where(p => p.Length == 2 && Modifiers.TryGetValue(p[0].ToLowerInvariant(), out var values)
                         && Array.Exists(values, v => v == p[1].ToLowerInvariant()))

@@ -29,7 +29,7 @@ public static class ZomboidTools
     public static string SandboxPath(ServerInstance server) => Path.Combine(ConfigFolder(server), ServerName(server) + "_SandboxVars.lua");
 
     public static IReadOnlyList<string> SplitList(string? value) =>
-        (value ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        (value ?? string.Empty).SplitTrimmed(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     // ---------- ini ----------
     public static Dictionary<string, string> ReadIni(ServerInstance server) => PropertiesFile.Read(IniPath(server));
