@@ -49,7 +49,7 @@ public static class DeviceProofService
             settings.DeviceKeyId = string.Empty;
         }
 
-        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var ecdsa = EcdsaP256.Generate();
         var privateKey = ecdsa.ExportPkcs8PrivateKey();
         var publicKey = ecdsa.ExportSubjectPublicKeyInfo();
         try
@@ -154,7 +154,7 @@ public static class DeviceProofService
         var privateKey = GetPrivateKeyBytes(settings);
         try
         {
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = EcdsaP256.Create();
             ecdsa.ImportPkcs8PrivateKey(privateKey, out var consumed);
             // The same checks as validation guard the decrypted bytes in case they changed after
             // EnsureKeyPair ran.
@@ -166,8 +166,7 @@ public static class DeviceProofService
             // Signatures use the fixed 64-byte r||s form, not DER, which a verifier must expect.
             var signature = ecdsa.SignData(
                 payloadBytes,
-                HashAlgorithmName.SHA256,
-                DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+                HashAlgorithmName.SHA256);
             try
             {
                 return Convert.ToBase64String(signature);
@@ -212,13 +211,13 @@ public static class DeviceProofService
                 return false;
             }
 
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = EcdsaP256.Create();
             ecdsa.ImportSubjectPublicKeyInfo(publicKey, out var consumed);
             if (consumed != publicKey.Length || ecdsa.KeySize != 256)
             {
                 return false;
             }
-            return ecdsa.VerifyData(payloadBytes, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+            return ecdsa.VerifyData(payloadBytes, signature, HashAlgorithmName.SHA256);
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException)
         {
@@ -248,7 +247,7 @@ public static class DeviceProofService
         var privateKey = GetPrivateKeyBytes(settings);
         try
         {
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = EcdsaP256.Create();
             ecdsa.ImportPkcs8PrivateKey(privateKey, out var consumed);
             if (consumed != privateKey.Length || ecdsa.KeySize != 256)
             {
@@ -257,8 +256,7 @@ public static class DeviceProofService
 
             var signature = ecdsa.SignData(
                 canonicalBytes,
-                HashAlgorithmName.SHA256,
-                DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+                HashAlgorithmName.SHA256);
             try
             {
                 return new ProofHeaders(
@@ -299,9 +297,9 @@ public static class DeviceProofService
         {
             privateKey = Convert.FromBase64String(privateKeyBase64);
             storedPublicKey = Convert.FromBase64String(settings.DevicePublicKey);
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = EcdsaP256.Create();
             ecdsa.ImportPkcs8PrivateKey(privateKey, out var privateConsumed);
-            using var publicEcdsa = ECDsa.Create();
+            using var publicEcdsa = EcdsaP256.Create();
             publicEcdsa.ImportSubjectPublicKeyInfo(storedPublicKey, out var publicConsumed);
             // Trailing bytes after the encoded key, or a curve other than 256-bit, count as
             // invalid rather than being ignored.

@@ -55,7 +55,7 @@ public static class LocalApiCertificateService
     public static CertificatePins BuildPins(X509Certificate2 certificate)
     {
         byte[] certHash = SHA256.HashData(certificate.RawData);
-        byte[] spkiHash = SHA256.HashData(certificate.PublicKey.ExportSubjectPublicKeyInfo());
+        byte[] spkiHash = SHA256.HashData(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificate).SubjectPublicKeyInfo.GetDerEncoded());
         return new CertificatePins(
             certificate.Thumbprint.ToUpperInvariant(),
             Convert.ToHexString(certHash),
