@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Collections.Concurrent;
 using ValnoVik.Models;
-using Oblistudios.Security;
+using Ixtalio.Security;
 
 namespace ValnoVik.Services;
 
