@@ -119,3 +119,25 @@ public class PermissionServiceTests
         Assert.True(locked.RetryAfter > TimeSpan.FromSeconds(50));
     }
 }
+
+public class DeviceProofServiceTests
+{
+    [Fact]
+    public void AKeyPairIsMadeOnceAndItsSignaturesVerify()
+    {
+        var settings = new CloudRelaySettings();
+        Assert.True(DeviceProofService.EnsureKeyPair(settings));
+        var keyId = settings.DeviceKeyId;
+        Assert.False(DeviceProofService.EnsureKeyPair(settings));
+        Assert.Equal(keyId, settings.DeviceKeyId);
+
+        var signature = DeviceProofService.SignPayload("offline-grace|device-1|2026-12-14", settings);
+        Assert.Equal(64, Convert.FromBase64String(signature).Length);
+        Assert.True(DeviceProofService.VerifyPayload("offline-grace|device-1|2026-12-14", signature, settings));
+        Assert.False(DeviceProofService.VerifyPayload("offline-grace|device-1|2026-12-15", signature, settings));
+
+        var other = new CloudRelaySettings();
+        DeviceProofService.EnsureKeyPair(other);
+        Assert.False(DeviceProofService.VerifyPayload("offline-grace|device-1|2026-12-14", signature, other));
+    }
+}
