@@ -6,7 +6,7 @@ public sealed class CloudRelaySettings
     /// Normalize always resets CloudBaseUrl to this value, so any other URL loaded from saved
     /// settings does not survive normalization.
     /// </summary>
-    public const string ProductionCloudBaseUrl = "https://api3.relay.example";
+    public const string ProductionCloudBaseUrl = "https://api.relay.example";
 
     public bool Enabled { get; set; }
 

@@ -37,7 +37,7 @@ public sealed class CloudPairingCodeService : IDisposable
             throw new InvalidOperationException("The cloud device token is missing.");
         }
         string deviceId = relay.DeviceId.Trim();
-        Uri endpoint = new($"https://api.relay-cloud.example/api/devices/{Uri.EscapeDataString(deviceId)}/pairing-codes");
+        Uri endpoint = new($"https://api.relay.example/api/devices/{Uri.EscapeDataString(deviceId)}/pairing-codes");
         using HttpRequestMessage request = new(HttpMethod.Post, endpoint)
         {
             Content = JsonContent.Create(new { DisplayName = string.IsNullOrWhiteSpace(displayName) ? "iPhone" : displayName.Trim() })

@@ -15,7 +15,7 @@ namespace ValnoVik.Services;
 public sealed class CloudRelayClient : IAsyncDisposable
 {
     private const int MaxMessageBytes = 64 * 1024;
-    private const string ProductionCloudHost = "relay.cloudhost.example";
+    private const string ProductionCloudHost = "api.relay.example";
 
     private readonly AppHost _host;
     private readonly JsonSerializerOptions _jsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = false };

@@ -12,7 +12,7 @@ namespace ValnoVik.Services;
 /// </summary>
 public sealed class CloudRelayRegistrationService : IDisposable
 {
-    private const string ProductionCloudHost = "api.relay-cloud.example";
+    private const string ProductionCloudHost = "api.relay.example";
     private const string ProductId = "server-manager";
     private const int MaxDeviceNameLength = 100;
     private const int MaxErrorBodyLength = 1000;
@@ -468,7 +468,7 @@ public sealed class CloudRelayRegistrationService : IDisposable
         // another server.
         if (!string.Equals(uri.Host, ProductionCloudHost, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException(
-                "The cloud relay host must be api.relay-cloud.example.");
+                "The cloud relay host must be api.relay.example.");
 
         // An explicit port other than 443 is rejected even though the host matches.
         if (!uri.IsDefaultPort && uri.Port != 443)

@@ -105,7 +105,7 @@ public sealed class CloudServerSyncService : IAsyncDisposable
 
         using var message = new HttpRequestMessage(
             HttpMethod.Post,
-            "https://api.devicecloud.example/api/devices/" + Uri.EscapeDataString(deviceId) + "/servers/sync");
+            "https://api.relay.example/api/devices/" + Uri.EscapeDataString(deviceId) + "/servers/sync");
         message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", deviceToken);
         message.Headers.TryAddWithoutValidation("X-Elsatia-Device-Id", deviceId);
         message.Content = JsonContent.Create(request);

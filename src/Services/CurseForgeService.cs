@@ -13,7 +13,7 @@ namespace ValnoVik.Services;
 /// </summary>
 public sealed class CurseForgeService
 {
-    private const string ProductionCloudHost = "api.cloudrelay.example";
+    private const string ProductionCloudHost = "api.relay.example";
     private const int DefaultPageSize = 50;
     /// <summary>
     /// 8 GiB, which is 8 * 1024^3 = 8,589,934,592 bytes; checked against metadata, the
@@ -322,7 +322,7 @@ public sealed class CurseForgeService
 
     private Uri BuildRelayUri(string relativePath)
     {
-        var baseUri = new Uri("https://api.cloudrelay.example/");
+        var baseUri = new Uri("https://api.relay.example/");
         // Guards the hard-coded base so every request only ever goes over HTTPS to the expected
         // host carrying the device token.
         if (!baseUri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||

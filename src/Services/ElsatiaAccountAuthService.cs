@@ -13,7 +13,7 @@ public sealed class ElsatiaAccountAuthService : IDisposable
     /// <summary>
     /// This is the only host that ValidateCloudBaseUri accepts.
     /// </summary>
-    private const string ProductionCloudHost = "api.cloud-service.example";
+    private const string ProductionCloudHost = "api.relay.example";
     private const int MaxErrorBodyLength = 1000;
     private readonly AppHost _host;
     private readonly HttpClient _http;
@@ -326,10 +326,10 @@ public sealed class ElsatiaAccountAuthService : IDisposable
             || !string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
             || !string.Equals(uri.Host, ProductionCloudHost, StringComparison.OrdinalIgnoreCase)
             || (!uri.IsDefaultPort && uri.Port != 443))
-            throw new InvalidOperationException("The cloud service must be https://api.cloud-service.example.");
+            throw new InvalidOperationException("The cloud service must be https://api.relay.example.");
         // A fixed URI is returned instead of the input, so any path or query in the setting is
         // discarded. The trailing slash makes relative "api/..." paths append rather than replace.
-        return new Uri("https://api.cloud-service.example/", UriKind.Absolute);
+        return new Uri("https://api.relay.example/", UriKind.Absolute);
     }
 
     private static async Task<string> CreateFailureMessageAsync(

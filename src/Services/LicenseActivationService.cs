@@ -13,7 +13,7 @@ namespace ValnoVik.Services;
 /// </summary>
 public sealed class LicenseActivationService : IDisposable
 {
-    private const string ProductionCloudHost = "api.licensing.example";
+    private const string ProductionCloudHost = "api.relay.example";
     private const string ProductId = "server-manager";
     private const int MaxErrorBodyLength = 1000;
 
@@ -343,11 +343,11 @@ public sealed class LicenseActivationService : IDisposable
             !string.Equals(uri.Host, ProductionCloudHost, StringComparison.OrdinalIgnoreCase) ||
             !uri.IsDefaultPort && uri.Port != 443)
         {
-            throw new InvalidOperationException("The cloud service must be https://api.licensing.example.");
+            throw new InvalidOperationException("The cloud service must be https://api.relay.example.");
         }
 
         // A fixed root is returned, so a path in the input can never change the relative endpoint.
-        return new Uri("https://api.licensing.example/", UriKind.Absolute);
+        return new Uri("https://api.relay.example/", UriKind.Absolute);
     }
 
     private static void ValidateActivationResponse(
