@@ -452,7 +452,7 @@ public sealed class CloudRelayRegistrationService : IDisposable
     /// </summary>
     private static bool IsTransientStatusCode(HttpStatusCode statusCode)
     {
-        return statusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests
+        return statusCode is HttpStatusCode.RequestTimeout or (HttpStatusCode)429
             || (int)statusCode >= 500;
     }
 

@@ -112,7 +112,7 @@ public sealed class CloudServerSyncService : IAsyncDisposable
         DeviceProofService.ApplyProofHeaders(message, relay);
 
         using var response = await Http.SendAsync(message, cancellationToken);
-        response.EnsureSuccessStatusCode();
+        response.EnsureSuccessStatusCodeWithStatus();
     }
 
     /// <summary>

@@ -281,7 +281,7 @@ public sealed class ElsatiaAccountAuthService : IDisposable
     private static bool IsTransientStatusCode(System.Net.HttpStatusCode statusCode) => statusCode switch
     {
         System.Net.HttpStatusCode.RequestTimeout or
-        System.Net.HttpStatusCode.TooManyRequests => true,
+        (System.Net.HttpStatusCode)429 => true,
         _ => (int)statusCode >= 500
     };
 

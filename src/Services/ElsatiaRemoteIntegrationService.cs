@@ -216,7 +216,7 @@ public sealed class ElsatiaRemoteIntegrationService {
         ".",
         "Ixtalio.ElsatiaRemote.StorePreview.Integration.v1",
         PipeDirection.InOut,
-        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        PipeOptions.Asynchronous);
     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
     try {
       // The per-call budget is clamped to 250–15000 ms and also ends early if the caller cancels.
