@@ -722,7 +722,7 @@ namespace ValnoVik.Forms
             // over any scheduled next run.
             var inProgress = maintenancePlans
                 .FirstOrDefault(p =>
-                    p.LastRunResult == MaintenanceRunResultType.Started);
+                    p.LastStatus == MaintenanceRunStatus.Running);
 
             // Only enabled plans with a scheduled time are considered. The earliest NextRunUtc
             // wins, and an empty result shows "None".
@@ -847,12 +847,12 @@ namespace ValnoVik.Forms
                 "Start" => success ? AlertEventType.ServerStarted : AlertEventType.CommandFailed,
                 "Stop" => success ? AlertEventType.ServerStopped : AlertEventType.ServerCrashed,
                 "Restart" => success ? AlertEventType.ServerRestarted : AlertEventType.CommandFailed,
-                "Backup" => success ? AlertEventType.BackupSucceeded : AlertEventType.BackupFailed,
+                "Backup" => success ? AlertEventType.BackupCreated : AlertEventType.BackupFailed,
                 "Install / Update" => success ? AlertEventType.UpdateSucceeded : AlertEventType.UpdateFailed,
                 _ => AlertEventType.Generic
             };
 
-            var severity = success ? AlertSeverity.Info : AlertSeverity.Error;
+            var severity = success ? AlertSeverity.Info : AlertSeverity.Critical;
 
             var title = success
                 ? $"{operationName} completed"

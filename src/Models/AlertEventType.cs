@@ -34,5 +34,11 @@ public enum AlertEventType
     MaintenancePostponed,
     ResourceWarning,
     ResourceCritical,
-    Generic
+    Generic,
+    CommandFailed,
+    ServerCrashed,
+    UpdateSucceeded,
+    UpdateFailed,
+    ResourceThresholdExceeded,
+    ResourceThresholdNormal
 }

@@ -12,5 +12,6 @@ public enum ServerStatus
     Running,
     Stopping,
     Crashed,
-    Error
+    Error,
+    Starting
 }

@@ -171,7 +171,7 @@ public sealed class MaintenanceService : IDisposable
 
     public DateTimeOffset? CalculateNextRun(MaintenancePlan plan, DateTimeOffset fromLocal)
     {
-        if (!plan.Enabled || plan.ScheduleType == MaintenanceScheduleType.Manual)
+        if (!plan.Enabled || plan.ScheduleType == MaintenanceScheduleType.ManualOnly)
             return null;
 
         return plan.ScheduleType switch

@@ -93,7 +93,7 @@ public sealed class SchedulerService : IDisposable
             {
                 var scope = policyBackupDue
                     ? backupPolicy.AutomaticBackupScope
-                    : BackupScope.EntireInstallationFolder;
+                    : BackupScope.FullServer;
 
                 await _backups.CreateBackupAsync(
                     server,

@@ -76,7 +76,7 @@ public sealed class ServerRestartUpdateService
                 ? BackupScope.FullServer
                 : policy.AutomaticBackupScope;
 
-            var trigger = updateServer ? BackupTrigger.BeforeUpdate : BackupTrigger.BeforeRollback;
+            var trigger = updateServer ? BackupTrigger.PreUpdate : BackupTrigger.RollbackSafety;
             recoveryBackupPath = await _backups.CreateBackupAsync(server, recoveryScope, trigger, cancellationToken);
         }
 
