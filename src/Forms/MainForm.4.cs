@@ -718,7 +718,7 @@ namespace ValnoVik.Forms
 
             var maintenancePlans = _host.Maintenance.GetPlans();
 
-            // A plan whose last result is Started is shown as in progress. This takes priority
+            // A plan whose last run is still Running is shown as in progress. This takes priority
             // over any scheduled next run.
             var inProgress = maintenancePlans
                 .FirstOrDefault(p =>
