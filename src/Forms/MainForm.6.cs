@@ -299,6 +299,7 @@ public sealed partial class MainForm : Form
         // Rows are sorted by name. Players, CPU, RAM and network start as "?" placeholders.
         foreach (var s in _host.Repository.Servers.OrderBy(s => s.Name))
         {
+            TrackServerStatusChange(s);
             var profile = _host.Profiles.Get(s.GameId);
             if (!MatchesServerFilters(s, profile))
                 continue;
