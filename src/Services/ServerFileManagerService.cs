@@ -161,7 +161,7 @@ public sealed class ServerFileManagerService
         {
             // The stream is closed by the end of this block, before the move, so the temp file is
             // released and complete.
-            await using (var output = File.Create(temp))
+            using (var output = File.Create(temp))
             {
                 var buffer = new byte[80 * 1024];
                 int read;
