@@ -62,7 +62,7 @@ public static class RustTools
     /// always ≤ the forced monthly wipe, so an NP reset can happen *before* the forced one but never after it.</returns>
     public static DateTime? NextWipeUtc(RustWipeCadence cadence, DateTime nowUtc, DayOfWeek day, TimeOnly localTime, TimeZoneInfo local)
     {
-        if (cadence == RustWipeCadence.Never) return null;
+        if (cadence == RustWipeCadence.Off) return null;
         var forced = NextForcedWipeUtc(nowUtc);
         if (cadence == RustWipeCadence.ForcedMonthly) return forced;
 
