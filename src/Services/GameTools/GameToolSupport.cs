@@ -56,9 +56,9 @@ public static class GameToolSupport
                 throw new InvalidOperationException("Download was redirected off HTTPS.");
             // The write stream is closed before the file is reopened for hashing, so the hash
             // covers the complete file.
-            await using (var fs = File.Create(temp))
+            using (var fs = File.Create(temp))
                 await resp.Content.CopyToAsync(fs, ct).ConfigureAwait(false);
-            await using var read = File.OpenRead(temp);
+            using var read = File.OpenRead(temp);
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(read, ct).ConfigureAwait(false)).ToLowerInvariant();
             return (temp, hash);
         }

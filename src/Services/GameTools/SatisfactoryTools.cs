@@ -125,7 +125,7 @@ public static class SatisfactoryTools
         // inside targetFolder.
         var fileName = new string(saveName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
         var path = Path.Combine(targetFolder, fileName + ".sav");
-        await using var fs = File.Create(path);
+        using var fs = File.Create(path);
         await resp.Content.CopyToAsync(fs, ct).ConfigureAwait(false);
         return path;
     }
