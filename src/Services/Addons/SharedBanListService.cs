@@ -1,14 +1,7 @@
 using System.Text.Json;
+using ValnoVik.Models;
 
 namespace ValnoVik.Services.Addons;
-
-public sealed class SharedBanEntry
-{
-    public string Player { get; set; } = "";
-    public string Reason { get; set; } = "";
-    public string AddedBy { get; set; } = "";
-    public DateTimeOffset AddedUtc { get; set; } = DateTimeOffset.UtcNow;
-}
 
 /// <summary>
 /// Operator ban list shared between servers, stored as a JSON file.
@@ -26,7 +19,7 @@ public sealed class SharedBanListService
 
     public static SharedBanListService ForDataRoot(string dataRoot) => new(Path.Combine(dataRoot, "shared-bans.json"));
 
-    public List<SharedBanEntry> GetAll()
+    public List<PlayerListEntry> GetAll()
     {
         lock (_sync)
         {
@@ -35,12 +28,12 @@ public sealed class SharedBanListService
                 // A missing file and malformed JSON both yield an empty list; other IO errors
                 // propagate.
                 return File.Exists(_file)
-                    ? JsonSerializer.Deserialize<List<SharedBanEntry>>(File.ReadAllText(_file)) ?? new List<SharedBanEntry>()
-                    : new List<SharedBanEntry>();
+                    ? JsonSerializer.Deserialize<List<PlayerListEntry>>(File.ReadAllText(_file)) ?? new List<PlayerListEntry>()
+                    : new List<PlayerListEntry>();
             }
             catch (JsonException)
             {
-                return new List<SharedBanEntry>();
+                return new List<PlayerListEntry>();
             }
         }
     }
@@ -58,8 +51,8 @@ public sealed class SharedBanListService
         {
             // The lock is re-entrant, so GetAll can take it again inside this block.
             var all = GetAll();
-            all.RemoveAll(e => string.Equals(e.Player, player, StringComparison.OrdinalIgnoreCase));
-            all.Add(new SharedBanEntry { Player = player, Reason = (reason ?? "").Trim(), AddedBy = addedBy ?? "" });
+            all.RemoveAll(e => string.Equals(e.Name, player, StringComparison.OrdinalIgnoreCase));
+            all.Add(new PlayerListEntry { Name = player, Reason = (reason ?? "").Trim(), AddedBy = addedBy ?? "" });
             Save(all);
             return true;
         }
@@ -70,21 +63,21 @@ public sealed class SharedBanListService
         lock (_sync)
         {
             var all = GetAll();
-            var removed = all.RemoveAll(e => string.Equals(e.Player, (player ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+            var removed = all.RemoveAll(e => string.Equals(e.Name, (player ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
             // Nothing is written when no entry matched, leaving the file untouched.
             if (removed > 0) Save(all);
             return removed > 0;
         }
     }
 
-    private void Save(List<SharedBanEntry> all)
+    private void Save(List<PlayerListEntry> all)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
         // Writing to a temp file and then moving it over the target means readers see either the
         // old list or the whole new one.
         var tmp = _file + ".tmp";
         // Entries are saved sorted by player name, ignoring case.
-        File.WriteAllText(tmp, JsonSerializer.Serialize(all.OrderBy(e => e.Player, StringComparer.OrdinalIgnoreCase).ToList(), Json));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(all.OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList(), Json));
         File.Move(tmp, _file, overwrite: true);
     }
 }
