@@ -1001,6 +1001,13 @@ def build_config(argv):
     return cfg
 
 
+# Added for the per-game tools: Rust WebRCON, 7 Days to Die telnet, Palworld REST and the
+# Satisfactory HTTPS API live in game_protocols.py beside this file.
+sys.path.insert(0, os.path.dirname(os.path.realpath(__file__)))
+import game_protocols  # noqa: E402
+game_protocols.install(Server)
+
+
 def main():
     cfg = build_config(sys.argv[1:])
     server = Server(cfg)
