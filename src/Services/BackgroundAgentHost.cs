@@ -35,7 +35,7 @@ public static class BackgroundAgentHost
             try
             {
                 host = new AppHost { IsBackgroundAgent = true };
-                host.Initialize(loadWebDashboardSettings: false);
+                host.Initialize(startRuntimeServices: false);
                 // The handlers capture this local rather than host, because host is assigned
                 // null-checked in finally and the lambdas need a non-null reference.
                 var agentHost = host;
