@@ -1,0 +1,288 @@
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using Ixtalio.Security;
+using ValnoVik.Forms;
+using ValnoVik.Models;
+using ValnoVik.Services;
+
+namespace ValnoVik.Tests;
+
+/// <summary>
+/// Account, licence, device, recovery and relay jobs against the cloud stand-in (the web stand-in
+/// on https://api.relay.example, whose /__records endpoint returns the codes it "emailed"). Each
+/// test builds AppHost without its runtime services and starts behind the licence checks: nothing
+/// here writes a licence, token, grace record or setting that passes one.
+/// </summary>
+[Collection("AppHost")]
+public class CloudTests
+{
+    private static readonly HttpClient Stand = new();
+
+    [Fact]
+    public async Task SignInWithAnEmailedCodeThenSignOut()
+    {
+        using var host = NewHost();
+        var email = NewEmail();
+
+        await host.AccountAuth.RequestLoginCodeAsync(email);
+        var code = await SignInCodeAsync(email);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => host.AccountAuth.VerifyLoginCodeAsync(email, code == "123456" ? "654321" : "123456"));
+        Assert.StartsWith("Elsatia account sign-in failed (HTTP 401)", refused.Message);
+        Assert.False(host.Settings.ElsatiaAccount.HasSession);
+
+        var login = await host.AccountAuth.VerifyLoginCodeAsync(email, code);
+        Assert.Equal(email, login.CustomerEmail);
+        Assert.True(host.Settings.ElsatiaAccount.HasSession);
+        Assert.True((await host.AccountAuth.ValidateCurrentSessionDetailedAsync()).IsValid);
+
+        await host.AccountAuth.LogoutAsync();
+        Assert.False(host.Settings.ElsatiaAccount.HasSession);
+        Assert.True((await host.AccountAuth.ValidateCurrentSessionDetailedAsync()).IsInvalid);
+    }
+
+    [Fact]
+    public async Task LicenceActivationIsRefusedAndTheGateStaysClosed()
+    {
+        using var host = NewHost();
+        await SignInAsync(host);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => host.LicenseActivation.ActivateWithAccountAsync(host.AccountAuth.GetAccessToken(), 2));
+        Assert.Contains("HTTP 403", refused.Message);
+        Assert.Contains("No active ValnoVik licence", refused.Message);
+        Assert.False(host.Settings.License.IsActivated);
+        Assert.Equal("Activation failed", host.Settings.License.LastStatus);
+
+        var gate = host.CloudProvisioning.EvaluateCloudFeature();
+        Assert.False(gate.IsAllowed);
+        Assert.Equal("License required", gate.Status);
+        Assert.StartsWith(FeatureGatePolicy.SubscriptionLockedHeadline,
+            FeatureGatePolicy.BuildLockedMessage(AppPermission.StartServer, gate.Reason));
+        // A device limit other than two is refused before anything is sent.
+        await Assert.ThrowsAsync<InvalidOperationException>(
+            () => host.LicenseActivation.ActivateWithAccountAsync(host.AccountAuth.GetAccessToken(), 3));
+
+        await host.AccountAuth.LogoutAsync();
+    }
+
+    [Fact]
+    public async Task DeviceRegistrationWithoutALicenceIsRefused()
+    {
+        using var host = NewHost();
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => host.CloudRegistration.RegisterDeviceAsync(Environment.MachineName));
+        Assert.Contains("Activate the license", refused.Message);
+        Assert.False(host.Settings.CloudRelay.IsPaired);
+
+        var validation = await host.CloudRegistration.ValidateCurrentDeviceDetailedAsync();
+        Assert.True(validation.IsInvalid);
+        using var pairing = new CloudPairingCodeService(host);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => pairing.CreateAsync(string.Empty));
+    }
+
+    [Fact]
+    public void OfflineGraceIsNotEnteredWithoutAnEarlierValidation()
+    {
+        using var host = NewHost();
+
+        Assert.False(host.OfflineGrace.TryEnterOfflineGrace(out var message));
+        Assert.Equal("No valid offline grace entitlement is available.", message);
+        Assert.False(host.OfflineGrace.IsActive);
+
+        // Without a licence and a registered PC no grace record is issued either.
+        host.OfflineGrace.RefreshFromOnlineValidation();
+        Assert.False(File.Exists(host.Paths.OfflineGraceFile));
+        Assert.False(host.OfflineGrace.TryEnterOfflineGrace(out _));
+        Assert.False(host.CloudProvisioning.Evaluate().IsAllowed);
+    }
+
+    [Fact]
+    public async Task LocalPasswordIsResetWithTheEmailedRecoveryCode()
+    {
+        using var host = NewHost();
+        var permissions = new PermissionService(TestEnvironment.NewFolder("recovery"));
+        var owner = await permissions.CreateUserAsync("owner", "Owner", "Old-password-1", PermissionRole.Owner);
+        using var recovery = new DesktopAccountRecoveryService(host, permissions);
+
+        // Not registered: email recovery is not offered.
+        Assert.False((await recovery.SendRecoveryEmailAsync()).Success);
+
+        // The device id and token stand for a registered PC. They stay in memory (nothing is saved)
+        // and open no licence check: the gate stays closed.
+        var relay = host.Settings.CloudRelay;
+        relay.DeviceId = "recovery-" + Guid.NewGuid().ToString("N");
+        relay.DeviceToken = "device-token-for-recovery";
+        try
+        {
+            Assert.False(host.CloudProvisioning.Evaluate().IsAllowed);
+
+            var sent = await recovery.SendRecoveryEmailAsync();
+            Assert.True(sent.Success, sent.Message);
+            var resetCode = (await RecordsAsync("recovery-email"))
+                .Last(r => r.GetProperty("deviceId").GetString() == relay.DeviceId)
+                .GetProperty("resetCode").GetString()!;
+
+            var wrong = await recovery.ResetPasswordAsync("owner", resetCode == "12345678" ? "87654321" : "12345678", "New-password-2");
+            Assert.False(wrong.Success);
+            Assert.Equal("The recovery code is invalid.", wrong.Message);
+
+            var reset = await recovery.ResetPasswordAsync("OWNER", resetCode, "New-password-2");
+            Assert.True(reset.Success, reset.Message);
+            Assert.True((await permissions.AuthenticateAsync("owner", "New-password-2")).Success);
+            Assert.False((await permissions.AuthenticateAsync("owner", "Old-password-1")).Success);
+            // The code is used up.
+            Assert.False((await recovery.ResetPasswordAsync("owner", resetCode, "Other-password-3")).Success);
+            Assert.Equal(owner.Id, permissions.GetUsers().Single().Id);
+        }
+        finally
+        {
+            relay.DeviceId = string.Empty;
+            relay.DeviceToken = string.Empty;
+        }
+    }
+
+    [Fact]
+    public async Task RemoteAccessFormShowsTheStateAndPairingIsRefusedWithoutALicence()
+    {
+        using var host = NewHost();
+        await SignInAsync(host);
+        var previousContext = SynchronizationContext.Current;
+        // The form's handlers continue on its message loop, which this test runs.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            using var form = new CloudRemoteAccessForm(host);
+            form.Show();
+            Assert.StartsWith("Account: signed in as " + host.Settings.ElsatiaAccount.CustomerEmail, Label(form, "Account:").Text);
+            Assert.StartsWith("This PC: not registered", Label(form, "This PC:").Text);
+            Assert.StartsWith("Remote management locked: License required", Label(form, "Remote management").Text);
+
+            Control<Button>(form, b => b.Text == "Pair this PC")!.PerformClick();
+            var shown = PumpUntil(() => Control<Label>(form, l => l.ForeColor == UiTheme.Danger, mustExist: false));
+
+            Assert.Contains("No active ValnoVik licence", shown.Text);
+            Assert.StartsWith("Licence: Activation failed", Label(form, "Licence:").Text);
+            Assert.StartsWith("Remote management locked: License required", Label(form, "Remote management").Text);
+            Assert.False(host.Settings.CloudRelay.IsPaired);
+            form.Close();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previousContext);
+            await host.AccountAuth.LogoutAsync();
+        }
+    }
+
+    [Fact]
+    public async Task RelayAnswersPingAndRefusesUnsignedDuplicateAndExpiredCommands()
+    {
+        using var host = NewHost();
+        // The relay compares each command's device with this PC's; an id alone passes no check.
+        host.Settings.CloudRelay.DeviceId = "relay-" + Guid.NewGuid().ToString("N");
+        var deviceId = host.Settings.CloudRelay.DeviceId;
+        try
+        {
+            var ping = new CloudRelayCommand { Type = "ping", DeviceId = deviceId };
+            var pong = await ExecuteAsync(host, ping);
+            Assert.True(pong.Ok, pong.Message);
+            Assert.Equal("Pong.", pong.Message);
+            Assert.Equal("duplicate_command", (await ExecuteAsync(host, ping)).ErrorCode);
+
+            var expired = new CloudRelayCommand { Type = "ping", DeviceId = deviceId, IssuedUtc = DateTimeOffset.UtcNow.AddMinutes(-6), ExpiresUtc = DateTimeOffset.UtcNow.AddMinutes(-1) };
+            Assert.Equal("command_expired", (await ExecuteAsync(host, expired)).ErrorCode);
+            Assert.Equal("device_mismatch", (await ExecuteAsync(host, new CloudRelayCommand { Type = "ping", DeviceId = "another-pc" })).ErrorCode);
+
+            var unsigned = new CloudRelayCommand { Type = "start-server", DeviceId = deviceId, ServerId = "srv-1" };
+            var refused = await ExecuteAsync(host, unsigned);
+            Assert.False(refused.Ok);
+            Assert.Equal("invalid_command_signature", refused.ErrorCode);
+
+            // A key pair the test makes: the verifier takes it where the caller passes keys, and a
+            // changed field breaks the signature. The program pins no key, so the relay still refuses.
+            var testKey = new CloudRelaySettings();
+            DeviceProofService.EnsureKeyPair(testKey);
+            var signedCommand = new CloudRelayCommand { Type = "start-server", DeviceId = deviceId, ServerId = "srv-1" };
+            signedCommand.Signature = DeviceProofService.SignPayload(Encoding.UTF8.GetString(signedCommand.BuildSigningMessage()), testKey);
+            Assert.True(ElsatiaSignatureVerifier.Verify(signedCommand.BuildSigningMessage(), signedCommand.Signature, [testKey.DevicePublicKey]));
+            signedCommand.ServerId = "srv-2";
+            Assert.False(ElsatiaSignatureVerifier.Verify(signedCommand.BuildSigningMessage(), signedCommand.Signature, [testKey.DevicePublicKey]));
+            signedCommand.ServerId = "srv-1";
+            Assert.Equal("invalid_command_signature", (await ExecuteAsync(host, signedCommand)).ErrorCode);
+        }
+        finally
+        {
+            host.Settings.CloudRelay.DeviceId = string.Empty;
+        }
+    }
+
+    private static AppHost NewHost()
+    {
+        var host = new AppHost();
+        host.Initialize(false);
+        return host;
+    }
+
+    private static string NewEmail() => "cloud-" + Guid.NewGuid().ToString("N").Substring(0, 12) + "@example.com";
+
+    private static async Task SignInAsync(AppHost host)
+    {
+        var email = NewEmail();
+        await host.AccountAuth.RequestLoginCodeAsync(email);
+        await host.AccountAuth.VerifyLoginCodeAsync(email, await SignInCodeAsync(email));
+    }
+
+    private static async Task<string> SignInCodeAsync(string email) =>
+        (await RecordsAsync("signin-code"))
+            .Last(r => string.Equals(r.GetProperty("email").GetString(), email, StringComparison.OrdinalIgnoreCase))
+            .GetProperty("code").GetString()!;
+
+    private static async Task<List<JsonElement>> RecordsAsync(string kind)
+    {
+        using var doc = JsonDocument.Parse(await Stand.GetStringAsync("https://api.relay.example/__records?kind=" + kind));
+        return doc.RootElement.EnumerateArray().Select(r => r.Clone()).ToList();
+    }
+
+    /// <summary>
+    /// Hands one command to the relay client's command handling, as its receive loop does with each
+    /// message.
+    /// </summary>
+    private static Task<CloudRelayCommandResult> ExecuteAsync(AppHost host, CloudRelayCommand command)
+    {
+        var execute = typeof(CloudRelayClient).GetMethod("ExecuteCommandAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        return (Task<CloudRelayCommandResult>)execute.Invoke(host.CloudRelay, [command, CancellationToken.None])!;
+    }
+
+    private static Label Label(Control root, string prefix) => Control<Label>(root, l => l.Text.StartsWith(prefix, StringComparison.Ordinal));
+
+    private static T? Control<T>(Control root, Func<T, bool> match, bool mustExist = true) where T : Control
+    {
+        foreach (Control child in root.Controls)
+        {
+            if (child is T typed && match(typed)) return typed;
+            var found = Control(child, match, mustExist: false);
+            if (found is not null) return found;
+        }
+
+        return mustExist ? throw new InvalidOperationException("No matching " + typeof(T).Name) : null;
+    }
+
+    /// <summary>
+    /// Runs the form's message loop until the value appears.
+    /// </summary>
+    private static T PumpUntil<T>(Func<T?> read) where T : class
+    {
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (DateTime.UtcNow < until)
+        {
+            Application.DoEvents();
+            if (read() is { } value) return value;
+            Thread.Sleep(20);
+        }
+
+        throw new TimeoutException("The form did not finish in time.");
+    }
+}
