@@ -89,7 +89,7 @@ public sealed class ServerRestartUpdateService
                     server,
                     profile,
                     validate: false,
-                    forceServerValidateOnSteam: false,
+                    createPreUpdateBackup: false,
                     cancellationToken);
                 _events.Add(server.Id, "Update", "Dedicated server update applied before restart (SteamCMD update finished).");
             }
