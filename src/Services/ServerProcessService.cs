@@ -267,7 +267,6 @@ public sealed class ServerProcessService : IDisposable
 
         var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
         var tracked = new Tracked { Server = server, Process = process, Captured = captured };
-        _tails[server.Id] = new Queue<string>();
         if (captured)
         {
             process.OutputDataReceived += (_, e) => { if (e.Data is not null) AppendOutput(server.Id, e.Data); };
