@@ -296,7 +296,8 @@ public sealed class ServerProcessService : IDisposable
     /// </summary>
     private static string BuildArguments(ServerInstance server, GameProfile profile, IReadOnlyDictionary<string, string> tokens)
     {
-        var arguments = new StringBuilder(TemplateEngine.Apply(profile.LaunchTemplate, tokens).Trim());
+        var escaped = tokens.ToDictionary(pair => pair.Key, pair => GameProfileService.EscapeTokenValue(pair.Value), StringComparer.OrdinalIgnoreCase);
+        var arguments = new StringBuilder(TemplateEngine.Apply(profile.LaunchTemplate, escaped).Trim());
         foreach (var argument in server.ExtraLaunchArguments ?? [])
         {
             if (string.IsNullOrWhiteSpace(argument)) continue;
@@ -315,8 +316,8 @@ public sealed class ServerProcessService : IDisposable
     }
 
     /// <summary>
-    /// Built-in tokens, then ports, then server settings (a setting may replace a built-in one),
-    /// each escaped for use inside a quoted launch argument.
+    /// Built-in tokens, then ports, then server settings (a setting may replace a built-in one).
+    /// Launch arguments get them escaped for use inside a quoted argument.
     /// </summary>
     private static Dictionary<string, string> BuildTokens(ServerInstance server)
     {
@@ -331,7 +332,7 @@ public sealed class ServerProcessService : IDisposable
         };
         foreach (var port in server.Ports) tokens[port.Key] = port.Value.ToString(CultureInfo.InvariantCulture);
         foreach (var setting in server.Settings) tokens[setting.Key] = setting.Value ?? string.Empty;
-        return tokens.ToDictionary(pair => pair.Key, pair => GameProfileService.EscapeTokenValue(pair.Value), StringComparer.OrdinalIgnoreCase);
+        return tokens;
     }
 
     private void ApplyPerformance(ServerInstance server, Process process)
