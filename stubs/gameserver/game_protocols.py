@@ -44,7 +44,7 @@ import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote
 
-WS_GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC11B85"
+WS_GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
 
 
 def install(server_class):
@@ -77,10 +77,19 @@ def install(server_class):
 
     def rcon_with_websocket(self, conn):
         if self.cfg["flavor"] == "rust":
+            first = b""
             try:
-                first = conn.recv(3, socket.MSG_PEEK)
+                conn.settimeout(5)
+                while len(first) < 3:
+                    peeked = conn.recv(3, socket.MSG_PEEK)
+                    if not peeked or peeked == first:
+                        time.sleep(0.01)
+                    if not peeked:
+                        break
+                    first = peeked
+                conn.settimeout(None)
             except OSError:
-                first = b""
+                pass
             if first == b"GET":
                 return websocket_client(self, conn)
         return rcon_client(self, conn)
