@@ -61,6 +61,9 @@ import zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, unquote, urlsplit
 
+sys.path.insert(0, os.path.dirname(os.path.realpath(__file__)))
+import gametools  # noqa: E402  (added for the per-game tools)
+
 HERE = os.path.dirname(os.path.realpath(__file__))
 DATA = os.path.join(HERE, "data")
 FILES = os.path.join(HERE, "files")
@@ -740,12 +743,15 @@ class App(object):
                                 lambda r, f=feed: self.updates.manifest(r, f)))
             self.routes.append((feed["host"], "GET", r"/downloads/(?P<product>[^/]+)/(?P<version>[^/]+)/(?P<name>[^/]+)",
                                 self.updates.download))
+        # Added for the per-game tools: Thunderstore, uMod, AlliedModders, Steam Web API (gametools.py).
+        self.routes += gametools.GameTools(sys.modules[__name__]).routes()
         self.compiled = [(h if isinstance(h, tuple) else (h,), meth.split(), re.compile("^" + p + "/?$"), fn)
                          for h, meth, p, fn in self.routes]
 
     @staticmethod
     def hosts():
         names = set([CLOUD, DISCORD, MOJANG_API, GITHUB_API, GITHUB, GITHUB_OBJECTS] + list(MOJANG_META) + list(MOJANG_DATA))
+        names.update(gametools.hosts())
         try:
             names.update(f["host"] for f in load("updates.json").get("feeds", []))
         except (OSError, ValueError):
