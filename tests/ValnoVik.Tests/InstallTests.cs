@@ -147,7 +147,6 @@ public class InstallTests
         Assert.Equal("mine", File.ReadAllText(kept));
 
         var wrong = AddServer(paths, repo, "counter-strike-2");
-        Directory.Delete(wrong.InstallPath);
         directProfile.InstallSource.Sha256 = new string('0', 64);
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => external.InstallOrUpdateAsync(wrong, directProfile, false, true));
         Assert.Contains("SHA-256", error.Message);
