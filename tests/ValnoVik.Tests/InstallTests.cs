@@ -108,6 +108,17 @@ public class InstallTests
         Assert.True(MinecraftJavaServerInstallService.TryGetJavaMajorVersion("java", out var major, out var banner), banner);
         Assert.True(major >= 8);
         Assert.False(MinecraftJavaServerInstallService.TryGetJavaMajorVersion(Path.Combine(server.InstallPath, "no-java"), out _, out _));
+
+        // The installed jar starts (it runs the game server stand-in) and stops.
+        server.Settings["javaMaxMemory"] = "1G";
+        File.WriteAllText(Path.Combine(server.InstallPath, "server.properties"),
+            $"server-port={FreePort()}\nenable-rcon=false\nenable-query=false\n");
+        using var processes = new ServerProcessService(repo, profiles, events);
+        await processes.StartAsync(server, CancellationToken.None);
+        for (var i = 0; i < 100 && !processes.ReadConsoleTail(server, 100).Any(l => l.Contains("Done (")); i++) await Task.Delay(100);
+        Assert.Contains(processes.ReadConsoleTail(server, 100), l => l.Contains("Done ("));
+        await processes.StopAsync(server, CancellationToken.None);
+        Assert.False(processes.IsRunning(server.Id));
     }
 
     [Fact]
@@ -266,6 +277,15 @@ public class InstallTests
         using var manifest = JsonDocument.Parse(await client.GetStringAsync(manifestUrl));
         using var version = JsonDocument.Parse(await client.GetStringAsync(pick(manifest.RootElement)));
         return version.RootElement.Clone();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     private static string Hex(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
