@@ -17,6 +17,9 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        // Mono makes the user's DPAPI key on first use; making it here keeps tests that run in
+        // parallel from racing to create it.
+        System.Security.Cryptography.ProtectedData.Protect(new byte[] { 1 }, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
     }
 
     public static string NewFolder(string name)
