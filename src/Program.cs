@@ -117,7 +117,7 @@ namespace ValnoVik
                             // licence and registers this PC afresh, clearing the old pairing
                             // before the new registration.
                             var accessToken = host.AccountAuth.GetAccessToken();
-                            _ = AsyncBridge.RunSync(() => host.LicenseActivation.ActivateWithAccountAsync(accessToken));
+                            _ = AsyncBridge.RunSync(() => host.LicenseActivation.ActivateWithAccountAsync(accessToken, 2));
                             host.Settings.CloudRelay.ClearPairing();
                             _ = AsyncBridge.RunSync(() => host.CloudRegistration.RegisterDeviceAsync(Environment.MachineName));
                             host.Settings.CloudRelay.Enabled = true;

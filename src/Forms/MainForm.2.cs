@@ -222,15 +222,15 @@ public sealed partial class MainForm : Form
         _lockButton.Click += (_, _) =>
         {
             _host.Events.Add("auth", "Logout", _session.CurrentUser?.Username ?? "Unknown", "Information");
-            _session.Logout();
             // The main window stays hidden during login; cancelling the dialog exits the
             // application instead of returning to a logged-out window.
             Hide();
-            using var login = new LoginForm(_host.Users, _session);
-            if (login.ShowDialog(this) == DialogResult.OK)
+            LockDesktop();
+            if (_session.IsAuthenticated)
             {
                 _host.Events.Add("auth", "Login", _session.CurrentUser?.Username ?? "Unknown", "Information");
-                ApplySession();
+                UpdateSessionDisplay();
+                ApplyDesktopPermissions();
                 Show();
                 ShowInTaskbar = true;
                 Activate();

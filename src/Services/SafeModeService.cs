@@ -147,7 +147,7 @@ public static class SafeModeService
 
     private static void RestartApplication(string arguments)
     {
-        var executablePath = Environment.ProcessPath
+        var executablePath = Application.ExecutablePath
             ?? Process.GetCurrentProcess().MainModule?.FileName
             ?? throw new InvalidOperationException("The application executable could not be located.");
         var startInfo = new ProcessStartInfo
