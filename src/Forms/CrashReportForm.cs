@@ -43,6 +43,7 @@ public sealed class CrashReportForm : ElsatiaForm
         content.Controls.Add(Note("Support reference:"));
         content.Controls.Add(new TextBox
         {
+            Name = "reference",
             Text = CrashReportService.GetSupportReference(zipPath),
             ReadOnly = true,
             Width = 260,

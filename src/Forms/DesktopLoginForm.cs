@@ -10,9 +10,9 @@ public sealed class DesktopLoginForm : ElsatiaForm
 {
     private readonly DesktopSessionService _session;
     private readonly DesktopAccountRecoveryService _recovery;
-    private readonly TextBox _username = new() { Width = 360 };
-    private readonly TextBox _password = new() { Width = 360, UseSystemPasswordChar = true };
-    private readonly Button _signInButton = new() { Text = "Sign In", Width = 110, Height = 32 };
+    private readonly TextBox _username = new() { Name = "username", Width = 360 };
+    private readonly TextBox _password = new() { Name = "password", Width = 360, UseSystemPasswordChar = true };
+    private readonly Button _signInButton = new() { Name = "signIn", Text = "Sign In", Width = 110, Height = 32 };
     private readonly Button _forgotButton = new() { Text = "Forgot password?", Width = 150, Height = 32 };
     private readonly FlowLayoutPanel _recoveryPanel = new()
     {
@@ -27,7 +27,7 @@ public sealed class DesktopLoginForm : ElsatiaForm
     private readonly TextBox _confirmPassword = new() { Width = 360, UseSystemPasswordChar = true };
     private readonly Button _sendEmailButton = new() { Text = "Send Recovery Email", Width = 170, Height = 32 };
     private readonly Button _resetButton = new() { Text = "Reset Password", Width = 140, Height = 32 };
-    private readonly Label _status = new() { AutoSize = true, MaximumSize = new Size(420, 0) };
+    private readonly Label _status = new() { Name = "status", AutoSize = true, MaximumSize = new Size(420, 0) };
 
     public DesktopLoginForm(DesktopSessionService session, DesktopAccountRecoveryService recovery, string? userName, bool lockMode)
     {

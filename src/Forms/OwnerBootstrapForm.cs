@@ -10,12 +10,12 @@ namespace ValnoVik.Forms;
 public sealed class OwnerBootstrapForm : ElsatiaForm
 {
     private readonly PermissionService _permissions;
-    private readonly TextBox _username = new() { Width = 360 };
-    private readonly TextBox _displayName = new() { Width = 360 };
-    private readonly TextBox _password = new() { Width = 360, UseSystemPasswordChar = true };
-    private readonly TextBox _confirmPassword = new() { Width = 360, UseSystemPasswordChar = true };
-    private readonly Button _createButton = new() { Text = "Create Owner", Width = 140, Height = 32 };
-    private readonly Label _status = new() { AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = UiTheme.Danger };
+    private readonly TextBox _username = new() { Name = "username", Width = 360 };
+    private readonly TextBox _displayName = new() { Name = "displayName", Width = 360 };
+    private readonly TextBox _password = new() { Name = "password", Width = 360, UseSystemPasswordChar = true };
+    private readonly TextBox _confirmPassword = new() { Name = "confirmPassword", Width = 360, UseSystemPasswordChar = true };
+    private readonly Button _createButton = new() { Name = "create", Text = "Create Owner", Width = 140, Height = 32 };
+    private readonly Label _status = new() { Name = "status", AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = UiTheme.Danger };
 
     public OwnerBootstrapForm(PermissionService permissions)
     {

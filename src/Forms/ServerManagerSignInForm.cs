@@ -12,13 +12,13 @@ public sealed class ServerManagerSignInForm : ElsatiaForm
     private const int RequestedDeviceLimit = 2;
     private readonly AppHost _host;
     private readonly bool _deviceAuthorized;
-    private readonly TextBox _email = new() { Width = 400 };
-    private readonly TextBox _code = new() { Width = 200 };
+    private readonly TextBox _email = new() { Name = "email", Width = 400 };
+    private readonly TextBox _code = new() { Name = "code", Width = 200 };
     private readonly TextBox _accessKey = new() { Width = 400, UseSystemPasswordChar = true };
-    private readonly Button _sendCodeButton = new() { Text = "Email Me a Code", Width = 150, Height = 32 };
-    private readonly Button _verifyButton = new() { Text = "Sign In", Width = 110, Height = 32 };
+    private readonly Button _sendCodeButton = new() { Name = "sendCode", Text = "Email Me a Code", Width = 150, Height = 32 };
+    private readonly Button _verifyButton = new() { Name = "verify", Text = "Sign In", Width = 110, Height = 32 };
     private readonly Button _accessKeyButton = new() { Text = "Sign In with Access Key", Width = 190, Height = 32 };
-    private readonly Label _status = new() { AutoSize = true, MaximumSize = new Size(460, 0) };
+    private readonly Label _status = new() { Name = "status", AutoSize = true, MaximumSize = new Size(460, 0) };
 
     public ServerManagerSignInForm(AppHost host, bool deviceAuthorized)
     {

@@ -186,7 +186,8 @@ namespace ValnoVik.Models
         /// </summary>
         public static string GetRecommendedServerRoot()
         {
-            var windowsRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            var windowsRoot = string.IsNullOrEmpty(windowsFolder) ? null : Path.GetPathRoot(windowsFolder);
             if (!string.IsNullOrWhiteSpace(windowsRoot))
                 return Path.Combine(windowsRoot, "ElsatiaServers");
 
