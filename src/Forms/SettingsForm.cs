@@ -25,7 +25,7 @@ public sealed class SettingsForm : ElsatiaForm
     private readonly CheckBox _backgroundAgent = new() { Name = "backgroundAgent", Text = "Keep automation running in the background agent after the window closes", AutoSize = true };
     private readonly CheckBox _startAtLogon = new() { Name = "startAtLogon", Text = "Start the background agent when I sign in to Windows", AutoSize = true };
     private readonly ComboBox _updateChannel = new() { Name = "updateChannel", DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
-    private readonly TextBox _curseForgeKey = new() { Name = "curseForgeKey", Width = 440, UseSystemPasswordChar = true };
+    private readonly TextBox _curseForgeCache = new() { Name = "curseForgeCache", Width = 440 };
     private readonly Label _status = new() { AutoSize = true, MaximumSize = new Size(560, 0), ForeColor = UiTheme.Danger };
 
     public SettingsForm(AppSettings settings)
@@ -70,8 +70,8 @@ public sealed class SettingsForm : ElsatiaForm
         content.Controls.Add(Header("Updates"));
         content.Controls.Add(Row(Note("Update channel:"), _updateChannel));
         content.Controls.Add(Header("CurseForge"));
-        content.Controls.Add(Note("CurseForge API key for mod search and downloads (stored encrypted for this Windows user):"));
-        content.Controls.Add(_curseForgeKey);
+        content.Controls.Add(Note("CurseForge search and downloads use the API key configured on Elsatia Cloud Relay. Download cache folder (empty for the default):"));
+        content.Controls.Add(PathRow(_curseForgeCache, () => BrowseFolder(_curseForgeCache)));
 
         var save = new Button { Name = "save", Text = "Save", Width = 110, Height = 32 };
         var cancel = new Button { Text = "Cancel", Width = 110, Height = 32, DialogResult = DialogResult.Cancel };
@@ -85,7 +85,7 @@ public sealed class SettingsForm : ElsatiaForm
         Controls.Add(content);
         AcceptButton = save;
         CancelButton = cancel;
-        foreach (var box in new[] { _steamCmdPath, _serversPath, _backupPath, _curseForgeKey })
+        foreach (var box in new[] { _steamCmdPath, _serversPath, _backupPath, _curseForgeCache })
         {
             UiTheme.StyleTextBox(box);
         }
@@ -113,7 +113,7 @@ public sealed class SettingsForm : ElsatiaForm
             if (!_backgroundAgent.Checked) _startAtLogon.Checked = false;
         };
         _updateChannel.SelectedItem = UpdateChannelPolicy.Normalize(settings.UpdateChannel);
-        _curseForgeKey.Text = settings.CurseForgeApiKey;
+        _curseForgeCache.Text = settings.CurseForgeDownloadCachePath;
     }
 
     private void SaveButton_Click(object? sender, EventArgs e)
@@ -150,12 +150,7 @@ public sealed class SettingsForm : ElsatiaForm
         _settings.BackgroundAgentEnabled = _backgroundAgent.Checked;
         _settings.StartWithWindows = _startAtLogon.Checked;
         _settings.UpdateChannel = _updateChannel.SelectedItem as string ?? UpdateChannelPolicy.Stable;
-        var curseForgeKey = _curseForgeKey.Text.Trim();
-        if (!curseForgeKey.Equals(_settings.CurseForgeApiKey, StringComparison.Ordinal))
-        {
-            _settings.CurseForgeApiKey = curseForgeKey;
-            _settings.CurseForgeApiKeyDecryptionFailed = false;
-        }
+        _settings.CurseForgeDownloadCachePath = _curseForgeCache.Text.Trim();
 
         DialogResult = DialogResult.OK;
         Close();

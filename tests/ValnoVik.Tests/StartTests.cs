@@ -5,8 +5,10 @@ using ValnoVik.Services;
 namespace ValnoVik.Tests;
 
 /// <summary>
-/// The forms of the start, driven through their own buttons on a shown (not modal) window.
+/// The forms of the start, driven through their own buttons on a shown (not modal) window. In the
+/// AppHost collection, so no other test drives a window at the same time.
 /// </summary>
+[Collection("AppHost")]
 public class StartTests
 {
     private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
@@ -67,7 +69,7 @@ public class StartTests
             Find<CheckBox>(form, "backgroundAgent").Checked = true;
             Find<CheckBox>(form, "startAtLogon").Checked = true;
             Find<ComboBox>(form, "updateChannel").SelectedItem = "beta";
-            Find<TextBox>(form, "curseForgeKey").Text = "cf-key";
+            Find<TextBox>(form, "curseForgeCache").Text = "/srv/cf-cache";
             Find<Button>(form, "save").PerformClick();
             Assert.Equal(DialogResult.OK, form.DialogResult);
         }
@@ -75,7 +77,7 @@ public class StartTests
         Assert.Equal("/opt/steamcmd/steamcmd.exe", settings.SteamCmdPath);
         Assert.True(settings.BackgroundAgentEnabled && settings.StartWithWindows);
         Assert.Equal("beta", settings.UpdateChannel);
-        Assert.Equal("cf-key", settings.CurseForgeApiKey);
+        Assert.Equal("/srv/cf-cache", settings.CurseForgeDownloadCachePath);
         Assert.True(BackgroundAgentService.IsRegisteredAtLogon());
 
         // Turning the agent off also takes it out of the logon list.

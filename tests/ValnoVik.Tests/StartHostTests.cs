@@ -1,0 +1,180 @@
+using System.IO.Compression;
+using System.Text.Json;
+using ValnoVik.Forms;
+using ValnoVik.Models;
+using ValnoVik.Services;
+
+namespace ValnoVik.Tests;
+
+/// <summary>
+/// The forms of the start that need the AppHost, built directly behind the licence checks
+/// (Initialize(false), nothing that passes a check is written). The AppHost collection keeps the
+/// tests that share the data folder from running at once; the settings they change are put back.
+/// The sign-in test talks to the web stand-in.
+/// </summary>
+[Collection("AppHost")]
+public class StartHostTests
+{
+    private static readonly HttpClient Stand = new();
+
+    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+    private static AppHost NewHost()
+    {
+        var host = new AppHost();
+        host.Initialize(false);
+        return host;
+    }
+
+    /// <summary>
+    /// Runs the form's async handlers on this thread: their continuations are posted to the
+    /// WinForms queue, which is pumped here until the condition holds.
+    /// </summary>
+    private static void PumpUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static void OnWinFormsContext(Action test)
+    {
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try { test(); }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
+    private static void KeepingSettings(Action test)
+    {
+        var settingsFile = new AppPaths().SettingsFile;
+        var saved = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
+        try { test(); }
+        finally
+        {
+            if (saved is null) File.Delete(settingsFile);
+            else File.WriteAllBytes(settingsFile, saved);
+        }
+    }
+
+    [Fact]
+    public void DesktopLoginRefusesAWrongPasswordAndSignsInWithTheRightOne()
+    {
+        using var host = NewHost();
+        var permissions = new PermissionService(TestEnvironment.NewFolder("login"));
+        AsyncBridge.RunSync(() => permissions.CreateUserAsync("owner", "The Owner", "correct horse", PermissionRole.Owner));
+        var session = new DesktopSessionService(permissions);
+        using var recovery = new DesktopAccountRecoveryService(host, permissions);
+        using var form = new DesktopLoginForm(session, recovery, "owner", lockMode: true);
+        form.Show();
+
+        Find<TextBox>(form, "password").Text = "wrong horse";
+        Find<Button>(form, "signIn").PerformClick();
+        Assert.False(session.IsAuthenticated);
+        Assert.True(form.Visible);
+        Assert.NotEmpty(Find<Label>(form, "status").Text);
+        Assert.Empty(Find<TextBox>(form, "password").Text);
+
+        Find<TextBox>(form, "password").Text = "correct horse";
+        Find<Button>(form, "signIn").PerformClick();
+        Assert.Equal(DialogResult.OK, form.DialogResult);
+        Assert.Equal("owner", session.CurrentUser?.Username);
+        Assert.Contains(AppPermission.ManageUsers, session.GrantedPermissions);
+    }
+
+    [Fact]
+    public void SettingsAreSavedAndReadBack() => KeepingSettings(() =>
+    {
+        using var host = NewHost();
+        var steamCmd = Path.Combine(TestEnvironment.NewFolder("steamcmd"), "steamcmd.exe");
+        using (var form = new SettingsForm(host.Settings))
+        {
+            form.Show();
+            Find<TextBox>(form, "steamCmdPath").Text = steamCmd;
+            Find<CheckBox>(form, "confirmDangerous").Checked = false;
+            Find<ComboBox>(form, "updateChannel").SelectedItem = "beta";
+            Find<Button>(form, "save").PerformClick();
+            Assert.Equal(DialogResult.OK, form.DialogResult);
+        }
+
+        // What the main window does after OK (AsyncBridge, since the form put the WinForms
+        // context on this thread).
+        host.Settings.Normalize();
+        AsyncBridge.RunSync(host.SaveAsync);
+
+        var reread = new JsonRepository(host.Paths);
+        reread.Load();
+        Assert.Equal(steamCmd, reread.Settings.SteamCmdPath);
+        Assert.False(reread.Settings.ConfirmDangerousActions);
+        Assert.Equal("beta", reread.Settings.UpdateChannel);
+    });
+
+    [Fact]
+    public void StabilityCenterListsFindingsAndWritesARedactedBundle() => KeepingSettings(() => OnWinFormsContext(() =>
+    {
+        using var host = NewHost();
+        host.Settings.SteamCmdPath = Path.Combine(TestEnvironment.NewFolder("nosteamcmd"), "steamcmd.exe");
+        host.Settings.ApiToken = "api-token-for-the-bundle-test";
+        AsyncBridge.RunSync(host.SaveAsync);
+        Directory.CreateDirectory(host.Paths.Logs);
+        File.WriteAllText(Path.Combine(host.Paths.Logs, "stability-test.log"), $"started by {Environment.UserName} with password=hunter22{Environment.NewLine}");
+
+        using var form = new StabilityDiagnosticsCenterForm(host);
+        form.Show();
+        var findings = Find<DataGridView>(form, "findings");
+        PumpUntil(() => findings.Rows.Count > 0 && Find<Button>(form, "scan").Enabled);
+        var rows = findings.Rows.Cast<DataGridViewRow>().Select(row => $"{row.Cells[0].Value} {row.Cells[1].Value}").ToList();
+        Assert.Contains("Warning SteamCMD", rows);
+        Assert.Contains("Healthy Data folder", rows);
+
+        var status = Find<TextBox>(form, "status");
+        Find<Button>(form, "bundle").PerformClick();
+        PumpUntil(() => status.Text.EndsWith(".zip", StringComparison.Ordinal));
+        var zipPath = status.Text.Substring(status.Text.LastIndexOf(": ", StringComparison.Ordinal) + 2);
+        using var zip = ZipFile.OpenRead(zipPath);
+        string Read(string name)
+        {
+            using var reader = new StreamReader(zip.GetEntry(name)!.Open());
+            return reader.ReadToEnd();
+        }
+
+        Assert.Contains("[Warning] SteamCMD", Read("stability-report.txt"));
+        Assert.Contains("Runtime:", Read("versions.txt"));
+        var settings = Read("settings.json");
+        Assert.Contains("[REDACTED]", settings);
+        Assert.DoesNotContain(host.Settings.ProtectedApiToken, settings);
+        var log = Read("logs/stability-test.log");
+        Assert.DoesNotContain("hunter22", log);
+        Assert.DoesNotContain(Environment.UserName, log);
+    }));
+
+    [Fact]
+    public void SignInWithTheEmailedCodeReachesActivationAndShowsItsRefusal() => KeepingSettings(() => OnWinFormsContext(() =>
+    {
+        using var host = NewHost();
+        var email = $"shell-{Guid.NewGuid():N}@example.com";
+        using var form = new ServerManagerSignInForm(host, deviceAuthorized: false);
+        form.Show();
+        var status = Find<Label>(form, "status");
+        Find<TextBox>(form, "email").Text = email;
+        Find<Button>(form, "sendCode").PerformClick();
+        PumpUntil(() => Find<Button>(form, "sendCode").Enabled && status.Text.Length > 0);
+        Assert.Contains("code was sent", status.Text);
+
+        using var records = JsonDocument.Parse(AsyncBridge.RunSync(() => Stand.GetStringAsync("https://api.relay.example/__records?kind=signin-code")));
+        Find<TextBox>(form, "code").Text = records.RootElement.EnumerateArray().Last(entry => entry.GetProperty("email").GetString() == email).GetProperty("code").GetString();
+        Find<Button>(form, "verify").PerformClick();
+        PumpUntil(() => Find<Button>(form, "verify").Enabled && status.Text.Contains("failed"));
+
+        Assert.StartsWith("Licence activation failed", status.Text);
+        Assert.True(form.Visible);
+        Assert.NotEqual(DialogResult.OK, form.DialogResult);
+        Assert.True(host.Settings.ElsatiaAccount.HasSession);
+        Assert.False(host.Settings.License.IsActivated);
+        AsyncBridge.RunSync(() => host.AccountAuth.LogoutAsync());
+    }));
+}
