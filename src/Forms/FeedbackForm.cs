@@ -11,7 +11,7 @@ public sealed class FeedbackForm : ElsatiaForm
     private readonly TextBox _name = new() { Width = 420 };
     private readonly TextBox _email = new() { Width = 420 };
     private readonly TextBox _message = new() { Width = 420, Height = 160, Multiline = true, ScrollBars = ScrollBars.Vertical };
-    private readonly CheckBox _includeDiagnostics = new() { Text = "Include basic diagnostics (app folder, computer name, OS and .NET versions)", AutoSize = true, MaximumSize = new Size(440, 0) };
+    private readonly CheckBox _includeDiagnostics = new() { Text = "Include basic diagnostics", AutoSize = true };
     private readonly Label _status = new() { AutoSize = true, MaximumSize = new Size(440, 0) };
 
     public FeedbackForm()
@@ -21,7 +21,7 @@ public sealed class FeedbackForm : ElsatiaForm
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;
-        ClientSize = new Size(480, 560);
+        ClientSize = new Size(480, 600);
 
         var content = new FlowLayoutPanel
         {
@@ -43,6 +43,7 @@ public sealed class FeedbackForm : ElsatiaForm
         content.Controls.Add(Note("Feedback:"));
         content.Controls.Add(_message);
         content.Controls.Add(_includeDiagnostics);
+        content.Controls.Add(Note("Diagnostics add the app folder, the computer name and the OS and .NET versions."));
 
         var open = new Button { Text = "Open Email Draft", Width = 150, Height = 32 };
         var cancel = new Button { Text = "Cancel", Width = 110, Height = 32, DialogResult = DialogResult.Cancel };
