@@ -237,7 +237,7 @@ namespace ValnoVik.Forms
             // The summary was captured before the dialog, so the rollback targets the server that
             // was selected when the button was pressed, even if the grid refreshed while the
             // dialog was open.
-            await RunAsync("Roll back mods", ct => _host.HealthCenter.RollBackLastModChangeAsync(summary.Server, cancellationToken: ct));
+            await RunAsync("Roll back mods", ct => _host.HealthCenter.RollBackLastModChangeAsync(summary.Server, _ => { }, ct));
         }
 
         private async Task BackupUpdateRestartAsync()
