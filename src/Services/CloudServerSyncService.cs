@@ -105,14 +105,14 @@ public sealed class CloudServerSyncService : IAsyncDisposable
 
         using var message = new HttpRequestMessage(
             HttpMethod.Post,
-            "https://api.devicecloud.example/api/devices/" + Uri.EscapeDataString(deviceId) + "/servers/sync");
+            "https://api.relay.example/api/devices/" + Uri.EscapeDataString(deviceId) + "/servers/sync");
         message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", deviceToken);
         message.Headers.TryAddWithoutValidation("X-Elsatia-Device-Id", deviceId);
         message.Content = JsonContent.Create(request);
         DeviceProofService.ApplyProofHeaders(message, relay);
 
         using var response = await Http.SendAsync(message, cancellationToken);
-        response.EnsureSuccessStatusCode();
+        response.EnsureSuccessStatusCodeWithStatus();
     }
 
     /// <summary>
