@@ -889,7 +889,7 @@ public sealed class LocalApiServer : IDisposable
         if (request.ContentLength64 > _maxRequestBodyBytes)
             throw new ApiRequestTooLargeException();
 
-        await using var buffer = new MemoryStream();
+        using var buffer = new MemoryStream();
         var chunk = new byte[16 * 1024];
         try
         {
@@ -1124,7 +1124,7 @@ public sealed class LocalApiServer : IDisposable
                 }
 
                 case "download" when method == "GET":
-                    await using (var stream = _fileManager.OpenRead(server, path))
+                    using (var stream = _fileManager.OpenRead(server, path))
                     {
                         context.Response.StatusCode = (int)HttpStatusCode.OK;
                         context.Response.ContentType = "application/octet-stream";
