@@ -38,11 +38,13 @@ public sealed class WorkshopModInstallResult
 /// <summary>
 /// How the enabled Workshop items are placed for the game. TargetPath may include placeholders
 /// such as {installPath} and {workshopId}; Value is the launch argument or file line written by
-/// the EnsureLaunchArgument and WriteEnabledModIdsFile rules, for example "-mods={modIds}".
+/// the EnsureLaunchArgument and WriteEnabledModIdsFile rules, for example "-mods={modIds}", with
+/// the enabled ids joined by Separator.
 /// </summary>
 public sealed class WorkshopModInstallRule
 {
     public WorkshopModInstallRuleType Type { get; set; }
     public string TargetPath { get; set; } = string.Empty;
     public string Value { get; set; } = string.Empty;
+    public string Separator { get; set; } = ",";
 }

@@ -104,7 +104,7 @@ public sealed class CurseForgeModClient
             throw new HttpRequestException("CurseForge rejected the API key (403). Check the key in the Mods window.");
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"CurseForge returned {(int)response.StatusCode} {response.ReasonPhrase}.");
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         return await JsonDocument.ParseAsync(stream, cancellationToken: ct);
     }
 

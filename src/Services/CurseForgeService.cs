@@ -212,10 +212,10 @@ public sealed class CurseForgeService
 
             var preferredHash = SelectPreferredHash(file.Hashes);
             using var verifier = CreateHashVerifier(preferredHash);
-            await using var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+            using var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
             var buffer = new byte[131072];
             long totalRead = 0;
-            await using (var target = new FileStream(
+            using (var target = new FileStream(
                 temporaryPath,
                 FileMode.CreateNew,
                 FileAccess.Write,
@@ -372,7 +372,7 @@ public sealed class CurseForgeService
             HttpStatusCode.NotFound => "The requested CurseForge mod or file was not found.",
             HttpStatusCode.Gone => "The selected CurseForge mod or file is no longer available.",
             HttpStatusCode.RequestEntityTooLarge => "The selected CurseForge file exceeds the RedServer download safety limit.",
-            HttpStatusCode.TooManyRequests => "The CurseForge service is busy or rate-limited. Wait a moment and try again.",
+            (HttpStatusCode)429 => "The CurseForge service is busy or rate-limited. Wait a moment and try again.",
             HttpStatusCode.BadGateway => "The RedServer could not reach the CurseForge download service.",
             HttpStatusCode.GatewayTimeout => "The CurseForge download timed out through the RedServer.",
             HttpStatusCode.ServiceUnavailable => "CurseForge is not currently enabled or configured on the RedServer computer.",
@@ -467,7 +467,7 @@ public sealed class CurseForgeService
             _ => throw new InvalidOperationException("Unsupported CurseForge hash algorithm.")
         };
 
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             path,
             FileMode.Open,
             FileAccess.Read,
@@ -510,8 +510,7 @@ public sealed class CurseForgeService
         {
             AllowAutoRedirect = false,
             AutomaticDecompression = DecompressionMethods.GZip |
-                                     DecompressionMethods.Deflate |
-                                     DecompressionMethods.Brotli
+                                     DecompressionMethods.Deflate
         };
 
         return new HttpClient(handler)

@@ -53,7 +53,7 @@ public sealed class ModListTransferService
         if (!File.Exists(packagePath))
             throw new FileNotFoundException("The mod list package was not found.", packagePath);
 
-        await using FileStream packageStream = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 80 * 1024, useAsync: true);
+        using FileStream packageStream = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 80 * 1024, useAsync: true);
         using ZipArchive archive = new ZipArchive(packageStream, ZipArchiveMode.Read, leaveOpen: false);
         ZipArchiveEntry manifestEntry = archive.GetEntry(ManifestEntryName)
             ?? throw new InvalidOperationException("The selected file is not an Obli mod list package because manifest.json is missing.");
@@ -63,7 +63,7 @@ public sealed class ModListTransferService
         if (manifestEntry.Length <= 0 || manifestEntry.Length > MaximumManifestBytes)
             throw new InvalidOperationException("The mod list manifest is empty or too large.");
 
-        await using Stream manifestStream = manifestEntry.Open();
+        using Stream manifestStream = manifestEntry.Open();
         ModListPackage? package = await JsonSerializer.DeserializeAsync<ModListPackage>(manifestStream, JsonOptions, cancellationToken);
         // ValidatePackage also replaces null lists with empty ones. That is why callers can
         // enumerate WorkshopMods and ManagedMods without null checks.
@@ -120,7 +120,7 @@ public sealed class ModListTransferService
             if (File.Exists(packagePath))
                 File.Delete(packagePath);
 
-            await using FileStream output = new FileStream(packagePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 80 * 1024, useAsync: true);
+            using FileStream output = new FileStream(packagePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 80 * 1024, useAsync: true);
             using ZipArchive archive = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true);
             int index = 0;
 
@@ -197,7 +197,7 @@ public sealed class ModListTransferService
             // The manifest is written last, after every payload entry is known. Entries in Create
             // mode are write-once, so it cannot be updated afterwards.
             ZipArchiveEntry manifestEntry = archive.CreateEntry(ManifestEntryName, CompressionLevel.Optimal);
-            await using (Stream manifestStream = manifestEntry.Open())
+            using (Stream manifestStream = manifestEntry.Open())
             {
                 await JsonSerializer.SerializeAsync(manifestStream, package, JsonOptions, cancellationToken);
             }
@@ -239,7 +239,7 @@ public sealed class ModListTransferService
 
         try
         {
-            await using FileStream input = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 80 * 1024, useAsync: true);
+            using FileStream input = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 80 * 1024, useAsync: true);
             using ZipArchive archive = new ZipArchive(input, ZipArchiveMode.Read, leaveOpen: false);
 
             // Payload lookup ignores case. If several entries share a name, only the first is
@@ -319,8 +319,8 @@ public sealed class ModListTransferService
 
                 try
                 {
-                    await using (Stream source = payloadEntry.Open())
-                    await using (FileStream destination = new FileStream(extractedPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 80 * 1024, useAsync: true))
+                    using (Stream source = payloadEntry.Open())
+                    using (FileStream destination = new FileStream(extractedPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 80 * 1024, useAsync: true))
                     {
                         await source.CopyToAsync(destination, cancellationToken);
                         // The data is flushed and the handle is closed by the end of the using

@@ -1373,7 +1373,7 @@ public sealed class ModManagerService
             using var zip = ZipFile.OpenRead(path);
             // The index was already checked by ReadMrpack above, so the entry is known to exist
             // here.
-            await using var stream = zip.GetEntry("modrinth.index.json")!.Open();
+            using var stream = zip.GetEntry("modrinth.index.json")!.Open();
             using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct);
             var newEntries = new List<ManagedModEntry>();
             var count = 0;
