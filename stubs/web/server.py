@@ -31,6 +31,8 @@ Hosts and what they do:
                          data/updates.json with packages zipped at start (true sha256 and size).
   api.github.com, github.com, objects.githubusercontent.com   releases from data/github.json,
                          assets zipped at start.
+  api.modrinth.com, cdn.modrinth.com, api.curseforge.com, edge.forgecdn.net   mod catalogues
+                         from data/mods.json with jars built at start (mods.py).
   any host               files/<host>/<path> is served as a static file (GET/HEAD), so a host
                          can be added with data alone (start.sh picks up the folder name).
 Test endpoints on every host:
@@ -63,6 +65,7 @@ from urllib.parse import parse_qs, quote, unquote, urlsplit
 
 sys.path.insert(0, os.path.dirname(os.path.realpath(__file__)))
 import gametools  # noqa: E402  (added for the per-game tools)
+import mods  # noqa: E402  (added for the mod catalogues)
 
 HERE = os.path.dirname(os.path.realpath(__file__))
 DATA = os.path.join(HERE, "data")
@@ -745,6 +748,8 @@ class App(object):
                                 self.updates.download))
         # Added for the per-game tools: Thunderstore, uMod, AlliedModders, Steam Web API (gametools.py).
         self.routes += gametools.GameTools(sys.modules[__name__]).routes()
+        # Added for the mod manager: Modrinth and CurseForge catalogues (mods.py).
+        self.routes += mods.Mods(sys.modules[__name__]).routes()
         self.compiled = [(h if isinstance(h, tuple) else (h,), meth.split(), re.compile("^" + p + "/?$"), fn)
                          for h, meth, p, fn in self.routes]
 
@@ -752,6 +757,7 @@ class App(object):
     def hosts():
         names = set([CLOUD, DISCORD, MOJANG_API, GITHUB_API, GITHUB, GITHUB_OBJECTS] + list(MOJANG_META) + list(MOJANG_DATA))
         names.update(gametools.hosts())
+        names.update(mods.hosts())
         try:
             names.update(f["host"] for f in load("updates.json").get("feeds", []))
         except (OSError, ValueError):
