@@ -7,8 +7,10 @@ namespace ValnoVik.Tests;
 
 /// <summary>
 /// Mods against the stand-ins: the web stand-in's Modrinth, CurseForge and Steam Web API hosts
-/// (stubs/web/mods.py, gametools.py) and the SteamCMD stand-in's Workshop downloads.
+/// (stubs/web/mods.py, gametools.py) and the SteamCMD stand-in's Workshop downloads. The collection
+/// keeps these apart from other tests that change the SteamCMD stand-in's environment.
 /// </summary>
+[Collection("SteamCMD stand-in")]
 public class ModsTests
 {
     private const string CurseForgeKey = "$2a$10$standInCurseForgeKeyForTestsOnly0000000000000000000000";
@@ -292,7 +294,7 @@ public class ModsTests
         listed.RemoveAt(2);
         listed[1].Enabled = true;
         await workshop.SaveModsAsync(server, listed);
-        Assert.Equal(new[] { "Tsar's Common Library" }, (await workshop.UpdateEnabledModsAsync(server, null, default)).Select(r => r.Name));
+        Assert.Equal(new[] { ("Tsar's Common Library", "Downloaded.") }, (await workshop.UpdateEnabledModsAsync(server, null, default)).Select(r => (r.Name, r.Message)));
         Assert.Empty(await workshop.UpdateEnabledModsAsync(server, null, default));
 
         listed = workshop.GetMods(server);
