@@ -23,9 +23,9 @@ public sealed class ServerFolderShortcutService
     public string? GetInstallFolder(ServerInstance server) => server.InstallPath;
 
     /// <summary>
-    /// Backups are kept per server id under the app's backup folder, not inside the install path.
+    /// Backups are kept per server under the folder BackupService writes them to, not inside the install path.
     /// </summary>
-    public string GetBackupFolder(ServerInstance server) => Path.Combine(_host.Paths.Backups, server.Id);
+    public string GetBackupFolder(ServerInstance server) => _host.Backups.GetBackupRoot(server);
 
     public string? GetConfigFolder(ServerInstance server)
     {

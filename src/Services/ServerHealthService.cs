@@ -148,7 +148,7 @@ public sealed class ServerHealthService
 
     private void CheckBackups(ServerInstance server, ServerHealthCheckResult result)
     {
-        var backupRoot = _host.Paths.Backups;
+        var backupRoot = Path.GetDirectoryName(_host.Backups.GetBackupRoot(server))!;
         if (!Directory.Exists(backupRoot))
         {
             AddWarning(result, "Backup folder does not exist yet.", 10);
@@ -157,7 +157,7 @@ public sealed class ServerHealthService
 
         // This has to produce the same folder name the backups were written under. Renaming a
         // server points the check at a different folder.
-        var serverBackupFolder = Path.Combine(backupRoot, SafeFolderName(server.Name));
+        var serverBackupFolder = _host.Backups.GetBackupRoot(server);
         if (!Directory.Exists(serverBackupFolder))
         {
             AddWarning(result, "No backups found for this server.", 15);

@@ -338,7 +338,7 @@ public sealed class ServerRepairService
 
     private string GetServerBackupPath(ServerInstance server)
     {
-        return Path.Combine(_host.Paths.Backups, SafeFolderName(server.Name));
+        return _host.Backups.GetBackupRoot(server);
     }
 
     /// <summary>
