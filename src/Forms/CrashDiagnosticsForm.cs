@@ -47,7 +47,7 @@ public sealed class CrashDiagnosticsForm : ObliForm
         Controls.Add(_status);
         CancelButton = close;
 
-        BuildReport();
+        Load += (_, _) => BuildReport();
     }
 
     private void BuildReport()

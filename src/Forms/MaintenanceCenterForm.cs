@@ -147,8 +147,11 @@ public sealed class MaintenanceCenterForm : ObliForm
             _host.Maintenance.PlansChanged -= OnPlansChanged;
         };
 
-        LoadPlans(null);
-        if (_plans.Rows.Count == 0) StartNew();
+        Load += (_, _) =>
+        {
+            LoadPlans(null);
+            if (_plans.Rows.Count == 0) StartNew();
+        };
     }
 
     private MaintenancePlan? SelectedPlan => _plans.SelectedRows.Count == 1 ? _plans.SelectedRows[0].Tag as MaintenancePlan : null;
