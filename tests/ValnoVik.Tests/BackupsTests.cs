@@ -469,10 +469,15 @@ public class BackupsTests
         public void Report(T value) => report(value);
     }
 
+    /// <summary>
+    /// The backup folder's default lies under Mono's Documents folder, which does not follow the
+    /// tests' HOME, so each host writes its backups to a test folder instead.
+    /// </summary>
     private static AppHost NewHost()
     {
         var host = new AppHost();
         host.Initialize(false);
+        host.Settings.DefaultBackupPath = TestEnvironment.NewFolder("backups");
         return host;
     }
 
