@@ -46,6 +46,7 @@ public sealed class CrashDiagnosticsForm : ObliForm
         Controls.Add(buttons);
         Controls.Add(_status);
         CancelButton = close;
+        ActiveControl = export;
 
         Load += (_, _) => BuildReport();
     }
