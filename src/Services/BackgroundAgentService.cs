@@ -30,9 +30,10 @@ public static class BackgroundAgentService
     private const string RunValueName = "Obli-ServerManager-StorePreview-Agent";
 
     /// <summary>
-    /// Falls back to the WinForms executable path when the runtime does not report a process path.
+    /// The WinForms executable path: ValnoVik.exe itself, also under Mono, where the process path
+    /// is the runtime's.
     /// </summary>
-    public static string ExecutablePath => Environment.ProcessPath ?? Application.ExecutablePath;
+    public static string ExecutablePath => Application.ExecutablePath;
 
     /// <summary>True when any Obli process currently owns the agent role on this logon session.</summary>
     public static bool IsAgentRunning()
