@@ -157,11 +157,11 @@ public sealed class GameProfileTestService
                 return await WaitForStartupAsync(profile, options, processes, testServer, output, cancellationToken).ConfigureAwait(false);
             });
             failed |= report.Steps[^1].Status == GameProfileTestStatus.Failed;
-            var running = started && processes.IsRunning(testServer.Id);
+            var running = started && !failed && processes.IsRunning(testServer.Id);
 
             await RunStepAsync(report, "Verify ports", Log, () =>
             {
-                if (!running) return Task.FromResult(NotStarted());
+                if (!running) return Task.FromResult(failed ? Skipped() : NotStarted());
                 if (!options.VerifyPorts) return Task.FromResult((GameProfileTestStatus.Skipped, "Turned off for this run."));
                 if (testServer.Ports.Count == 0) return Task.FromResult((GameProfileTestStatus.Skipped, "The profile defines no ports."));
                 var open = testServer.Ports.Where(port => IsPortOpen(profile, port.Key, port.Value)).Select(port => port.Key).ToList();
@@ -176,7 +176,7 @@ public sealed class GameProfileTestService
 
             await RunStepAsync(report, "Steam query", Log, async () =>
             {
-                if (!running) return NotStarted();
+                if (!running) return failed ? Skipped() : NotStarted();
                 if (!options.QueryServer) return (GameProfileTestStatus.Skipped, "Turned off for this run.");
                 if (!profile.SupportsSteamQuery) return (GameProfileTestStatus.Skipped, "The profile has no Steam query endpoint.");
                 var query = new SteamServerQueryService();
@@ -191,7 +191,7 @@ public sealed class GameProfileTestService
 
             await RunStepAsync(report, "RCON", Log, async () =>
             {
-                if (!running) return NotStarted();
+                if (!running) return failed ? Skipped() : NotStarted();
                 if (!options.TestRcon) return (GameProfileTestStatus.Skipped, "Turned off for this run.");
                 if (!testServer.Rcon.Enabled || testServer.Rcon.Port <= 0) return (GameProfileTestStatus.Skipped, "The profile has no RCON test or no rconPort.");
                 try

@@ -363,6 +363,28 @@ public class AppPagesTests
         }), file);
     }
 
+    [Fact]
+    public void AFatalMarkerFailsTheStartAndTheTestServerIsStillStopped()
+    {
+        var gameId = NewGameId("fatal");
+        var file = WriteProfile(new AppPaths().Profiles, gameId, profile => profile["testFatalLogMarkers"] = new[] { "Connection to Steam servers successful." });
+        KeepingFiles(() =>
+        {
+            using var host = NewHost();
+            var options = new GameProfileTestOptions { SteamCmdPath = SteamCmdStandIn, TestRoot = TestEnvironment.NewFolder("profile-tests"), BindIp = "127.0.0.1" };
+
+            var report = AsyncBridge.RunSync(() => new GameProfileTestService(host).RunAsync(host.Profiles.Get(gameId)!, options));
+
+            var steps = report.Steps.ToDictionary(step => step.Name);
+            Assert.Equal(GameProfileTestStatus.Failed, report.OverallStatus);
+            Assert.Equal(GameProfileTestStatus.Failed, steps["Start server"].Status);
+            Assert.Equal("Fatal marker seen: Connection to Steam servers successful.", steps["Start server"].Details);
+            Assert.All(new[] { "Verify ports", "Steam query", "RCON" }, name => Assert.Equal(GameProfileTestStatus.Skipped, steps[name].Status));
+            Assert.Equal(GameProfileTestStatus.Passed, steps["Stop server"].Status);
+            Assert.True(File.Exists(report.ReportJsonPath));
+        }, file);
+    }
+
     private static string RepoPath(params string[] parts)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
