@@ -1,5 +1,6 @@
-// FolderBrowserDialog.UseDescriptionForTitle (.NET Core 3.0+), which net48 lacks: set by the
-// folder pickers of ServerTemplatesForm and FirstRunSetupWizardForm.
+// FolderBrowserDialog.UseDescriptionForTitle and InitialDirectory (.NET Core 3.0+ and .NET 5+),
+// which net48 lacks: set by the folder pickers of ServerTemplatesForm, FirstRunSetupWizardForm,
+// AddServerForm and ServerSetupWizardForm.
 namespace System.Windows.Forms
 {
     internal static class FolderBrowserDialogCompat
@@ -14,6 +15,13 @@ namespace System.Windows.Forms
             {
                 get => false;
                 set { }
+            }
+
+            /// <summary>net48 opens the dialog at SelectedPath, so the initial folder goes there.</summary>
+            public string InitialDirectory
+            {
+                get => dialog.SelectedPath;
+                set => dialog.SelectedPath = value;
             }
         }
     }

@@ -60,3 +60,18 @@ namespace System
         }
     }
 }
+
+namespace System.Threading.Channels
+{
+    internal static class ChannelReaderCompat
+    {
+        /// <summary>ChannelReader.ReadAllAsync, which the netstandard2.0 build of Channels lacks.</summary>
+        public static async IAsyncEnumerable<T> ReadAllAsync<T>(this ChannelReader<T> reader, [Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            while (await reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
+            {
+                while (reader.TryRead(out var item)) yield return item;
+            }
+        }
+    }
+}

@@ -828,7 +828,7 @@ public sealed class FirstRunSetupWizardForm : Form
         }
 
         ShowPage(_pageIndex + 1);
-    }, "FirstRunSetupWizardForm.Next_Click", alertOnFailure: true);
+    }, "FirstRunSetupWizardForm.Next_Click", showDialog: true);
 
     private void Back_Click(object? sender, EventArgs e)
     {
@@ -1296,7 +1296,7 @@ public sealed class FirstRunSetupWizardForm : Form
         // Pairing may have changed inside the dialog, so the status is refreshed. That refresh
         // also re-evaluates whether the server buttons are enabled.
         RefreshCloudStatus();
-    }, "FirstRunSetupWizardForm.OpenCloudSetup_Click", alertOnFailure: true);
+    }, "FirstRunSetupWizardForm.OpenCloudSetup_Click", showDialog: true);
 
     /// <summary>
     /// Server add and import both check the provisioning gate again at click time, in addition to
@@ -1330,7 +1330,7 @@ public sealed class FirstRunSetupWizardForm : Form
         _host.Repository.UpsertServer(form.Server);
         await _host.SaveAsync();
         RefreshServerList();
-    }, "FirstRunSetupWizardForm.AddFirstServer_Click", alertOnFailure: true);
+    }, "FirstRunSetupWizardForm.AddFirstServer_Click", showDialog: true);
 
     private async void ImportFirstServer_Click(object? sender, EventArgs e)
     {
@@ -1368,7 +1368,7 @@ public sealed class FirstRunSetupWizardForm : Form
     }
 
     private async void RunReadiness_Click(object? sender, EventArgs e) => await UiSafe.RunAsync(this, async () => await RunReadinessAsync(),
-        "FirstRunSetupWizardForm.RunReadiness_Click", alertOnFailure: true);
+        "FirstRunSetupWizardForm.RunReadiness_Click", showDialog: true);
 
     private async Task RunReadinessAsync()
     {

@@ -154,13 +154,13 @@ public sealed class ConfigSnapshotService
 
             // Opened with FileShare.ReadWrite, so files that a running server holds open can still
             // be copied.
-            await using var sourceStream = File.Open(
+            using var sourceStream = File.Open(
                 sourceFile.FullName,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.ReadWrite);
 
-            await using var destinationStream = File.Create(destinationPath);
+            using var destinationStream = File.Create(destinationPath);
 
             await sourceStream.CopyToAsync(destinationStream, cancellationToken);
 
@@ -272,13 +272,13 @@ public sealed class ConfigSnapshotService
             if (!string.IsNullOrWhiteSpace(destinationFolder))
                 Directory.CreateDirectory(destinationFolder);
 
-            await using var sourceStream = File.Open(
+            using var sourceStream = File.Open(
                 sourcePath,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.Read);
 
-            await using var destinationStream = File.Create(destinationPath);
+            using var destinationStream = File.Create(destinationPath);
 
             await sourceStream.CopyToAsync(destinationStream, cancellationToken);
 

@@ -504,7 +504,7 @@ public sealed class DiscordEventAlertService : IDisposable
                     return (true, "");
                 }
 
-                if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                if (response.StatusCode == (HttpStatusCode)429)
                 {
                     var retryAfter = await ReadRetryAfterAsync(response, cancellationToken).ConfigureAwait(false);
                     lock (_sync)
