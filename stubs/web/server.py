@@ -33,6 +33,9 @@ Hosts and what they do:
                          assets zipped at start.
   api.modrinth.com, cdn.modrinth.com, api.curseforge.com, edge.forgecdn.net   mod catalogues
                          from data/mods.json with jars built at start (mods.py).
+  api.ipify.org, portchecker.io, and api.steampowered.com's GetServersAtAddress   the public
+                         address and the reachability of ports forwarded by the NAT-PMP
+                         stand-in (network.py, data/network.json).
   any host               files/<host>/<path> is served as a static file (GET/HEAD), so a host
                          can be added with data alone (start.sh picks up the folder name).
 Test endpoints on every host:
@@ -66,6 +69,7 @@ from urllib.parse import parse_qs, quote, unquote, urlsplit
 sys.path.insert(0, os.path.dirname(os.path.realpath(__file__)))
 import gametools  # noqa: E402  (added for the per-game tools)
 import mods  # noqa: E402  (added for the mod catalogues)
+import network  # noqa: E402  (added for the port-forwarding check)
 
 HERE = os.path.dirname(os.path.realpath(__file__))
 DATA = os.path.join(HERE, "data")
@@ -750,6 +754,8 @@ class App(object):
         self.routes += gametools.GameTools(sys.modules[__name__]).routes()
         # Added for the mod manager: Modrinth and CurseForge catalogues (mods.py).
         self.routes += mods.Mods(sys.modules[__name__]).routes()
+        # Added for the server pages: public address, port check, Steam servers at an address (network.py).
+        self.routes += network.Network(sys.modules[__name__]).routes()
         self.compiled = [(h if isinstance(h, tuple) else (h,), meth.split(), re.compile("^" + p + "/?$"), fn)
                          for h, meth, p, fn in self.routes]
 
@@ -758,6 +764,7 @@ class App(object):
         names = set([CLOUD, DISCORD, MOJANG_API, GITHUB_API, GITHUB, GITHUB_OBJECTS] + list(MOJANG_META) + list(MOJANG_DATA))
         names.update(gametools.hosts())
         names.update(mods.hosts())
+        names.update(network.hosts())
         try:
             names.update(f["host"] for f in load("updates.json").get("feeds", []))
         except (OSError, ValueError):
