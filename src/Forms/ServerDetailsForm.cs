@@ -149,7 +149,7 @@ public sealed class ServerDetailsForm : ElsatiaForm
     private static FlowLayoutPanel ButtonRow() => new() { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, BackColor = UiTheme.Background, Padding = new Padding(0, 0, 0, 6) };
 
     /// <summary>A button whose action needs a permission; the click checks it again.</summary>
-    private Button Action(string name, string text, AppPermission permission, Func<Task> action, bool primary = false)
+    private Button ActionButton(string name, string text, AppPermission permission, Func<Task> action, bool primary = false)
     {
         var button = new Button { Name = name, Text = text };
         if (primary) UiTheme.StylePrimaryButton(button);
@@ -162,8 +162,8 @@ public sealed class ServerDetailsForm : ElsatiaForm
         return button;
     }
 
-    private Button Action(string name, string text, AppPermission permission, Action action) =>
-        Action(name, text, permission, () => { action(); return Task.CompletedTask; });
+    private Button ActionButton(string name, string text, AppPermission permission, Action action) =>
+        ActionButton(name, text, permission, () => { action(); return Task.CompletedTask; });
 
     private TabPage BuildOverviewTab()
     {
@@ -171,22 +171,22 @@ public sealed class ServerDetailsForm : ElsatiaForm
         var lifecycle = ButtonRow();
         lifecycle.Controls.AddRange(
         [
-            Action("install", "Install / Update", AppPermission.InstallOrUpdateServer, InstallOrUpdateAsync, primary: true),
-            Action("start", "Start", AppPermission.StartServer, StartAsync, primary: true),
-            Action("stop", "Stop", AppPermission.StopServer, StopAsync),
-            Action("restart", "Restart", AppPermission.RestartServer, RestartAsync),
-            Action("backup", "Create Backup", AppPermission.ManageBackups, CreateBackupAsync),
+            ActionButton("install", "Install / Update", AppPermission.InstallOrUpdateServer, InstallOrUpdateAsync, primary: true),
+            ActionButton("start", "Start", AppPermission.StartServer, StartAsync, primary: true),
+            ActionButton("stop", "Stop", AppPermission.StopServer, StopAsync),
+            ActionButton("restart", "Restart", AppPermission.RestartServer, RestartAsync),
+            ActionButton("backup", "Create Backup", AppPermission.ManageBackups, CreateBackupAsync),
         ]);
         var tools = ButtonRow();
         tools.Controls.AddRange(
         [
-            Action("config", "Config Editor", AppPermission.EditServer, OpenConfigEditor),
-            Action("notes", "Notes", AppPermission.EditServer, EditNotesAsync),
-            Action("portForwarding", "Port Forwarding", AppPermission.EditServer, () => ShowChild(new PortForwardingForm(_host, _server))),
-            Action("files", "Files", AppPermission.ViewServers, () => ShowChild(new FileManagerForm(_host, _server, RequirePermission))),
-            Action("gameTools", "Game Tools", AppPermission.EditServer, () => ShowChild(new GameToolsForm(_host, _server))),
-            Action("history", "History", AppPermission.ViewMetrics, () => ShowChild(new ServerHistoryForm(_host, _server))),
-            Action("preflight", "Preflight Checks", AppPermission.ViewServers, () => ShowChild(new PreflightCheckForm(new ServerPreflightService(_host).Check(_server)))),
+            ActionButton("config", "Config Editor", AppPermission.EditServer, OpenConfigEditor),
+            ActionButton("notes", "Notes", AppPermission.EditServer, EditNotesAsync),
+            ActionButton("portForwarding", "Port Forwarding", AppPermission.EditServer, () => ShowChild(new PortForwardingForm(_host, _server))),
+            ActionButton("files", "Files", AppPermission.ViewServers, () => ShowChild(new FileManagerForm(_host, _server, RequirePermission))),
+            ActionButton("gameTools", "Game Tools", AppPermission.EditServer, () => ShowChild(new GameToolsForm(_host, _server))),
+            ActionButton("history", "History", AppPermission.ViewMetrics, () => ShowChild(new ServerHistoryForm(_host, _server))),
+            ActionButton("preflight", "Preflight Checks", AppPermission.ViewServers, () => ShowChild(new PreflightCheckForm(new ServerPreflightService(_host).Check(_server)))),
         ]);
         page.Controls.Add(_log);
         page.Controls.Add(tools);
@@ -206,10 +206,10 @@ public sealed class ServerDetailsForm : ElsatiaForm
         var row = ButtonRow();
         row.Controls.AddRange(
         [
-            Action("createBackup", "Create Backup", AppPermission.ManageBackups, CreateBackupAsync, primary: true),
-            Action("restore", "Restore Selected", AppPermission.ManageBackups, RestoreSelectedAsync),
-            Action("backupCenter", "Backup && Recovery Center", AppPermission.ManageBackups, () => { ShowChild(new BackupBrowserForm(_host, _server)); RefreshBackups(); }),
-            Action("refreshBackups", "Refresh", AppPermission.ManageBackups, RefreshBackups),
+            ActionButton("createBackup", "Create Backup", AppPermission.ManageBackups, CreateBackupAsync, primary: true),
+            ActionButton("restore", "Restore Selected", AppPermission.ManageBackups, RestoreSelectedAsync),
+            ActionButton("backupCenter", "Backup && Recovery Center", AppPermission.ManageBackups, () => { ShowChild(new BackupBrowserForm(_host, _server)); RefreshBackups(); }),
+            ActionButton("refreshBackups", "Refresh", AppPermission.ManageBackups, RefreshBackups),
         ]);
         page.Controls.Add(_backups);
         page.Controls.Add(row);
@@ -256,19 +256,19 @@ public sealed class ServerDetailsForm : ElsatiaForm
         search.Controls.AddRange(
         [
             _modSearch,
-            Action("searchMods", "Search Modrinth", AppPermission.ManageWorkshopMods, SearchModsAsync),
-            Action("installMods", "Install Selected", AppPermission.ManageWorkshopMods, InstallSelectedModsAsync, primary: true),
+            ActionButton("searchMods", "Search Modrinth", AppPermission.ManageWorkshopMods, SearchModsAsync),
+            ActionButton("installMods", "Install Selected", AppPermission.ManageWorkshopMods, InstallSelectedModsAsync, primary: true),
         ]);
         var manage = ButtonRow();
         manage.Controls.AddRange(
         [
             _modUrl,
-            Action("addModUrl", "Add From URL", AppPermission.ManageWorkshopMods, AddModFromUrlAsync),
-            Action("enableMods", "Enable", AppPermission.ManageWorkshopMods, () => SetModsEnabledAsync(true)),
-            Action("disableMods", "Disable", AppPermission.ManageWorkshopMods, () => SetModsEnabledAsync(false)),
-            Action("removeMods", "Remove", AppPermission.ManageWorkshopMods, RemoveModsAsync),
-            Action("updateMods", "Update All", AppPermission.ManageWorkshopMods, UpdateModsAsync),
-            Action("adoptMods", "Adopt Unmanaged", AppPermission.ManageWorkshopMods, AdoptModsAsync),
+            ActionButton("addModUrl", "Add From URL", AppPermission.ManageWorkshopMods, AddModFromUrlAsync),
+            ActionButton("enableMods", "Enable", AppPermission.ManageWorkshopMods, () => SetModsEnabledAsync(true)),
+            ActionButton("disableMods", "Disable", AppPermission.ManageWorkshopMods, () => SetModsEnabledAsync(false)),
+            ActionButton("removeMods", "Remove", AppPermission.ManageWorkshopMods, RemoveModsAsync),
+            ActionButton("updateMods", "Update All", AppPermission.ManageWorkshopMods, UpdateModsAsync),
+            ActionButton("adoptMods", "Adopt Unmanaged", AppPermission.ManageWorkshopMods, AdoptModsAsync),
         ]);
         var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = UiTheme.Background };
         split.Panel1.Controls.Add(_managedMods);
@@ -291,10 +291,10 @@ public sealed class ServerDetailsForm : ElsatiaForm
         row.Controls.AddRange(
         [
             _workshopId,
-            Action("addWorkshop", "Add", AppPermission.ManageWorkshopMods, AddWorkshopItemAsync),
-            Action("toggleWorkshop", "Enable / Disable", AppPermission.ManageWorkshopMods, ToggleWorkshopItemsAsync),
-            Action("removeWorkshop", "Remove", AppPermission.ManageWorkshopMods, RemoveWorkshopItemsAsync),
-            Action("updateWorkshop", "Download / Update", AppPermission.ManageWorkshopMods, UpdateWorkshopAsync, primary: true),
+            ActionButton("addWorkshop", "Add", AppPermission.ManageWorkshopMods, AddWorkshopItemAsync),
+            ActionButton("toggleWorkshop", "Enable / Disable", AppPermission.ManageWorkshopMods, ToggleWorkshopItemsAsync),
+            ActionButton("removeWorkshop", "Remove", AppPermission.ManageWorkshopMods, RemoveWorkshopItemsAsync),
+            ActionButton("updateWorkshop", "Download / Update", AppPermission.ManageWorkshopMods, UpdateWorkshopAsync, primary: true),
         ]);
         page.Controls.Add(_workshopMods);
         page.Controls.Add(row);
@@ -311,8 +311,8 @@ public sealed class ServerDetailsForm : ElsatiaForm
         var row = ButtonRow();
         row.Controls.AddRange(
         [
-            Action("installModZip", "Install Mod Zip...", AppPermission.ManageWorkshopMods, InstallModZipAsync, primary: true),
-            Action("removeModFile", "Remove Selected", AppPermission.ManageWorkshopMods, RemoveModFilesAsync),
+            ActionButton("installModZip", "Install Mod Zip...", AppPermission.ManageWorkshopMods, InstallModZipAsync, primary: true),
+            ActionButton("removeModFile", "Remove Selected", AppPermission.ManageWorkshopMods, RemoveModFilesAsync),
         ]);
         page.Controls.Add(_modFiles);
         page.Controls.Add(row);
@@ -325,8 +325,8 @@ public sealed class ServerDetailsForm : ElsatiaForm
         UiTheme.StyleTextBox(_command);
         var row = ButtonRow();
         row.Dock = DockStyle.Bottom;
-        var send = Action("sendCommand", "Send", AppPermission.SendConsoleCommand, SendCommandAsync);
-        row.Controls.AddRange([_command, send, Action("refreshConsole", "Refresh", AppPermission.ViewLogs, RefreshConsole)]);
+        var send = ActionButton("sendCommand", "Send", AppPermission.SendConsoleCommand, SendCommandAsync);
+        row.Controls.AddRange([_command, send, ActionButton("refreshConsole", "Refresh", AppPermission.ViewLogs, RefreshConsole)]);
         _command.KeyDown += (_, e) =>
         {
             if (e.KeyCode != Keys.Enter) return;
