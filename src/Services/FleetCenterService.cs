@@ -308,7 +308,7 @@ public sealed class FleetCenterService : IDisposable
         if (!Uri.TryCreate(node.BaseUrl, UriKind.Absolute, out Uri? uri))
             throw new InvalidOperationException("The fleet computer's address is not a valid URL.");
         if (uri.Scheme == Uri.UriSchemeHttp && !node.AllowInsecureHttp && !uri.IsLoopback)
-            throw new InvalidOperationException("Plain HTTP would send this computer's API token unencrypted. Use https:// or allow insecure HTTP for this node.");
+            throw new InvalidOperationException("Plain HTTP would send that computer's API token unencrypted. Use https:// or allow insecure HTTP for this node.");
     }
 
     private static async Task<JsonDocument?> ReadJsonAsync(HttpResponseMessage response)
