@@ -14,12 +14,25 @@ namespace ValnoVik.Tests;
 /// Backups, migration, maintenance, repair and crash diagnostics on stand-in Team Fortress 2
 /// servers (srcds.exe runs stubs/gameserver/gameserver.py; updates go through the SteamCMD
 /// stand-in). Migration and maintenance sit behind the licence gate: the host is built directly
-/// (Initialize(false)) and nothing that passes a check is written.
+/// (Initialize(false)) and nothing that passes a check is written. The shared data files that
+/// the tests write are put back after each test.
 /// </summary>
 [Collection("AppHost")]
-public class BackupsTests
+public class BackupsTests : IDisposable
 {
     private static readonly string SteamCmdStandIn = Path.Combine(StandInGameServer.RepositoryRoot, "stubs", "steamcmd", "steamcmd.exe");
+    private static readonly AppPaths SharedPaths = new();
+    private static readonly string[] SharedFiles = [SharedPaths.SettingsFile, SharedPaths.ServersFile, SharedPaths.MaintenancePlansFile, SharedPaths.MaintenanceHistoryFile];
+    private readonly List<byte[]?> _saved = SharedFiles.Select(file => File.Exists(file) ? File.ReadAllBytes(file) : null).ToList();
+
+    public void Dispose()
+    {
+        for (var i = 0; i < SharedFiles.Length; i++)
+        {
+            if (_saved[i] is null) File.Delete(SharedFiles[i]);
+            else File.WriteAllBytes(SharedFiles[i], _saved[i]!);
+        }
+    }
 
     // ------------------------------------------------------------------ backups
 
