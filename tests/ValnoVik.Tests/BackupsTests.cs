@@ -158,8 +158,8 @@ public class BackupsTests : IDisposable
         Assert.Contains("next scheduled backup: " + next.ToString("yyyy-MM-dd HH:mm"), summary);
         Assert.Contains(host.Backups.GetBackupRoot(server), summary);
 
-        Click(form, "validate");
-        PumpUntil(() => Find<Label>(form, "status").Text == "The backup passed validation.");
+        FormPump.Click(Find<Button>(form, "validate"));
+        FormPump.Until(() => Find<Label>(form, "status").Text == "The backup passed validation.");
         Assert.StartsWith(Path.GetFileNameWithoutExtension(backup) + ": VALID", Find<TextBox>(form, "details").Text);
     });
 
@@ -328,8 +328,8 @@ public class BackupsTests : IDisposable
         var plans = Find<DataGridView>(form, "plans");
         Assert.Equal(plan.Name, plans.Rows[0].Cells[0].Value);
         Assert.Equal("Manual only", plans.Rows[0].Cells[2].Value);
-        Click(form, "runNow");
-        PumpUntil(() => Find<Label>(form, "status").Text == plan.Name + ": Maintenance completed successfully.", 90);
+        FormPump.Click(Find<Button>(form, "runNow"));
+        FormPump.Until(() => Find<Label>(form, "status").Text == plan.Name + ": Maintenance completed successfully.", 90);
 
         lock (stages)
             Assert.Equal(new[] { "Starting", "Stopping server", "Backup", "Game update", "Starting server", "Health check", "Completed" }, stages.Distinct());
@@ -464,7 +464,7 @@ public class BackupsTests : IDisposable
         Assert.Contains("FATAL ERROR: Host_Error: model not found", report);
         Assert.Contains("Review the latest log for error/fatal/exception lines.", report);
 
-        Click(form, "export");
+        FormPump.Click(Find<Button>(form, "export"));
         var status = Find<Label>(form, "status").Text;
         Assert.StartsWith("Exported: ", status);
         var zipPath = status.Substring("Exported: ".Length);
@@ -561,50 +561,12 @@ public class BackupsTests : IDisposable
 
     private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
 
-    /// <summary>
-    /// The form's async handlers continue on the test's thread through a queue that PumpUntil
-    /// drains. (Mono installs its WindowsFormsSynchronizationContext when a form is made, and that
-    /// posts to a control of the first thread that made one, which a later test's thread never
-    /// pumps.)
-    /// </summary>
-    private sealed class TestThreadContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-
-        public void Drain()
-        {
-            while (_queue.TryDequeue(out var item)) item.Callback(item.State);
-        }
-    }
-
-    private static readonly TestThreadContext Continuations = new();
-
+    /// <summary>Runs the test and puts back the synchronization context that the forms replace.</summary>
     private static void OnWinFormsContext(Action test)
     {
         var previous = SynchronizationContext.Current;
         try { test(); }
         finally { SynchronizationContext.SetSynchronizationContext(previous); }
-    }
-
-    private static void Click(Control form, string name)
-    {
-        SynchronizationContext.SetSynchronizationContext(Continuations);
-        Find<Button>(form, name).PerformClick();
-    }
-
-    /// <summary>Runs the form's continuations and window messages until the condition holds.</summary>
-    private static void PumpUntil(Func<bool> condition, int seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
-            Continuations.Drain();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
     }
 
     private static async Task UntilAsync(Func<bool> condition, int seconds = 15)
