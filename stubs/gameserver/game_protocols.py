@@ -3,6 +3,8 @@
 Imported by gameserver.py, which calls install(Server).  Each protocol acts on the same player
 list and commands as the console and Source RCON:
 
+  srcds server.cfg   source flavor without an RCON password set: rcon_password is read from
+                     <game>/cfg/server.cfg (the folder given by -game), as srcds does.
   Rust WebRCON       rust flavor: the RCON port (+rcon.port, +rcon.password) takes a WebSocket at
                      ws://host:port/<password>.  A wrong password is refused in the handshake (401).
                      Each text message {"Identifier", "Message", "Name"} is run as a command and
@@ -39,6 +41,7 @@ import socket
 import ssl
 import struct
 import subprocess
+import sys
 import threading
 import time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -52,6 +55,8 @@ def install(server_class):
     run, execute, rcon_client = server_class.run, server_class.execute, server_class.rcon_client
 
     def run_with_protocols(self):
+        if self.cfg["flavor"] == "source" and not self.cfg["rcon_password"]:
+            self.cfg["rcon_password"] = source_cfg_password()
         extra = start_listeners(self)
         try:
             return run(self)
@@ -97,6 +102,21 @@ def install(server_class):
     server_class.run = run_with_protocols
     server_class.execute = execute_with_clock
     server_class.rcon_client = rcon_with_websocket
+
+
+def source_cfg_password():
+    """srcds reads rcon_password from <game>/cfg/server.cfg (the folder given by -game)."""
+    args = sys.argv[1:]
+    game = args[args.index("-game") + 1] if "-game" in args and args.index("-game") + 1 < len(args) else ""
+    try:
+        with open(os.path.join(game, "cfg", "server.cfg"), "r", encoding="utf-8") as f:
+            for line in f:
+                m = re.match(r'\s*rcon_password\s+"?([^"\r\n]*)"?', line)
+                if m:
+                    return m.group(1)
+    except OSError:
+        pass
+    return ""
 
 
 def start_listeners(server):
