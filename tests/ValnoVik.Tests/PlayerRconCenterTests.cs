@@ -56,7 +56,16 @@ internal sealed class PlayerRig : IDisposable
         };
         foreach (var pair in Host.Profiles.Get(gameId)!.DefaultSettings.Where(p => !server.Settings.ContainsKey(p.Key))) server.Settings[pair.Key] = pair.Value;
         configure?.Invoke(server);
-        if (flavor == "minecraft")
+        if (flavor != "minecraft")
+        {
+            // The stand-in's own settings file carries the ports for flavors whose launch line has none.
+            var file = Path.Combine(install, "stub-server.json");
+            var settings = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))!.AsObject() : new JsonObject();
+            settings["port"] = port;
+            settings["queryPort"] = server.Ports["queryPort"];
+            File.WriteAllText(file, settings.ToJsonString());
+        }
+        else
         {
             await Host.MinecraftJava.InstallOrUpdateAsync(server, Host.Profiles.Get(gameId)!, false, false);
             File.WriteAllText(Path.Combine(install, "eula.txt"), "eula=true\n");

@@ -43,6 +43,7 @@ public class RconTransportTests
         var port = StandInGameServer.FreePort();
         var names = Enumerable.Range(1, 80).Select(i => "Player_With_A_Long_Name_" + i).ToList();
         using var server = SourceServer("source", port, string.Join(",", names));
+        server.WaitForLine("\"Player_With_A_Long_Name_80<");
 
         var result = await GameProtocolDispatcher.ExecuteAsync(Settings(port), "counter-strike-source", "rcon-secret", "status", CancellationToken.None);
 
