@@ -76,7 +76,8 @@ public sealed class PlayerRconCenterForm : ObliForm
 
         _refreshTimer.Tick += async (_, _) =>
         {
-            if (_autoRefreshPlayers.Checked && _tabs.SelectedIndex == 1) await RefreshPlayersAsync();
+            if (_autoRefreshPlayers.Checked && _tabs.SelectedIndex == 1)
+                await UiSafe.RunAsync(this, RefreshPlayersAsync, "Player & RCON Center: refresh players", showDialog: false);
         };
         _refreshTimer.Interval = (int)_autoRefresh.Value * 1000;
         _refreshTimer.Start();
