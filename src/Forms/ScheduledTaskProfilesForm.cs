@@ -68,7 +68,7 @@ public sealed class ScheduledTaskProfilesForm : ObliForm
         _scheduleType.SelectedIndexChanged += (_, _) => UpdateScheduleFields();
         _cron.TextChanged += (_, _) => UpdateCronPreview();
 
-        var editor = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(8), BackColor = UiTheme.Background };
+        var editor = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(8), BackColor = UiTheme.Background };
         editor.Controls.Add(Row(Muted("Name"), _name, Muted("Server"), _server, _enabled));
         editor.Controls.Add(Row(Muted("Schedule"), _scheduleType, Muted("every (hours)"), _interval, Muted("at"), _time, Muted("on"), _day));
         editor.Controls.Add(Row(Muted("Cron (min hour day month weekday)"), _cron, _cronPreview));
@@ -86,24 +86,25 @@ public sealed class ScheduledTaskProfilesForm : ObliForm
         save.Click += async (_, _) => await SaveAsync();
         delete.Click += async (_, _) => await DeleteAsync();
         _runNow.Click += async (_, _) => await RunNowAsync();
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8, 0, 8, 4), BackColor = UiTheme.Background };
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(8, 0, 8, 4), BackColor = UiTheme.Background };
         buttons.Controls.AddRange([newButton, save, delete, _runNow, close]);
 
-        var lower = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = UiTheme.Background };
-        lower.Panel1.Controls.Add(_steps);
-        lower.Panel1.Controls.Add(Header("Steps (run in order; the run stops at the first failed step)"));
-        lower.Panel2.Controls.Add(_history);
-        lower.Panel2.Controls.Add(Header("Run log and history"));
-
-        var right = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Background };
-        right.Controls.Add(lower);
-        right.Controls.Add(buttons);
-        right.Controls.Add(editor);
-
-        var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 200, BackColor = UiTheme.Background };
-        split.Panel1.Controls.Add(_profiles);
-        split.Panel2.Controls.Add(right);
-        Controls.Add(split);
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 7, Padding = new Padding(8), BackColor = UiTheme.Background };
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 28));
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 40));
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 32));
+        layout.Controls.Add(_profiles, 0, 0);
+        layout.Controls.Add(editor, 0, 1);
+        layout.Controls.Add(buttons, 0, 2);
+        layout.Controls.Add(Header("Steps (run in order; the run stops at the first failed step)"), 0, 3);
+        layout.Controls.Add(_steps, 0, 4);
+        layout.Controls.Add(Header("Run log and history"), 0, 5);
+        layout.Controls.Add(_history, 0, 6);
+        Controls.Add(layout);
         Controls.Add(_status);
         CancelButton = close;
 
@@ -122,8 +123,13 @@ public sealed class ScheduledTaskProfilesForm : ObliForm
                 profile.Enabled ? "Yes" : "No", profile.DisplayLastRun, profile.IsRunning ? "running" : profile.DisplayNextRun);
             _profiles.Rows[row].Tag = profile;
         }
-        var index = profiles.FindIndex(p => p.Id == selectId);
-        if (index >= 0) _profiles.Rows[index].Selected = true;
+        // Rows are selected only once their Tag is set, so the editor always loads a profile.
+        var index = Math.Max(0, profiles.FindIndex(p => p.Id == selectId));
+        if (profiles.Count > 0)
+        {
+            _profiles.Rows[index].Selected = true;
+            LoadSelected();
+        }
         LoadHistory();
     }
 
@@ -300,8 +306,7 @@ public sealed class ScheduledTaskProfilesForm : ObliForm
     private static Label Header(string text) => new()
     {
         Text = text,
-        Dock = DockStyle.Top,
-        Height = 26,
+        AutoSize = true,
         Font = UiTheme.HeaderFont,
         ForeColor = UiTheme.Text,
         Padding = new Padding(8, 6, 0, 0)

@@ -57,8 +57,10 @@ public sealed class PerformanceHistoryService : IDisposable
                     if (sample.IsRunning)
                     {
                         point.Up = 1;
+                        // A running point always carries CPU (the health checks read it); the
+                        // first reading of a process has no baseline yet and counts as 0 %.
+                        point.CpuAvg = point.CpuMax = Math.Round(sample.CpuPercent, 1);
                         point.RamAvg = point.RamMax = Math.Round(sample.RamMb, 1);
-                        if (sample.HasCpuBaseline) point.CpuAvg = point.CpuMax = Math.Round(sample.CpuPercent, 1);
                         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(4));
                         var players = (await _query.GetPlayerTextAsync(server, cts.Token).ConfigureAwait(false)).Split('/');
                         if (players.Length == 2 && int.TryParse(players[0], out var current) && int.TryParse(players[1], out var max))

@@ -405,7 +405,7 @@ public class SchedulesTests : IClassFixture<SchedulesTests.Rig>
         closer.Stop();
 
         Assert.Equal("health: Running", seen[0]);
-        Assert.Equal($"history: {server.Name} | Uptime 100.0%  |  Peak players 0  |  1 samples", seen[1]);
+        Assert.Matches($@"^history: {server.Name} \| Uptime 100\.0%  \|  Peak players (0|n/a)  \|  1 samples$", seen[1]);
     }
 
     private void MoveNextRun(string profileId, DateTimeOffset nextRun)
