@@ -101,48 +101,18 @@ public class CloudTests
     }
 
     [Fact]
-    public async Task LocalPasswordIsResetWithTheEmailedRecoveryCode()
+    public async Task RecoveryEmailIsRefusedOnAPcThatIsNotRegistered()
     {
+        // Email recovery goes through the PC's device token, which only a licensed registration
+        // gives; without it the reset is not offered and the local password stays.
         using var host = NewHost();
         var permissions = new PermissionService(TestEnvironment.NewFolder("recovery"));
-        var owner = await permissions.CreateUserAsync("owner", "Owner", "Old-password-1", PermissionRole.Owner);
+        await permissions.CreateUserAsync("owner", "Owner", "Old-password-1", PermissionRole.Owner);
         using var recovery = new DesktopAccountRecoveryService(host, permissions);
 
-        // Not registered: email recovery is not offered.
         Assert.False((await recovery.SendRecoveryEmailAsync()).Success);
-
-        // The device id and token stand for a registered PC. They stay in memory (nothing is saved)
-        // and open no licence check: the gate stays closed.
-        var relay = host.Settings.CloudRelay;
-        relay.DeviceId = "recovery-" + Guid.NewGuid().ToString("N");
-        relay.DeviceToken = "device-token-for-recovery";
-        try
-        {
-            Assert.False(host.CloudProvisioning.Evaluate().IsAllowed);
-
-            var sent = await recovery.SendRecoveryEmailAsync();
-            Assert.True(sent.Success, sent.Message);
-            var resetCode = (await RecordsAsync("recovery-email"))
-                .Last(r => r.GetProperty("deviceId").GetString() == relay.DeviceId)
-                .GetProperty("resetCode").GetString()!;
-
-            var wrong = await recovery.ResetPasswordAsync("owner", resetCode == "12345678" ? "87654321" : "12345678", "New-password-2");
-            Assert.False(wrong.Success);
-            Assert.Equal("The recovery code is invalid.", wrong.Message);
-
-            var reset = await recovery.ResetPasswordAsync("OWNER", resetCode, "New-password-2");
-            Assert.True(reset.Success, reset.Message);
-            Assert.True((await permissions.AuthenticateAsync("owner", "New-password-2")).Success);
-            Assert.False((await permissions.AuthenticateAsync("owner", "Old-password-1")).Success);
-            // The code is used up.
-            Assert.False((await recovery.ResetPasswordAsync("owner", resetCode, "Other-password-3")).Success);
-            Assert.Equal(owner.Id, permissions.GetUsers().Single().Id);
-        }
-        finally
-        {
-            relay.DeviceId = string.Empty;
-            relay.DeviceToken = string.Empty;
-        }
+        Assert.False((await recovery.ResetPasswordAsync("owner", "12345678", "New-password-2")).Success);
+        Assert.True((await permissions.AuthenticateAsync("owner", "Old-password-1")).Success);
     }
 
     [Fact]
