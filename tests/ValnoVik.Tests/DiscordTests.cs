@@ -103,8 +103,7 @@ public class DiscordTests
         var token = NewToken();
         DiscordRestClient.RegisterBot(token, "ValnoBot", new Dictionary<ulong, string> { [Guild] = "Valno Guild" });
         using var host = NewHost();
-        var previousContext = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using var pump = new FormPump();
         try
         {
             using (var form = new DiscordBotForm(host))
@@ -116,11 +115,11 @@ public class DiscordTests
                 Field<TextBox>(form, "_controlRoles").Text = ControlRole + "; " + ControlRole;
                 Field<CheckBox>(form, "_kickBan").Checked = true;
 
-                Assert.Equal("OK: logged in as ValnoBot; guild \"Valno Guild\" found.", TestConnection(form));
+                Assert.Equal("OK: logged in as ValnoBot; guild \"Valno Guild\" found.", TestConnection(form, pump));
                 Field<TextBox>(form, "_guild").Text = (Guild + 5).ToString();
-                Assert.StartsWith($"Token OK (logged in as ValnoBot), but the bot is not in guild {Guild + 5}.", TestConnection(form));
+                Assert.StartsWith($"Token OK (logged in as ValnoBot), but the bot is not in guild {Guild + 5}.", TestConnection(form, pump));
                 Field<TextBox>(form, "_token").Text = "not-a-registered-token";
-                Assert.StartsWith("Test failed: The server responded with error 401", TestConnection(form));
+                Assert.StartsWith("Test failed: The server responded with error 401", TestConnection(form, pump));
 
                 Field<TextBox>(form, "_token").Text = token;
                 Field<TextBox>(form, "_guild").Text = Guild.ToString();
@@ -138,12 +137,11 @@ public class DiscordTests
             using var reopened = new DiscordBotForm(host);
             reopened.Show();
             Assert.NotEqual(token, Field<TextBox>(reopened, "_token").Text);
-            Assert.StartsWith("OK: logged in as ValnoBot", TestConnection(reopened));
+            Assert.StartsWith("OK: logged in as ValnoBot", TestConnection(reopened, pump));
             reopened.Close();
         }
         finally
         {
-            SynchronizationContext.SetSynchronizationContext(previousContext);
             File.Delete(Path.Combine(host.Paths.DataRoot, "discord-bot.json"));
         }
     }
@@ -173,6 +171,9 @@ public class DiscordTests
 
         await bot.Host.Processes.SendCommandAsync(server.Id, "stub-join Gordon");
         await UntilAsync(() => bot.Host.PlayerTools.GetOnline(server.Id).Count == 1);
+        var names = await bot.Client.ReceiveAutocompleteAsync(op, "kick", "player", "gor", new Dictionary<string, object> { ["server"] = "Alpha" });
+        await UntilAsync(() => names.Suggestions != null);
+        Assert.Equal("Gordon", names.Suggestions!.Single().Name);
         var players = await bot.RunAsync(op, "players");
         Assert.StartsWith("Gordon (", players.Followups[0].Embed!.Fields.Single(f => f.Name == "Alpha").Value);
 
@@ -275,12 +276,13 @@ public class DiscordTests
         using var host = NewHost();
         var server = await AddServerAsync(host, "Delta");
         var original = host.Alerts.GetSettings();
-        var previousContext = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
-            using (var form = new DiscordEventAlertsForm(host))
+            // The first post is answered 429 and sent again after retry_after.
+            await ControlAsync("{\"discord429\": 1, \"retryAfter\": 0.2}");
+            using (var pump = new FormPump())
             {
+                using var form = new DiscordEventAlertsForm(host);
                 form.Show();
                 Field<CheckBox>(form, "_enabled").Checked = true;
                 Field<TextBox>(form, "_primary").Text = url;
@@ -288,11 +290,9 @@ public class DiscordTests
                     Field<CheckBox>(form, name).Checked = false;
                 Field<CheckBox>(form, "_startStop").Checked = true;
 
-                // The first post is answered 429 and sent again after retry_after.
-                await ControlAsync("{\"discord429\": 1, \"retryAfter\": 0.2}");
-                Control<Button>(form, b => b.Text == "Save + Send test").PerformClick();
+                pump.Click(Control<Button>(form, b => b.Text == "Save + Send test"));
                 var result = Field<Label>(form, "_result");
-                PumpUntil(() => result.Text.StartsWith("OK", StringComparison.Ordinal) || result.Text.StartsWith("FAILED", StringComparison.Ordinal));
+                pump.Until(() => result.Text.Length > 0 && result.Text != "Sending test...", result);
                 Assert.Equal($"OK  discord.com/webhooks/{webhookId.Substring(0, 4)}...{webhookId.Substring(webhookId.Length - 4)}/****  ", result.Text);
                 form.Close();
             }
@@ -313,11 +313,10 @@ public class DiscordTests
             Assert.Equal("Server started: Delta", embed.GetProperty("title").GetString());
             Assert.Equal(["Server", "Event", "Host", "Game"], embed.GetProperty("fields").EnumerateArray().Select(f => f.GetProperty("name").GetString()));
             Assert.Equal("Started", embed.GetProperty("fields")[1].GetProperty("value").GetString());
-            await host.Operations.RunAsync(server, "Stop", t => host.Processes.StopAsync(server, t));
         }
         finally
         {
-            SynchronizationContext.SetSynchronizationContext(previousContext);
+            if (host.Processes.IsRunning(server.Id)) StopServer(host, server);
             host.Alerts.SaveSettings(original);
             RemoveServer(host, server);
         }
@@ -418,7 +417,7 @@ public class DiscordTests
 
         public async Task<ServerInstance> AddServerAsync(string name, bool withExecutable = true)
         {
-            var server = await DiscordTests.AddServerAsync(Host, name, withExecutable);
+            var server = await DiscordTests.AddServerAsync(Host, name, withExecutable, factorio: true);
             _servers.Add(server);
             return server;
         }
@@ -471,30 +470,40 @@ public class DiscordTests
         return (id, $"https://discord.com/api/webhooks/{id}/tok-{Guid.NewGuid():N}");
     }
 
-    /// <summary>A Team Fortress 2 server whose srcds.exe runs the game server stand-in.</summary>
-    private static async Task<ServerInstance> AddServerAsync(AppHost host, string name, bool withExecutable = true)
+    /// <summary>
+    /// A Team Fortress 2 server, or a Factorio one (whose console lines and kick and ban the program
+    /// knows), whose executable runs the game server stand-in.
+    /// </summary>
+    private static async Task<ServerInstance> AddServerAsync(AppHost host, string name, bool withExecutable = true, bool factorio = false)
     {
-        var install = TestEnvironment.NewFolder("discord-tf2");
+        var install = TestEnvironment.NewFolder("discord-server");
         if (withExecutable)
         {
-            var exe = Path.Combine(install, "srcds.exe");
-            File.WriteAllText(exe, "#!/bin/sh\nexec python3 '" + StandInGameServer.Script + "' \"$@\"\n");
+            var exe = Path.Combine(install, factorio ? "bin/x64/factorio.exe" : "srcds.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+            File.WriteAllText(exe, $"#!/bin/sh\nGAMESERVER_FLAVOR={(factorio ? "factorio" : "source")} exec python3 '{StandInGameServer.Script}' \"$@\"\n");
             using var chmod = Process.Start(new ProcessStartInfo("chmod", "+x \"" + exe + "\"") { UseShellExecute = false })!;
             chmod.WaitForExit();
         }
 
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var server = new ServerInstance
         {
-            GameId = "team-fortress-2",
+            GameId = factorio ? "factorio" : "team-fortress-2",
             Name = name,
             InstallPath = install,
-            Ports = new(StringComparer.OrdinalIgnoreCase) { ["gamePort"] = ((IPEndPoint)udp.Client.LocalEndPoint!).Port },
-            Settings = new(StringComparer.OrdinalIgnoreCase) { ["bindIp"] = "127.0.0.1", ["maxPlayers"] = "12", ["mapName"] = "ctf_2fort" },
+            Ports = new(StringComparer.OrdinalIgnoreCase) { ["gamePort"] = FreeUdpPort(), ["rconPort"] = StandInGameServer.FreePort() },
+            Settings = new(StringComparer.OrdinalIgnoreCase) { ["bindIp"] = "127.0.0.1", ["maxPlayers"] = "12", ["mapName"] = "ctf_2fort", ["rconPassword"] = "" },
         };
+        if (!factorio) server.Ports.Remove("rconPort");
         host.Repository.UpsertServer(server);
         await host.Repository.SaveAsync();
         return server;
+    }
+
+    private static int FreeUdpPort()
+    {
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
     }
 
     private static void RemoveServer(AppHost host, ServerInstance server)
@@ -527,11 +536,11 @@ public class DiscordTests
     private static T Field<T>(Form form, string name) where T : Control =>
         (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
 
-    private static string TestConnection(DiscordBotForm form)
+    private static string TestConnection(DiscordBotForm form, FormPump pump)
     {
         var result = Field<Label>(form, "_result");
-        Control<Button>(form, b => b.Text == "Test connection").PerformClick();
-        PumpUntil(() => result.Text != "Testing...");
+        pump.Click(Control<Button>(form, b => b.Text == "Test connection"));
+        pump.Until(() => result.Text != "Testing...", result);
         return result.Text;
     }
 
@@ -550,24 +559,48 @@ public class DiscordTests
         return null;
     }
 
-    /// <summary>Runs the form's message loop until the condition holds.</summary>
-    private static void PumpUntil(Func<bool> condition)
+    /// <summary>
+    /// The synchronization context of this thread while a form's async handlers run: their
+    /// continuations queue here and run on this thread while Until pumps. (Mono's WinForms context,
+    /// which a new control installs, posts to the thread that first made one: in a test run often
+    /// another.)
+    /// </summary>
+    private sealed class FormPump : SynchronizationContext, IDisposable
     {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
+        private readonly SynchronizationContext? _previous = Current;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
+
+        public FormPump() => SetSynchronizationContext(this);
+
+        public void Click(Button button)
         {
-            Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
-            Application.DoEvents();
-            Thread.Sleep(10);
+            SetSynchronizationContext(this);
+            button.PerformClick();
         }
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
+
+        public void Until(Func<bool> condition, Label result)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time: " + result.Text);
+                while (_queue.TryDequeue(out var item)) item.Callback(item.State);
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        public void Dispose() => SetSynchronizationContext(_previous);
     }
 
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 15)
+    private static async Task UntilAsync(Func<bool> condition, int seconds = 15, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"Condition of line {line} not met in time.");
             await Task.Delay(100);
         }
     }
