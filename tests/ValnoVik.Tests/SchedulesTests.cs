@@ -178,9 +178,19 @@ public class SchedulesTests : IClassFixture<SchedulesTests.Rig>
         Find<CheckBox>(form, "smtpSsl").Checked = false;
         Find<TextBox>(form, "emailFrom").Text = "valnovik@localhost";
         Find<TextBox>(form, "emailTo").Text = "owner@localhost; admin@localhost";
-        Find<Button>(form, "test").PerformClick();
         var status = Find<Label>(form, "status");
-        PumpUntil(() => status.Text.StartsWith("Test alert sent") || status.ForeColor == UiTheme.Danger, 30);
+        var previous = SynchronizationContext.Current;
+        var continuations = new TestThreadContext();
+        try
+        {
+            SynchronizationContext.SetSynchronizationContext(continuations);
+            Find<Button>(form, "test").PerformClick();
+            PumpUntil(() => status.Text.StartsWith("Test alert sent") || status.ForeColor == UiTheme.Danger, 30, continuations);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
 
         Assert.Equal("Test alert sent to webhook, ntfy, email.", status.Text);
         var hook = http.Requests.Single(r => r.Path == "/hook");
@@ -203,6 +213,7 @@ public class SchedulesTests : IClassFixture<SchedulesTests.Rig>
         Assert.True(saved.GenericWebhookEnabled && saved.NtfyEnabled && saved.EmailEnabled && !saved.SendInfo);
         Assert.Equal(smtp.Port, saved.SmtpPort);
         Assert.Equal("valnovik-alerts", saved.NtfyTopic);
+        Host.Alerts.SaveSettings(new AlertSettings());
     }
 
     [Fact]
@@ -250,6 +261,7 @@ public class SchedulesTests : IClassFixture<SchedulesTests.Rig>
         Assert.Equal(new[] { true, true, true, true, false, true }, checks.Select(c => c.ThresholdExceeded).ToArray());
         Assert.Equal(new[] { false, false, true, false, false, false }, checks.Select(c => c.AlertTriggered).ToArray());
         Assert.All(checks, c => Assert.Equal(ResourceAlertMetricType.RamMb, c.MetricType));
+        Host.Alerts.SaveSettings(new AlertSettings());
         var alert = http.Requests.Single();
         using var json = JsonDocument.Parse(alert.Body);
         Assert.Equal("ResourceThresholdExceeded", json.RootElement.GetProperty("type").GetString());
@@ -422,13 +434,30 @@ public class SchedulesTests : IClassFixture<SchedulesTests.Rig>
     private static IEnumerable<Control> Descendants(Control control)
         => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
-    /// <summary>For a form's own awaits, which come back through the window's message queue.</summary>
-    private static void PumpUntil(Func<bool> condition, int seconds = 15)
+    /// <summary>
+    /// Takes a form's continuations on the test's own thread. (Mono's WindowsFormsSynchronizationContext
+    /// posts to the first thread that made a control, which a later test's thread never pumps.)
+    /// </summary>
+    private sealed class TestThreadContext : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
+
+        public void Drain()
+        {
+            while (_queue.TryDequeue(out var item)) item.Callback(item.State);
+        }
+    }
+
+    /// <summary>Runs window messages (and the form's continuations) until the condition holds.</summary>
+    private static void PumpUntil(Func<bool> condition, int seconds = 15, TestThreadContext? continuations = null)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
             if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
+            continuations?.Drain();
             Application.DoEvents();
             Thread.Sleep(50);
         }
