@@ -169,23 +169,24 @@ public class LocalApiTests
     {
         using var host = await NewHostAsync("api-settings");
         int oldPort = host.Settings.ApiPort, newPort = StandInGameServer.FreePort();
-        await WithFormLoopAsync(async () =>
+        await WithFormLoopAsync(() =>
         {
-        using var form = new RemoteApiSettingsForm(host);
-        form.Show();
+            using var form = new RemoteApiSettingsForm(host);
+            form.Show();
+            Find<TextBox>(form, "bindAddress").Text = "0.0.0.0";
+            Find<Button>(form, "save").PerformClick();
+            Assert.StartsWith("Binding the API to every network interface is not allowed.", WaitStatus(form, "interface"));
+            Assert.Equal("127.0.0.1", host.Settings.ApiBindAddress);
 
-        Find<TextBox>(form, "bindAddress").Text = "0.0.0.0";
-        Find<Button>(form, "save").PerformClick();
-        Assert.Contains("every network interface", PumpUntil(() => Find<Label>(form, "status").Text is var t && t.Contains("interface") ? t : null));
-        Assert.Equal("127.0.0.1", host.Settings.ApiBindAddress);
+            Find<TextBox>(form, "bindAddress").Text = "127.0.0.1";
+            Find<NumericUpDown>(form, "port").Value = newPort;
+            Find<TextBox>(form, "token").Text = "fleet-token-0123456789";
+            Find<Button>(form, "save").PerformClick();
+            Assert.Equal($"Saved. The local API is running on http://127.0.0.1:{newPort}.", WaitStatus(form, "Saved"));
+            form.Close();
+            return Task.CompletedTask;
+        });
 
-        Find<TextBox>(form, "bindAddress").Text = "127.0.0.1";
-        Find<NumericUpDown>(form, "port").Value = newPort;
-        Find<TextBox>(form, "token").Text = "fleet-token-0123456789";
-        Find<Button>(form, "save").PerformClick();
-        var status = PumpUntil(() => Find<Label>(form, "status").Text is var t && t.StartsWith("Saved") ? t : null);
-
-        Assert.Equal($"Saved. The local API is running on http://127.0.0.1:{newPort}.", status);
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{newPort}") };
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "fleet-token-0123456789");
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/ping")).StatusCode);
@@ -195,8 +196,6 @@ public class LocalApiTests
         Assert.Equal(newPort, saved.Settings.ApiPort);
         Assert.Equal("fleet-token-0123456789", saved.Settings.ApiToken);
         Assert.DoesNotContain("fleet-token-0123456789", File.ReadAllText(host.Paths.SettingsFile));
-        form.Close();
-        });
     }
 
     [Fact]
@@ -236,16 +235,16 @@ public class LocalApiTests
         stale.Headers.Add("X-Elsatia-Fleet-Client", "Fleet desk PC");
         Assert.Equal(HttpStatusCode.BadRequest, (await http.SendAsync(stale)).StatusCode);
 
-        await WithFormLoopAsync(async () =>
+        // What the release feed (the web stand-in's api3.vendor.example) says of the running 1.8.4.
+        var release = ElsatiaRemoteFeedService.Describe(await ElsatiaRemoteFeedService.FetchAsync(SharedHttp.Api), "1.8.4");
+        await WithFormLoopAsync(() =>
         {
             using var form = new ElsatiaRemoteIntegrationForm(host);
             form.Show();
             PumpUntil(() => Find<Label>(form, "state").Text is { Length: > 0 } t ? t : null);
             Assert.Equal("Elsatia Remote 1.8.4: Sharing", Find<Label>(form, "state").Text);
             Assert.Contains("one-click approval pending", Find<Label>(form, "details").Text);
-            var feed = await ElsatiaRemoteFeedService.FetchAsync(SharedHttp.Api);
-            Assert.Equal(ElsatiaRemoteFeedService.Describe(feed, "1.8.4"),
-                PumpUntil(() => Find<Label>(form, "release").Text is var r && !r.StartsWith("Checking") ? r : null));
+            Assert.Equal(release, PumpUntil(() => Find<Label>(form, "release").Text is var r && !r.StartsWith("Checking") ? r : null));
 
             Find<TextBox>(form, "accessCode").Text = "12 34";
             Find<Button>(form, "connect").PerformClick();
@@ -260,6 +259,7 @@ public class LocalApiTests
             Find<Button>(form, "disconnect").PerformClick();
             Assert.Equal("Disconnected.", WaitStatus(form, "Disconnected"));
             form.Close();
+            return Task.CompletedTask;
         });
     }
 
@@ -289,12 +289,13 @@ public class LocalApiTests
         using var node = await NewHostAsync("fleet-node");
         var server = await AddServerAsync(node, "Node server", install: true);
         using var controller = await NewHostAsync("fleet-controller", start: false);
+        var session = await OwnerSessionAsync();
         controller.Settings.ConfirmStartStopActions = false;
         controller.Settings.ConfirmDangerousActions = false;
 
-        await WithFormLoopAsync(async () =>
+        await WithFormLoopAsync(() =>
         {
-            using var form = new FleetCenterForm(controller, await OwnerSessionAsync());
+            using var form = new FleetCenterForm(controller, session);
             form.Show();
             var nodes = Find<DataGridView>(form, "nodes");
             PumpUntil(() => nodes.Rows.Count == 1 ? nodes : null);
@@ -330,6 +331,7 @@ public class LocalApiTests
             Assert.Empty(controller.FleetCenter.GetNodes());
             Assert.Contains(controller.Events.ReadRecent(20), e => e.Message == $"Fleet computer Rack 2 (http://127.0.0.1:{node.Settings.ApiPort}) removed.");
             form.Close();
+            return Task.CompletedTask;
         });
     }
 
@@ -338,10 +340,11 @@ public class LocalApiTests
     {
         using var node = await NewHostAsync("fleet-node-token");
         using var controller = await NewHostAsync("fleet-controller-token", start: false);
+        var session = await OwnerSessionAsync();
 
-        await WithFormLoopAsync(async () =>
+        await WithFormLoopAsync(() =>
         {
-            using var form = new FleetCenterForm(controller, await OwnerSessionAsync());
+            using var form = new FleetCenterForm(controller, session);
             form.Show();
             Find<TextBox>(form, "nodeName").Text = "Rack 3";
             Find<TextBox>(form, "nodeUrl").Text = $"http://127.0.0.1:{node.Settings.ApiPort}";
@@ -364,6 +367,7 @@ public class LocalApiTests
             Assert.StartsWith("Plain HTTP would send that computer's API token unencrypted.", Find<Label>(form, "nodeError").Text);
             Assert.Single(controller.FleetCenter.GetNodes());
             form.Close();
+            return Task.CompletedTask;
         });
     }
 
@@ -442,15 +446,37 @@ public class LocalApiTests
         PumpUntil(() => Find<Label>(form, label).Text is var t && t.Contains(text) ? t : null);
 
     /// <summary>
-    /// The forms' async handlers continue on a WinForms synchronization context, whose messages
-    /// PumpUntil runs.
+    /// The forms' async handlers continue on this test's own context, whose callbacks PumpUntil
+    /// runs between WinForms messages. (Mono's WindowsFormsSynchronizationContext posts through
+    /// one control made on the first thread that used it, which a later test's thread never pumps;
+    /// with AutoInstall on, creating a control puts that context back.)
     /// </summary>
     private static async Task WithFormLoopAsync(Func<Task> body)
     {
         var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(Loop);
         try { await body(); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+            WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+        }
+    }
+
+    private static readonly PumpedContext Loop = new();
+
+    private sealed class PumpedContext : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+
+        public void RunPosted()
+        {
+            while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
+        }
     }
 
     private static T PumpUntil<T>(Func<T?> read, int seconds = 90) where T : class
@@ -459,6 +485,7 @@ public class LocalApiTests
         while (DateTime.UtcNow < until)
         {
             Application.DoEvents();
+            Loop.RunPosted();
             if (read() is { } value) return value;
             Thread.Sleep(20);
         }
