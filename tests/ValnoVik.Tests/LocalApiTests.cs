@@ -172,16 +172,16 @@ public class LocalApiTests
         await WithFormLoopAsync(() =>
         {
             using var form = new RemoteApiSettingsForm(host);
-            form.Show();
+            ShowForm(form);
             Find<TextBox>(form, "bindAddress").Text = "0.0.0.0";
-            Find<Button>(form, "save").PerformClick();
+            Click(form, "save");
             Assert.StartsWith("Binding the API to every network interface is not allowed.", WaitStatus(form, "interface"));
             Assert.Equal("127.0.0.1", host.Settings.ApiBindAddress);
 
             Find<TextBox>(form, "bindAddress").Text = "127.0.0.1";
             Find<NumericUpDown>(form, "port").Value = newPort;
             Find<TextBox>(form, "token").Text = "fleet-token-0123456789";
-            Find<Button>(form, "save").PerformClick();
+            Click(form, "save");
             Assert.Equal($"Saved. The local API is running on http://127.0.0.1:{newPort}.", WaitStatus(form, "Saved"));
             form.Close();
             return Task.CompletedTask;
@@ -240,23 +240,23 @@ public class LocalApiTests
         await WithFormLoopAsync(() =>
         {
             using var form = new ElsatiaRemoteIntegrationForm(host);
-            form.Show();
+            ShowForm(form);
             PumpUntil(() => Find<Label>(form, "state").Text is { Length: > 0 } t ? t : null);
             Assert.Equal("Elsatia Remote 1.8.4: Sharing", Find<Label>(form, "state").Text);
             Assert.Contains("one-click approval pending", Find<Label>(form, "details").Text);
             Assert.Equal(release, PumpUntil(() => Find<Label>(form, "release").Text is var r && !r.StartsWith("Checking") ? r : null));
 
             Find<TextBox>(form, "accessCode").Text = "12 34";
-            Find<Button>(form, "connect").PerformClick();
+            Click(form, "connect");
             Assert.Equal("Enter the six-digit Elsatia Remote access code from the target computer.", WaitStatus(form, "six-digit"));
 
             Find<TextBox>(form, "accessCode").Text = "123 456";
             Find<TextBox>(form, "targetName").Text = "Rack 2";
-            Find<Button>(form, "connect").PerformClick();
+            Click(form, "connect");
             Assert.Equal("Connecting to Rack 2 with code 123 456.", WaitStatus(form, "Connecting"));
             Assert.Equal("Elsatia Remote 1.8.4: Connected", Find<Label>(form, "state").Text);
 
-            Find<Button>(form, "disconnect").PerformClick();
+            Click(form, "disconnect");
             Assert.Equal("Disconnected.", WaitStatus(form, "Disconnected"));
             form.Close();
             return Task.CompletedTask;
@@ -270,11 +270,11 @@ public class LocalApiTests
         await WithFormLoopAsync(() =>
         {
             using var form = new ElsatiaRemoteIntegrationForm(host);
-            form.Show();
+            ShowForm(form);
             Assert.Equal("Elsatia Remote is not installed.", WaitStatus(form, "Elsatia Remote"));
             Assert.Equal("Elsatia Remote: Not installed", Find<Label>(form, "state").Text);
 
-            Find<Button>(form, "share").PerformClick();
+            Click(form, "share");
             Assert.Equal(
                 "The Elsatia Remote component was not found. Reinstall the unified Elsatia Server Tools bundle or install Elsatia Remote 1.8.4.",
                 WaitStatus(form, "component was not found"));
@@ -296,7 +296,7 @@ public class LocalApiTests
         await WithFormLoopAsync(() =>
         {
             using var form = new FleetCenterForm(controller, session);
-            form.Show();
+            ShowForm(form);
             var nodes = Find<DataGridView>(form, "nodes");
             PumpUntil(() => nodes.Rows.Count == 1 ? nodes : null);
             Assert.Equal("This computer", nodes.Rows[0].Cells["Name"].Value);
@@ -304,7 +304,7 @@ public class LocalApiTests
             Find<TextBox>(form, "nodeName").Text = "Rack 2";
             Find<TextBox>(form, "nodeUrl").Text = $"http://127.0.0.1:{node.Settings.ApiPort}/";
             Find<TextBox>(form, "nodeToken").Text = node.Settings.ApiToken;
-            Find<Button>(form, "saveNode").PerformClick();
+            Click(form, "saveNode");
             var row = PumpUntil(() => nodes.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells["Name"].Value == "Rack 2" && (string)r.Cells["Status"].Value == "Online"));
             Assert.Equal($"http://127.0.0.1:{node.Settings.ApiPort}", row.Cells["Address"].Value);
             Assert.Equal("0 running / 1 total", row.Cells["Servers"].Value);
@@ -316,17 +316,17 @@ public class LocalApiTests
             var servers = Find<DataGridView>(form, "servers");
             Assert.Equal("Node server", servers.Rows[0].Cells["Name"].Value);
             servers.Rows[0].Selected = true;
-            Find<Button>(form, "start").PerformClick();
+            Click(form, "start");
             Assert.StartsWith("Start sent to Rack 2. Server status: Running.", WaitFor(form, "status", "Start sent"));
             Assert.True(node.Processes.IsRunning(server.Id));
             Assert.Equal("Running", PumpUntil(() => Find<DataGridView>(form, "servers").Rows.Cast<DataGridViewRow>().FirstOrDefault())!.Cells["Status"].Value);
 
             Find<DataGridView>(form, "servers").Rows[0].Selected = true;
-            Find<Button>(form, "stop").PerformClick();
+            Click(form, "stop");
             Assert.StartsWith("Stop sent to Rack 2. Server status: Stopped.", WaitFor(form, "status", "Stop sent"));
             Assert.False(node.Processes.IsRunning(server.Id));
 
-            Find<Button>(form, "removeNode").PerformClick();
+            Click(form, "removeNode");
             PumpUntil(() => nodes.Rows.Count == 1 ? nodes : null);
             Assert.Empty(controller.FleetCenter.GetNodes());
             Assert.Contains(controller.Events.ReadRecent(20), e => e.Message == $"Fleet computer Rack 2 (http://127.0.0.1:{node.Settings.ApiPort}) removed.");
@@ -345,11 +345,11 @@ public class LocalApiTests
         await WithFormLoopAsync(() =>
         {
             using var form = new FleetCenterForm(controller, session);
-            form.Show();
+            ShowForm(form);
             Find<TextBox>(form, "nodeName").Text = "Rack 3";
             Find<TextBox>(form, "nodeUrl").Text = $"http://127.0.0.1:{node.Settings.ApiPort}";
             Find<TextBox>(form, "nodeToken").Text = "not-the-token";
-            Find<Button>(form, "saveNode").PerformClick();
+            Click(form, "saveNode");
             var nodes = Find<DataGridView>(form, "nodes");
             const string refusal = "Rack 3 refused the API token (401 Unauthorized). Check the token in that computer's Remote API settings.";
             Assert.Equal(refusal, WaitFor(form, "nodeError", "refused"));
@@ -359,11 +359,11 @@ public class LocalApiTests
             Assert.Empty(Find<DataGridView>(form, "servers").Rows.Cast<DataGridViewRow>());
 
             // Plain HTTP to another computer is refused unless the node allows it.
-            Find<Button>(form, "newNode").PerformClick();
+            Click(form, "newNode");
             Find<TextBox>(form, "nodeName").Text = "Rack 4";
             Find<TextBox>(form, "nodeUrl").Text = "http://192.168.1.40:5179";
             Find<TextBox>(form, "nodeToken").Text = "token";
-            Find<Button>(form, "saveNode").PerformClick();
+            Click(form, "saveNode");
             Assert.StartsWith("Plain HTTP would send that computer's API token unencrypted.", Find<Label>(form, "nodeError").Text);
             Assert.Single(controller.FleetCenter.GetNodes());
             form.Close();
@@ -447,22 +447,27 @@ public class LocalApiTests
 
     /// <summary>
     /// The forms' async handlers continue on this test's own context, whose callbacks PumpUntil
-    /// runs between WinForms messages. (Mono's WindowsFormsSynchronizationContext posts through
-    /// one control made on the first thread that used it, which a later test's thread never pumps;
-    /// with AutoInstall on, creating a control puts that context back.)
+    /// runs between WinForms messages. (Mono's WindowsFormsSynchronizationContext, which making a
+    /// control installs, posts through one control of the first thread that used it, which a later
+    /// test's thread never pumps; so the context is set again before each click and pump.)
     /// </summary>
     private static async Task WithFormLoopAsync(Func<Task> body)
     {
         var previous = SynchronizationContext.Current;
-        var autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(Loop);
         try { await body(); }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(previous);
-            WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
-        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
+    private static void ShowForm(Form form)
+    {
+        SynchronizationContext.SetSynchronizationContext(Loop);
+        form.Show();
+    }
+
+    private static void Click(Control form, string name)
+    {
+        SynchronizationContext.SetSynchronizationContext(Loop);
+        Find<Button>(form, name).PerformClick();
     }
 
     private static readonly PumpedContext Loop = new();
@@ -484,6 +489,7 @@ public class LocalApiTests
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
         {
+            SynchronizationContext.SetSynchronizationContext(Loop);
             Application.DoEvents();
             Loop.RunPosted();
             if (read() is { } value) return value;
