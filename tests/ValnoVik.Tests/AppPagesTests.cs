@@ -33,6 +33,7 @@ public class AppPagesTests
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
+            TestThreadContext.Shared.Drain();
             Application.DoEvents();
             Thread.Sleep(10);
         }
@@ -41,7 +42,7 @@ public class AppPagesTests
     private static void OnWinFormsContext(Action test)
     {
         var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
         try { test(); }
         finally { SynchronizationContext.SetSynchronizationContext(previous); }
     }

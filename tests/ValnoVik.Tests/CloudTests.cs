@@ -121,8 +121,8 @@ public class CloudTests
         using var host = NewHost();
         await SignInAsync(host);
         var previousContext = SynchronizationContext.Current;
-        // The form's handlers continue on its message loop, which this test runs.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // The form's handlers continue on this thread, which PumpUntil runs.
+        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
         try
         {
             using var form = new CloudRemoteAccessForm(host);
@@ -248,6 +248,7 @@ public class CloudTests
         var until = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < until)
         {
+            TestThreadContext.Shared.Drain();
             Application.DoEvents();
             if (read() is { } value) return value;
             Thread.Sleep(20);

@@ -149,7 +149,7 @@ public class ServerLifecycleTests
         Assert.Equal("Error", exit.Severity);
 
         watchdog.Start();
-        await UntilAsync(() => rig.Processes.IsRunning(server.Id), seconds: 40);
+        await UntilAsync(() => rig.Processes.IsRunning(server.Id) && server.Status == ServerStatus.Running, seconds: 40);
         Assert.Equal(ServerStatus.Running, server.Status);
         Assert.NotEqual(firstPid, rig.Processes.TryGetProcess(server.Id)!.Id);
         Assert.Contains(rig.Events.ReadRecent(50, server.Id), e => e.Type == "CrashWatchdog" && e.Message == "Attempting automatic restart after crash.");

@@ -27,6 +27,7 @@ public class ServerPagesTests
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "The page did not finish in time; it shows: " + showing());
+            TestThreadContext.Shared.Drain();
             Application.DoEvents();
             Thread.Sleep(10);
         }
@@ -41,7 +42,7 @@ public class ServerPagesTests
         var settingsFile = new AppPaths().SettingsFile;
         var saved = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
         var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
         try
         {
             using var host = new AppHost();

@@ -27,8 +27,8 @@ public class StartHostTests
     }
 
     /// <summary>
-    /// Runs the form's async handlers on this thread: their continuations are posted to the
-    /// WinForms queue, which is pumped here until the condition holds.
+    /// Runs the form's async handlers on this thread: their continuations are posted to
+    /// TestThreadContext, which is drained here, with the window messages, until the condition holds.
     /// </summary>
     private static void PumpUntil(Func<bool> condition)
     {
@@ -36,6 +36,7 @@ public class StartHostTests
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
+            TestThreadContext.Shared.Drain();
             Application.DoEvents();
             Thread.Sleep(10);
         }
@@ -44,7 +45,7 @@ public class StartHostTests
     private static void OnWinFormsContext(Action test)
     {
         var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
         try { test(); }
         finally { SynchronizationContext.SetSynchronizationContext(previous); }
     }
