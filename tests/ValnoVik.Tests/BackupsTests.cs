@@ -158,8 +158,8 @@ public class BackupsTests : IDisposable
         Assert.Contains("next scheduled backup: " + next.ToString("yyyy-MM-dd HH:mm"), summary);
         Assert.Contains(host.Backups.GetBackupRoot(server), summary);
 
-        FormPump.Click(Find<Button>(form, "validate"));
-        FormPump.Until(() => Find<Label>(form, "status").Text == "The backup passed validation.");
+        Click(Find<Button>(form, "validate"));
+        PumpUntil(() => Find<Label>(form, "status").Text == "The backup passed validation.");
         Assert.StartsWith(Path.GetFileNameWithoutExtension(backup) + ": VALID", Find<TextBox>(form, "details").Text);
     });
 
@@ -328,8 +328,8 @@ public class BackupsTests : IDisposable
         var plans = Find<DataGridView>(form, "plans");
         Assert.Equal(plan.Name, plans.Rows[0].Cells[0].Value);
         Assert.Equal("Manual only", plans.Rows[0].Cells[2].Value);
-        FormPump.Click(Find<Button>(form, "runNow"));
-        FormPump.Until(() => Find<Label>(form, "status").Text == plan.Name + ": Maintenance completed successfully.", 90);
+        Click(Find<Button>(form, "runNow"));
+        PumpUntil(() => Find<Label>(form, "status").Text == plan.Name + ": Maintenance completed successfully.", 90);
 
         lock (stages)
             Assert.Equal(new[] { "Starting", "Stopping server", "Backup", "Game update", "Starting server", "Health check", "Completed" }, stages.Distinct());
@@ -464,7 +464,7 @@ public class BackupsTests : IDisposable
         Assert.Contains("FATAL ERROR: Host_Error: model not found", report);
         Assert.Contains("Review the latest log for error/fatal/exception lines.", report);
 
-        FormPump.Click(Find<Button>(form, "export"));
+        Click(Find<Button>(form, "export"));
         var status = Find<Label>(form, "status").Text;
         Assert.StartsWith("Exported: ", status);
         var zipPath = status.Substring("Exported: ".Length);
@@ -567,6 +567,29 @@ public class BackupsTests : IDisposable
         var previous = SynchronizationContext.Current;
         try { test(); }
         finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
+    /// <summary>
+    /// Mono installs its own context whenever a control is made, so the test's context is set
+    /// again right before the click whose handler continues on it.
+    /// </summary>
+    private static void Click(Button button)
+    {
+        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
+        button.PerformClick();
+    }
+
+    /// <summary>Runs the form's continuations and window messages until the condition holds.</summary>
+    private static void PumpUntil(Func<bool> condition, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
+            TestThreadContext.Shared.Drain();
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
     }
 
     private static async Task UntilAsync(Func<bool> condition, int seconds = 15)
