@@ -20,6 +20,9 @@ internal static class TestEnvironment
         // Mono makes the user's DPAPI key on first use; making it here keeps tests that run in
         // parallel from racing to create it.
         System.Security.Cryptography.ProtectedData.Protect(new byte[] { 1 }, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+        // Making a control would otherwise replace the test's own context (TestThreadContext)
+        // with Mono's, which posts to the first thread that ever made a control.
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
     }
 
     public static string NewFolder(string name)
