@@ -117,7 +117,9 @@ internal sealed class PlayerRig : IDisposable
         var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
-            var context = new WindowsFormsSynchronizationContext();
+            var control = new Control();
+            control.CreateControl();
+            var context = new ControlContext(control);
             SynchronizationContext.SetSynchronizationContext(context);
             ready.SetResult(context);
             Application.Run();
@@ -126,6 +128,19 @@ internal sealed class PlayerRig : IDisposable
         thread.Start();
         return ready.Task.Result;
     });
+
+    /// <summary>
+    /// Posts to the UI thread through a control made there. (Mono's WindowsFormsSynchronizationContext
+    /// posts through a control of the first thread that touched the class, which is not this one.)
+    /// </summary>
+    private sealed class ControlContext(Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => control.BeginInvoke(d, state);
+
+        public override void Send(SendOrPostCallback d, object? state) => control.Invoke(d, state);
+
+        public override SynchronizationContext CreateCopy() => this;
+    }
 
     /// <summary>
     /// Runs a test body on one shared thread with a WinForms message loop, as on the program's UI
