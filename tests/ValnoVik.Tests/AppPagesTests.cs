@@ -17,34 +17,11 @@ public class AppPagesTests
 {
     private static readonly string SteamCmdStandIn = RepoPath("stubs", "steamcmd", "steamcmd.exe");
 
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
     private static AppHost NewHost()
     {
         var host = new AppHost();
         host.Initialize(false);
         return host;
-    }
-
-    /// <summary>Pumps the WinForms queue, where the forms' async handlers continue, until the condition holds.</summary>
-    private static void PumpUntil(Func<bool> condition, int seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
-            TestThreadContext.Shared.Drain();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static void OnWinFormsContext(Action test)
-    {
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
-        try { test(); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
     }
 
     /// <summary>Runs the test and then puts the files back as they were (or removes them).</summary>
@@ -82,7 +59,7 @@ public class AppPagesTests
     public void ControlCenterSettingsAreSavedAndApplied()
     {
         var paths = new AppPaths();
-        KeepingFiles(() => OnWinFormsContext(() =>
+        KeepingFiles(() => OnTestThread(() =>
         {
             using var host = NewHost();
             var users = TestEnvironment.NewFolder("cc-users");
@@ -117,7 +94,7 @@ public class AppPagesTests
     }
 
     [Fact]
-    public void AModeratorIsCreatedAndSignsInWithTheOwnerActionsLocked() => OnWinFormsContext(() =>
+    public void AModeratorIsCreatedAndSignsInWithTheOwnerActionsLocked() => OnTestThread(() =>
     {
         var users = TestEnvironment.NewFolder("users");
         AsyncBridge.RunSync(() => new PermissionService(users).CreateUserAsync("owner", "The Owner", "owner-pass", PermissionRole.Owner));
@@ -152,7 +129,7 @@ public class AppPagesTests
     });
 
     [Fact]
-    public void TheLastOwnerCannotBeDemotedDisabledOrDeleted() => OnWinFormsContext(() =>
+    public void TheLastOwnerCannotBeDemotedDisabledOrDeleted() => OnTestThread(() =>
     {
         var users = TestEnvironment.NewFolder("owners");
         var permissions = new PermissionService(users);
@@ -283,7 +260,7 @@ public class AppPagesTests
     {
         var ids = new[] { NewGameId("pack"), NewGameId("pack") };
         var profiles = new AppPaths().Profiles;
-        KeepingFiles(() => OnWinFormsContext(() =>
+        KeepingFiles(() => OnTestThread(() =>
         {
             var source = TestEnvironment.NewFolder("pack-src");
             foreach (var id in ids) WriteProfile(source, id);
@@ -315,7 +292,7 @@ public class AppPagesTests
         Find<TextBox>(form, "testRoot").Text = testRoot;
         Find<TextBox>(form, "bindIp").Text = "127.0.0.1";
         Find<Button>(form, "run").PerformClick();
-        PumpUntil(() => Find<Button>(form, "run").Enabled, 120);
+        PumpUntil(() => Find<Button>(form, "run").Enabled, seconds: 120);
         Assert.StartsWith("Overall: ", Find<Label>(form, "status").Text);
         return Find<DataGridView>(form, "steps").Rows.Cast<DataGridViewRow>()
             .ToDictionary(row => (string)row.Cells["Step"].Value, row => ((string)row.Cells["Status"].Value, (string)row.Cells["Details"].Value));
@@ -326,7 +303,7 @@ public class AppPagesTests
     {
         var gameId = NewGameId("test");
         var file = WriteProfile(new AppPaths().Profiles, gameId);
-        KeepingFiles(() => OnWinFormsContext(() =>
+        KeepingFiles(() => OnTestThread(() =>
         {
             using var host = NewHost();
             var testRoot = TestEnvironment.NewFolder("profile-tests");
@@ -350,7 +327,7 @@ public class AppPagesTests
     {
         var gameId = NewGameId("noexe");
         var file = WriteProfile(new AppPaths().Profiles, gameId, profile => profile["serverExecutable"] = "bin\\missing_server.exe");
-        KeepingFiles(() => OnWinFormsContext(() =>
+        KeepingFiles(() => OnTestThread(() =>
         {
             using var host = NewHost();
 

@@ -141,7 +141,7 @@ public class BackupsTests : IDisposable
     }
 
     [Fact]
-    public void TheBackupCenterListsStorageAndTheNextScheduledBackupAndValidatesTheSelection() => OnWinFormsContext(() =>
+    public void TheBackupCenterListsStorageAndTheNextScheduledBackupAndValidatesTheSelection() => OnTestThread(() =>
     {
         using var host = NewHost();
         var server = AsyncBridge.RunSync(() => AddServerAsync(host, "Center"));
@@ -158,7 +158,7 @@ public class BackupsTests : IDisposable
         Assert.Contains("next scheduled backup: " + next.ToString("yyyy-MM-dd HH:mm"), summary);
         Assert.Contains(host.Backups.GetBackupRoot(server), summary);
 
-        Click(Find<Button>(form, "validate"));
+        Find<Button>(form, "validate").PerformClick();
         PumpUntil(() => Find<Label>(form, "status").Text == "The backup passed validation.");
         Assert.StartsWith(Path.GetFileNameWithoutExtension(backup) + ": VALID", Find<TextBox>(form, "details").Text);
     });
@@ -309,7 +309,7 @@ public class BackupsTests : IDisposable
     // ------------------------------------------------------------------ maintenance
 
     [Fact]
-    public void MaintenanceRunNowGoesThroughItsStagesAndIsWrittenToHistory() => OnWinFormsContext(() =>
+    public void MaintenanceRunNowGoesThroughItsStagesAndIsWrittenToHistory() => OnTestThread(() =>
     {
         using var host = NewHost();
         host.Settings.SteamCmdPath = SteamCmdStandIn;
@@ -328,8 +328,8 @@ public class BackupsTests : IDisposable
         var plans = Find<DataGridView>(form, "plans");
         Assert.Equal(plan.Name, plans.Rows[0].Cells[0].Value);
         Assert.Equal("Manual only", plans.Rows[0].Cells[2].Value);
-        Click(Find<Button>(form, "runNow"));
-        PumpUntil(() => Find<Label>(form, "status").Text == plan.Name + ": Maintenance completed successfully.", 90);
+        Find<Button>(form, "runNow").PerformClick();
+        PumpUntil(() => Find<Label>(form, "status").Text == plan.Name + ": Maintenance completed successfully.");
 
         lock (stages)
             Assert.Equal(new[] { "Starting", "Stopping server", "Backup", "Game update", "Starting server", "Health check", "Completed" }, stages.Distinct());
@@ -446,7 +446,7 @@ public class BackupsTests : IDisposable
     }
 
     [Fact]
-    public void TheCrashReportOfACrashedServerShowsItsLogAndIsExportedAsAZip() => OnWinFormsContext(() =>
+    public void TheCrashReportOfACrashedServerShowsItsLogAndIsExportedAsAZip() => OnTestThread(() =>
     {
         using var host = NewHost();
         var server = AsyncBridge.RunSync(() => AddServerAsync(host, "Crash"));
@@ -464,7 +464,7 @@ public class BackupsTests : IDisposable
         Assert.Contains("FATAL ERROR: Host_Error: model not found", report);
         Assert.Contains("Review the latest log for error/fatal/exception lines.", report);
 
-        Click(Find<Button>(form, "export"));
+        Find<Button>(form, "export").PerformClick();
         var status = Find<Label>(form, "status").Text;
         Assert.StartsWith("Exported: ", status);
         var zipPath = status.Substring("Exported: ".Length);
@@ -557,48 +557,5 @@ public class BackupsTests : IDisposable
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
-    }
-
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
-    /// <summary>Runs the test and puts back the synchronization context that the forms replace.</summary>
-    private static void OnWinFormsContext(Action test)
-    {
-        var previous = SynchronizationContext.Current;
-        try { test(); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
-    }
-
-    /// <summary>
-    /// Mono installs its own context whenever a control is made, so the test's context is set
-    /// again right before the click whose handler continues on it.
-    /// </summary>
-    private static void Click(Button button)
-    {
-        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
-        button.PerformClick();
-    }
-
-    /// <summary>Runs the form's continuations and window messages until the condition holds.</summary>
-    private static void PumpUntil(Func<bool> condition, int seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
-            TestThreadContext.Shared.Drain();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
-            await Task.Delay(100);
-        }
     }
 }

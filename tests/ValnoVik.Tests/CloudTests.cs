@@ -120,29 +120,28 @@ public class CloudTests
     {
         using var host = NewHost();
         await SignInAsync(host);
-        var previousContext = SynchronizationContext.Current;
-        // The form's handlers continue on this thread, which PumpUntil runs.
-        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
         try
         {
-            using var form = new CloudRemoteAccessForm(host);
-            form.Show();
-            Assert.StartsWith("Account: signed in as " + host.Settings.ElsatiaAccount.CustomerEmail, Label(form, "Account:").Text);
-            Assert.StartsWith("This PC: not registered", Label(form, "This PC:").Text);
-            Assert.StartsWith("Remote management locked: License required", Label(form, "Remote management").Text);
+            OnTestThread(() =>
+            {
+                using var form = new CloudRemoteAccessForm(host);
+                form.Show();
+                Assert.StartsWith("Account: signed in as " + host.Settings.ElsatiaAccount.CustomerEmail, Label(form, "Account:").Text);
+                Assert.StartsWith("This PC: not registered", Label(form, "This PC:").Text);
+                Assert.StartsWith("Remote management locked: License required", Label(form, "Remote management").Text);
 
-            Control<Button>(form, b => b.Text == "Pair this PC")!.PerformClick();
-            var shown = PumpUntil(() => Control<Label>(form, l => l.ForeColor == UiTheme.Danger, mustExist: false));
+                Find<Button>(form, b => b.Text == "Pair this PC").PerformClick();
+                var shown = PumpUntil(() => Descendants(form).OfType<Label>().FirstOrDefault(l => l.ForeColor == UiTheme.Danger));
 
-            Assert.Contains("No active ValnoVik licence", shown.Text);
-            Assert.StartsWith("Licence: Activation failed", Label(form, "Licence:").Text);
-            Assert.StartsWith("Remote management locked: License required", Label(form, "Remote management").Text);
-            Assert.False(host.Settings.CloudRelay.IsPaired);
-            form.Close();
+                Assert.Contains("No active ValnoVik licence", shown.Text);
+                Assert.StartsWith("Licence: Activation failed", Label(form, "Licence:").Text);
+                Assert.StartsWith("Remote management locked: License required", Label(form, "Remote management").Text);
+                Assert.False(host.Settings.CloudRelay.IsPaired);
+                form.Close();
+            });
         }
         finally
         {
-            SynchronizationContext.SetSynchronizationContext(previousContext);
             await host.AccountAuth.LogoutAsync();
         }
     }
@@ -226,34 +225,5 @@ public class CloudTests
         return (Task<CloudRelayCommandResult>)execute.Invoke(host.CloudRelay, [command, CancellationToken.None])!;
     }
 
-    private static Label Label(Control root, string prefix) => Control<Label>(root, l => l.Text.StartsWith(prefix, StringComparison.Ordinal));
-
-    private static T? Control<T>(Control root, Func<T, bool> match, bool mustExist = true) where T : Control
-    {
-        foreach (Control child in root.Controls)
-        {
-            if (child is T typed && match(typed)) return typed;
-            var found = Control(child, match, mustExist: false);
-            if (found is not null) return found;
-        }
-
-        return mustExist ? throw new InvalidOperationException("No matching " + typeof(T).Name) : null;
-    }
-
-    /// <summary>
-    /// Runs the form's message loop until the value appears.
-    /// </summary>
-    private static T PumpUntil<T>(Func<T?> read) where T : class
-    {
-        var until = DateTime.UtcNow.AddSeconds(60);
-        while (DateTime.UtcNow < until)
-        {
-            TestThreadContext.Shared.Drain();
-            Application.DoEvents();
-            if (read() is { } value) return value;
-            Thread.Sleep(20);
-        }
-
-        throw new TimeoutException("The form did not finish in time.");
-    }
+    private static Label Label(Control root, string prefix) => Find<Label>(root, l => l.Text.StartsWith(prefix, StringComparison.Ordinal));
 }

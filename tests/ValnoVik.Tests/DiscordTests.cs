@@ -103,42 +103,44 @@ public class DiscordTests
         var token = NewToken();
         DiscordRestClient.RegisterBot(token, "ValnoBot", new Dictionary<ulong, string> { [Guild] = "Valno Guild" });
         using var host = NewHost();
-        using var pump = new FormPump();
         try
         {
-            using (var form = new DiscordBotForm(host))
+            OnTestThread(() =>
             {
-                form.Show();
-                Field<CheckBox>(form, "_enabled").Checked = true;
-                Field<TextBox>(form, "_token").Text = token;
-                Field<TextBox>(form, "_guild").Text = Guild.ToString();
-                Field<TextBox>(form, "_controlRoles").Text = ControlRole + "; " + ControlRole;
-                Field<CheckBox>(form, "_kickBan").Checked = true;
+                using (var form = new DiscordBotForm(host))
+                {
+                    form.Show();
+                    Field<CheckBox>(form, "_enabled").Checked = true;
+                    Field<TextBox>(form, "_token").Text = token;
+                    Field<TextBox>(form, "_guild").Text = Guild.ToString();
+                    Field<TextBox>(form, "_controlRoles").Text = ControlRole + "; " + ControlRole;
+                    Field<CheckBox>(form, "_kickBan").Checked = true;
 
-                Assert.Equal("OK: logged in as ValnoBot; guild \"Valno Guild\" found.", TestConnection(form, pump));
-                Field<TextBox>(form, "_guild").Text = (Guild + 5).ToString();
-                Assert.StartsWith($"Token OK (logged in as ValnoBot), but the bot is not in guild {Guild + 5}.", TestConnection(form, pump));
-                Field<TextBox>(form, "_token").Text = "not-a-registered-token";
-                Assert.StartsWith("Test failed: The server responded with error 401", TestConnection(form, pump));
+                    Assert.Equal("OK: logged in as ValnoBot; guild \"Valno Guild\" found.", TestConnection(form));
+                    Field<TextBox>(form, "_guild").Text = (Guild + 5).ToString();
+                    Assert.StartsWith($"Token OK (logged in as ValnoBot), but the bot is not in guild {Guild + 5}.", TestConnection(form));
+                    Field<TextBox>(form, "_token").Text = "not-a-registered-token";
+                    Assert.StartsWith("Test failed: The server responded with error 401", TestConnection(form));
 
-                Field<TextBox>(form, "_token").Text = token;
-                Field<TextBox>(form, "_guild").Text = Guild.ToString();
-                Control<Button>(form, b => b.Text == "Save").PerformClick();
-                Assert.Equal(DialogResult.OK, form.DialogResult);
-            }
+                    Field<TextBox>(form, "_token").Text = token;
+                    Field<TextBox>(form, "_guild").Text = Guild.ToString();
+                    Find<Button>(form, b => b.Text == "Save").PerformClick();
+                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                }
 
-            var saved = host.DiscordBot.LoadSettings();
-            Assert.True(saved.Enabled && saved.AllowKickBan);
-            Assert.Equal(Guild.ToString(), saved.GuildId);
-            Assert.Equal([ControlRole.ToString()], saved.ControlRoleIds);
-            Assert.DoesNotContain(token, File.ReadAllText(Path.Combine(host.Paths.DataRoot, "discord-bot.json")));
+                var saved = host.DiscordBot.LoadSettings();
+                Assert.True(saved.Enabled && saved.AllowKickBan);
+                Assert.Equal(Guild.ToString(), saved.GuildId);
+                Assert.Equal([ControlRole.ToString()], saved.ControlRoleIds);
+                Assert.DoesNotContain(token, File.ReadAllText(Path.Combine(host.Paths.DataRoot, "discord-bot.json")));
 
-            // Reopened, the form shows a placeholder and tests with the stored token.
-            using var reopened = new DiscordBotForm(host);
-            reopened.Show();
-            Assert.NotEqual(token, Field<TextBox>(reopened, "_token").Text);
-            Assert.StartsWith("OK: logged in as ValnoBot", TestConnection(reopened, pump));
-            reopened.Close();
+                // Reopened, the form shows a placeholder and tests with the stored token.
+                using var reopened = new DiscordBotForm(host);
+                reopened.Show();
+                Assert.NotEqual(token, Field<TextBox>(reopened, "_token").Text);
+                Assert.StartsWith("OK: logged in as ValnoBot", TestConnection(reopened));
+                reopened.Close();
+            });
         }
         finally
         {
@@ -280,7 +282,7 @@ public class DiscordTests
         {
             // The first post is answered 429 and sent again after retry_after.
             await ControlAsync("{\"discord429\": 1, \"retryAfter\": 0.2}");
-            using (var pump = new FormPump())
+            OnTestThread(() =>
             {
                 using var form = new DiscordEventAlertsForm(host);
                 form.Show();
@@ -290,12 +292,12 @@ public class DiscordTests
                     Field<CheckBox>(form, name).Checked = false;
                 Field<CheckBox>(form, "_startStop").Checked = true;
 
-                pump.Click(Control<Button>(form, b => b.Text == "Save + Send test"));
+                Find<Button>(form, b => b.Text == "Save + Send test").PerformClick();
                 var result = Field<Label>(form, "_result");
-                pump.Until(() => result.Text.Length > 0 && result.Text != "Sending test...", result);
+                PumpUntil(() => result.Text.Length > 0 && result.Text != "Sending test...", () => result.Text);
                 Assert.Equal($"OK  discord.com/webhooks/{webhookId.Substring(0, 4)}...{webhookId.Substring(webhookId.Length - 4)}/****  ", result.Text);
                 form.Close();
-            }
+            });
 
             var test = Assert.Single(await PostsAsync(webhookId));
             Assert.Equal("Test alert: -", test.GetProperty("embeds")[0].GetProperty("title").GetString());
@@ -536,72 +538,11 @@ public class DiscordTests
     private static T Field<T>(Form form, string name) where T : Control =>
         (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
 
-    private static string TestConnection(DiscordBotForm form, FormPump pump)
+    private static string TestConnection(DiscordBotForm form)
     {
         var result = Field<Label>(form, "_result");
-        pump.Click(Control<Button>(form, b => b.Text == "Test connection"));
-        pump.Until(() => result.Text != "Testing...", result);
+        Find<Button>(form, b => b.Text == "Test connection").PerformClick();
+        PumpUntil(() => result.Text != "Testing...", () => result.Text);
         return result.Text;
-    }
-
-    private static T Control<T>(Control root, Func<T, bool> match) where T : Control =>
-        Find(root, match) ?? throw new InvalidOperationException("No matching " + typeof(T).Name);
-
-    private static T? Find<T>(Control root, Func<T, bool> match) where T : Control
-    {
-        foreach (Control child in root.Controls)
-        {
-            if (child is T typed && match(typed)) return typed;
-            var found = Find(child, match);
-            if (found is not null) return found;
-        }
-
-        return null;
-    }
-
-    /// <summary>
-    /// The synchronization context of this thread while a form's async handlers run: their
-    /// continuations queue here and run on this thread while Until pumps. (Mono's WinForms context,
-    /// which a new control installs, posts to the thread that first made one: in a test run often
-    /// another.)
-    /// </summary>
-    private sealed class FormPump : SynchronizationContext, IDisposable
-    {
-        private readonly SynchronizationContext? _previous = Current;
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
-
-        public FormPump() => SetSynchronizationContext(this);
-
-        public void Click(Button button)
-        {
-            SetSynchronizationContext(this);
-            button.PerformClick();
-        }
-
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-
-        public void Until(Func<bool> condition, Label result)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time: " + result.Text);
-                while (_queue.TryDequeue(out var item)) item.Callback(item.State);
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-        }
-
-        public void Dispose() => SetSynchronizationContext(_previous);
-    }
-
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 15, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException($"Condition of line {line} not met in time.");
-            await Task.Delay(100);
-        }
     }
 }

@@ -14,13 +14,10 @@ namespace ValnoVik.Tests;
 [Collection("AppHost")]
 public class GameToolsTests
 {
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
-        root.Controls.Cast<Control>().Select(c => c as T is { } t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null)!;
-
     /// <summary>Clicks a tool button (answering OK to its confirmation) and returns what it logged.</summary>
     private static async Task<string> RunAsync(Form form, string button, int seconds = 30)
     {
-        var target = Find<Button>(form, b => b.Text == button) ?? throw new InvalidOperationException("No button " + button);
+        var target = Find<Button>(form, b => b.Text == button);
         for (Control? c = target; c != null; c = c.Parent)
             if (c is TabPage page) ((TabControl)page.Parent!).SelectedTab = page;
         var log = Find<TextBox>(form, t => t.Multiline && t.ReadOnly && t.Dock == DockStyle.Fill);
@@ -35,7 +32,7 @@ public class GameToolsTests
         try
         {
             target.PerformClick();
-            await PlayerRig.UntilAsync(() => log.Text.Substring(start).Contains("] " + button) && target.Enabled, seconds);
+            await UntilAsync(() => log.Text.Substring(start).Contains("] " + button) && target.Enabled, seconds);
         }
         finally
         {

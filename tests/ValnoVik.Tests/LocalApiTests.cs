@@ -169,10 +169,10 @@ public class LocalApiTests
     {
         using var host = await NewHostAsync("api-settings");
         int oldPort = host.Settings.ApiPort, newPort = StandInGameServer.FreePort();
-        await WithFormLoopAsync(() =>
+        OnTestThread(() =>
         {
             using var form = new RemoteApiSettingsForm(host);
-            ShowForm(form);
+            form.Show();
             Find<TextBox>(form, "bindAddress").Text = "0.0.0.0";
             Click(form, "save");
             Assert.StartsWith("Binding the API to every network interface is not allowed.", WaitStatus(form, "interface"));
@@ -184,7 +184,6 @@ public class LocalApiTests
             Click(form, "save");
             Assert.Equal($"Saved. The local API is running on http://127.0.0.1:{newPort}.", WaitStatus(form, "Saved"));
             form.Close();
-            return Task.CompletedTask;
         });
 
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{newPort}") };
@@ -237,10 +236,10 @@ public class LocalApiTests
 
         // What the release feed (the web stand-in's api3.vendor.example) says of the running 1.8.4.
         var release = ElsatiaRemoteFeedService.Describe(await ElsatiaRemoteFeedService.FetchAsync(SharedHttp.Api), "1.8.4");
-        await WithFormLoopAsync(() =>
+        OnTestThread(() =>
         {
             using var form = new ElsatiaRemoteIntegrationForm(host);
-            ShowForm(form);
+            form.Show();
             PumpUntil(() => Find<Label>(form, "state").Text is { Length: > 0 } t ? t : null);
             Assert.Equal("Elsatia Remote 1.8.4: Sharing", Find<Label>(form, "state").Text);
             Assert.Contains("one-click approval pending", Find<Label>(form, "details").Text);
@@ -259,7 +258,6 @@ public class LocalApiTests
             Click(form, "disconnect");
             Assert.Equal("Disconnected.", WaitStatus(form, "Disconnected"));
             form.Close();
-            return Task.CompletedTask;
         });
     }
 
@@ -267,10 +265,10 @@ public class LocalApiTests
     public async Task IntegrationFormWithNoRemoteAppSaysSo()
     {
         using var host = await NewHostAsync("api-remote-none", start: false);
-        await WithFormLoopAsync(() =>
+        OnTestThread(() =>
         {
             using var form = new ElsatiaRemoteIntegrationForm(host);
-            ShowForm(form);
+            form.Show();
             Assert.Equal("Elsatia Remote is not installed.", WaitStatus(form, "Elsatia Remote"));
             Assert.Equal("Elsatia Remote: Not installed", Find<Label>(form, "state").Text);
 
@@ -279,7 +277,6 @@ public class LocalApiTests
                 "The Elsatia Remote component was not found. Reinstall the unified Elsatia Server Tools bundle or install Elsatia Remote 1.8.4.",
                 WaitStatus(form, "component was not found"));
             form.Close();
-            return Task.CompletedTask;
         });
     }
 
@@ -293,10 +290,10 @@ public class LocalApiTests
         controller.Settings.ConfirmStartStopActions = false;
         controller.Settings.ConfirmDangerousActions = false;
 
-        await WithFormLoopAsync(() =>
+        OnTestThread(() =>
         {
             using var form = new FleetCenterForm(controller, session);
-            ShowForm(form);
+            form.Show();
             var nodes = Find<DataGridView>(form, "nodes");
             PumpUntil(() => nodes.Rows.Count == 1 ? nodes : null);
             Assert.Equal("This computer", nodes.Rows[0].Cells["Name"].Value);
@@ -331,7 +328,6 @@ public class LocalApiTests
             Assert.Empty(controller.FleetCenter.GetNodes());
             Assert.Contains(controller.Events.ReadRecent(20), e => e.Message == $"Fleet computer Rack 2 (http://127.0.0.1:{node.Settings.ApiPort}) removed.");
             form.Close();
-            return Task.CompletedTask;
         });
     }
 
@@ -342,10 +338,10 @@ public class LocalApiTests
         using var controller = await NewHostAsync("fleet-controller-token", start: false);
         var session = await OwnerSessionAsync();
 
-        await WithFormLoopAsync(() =>
+        OnTestThread(() =>
         {
             using var form = new FleetCenterForm(controller, session);
-            ShowForm(form);
+            form.Show();
             Find<TextBox>(form, "nodeName").Text = "Rack 3";
             Find<TextBox>(form, "nodeUrl").Text = $"http://127.0.0.1:{node.Settings.ApiPort}";
             Find<TextBox>(form, "nodeToken").Text = "not-the-token";
@@ -367,7 +363,6 @@ public class LocalApiTests
             Assert.StartsWith("Plain HTTP would send that computer's API token unencrypted.", Find<Label>(form, "nodeError").Text);
             Assert.Single(controller.FleetCenter.GetNodes());
             form.Close();
-            return Task.CompletedTask;
         });
     }
 
@@ -438,66 +433,12 @@ public class LocalApiTests
         return client.SendAsync(request);
     }
 
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
     private static string WaitStatus(Form form, string text) => WaitFor(form, "status", text);
 
     private static string WaitFor(Form form, string label, string text) =>
         PumpUntil(() => Find<Label>(form, label).Text is var t && t.Contains(text) ? t : null);
 
-    /// <summary>
-    /// The forms' async handlers continue on this test's own context, whose callbacks PumpUntil
-    /// runs between WinForms messages. (Mono's WindowsFormsSynchronizationContext, which making a
-    /// control installs, posts through one control of the first thread that used it, which a later
-    /// test's thread never pumps; so the context is set again before each click and pump.)
-    /// </summary>
-    private static async Task WithFormLoopAsync(Func<Task> body)
-    {
-        var previous = SynchronizationContext.Current;
-        try { await body(); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
-    }
-
-    private static void ShowForm(Form form)
-    {
-        SynchronizationContext.SetSynchronizationContext(Loop);
-        form.Show();
-    }
-
-    private static void Click(Control form, string name)
-    {
-        SynchronizationContext.SetSynchronizationContext(Loop);
-        Find<Button>(form, name).PerformClick();
-    }
-
-    private static readonly PumpedContext Loop = new();
-
-    private sealed class PumpedContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
-
-        public void RunPosted()
-        {
-            while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
-        }
-    }
-
-    private static T PumpUntil<T>(Func<T?> read, int seconds = 90) where T : class
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until)
-        {
-            SynchronizationContext.SetSynchronizationContext(Loop);
-            Application.DoEvents();
-            Loop.RunPosted();
-            if (read() is { } value) return value;
-            Thread.Sleep(20);
-        }
-
-        throw new TimeoutException("The form did not finish in time.");
-    }
+    private static void Click(Control form, string name) => Find<Button>(form, name).PerformClick();
 
     /// <summary>stubs/elsatia-remote/elsatia_remote.py on the integration pipe, for one test.</summary>
     private sealed class RemoteAppStandIn : IDisposable

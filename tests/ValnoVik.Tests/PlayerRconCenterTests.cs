@@ -102,16 +102,6 @@ internal sealed class PlayerRig : IDisposable
     public async Task<string> RconAsync(ServerInstance server, string command) =>
         (await Host.PlayerRcon.ExecuteCommandAsync(server, command, "test", audit: false)).Response;
 
-    public static async Task UntilAsync(Func<bool> condition, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
-            await Task.Delay(50);
-        }
-    }
-
     private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
     {
         var ready = new TaskCompletionSource<SynchronizationContext>();
@@ -186,9 +176,6 @@ public class PlayerRconCenterTests
         return session;
     }
 
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
-        root.Controls.Cast<Control>().Select(c => c as T is { } t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null)!;
-
     private static Button Button(Control form, string text) => Find<Button>(form, b => b.Text == text);
 
     private static string Status(Form form) => Find<Label>(form, l => l.Dock == DockStyle.Bottom).Text;
@@ -200,7 +187,7 @@ public class PlayerRconCenterTests
         for (Control? c = target; c != null; c = c.Parent)
             if (c is TabPage page) ((TabControl)page.Parent!).SelectedTab = page;
         target.PerformClick();
-        await PlayerRig.UntilAsync(() => done() && Button(form, button).Enabled);
+        await UntilAsync(() => done() && Button(form, button).Enabled);
     }
 
     private static async Task<(PlayerRig Rig, ServerInstance Server)> RunningSourceServerAsync(params string[] players)
@@ -363,7 +350,7 @@ public class PlayerRconCenterTests
             // A ban that is already due is lifted by the release timer (first run ten seconds after Start).
             var due = rig.Host.PlayerRcon.ScheduleTemporaryBan(server, new RconPlayer { Name = "Cheater", Identifier = "STEAM_1:1:19867138" }, TimeSpan.FromMilliseconds(10), "spam", "test");
             rig.Host.PlayerRcon.Start();
-            await PlayerRig.UntilAsync(() => !rig.Host.PlayerRcon.ReadTemporaryBans(server.Id).Single(e => e.Id == due.Id).IsActive, 30);
+            await UntilAsync(() => !rig.Host.PlayerRcon.ReadTemporaryBans(server.Id).Single(e => e.Id == due.Id).IsActive, 30);
 
             Assert.Contains("There are 0 ban(s)", await rig.RconAsync(server, "ban list"));
             var release = rig.Audit(server).First();
@@ -407,7 +394,7 @@ public class PlayerRconRuleTests
 
         var due = rig.Host.PlayerRcon.ScheduleTemporaryBan(server, new RconPlayer { Name = "Eve", Identifier = "STEAM_1:0:1" }, TimeSpan.FromMilliseconds(10), null, "test");
         rig.Host.PlayerRcon.Start();
-        await PlayerRig.UntilAsync(() => rig.Host.PlayerRcon.ReadTemporaryBans(server.Id).Single().ReleaseAttempts == 1, 30);
+        await UntilAsync(() => rig.Host.PlayerRcon.ReadTemporaryBans(server.Id).Single().ReleaseAttempts == 1, 30);
         var kept = rig.Host.PlayerRcon.ReadTemporaryBans(server.Id).Single();
         Assert.True(kept.IsActive);
         Assert.Contains("Could not connect", kept.LastError);

@@ -16,12 +16,12 @@ public class PlayerToolsTests
         var server = await rig.AddServerAsync("minecraft-bedrock", "bedrock_server.exe", "bedrock");
         var tools = rig.Host.PlayerTools;
         await rig.StartAsync(server, "Steve 2535400000000001", "Alex 2535400000000002");
-        await PlayerRig.UntilAsync(() => tools.GetOnline(server.Id).Count == 2);
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 2);
 
         Assert.Equal(new[] { ("Alex", "2535400000000002"), ("Steve", "2535400000000001") }, tools.GetOnline(server.Id).Select(p => (p.Name, p.Id)));
 
         await rig.Host.Processes.SendCommandAsync(server.Id, "stub-leave Steve");
-        await PlayerRig.UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
         await rig.Host.Processes.StopAsync(server, CancellationToken.None);
 
         Assert.Empty(tools.GetOnline(server.Id));
@@ -37,14 +37,14 @@ public class PlayerToolsTests
         var server = await rig.AddServerAsync("minecraft-bedrock", "bedrock_server.exe", "bedrock");
         var tools = rig.Host.PlayerTools;
         await rig.StartAsync(server, "Steve 2535400000000001");
-        await PlayerRig.UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
 
         var kicked = await tools.ExecuteAsync(server, PlayerAction.Kick, "Steve", "spawn camping", "Olivia");
         var allowed = await tools.ExecuteAsync(server, PlayerAction.WhitelistAdd, "Alex", "", "Olivia");
 
         Assert.Equal("Sent via console: kick \"Steve\" spawn camping", kicked);
         Assert.Equal("Sent via console: allowlist add \"Alex\"", allowed);
-        await PlayerRig.UntilAsync(() => tools.GetOnline(server.Id).Count == 0);
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 0);
         Assert.Contains(tools.GetHistory(server.Id), e => e.Event == "Kicked" && e.PlayerId == "2535400000000001" && e.Details == "spawn camping by Olivia");
         var list = tools.GetLists(server).Whitelist.Single();
         Assert.Equal(("Alex", "Olivia"), (list.Name, list.AddedBy));
@@ -120,7 +120,7 @@ public class GameToolsHooksTests
         using var cancel = new CancellationTokenSource();
 
         var restart = rig.Host.RestartUpdates.RestartAsync(server, cancel.Token);
-        await PlayerRig.UntilAsync(() => rig.Output(server).Any(l => l.EndsWith("[Server] Server restarting in 2 minutes.")));
+        await UntilAsync(() => rig.Output(server).Any(l => l.EndsWith("[Server] Server restarting in 2 minutes.")));
         await Task.Delay(1000);
 
         Assert.False(restart.IsCompleted);
@@ -157,7 +157,7 @@ public class GameToolsHooksTests
         var server = await rig.AddServerAsync("minecraft-bedrock", "bedrock_server.exe", "bedrock", s => MinecraftTools.SetBedrockBans(s, new[] { "Griefer" }));
         await rig.StartAsync(server, "Griefer 2535400000000009");
 
-        await PlayerRig.UntilAsync(() => rig.Output(server).Any(l => l.Contains("Player disconnected: Griefer")));
+        await UntilAsync(() => rig.Output(server).Any(l => l.Contains("Player disconnected: Griefer")));
         Assert.Contains(rig.Host.Events.ReadRecent(50, server.Id), e => e.Message == "Bedrock ban enforced: kicked Griefer.");
     }
 }

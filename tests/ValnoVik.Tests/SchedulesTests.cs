@@ -179,18 +179,11 @@ public class SchedulesTests : IClassFixture<SchedulesTests.Rig>
         Find<TextBox>(form, "emailFrom").Text = "valnovik@localhost";
         Find<TextBox>(form, "emailTo").Text = "owner@localhost; admin@localhost";
         var status = Find<Label>(form, "status");
-        var previous = SynchronizationContext.Current;
-        var continuations = new TestThreadContext();
-        try
+        OnTestThread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(continuations);
             Find<Button>(form, "test").PerformClick();
-            PumpUntil(() => status.Text.StartsWith("Test alert sent") || status.ForeColor == UiTheme.Danger, 30, continuations);
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(previous);
-        }
+            PumpUntil(() => status.Text.StartsWith("Test alert sent") || status.ForeColor == UiTheme.Danger);
+        });
 
         Assert.Equal("Test alert sent to webhook, ntfy, email.", status.Text);
         var hook = http.Requests.Single(r => r.Path == "/hook");
@@ -427,49 +420,5 @@ public class SchedulesTests : IClassFixture<SchedulesTests.Rig>
         var profiles = JsonSerializer.Deserialize<List<ScheduledTaskProfile>>(File.ReadAllText(path), options)!;
         profiles.Single(p => p.Id == profileId).NextRunUtc = nextRun;
         File.WriteAllText(path, JsonSerializer.Serialize(profiles, options));
-    }
-
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
-    private static IEnumerable<Control> Descendants(Control control)
-        => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
-    /// <summary>
-    /// Takes a form's continuations on the test's own thread. (Mono's WindowsFormsSynchronizationContext
-    /// posts to the first thread that made a control, which a later test's thread never pumps.)
-    /// </summary>
-    private sealed class TestThreadContext : SynchronizationContext
-    {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _queue.Enqueue((d, state));
-
-        public void Drain()
-        {
-            while (_queue.TryDequeue(out var item)) item.Callback(item.State);
-        }
-    }
-
-    /// <summary>Runs window messages (and the form's continuations) until the condition holds.</summary>
-    private static void PumpUntil(Func<bool> condition, int seconds = 15, TestThreadContext? continuations = null)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
-            continuations?.Drain();
-            Application.DoEvents();
-            Thread.Sleep(50);
-        }
-    }
-
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 15)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
-            await Task.Delay(100);
-        }
     }
 }

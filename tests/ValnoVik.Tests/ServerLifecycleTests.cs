@@ -213,16 +213,6 @@ public class ServerLifecycleTests
         return repository;
     }
 
-    private static async Task UntilAsync(Func<bool> condition, int seconds = 10)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not met in time.");
-            await Task.Delay(100);
-        }
-    }
-
     private static int FreeUdpPort()
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));

@@ -19,20 +19,6 @@ public class ServerPagesTests
 {
     private static readonly string SteamCmdStandIn = Path.Combine(StandInGameServer.RepositoryRoot, "stubs", "steamcmd", "steamcmd.exe");
 
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
-    private static void PumpUntil(Func<bool> condition, Func<string> showing, int seconds = 60)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The page did not finish in time; it shows: " + showing());
-            TestThreadContext.Shared.Drain();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
     /// <summary>
     /// A host behind the licence checks with the SteamCMD stand-in and no confirmation prompts;
     /// the settings file is put back afterwards, since every host shares the data folder.
@@ -41,20 +27,20 @@ public class ServerPagesTests
     {
         var settingsFile = new AppPaths().SettingsFile;
         var saved = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
         try
         {
-            using var host = new AppHost();
-            host.Initialize(false);
-            host.Settings.SteamCmdPath = SteamCmdStandIn;
-            host.Settings.ConfirmStartStopActions = false;
-            host.Settings.ConfirmDangerousActions = false;
-            test(host);
+            OnTestThread(() =>
+            {
+                using var host = new AppHost();
+                host.Initialize(false);
+                host.Settings.SteamCmdPath = SteamCmdStandIn;
+                host.Settings.ConfirmStartStopActions = false;
+                host.Settings.ConfirmDangerousActions = false;
+                test(host);
+            });
         }
         finally
         {
-            SynchronizationContext.SetSynchronizationContext(previous);
             if (saved is null) File.Delete(settingsFile);
             else File.WriteAllBytes(settingsFile, saved);
         }
@@ -142,7 +128,7 @@ public class ServerPagesTests
     {
         var status = Find<Label>(page, "status");
         Find<Button>(page, button).PerformClick();
-        PumpUntil(() => status.Text.Contains(done) || status.Text.Contains("failed") || status.Text.Contains("refused"), () => status.Text + " | " + Find<TextBox>(page, "log").Text, 120);
+        PumpUntil(() => status.Text.Contains(done) || status.Text.Contains("failed") || status.Text.Contains("refused"), () => status.Text + " | " + Find<TextBox>(page, "log").Text, seconds: 120);
         Assert.Contains(done, status.Text);
     }
 

@@ -17,37 +17,11 @@ public class StartHostTests
 {
     private static readonly HttpClient Stand = new();
 
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
     private static AppHost NewHost()
     {
         var host = new AppHost();
         host.Initialize(false);
         return host;
-    }
-
-    /// <summary>
-    /// Runs the form's async handlers on this thread: their continuations are posted to
-    /// TestThreadContext, which is drained here, with the window messages, until the condition holds.
-    /// </summary>
-    private static void PumpUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "The form did not finish in time.");
-            TestThreadContext.Shared.Drain();
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static void OnWinFormsContext(Action test)
-    {
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(TestThreadContext.Shared);
-        try { test(); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
     }
 
     private static void KeepingSettings(Action test)
@@ -115,7 +89,7 @@ public class StartHostTests
     });
 
     [Fact]
-    public void StabilityCenterListsFindingsAndWritesARedactedBundle() => KeepingSettings(() => OnWinFormsContext(() =>
+    public void StabilityCenterListsFindingsAndWritesARedactedBundle() => KeepingSettings(() => OnTestThread(() =>
     {
         using var host = NewHost();
         host.Settings.SteamCmdPath = Path.Combine(TestEnvironment.NewFolder("nosteamcmd"), "steamcmd.exe");
@@ -154,7 +128,7 @@ public class StartHostTests
     }));
 
     [Fact]
-    public void SignInWithTheEmailedCodeReachesActivationAndShowsItsRefusal() => KeepingSettings(() => OnWinFormsContext(() =>
+    public void SignInWithTheEmailedCodeReachesActivationAndShowsItsRefusal() => KeepingSettings(() => OnTestThread(() =>
     {
         using var host = NewHost();
         var email = $"shell-{Guid.NewGuid():N}@example.com";

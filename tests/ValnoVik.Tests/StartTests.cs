@@ -11,8 +11,6 @@ namespace ValnoVik.Tests;
 [Collection("AppHost")]
 public class StartTests
 {
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
-
     [Fact]
     public void OwnerBootstrapCreatesTheOwner()
     {
