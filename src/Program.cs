@@ -89,6 +89,9 @@ namespace ValnoVik
             	var usedOfflineGrace = false;
             	var offlineGraceMessage = string.Empty;
 
+                // Mono posts every form's continuations through a control made by the first thread that
+                // touches WindowsFormsSynchronizationContext: make it on this thread, not the splash's.
+                _ = new WindowsFormsSynchronizationContext();
                 var splash = StartupSplash.Show("Checking your account and this PC...");
                 var accountValidation = AsyncBridge.RunSync(() => host.AccountAuth.ValidateCurrentSessionDetailedAsync());
                 if (accountValidation.IsValid)
