@@ -984,6 +984,7 @@ public sealed class FirstRunSetupWizardForm : Form
                 "Setup Complete",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
+            SetBusy(false, "Ready.");
             DialogResult = DialogResult.OK;
             Close();
         }
