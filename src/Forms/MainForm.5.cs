@@ -565,7 +565,7 @@ README.md was not found beside the app, so this built-in help message was shown 
                 MessageBox.Show(this, $"Diagnostics bundle created (logs, settings, versions; tokens, passwords, GSLTs, webhook URLs and keys are redacted):\n\n{bundlePath}", "Diagnostics Bundle", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // The path is wrapped in quotes so Explorer's /select argument works with paths
                 // that contain spaces.
-                Process.Start("explorer.exe", "/select,\"" + bundlePath + "\"");
+                try { Process.Start("explorer.exe", "/select,\"" + bundlePath + "\""); } catch { /* the bundle exists; only showing it failed. */ }
             }
             catch (Exception ex)
             {
