@@ -19,6 +19,9 @@ public class StartHostTests
 
     private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
 
+    private static IEnumerable<T> All<T>(Control parent) where T : Control =>
+        parent.Controls.Cast<Control>().SelectMany(child => (child is T found ? new[] { found } : Enumerable.Empty<T>()).Concat(All<T>(child)));
+
     private static AppHost NewHost()
     {
         var host = new AppHost();
@@ -86,6 +89,111 @@ public class StartHostTests
         Assert.Equal("owner", session.CurrentUser?.Username);
         Assert.Contains(AppPermission.ManageUsers, session.GrantedPermissions);
     }
+
+    [Fact]
+    public void TheMainWindowListsTheServersOpensItsFormsAndLocksAndUnlocks() => KeepingSettings(() => OnWinFormsContext(() =>
+    {
+        using var host = NewHost();
+        host.SafeModeEnabled = SafeModeService.ResolveStartupMode(new[] { "--safe-mode" });
+        var server = new ServerInstance { GameId = "team-fortress-2", Name = "Main window " + Guid.NewGuid().ToString("N").Substring(0, 6) };
+        host.Repository.UpsertServer(server);
+        var permissions = new PermissionService(TestEnvironment.NewFolder("main"));
+        AsyncBridge.RunSync(() => permissions.CreateUserAsync("owner", "The Owner", "correct horse", PermissionRole.Owner));
+        var session = new DesktopSessionService(permissions);
+        Assert.True(session.TrySignInTrustedUser(permissions.GetUsers().Single().Id));
+        using var recovery = new DesktopAccountRecoveryService(host, permissions);
+        try
+        {
+            using var main = new MainForm(host, session, recovery);
+            main.Show();
+            Assert.Contains("[SAFE MODE]", main.Text);
+            var grid = All<DataGridView>(main).Single();
+            Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), row => row.Cells.Cast<DataGridViewCell>().Any(cell => Equals(cell.Value, server.Name)));
+
+            // Each dialog the buttons open is recorded and closed by a timer that ticks inside its
+            // modal loop; the lock dialog is first given a wrong password, then the right one.
+            var opened = new List<string>();
+            var refusals = new List<string>();
+            using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += (_, _) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(form => form != main && form.Visible).ToList())
+                {
+                    opened.Add(dialog.GetType().Name);
+                    if (dialog is DesktopLoginForm)
+                    {
+                        Find<TextBox>(dialog, "password").Text = "wrong horse";
+                        Find<Button>(dialog, "signIn").PerformClick();
+                        refusals.Add(Find<Label>(dialog, "status").Text);
+                        Find<TextBox>(dialog, "password").Text = "correct horse";
+                        Find<Button>(dialog, "signIn").PerformClick();
+                    }
+                    else
+                    {
+                        dialog.Close();
+                    }
+                }
+            };
+            closer.Start();
+            Button Toolbar(string text) => All<Button>(main).Single(button => button.Text == text);
+            foreach (var text in new[] { "Settings", "Control Center", "Users", "Remote API", "Cloud Remote Access", "About", "Feedback" })
+            {
+                Toolbar(text).PerformClick();
+            }
+            Assert.Equal(new[] { "SettingsForm", "AppControlCenterForm", "PermissionsForm", "RemoteApiSettingsForm", "CloudRemoteAccessForm", "AboutForm", "FeedbackForm" }, opened);
+            // The licence that the stand-in refuses keeps the licensed pages locked.
+            Assert.False(Toolbar("Stability Center").Enabled);
+
+            opened.Clear();
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(main, new object[] { new KeyEventArgs(Keys.Control | Keys.L) });
+            Toolbar("Lock / Switch User").PerformClick();
+            closer.Stop();
+
+            Assert.Equal(new[] { "DesktopLoginForm", "DesktopLoginForm" }, opened);
+            Assert.All(refusals, refusal => Assert.Equal("Invalid username or password.", refusal));
+            Assert.Equal("owner", session.CurrentUser?.Username);
+            Assert.True(main.Visible);
+        }
+        finally
+        {
+            host.Repository.RemoveServer(server.Id);
+            SafeModeService.ResolveStartupMode(Array.Empty<string>());
+        }
+    }));
+
+    [Fact]
+    public void TheAgentSwitchesExitWithTheirCodes() => KeepingSettings(() =>
+    {
+        // What Program.Main does with the switches before any window.
+        int Run(string argument)
+        {
+            Assert.True(BackgroundAgentService.TryHandleMaintenanceSwitch(new[] { "ValnoVik.exe", argument }, out var exitCode));
+            return exitCode;
+        }
+
+        var wasRegistered = BackgroundAgentService.IsRegisteredAtLogon();
+        try
+        {
+            Assert.Equal(0, Run("--register-agent"));
+            Assert.True(BackgroundAgentService.IsRegisteredAtLogon());
+            Assert.Equal(0, Run("--unregister-agent"));
+            Assert.False(BackgroundAgentService.IsRegisteredAtLogon());
+            Assert.Equal(0, Run("--stop-agent"));
+
+            // The agent runs only on an activated PC, which the licence stand-in never allows.
+            using (var host = NewHost())
+            {
+                host.Settings.BackgroundAgentEnabled = true;
+                AsyncBridge.RunSync(host.SaveAsync);
+            }
+            Assert.Equal(2, BackgroundAgentHost.Run());
+        }
+        finally
+        {
+            BackgroundAgentService.SetRegisteredAtLogon(wasRegistered);
+        }
+    });
 
     [Fact]
     public void SettingsAreSavedAndReadBack() => KeepingSettings(() =>

@@ -59,6 +59,23 @@ public class StartTests
     }
 
     [Fact]
+    public void FeedbackOpensAMailDraftOrSaysWhereToSendIt()
+    {
+        using var form = new FeedbackForm();
+        form.Show();
+        var controls = Flatten(form).ToList();
+        controls.OfType<TextBox>().Single(box => box.Multiline).Text = "The grid is great.";
+        controls.OfType<Button>().Single(button => button.Text == "Open Email Draft").PerformClick();
+
+        // With a mail handler (xdg-open) the draft opens and the form closes; without one it says why.
+        Assert.True(form.DialogResult == DialogResult.OK ||
+            controls.OfType<Label>().Any(label => label.Text.StartsWith("No mail program could be opened") && label.Text.Contains(FeedbackService.FeedbackEmail)));
+    }
+
+    private static IEnumerable<Control> Flatten(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Flatten(child)));
+
+    [Fact]
     public void SettingsFormEditsInPlaceAndKeepsTheLogonEntryInStep()
     {
         var settings = new AppSettings();
