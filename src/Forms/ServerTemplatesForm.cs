@@ -84,6 +84,9 @@ public sealed class ServerTemplatesForm : Form
             SplitterDistance = 530,
             BackColor = UiTheme.Background
         };
+        // The distance set above is clamped to the container's initial 150-pixel width; set it
+        // again once the form has its size.
+        Load += (_, _) => splitter.SplitterDistance = 530;
 
         BuildTemplateList(splitter.Panel1);
         BuildEditorPanel(splitter.Panel2);
