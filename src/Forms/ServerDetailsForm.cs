@@ -811,6 +811,8 @@ public sealed class ServerDetailsForm : ElsatiaForm
             var plan = await _modManager.PlanAsync(_server, roots, ct);
             Log(plan.Describe());
             if (plan.Errors.Count > 0) throw new InvalidOperationException(string.Join(" ", plan.Errors));
+            if (plan.Warnings.Count > 0 && MessageBox.Show(this, plan.Describe() + "\n\nInstall anyway?", "Install mods", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+                return "Install cancelled: " + string.Join(" ", plan.Warnings);
             var result = await _modManager.ExecutePlanAsync(_server, plan, Log, ct);
             return result.Message;
         });
