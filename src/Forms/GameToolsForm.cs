@@ -35,7 +35,7 @@ public sealed class GameToolsForm : ObliForm
         // lives.
         if (_tabs.TabPages.Count == 0)
         {
-            _tabs.TabPages.Add(new TabPage("Info") { Controls = { new Label { Dock = DockStyle.Fill, Text = "No game-specific tools for this game yet. Use Player & RCON for console access.", Padding = new Padding(12) } } });
+            _tabs.TabPages.Add(new TabPage("Info") { BackColor = UiTheme.Background, Controls = { new Label { Dock = DockStyle.Fill, Text = "No game-specific tools for this game yet. Use Player & RCON for console access.", Padding = new Padding(12) } } });
         }
     }
 
@@ -74,7 +74,7 @@ public sealed class GameToolsForm : ObliForm
     /// </summary>
     private FlowLayoutPanel NewTab(string Title, string Help)
     {
-        var Tab = new TabPage(Title) { AutoScroll = true };
+        var Tab = new TabPage(Title) { AutoScroll = true, BackColor = UiTheme.Background };
         var Panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(8) };
         Panel.Controls.Add(new Label { Text = Help, AutoSize = true, MaximumSize = new Size(980, 0), ForeColor = UiTheme.MutedText, Padding = new Padding(0, 0, 0, 6) });
         Tab.Controls.Add(Panel);
