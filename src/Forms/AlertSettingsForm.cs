@@ -19,6 +19,8 @@ public sealed class AlertSettingsForm : ObliForm
     private readonly CheckBox _critical = new() { Name = "sendCritical", Text = "Critical", AutoSize = true };
     private readonly CheckBox _discord = new() { Name = "discordEnabled", Text = "Discord webhook", AutoSize = true };
     private readonly TextBox _discordUrl = new() { Name = "discordUrl", Width = 520 };
+    private readonly CheckBox _discordStatus = new() { Name = "discordStatus", Text = "Post the status of every server to the webhook, every (minutes):", AutoSize = true };
+    private readonly NumericUpDown _discordStatusInterval = new() { Name = "discordStatusInterval", Minimum = 5, Maximum = 1440, Width = 80 };
     private readonly CheckBox _webhook = new() { Name = "webhookEnabled", Text = "Generic webhook (the alert is POSTed as JSON)", AutoSize = true };
     private readonly TextBox _webhookUrl = new() { Name = "webhookUrl", Width = 520 };
     private readonly CheckBox _telegram = new() { Name = "telegramEnabled", Text = "Telegram", AutoSize = true };
@@ -57,6 +59,7 @@ public sealed class AlertSettingsForm : ObliForm
         content.Controls.Add(_discord);
         content.Controls.Add(Note("Webhook URL (https://discord.com/api/webhooks/...):"));
         content.Controls.Add(_discordUrl);
+        content.Controls.Add(Row(_discordStatus, _discordStatusInterval));
         content.Controls.Add(Header("Generic webhook"));
         content.Controls.Add(_webhook);
         content.Controls.Add(_webhookUrl);
@@ -106,6 +109,8 @@ public sealed class AlertSettingsForm : ObliForm
         _critical.Checked = _settings.SendCritical;
         _discord.Checked = _settings.DiscordEnabled;
         _discordUrl.Text = _settings.DiscordWebhookUrl;
+        _discordStatus.Checked = _settings.DiscordServerStatusEnabled;
+        _discordStatusInterval.Value = Math.Clamp(_settings.DiscordServerStatusIntervalMinutes, 5, 1440);
         _webhook.Checked = _settings.GenericWebhookEnabled;
         _webhookUrl.Text = _settings.GenericWebhookUrl;
         _telegram.Checked = _settings.TelegramEnabled;
@@ -147,6 +152,8 @@ public sealed class AlertSettingsForm : ObliForm
         _settings.SendCritical = _critical.Checked;
         _settings.DiscordEnabled = _discord.Checked;
         _settings.DiscordWebhookUrl = discordUrl;
+        _settings.DiscordServerStatusEnabled = _discordStatus.Checked;
+        _settings.DiscordServerStatusIntervalMinutes = (int)_discordStatusInterval.Value;
         _settings.GenericWebhookEnabled = _webhook.Checked;
         _settings.GenericWebhookUrl = _webhookUrl.Text.Trim();
         _settings.TelegramEnabled = _telegram.Checked;
