@@ -331,12 +331,20 @@ public class DiscordTests
         var original = host.Alerts.GetSettings();
         try
         {
+            // Switched on in Alert Settings, at the shortest interval the box takes.
+            using (var form = new AlertSettingsForm(host))
+            {
+                form.Show();
+                Field<CheckBox>(form, "_enabled").Checked = true;
+                Field<CheckBox>(form, "_discord").Checked = true;
+                Field<TextBox>(form, "_discordUrl").Text = url;
+                Field<CheckBox>(form, "_discordStatus").Checked = true;
+                Field<NumericUpDown>(form, "_discordStatusInterval").Value = 5;
+                Control<Button>(form, b => b.Text == "Save").PerformClick();
+            }
             var settings = host.Alerts.GetSettings();
-            settings.DiscordEnabled = true;
-            settings.DiscordServerStatusEnabled = true;
-            settings.DiscordWebhookUrl = url;
-            settings.DiscordServerStatusIntervalMinutes = 1;
-            host.Alerts.SaveSettings(settings);
+            Assert.True(settings.DiscordServerStatusEnabled);
+            Assert.Equal(5, settings.DiscordServerStatusIntervalMinutes);
             var tick = typeof(DiscordServerStatusService).GetMethod("TickAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
             var lastSent = typeof(DiscordServerStatusService).GetField("_lastSentUtc", BindingFlags.Instance | BindingFlags.NonPublic)!;
             Task Tick() => (Task)tick.Invoke(host.DiscordStatus, [])!;
@@ -349,7 +357,7 @@ public class DiscordTests
             Assert.Equal($"Game: Team Fortress 2\nStatus: Offline\nMap: ctf_2fort\nPorts: gamePort: {server.Ports["gamePort"]}/UDP\nMods: 0 enabled, 0 installed",
                 field.GetProperty("value").GetString());
 
-            // An interval under five minutes counts as five.
+            // Not again within the five minutes; again after them.
             lastSent.SetValue(host.DiscordStatus, DateTimeOffset.UtcNow.AddMinutes(-4));
             await Tick();
             Assert.Single(await PostsAsync(webhookId));
