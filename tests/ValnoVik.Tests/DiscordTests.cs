@@ -342,7 +342,7 @@ public class DiscordTests
                 Field<TextBox>(form, "_discordUrl").Text = url;
                 Field<CheckBox>(form, "_discordStatus").Checked = true;
                 Field<NumericUpDown>(form, "_discordStatusInterval").Value = 5;
-                Control<Button>(form, b => b.Text == "Save").PerformClick();
+                Find<Button>(form, b => b.Text == "Save").PerformClick();
             }
             var settings = host.Alerts.GetSettings();
             Assert.True(settings.DiscordServerStatusEnabled);
