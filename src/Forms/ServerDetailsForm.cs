@@ -38,6 +38,10 @@ public sealed class ServerDetailsForm : ElsatiaForm
     private readonly DataGridView _workshopMods = Grid("workshopMods");
     private readonly TextBox _workshopId = new() { Name = "workshopId", Width = 160 };
     private readonly DataGridView _modFiles = Grid("modFiles");
+    private readonly TextBox _curseForgeKey = new() { Name = "curseForgeKey", Width = 200, UseSystemPasswordChar = true };
+    private readonly TextBox _arkIds = new() { Name = "arkIds", Width = 260 };
+    private readonly TextBox _cloudSearch = new() { Name = "cloudSearch", Width = 260 };
+    private readonly DataGridView _cloudMods = Grid("cloudMods");
     private readonly GameProfile? _profile;
     private ModPlatformInfo? _platform;
     private bool _busy;
@@ -242,12 +246,13 @@ public sealed class ServerDetailsForm : ElsatiaForm
         var page = Page("managedModsTab", "Minecraft Mods");
         UiTheme.StyleTextBox(_modSearch);
         UiTheme.StyleTextBox(_modUrl);
+        UiTheme.StyleTextBox(_curseForgeKey);
         _managedMods.Columns.Add("Name", "Installed");
         _managedMods.Columns.Add("Version", "Version");
         _managedMods.Columns.Add("Kind", "Kind");
         _managedMods.Columns.Add("Enabled", "Enabled");
         _managedMods.Columns.Add("File", "File");
-        _searchResults.Columns.Add("Title", "Modrinth");
+        _searchResults.Columns.Add("Title", "Mod");
         _searchResults.Columns.Add("Author", "Author");
         _searchResults.Columns.Add("Downloads", "Downloads");
         _searchResults.Columns.Add("Description", "Description");
@@ -256,8 +261,11 @@ public sealed class ServerDetailsForm : ElsatiaForm
         search.Controls.AddRange(
         [
             _modSearch,
-            ActionButton("searchMods", "Search Modrinth", AppPermission.ManageWorkshopMods, SearchModsAsync),
+            ActionButton("searchMods", "Search Modrinth", AppPermission.ManageWorkshopMods, () => SearchModsAsync(false)),
+            ActionButton("searchCurseForge", "Search CurseForge", AppPermission.ManageWorkshopMods, () => SearchModsAsync(true)),
             ActionButton("installMods", "Install Selected", AppPermission.ManageWorkshopMods, InstallSelectedModsAsync, primary: true),
+            _curseForgeKey,
+            ActionButton("curseForgeKeySave", "CurseForge Key", AppPermission.ManageWorkshopMods, SaveCurseForgeKey),
         ]);
         var manage = ButtonRow();
         manage.Controls.AddRange(
@@ -269,6 +277,7 @@ public sealed class ServerDetailsForm : ElsatiaForm
             ActionButton("removeMods", "Remove", AppPermission.ManageWorkshopMods, RemoveModsAsync),
             ActionButton("updateMods", "Update All", AppPermission.ManageWorkshopMods, UpdateModsAsync),
             ActionButton("adoptMods", "Adopt Unmanaged", AppPermission.ManageWorkshopMods, AdoptModsAsync),
+            ActionButton("importMrpack", "Import .mrpack...", AppPermission.ManageWorkshopMods, ImportMrpackAsync),
         ]);
         var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = UiTheme.Background };
         split.Panel1.Controls.Add(_managedMods);
@@ -313,8 +322,32 @@ public sealed class ServerDetailsForm : ElsatiaForm
         [
             ActionButton("installModZip", "Install Mod Zip...", AppPermission.ManageWorkshopMods, InstallModZipAsync, primary: true),
             ActionButton("removeModFile", "Remove Selected", AppPermission.ManageWorkshopMods, RemoveModFilesAsync),
+            ActionButton("exportModList", "Export Mod List...", AppPermission.ManageWorkshopMods, ExportModListAsync),
+            ActionButton("importModList", "Import Mod List...", AppPermission.ManageWorkshopMods, ImportModListAsync),
+        ]);
+        UiTheme.StyleTextBox(_cloudSearch);
+        _cloudMods.Columns.Add("Name", "CurseForge");
+        _cloudMods.Columns.Add("Downloads", "Downloads");
+        _cloudMods.Dock = DockStyle.Bottom;
+        _cloudMods.Height = 180;
+        var cloud = ButtonRow();
+        cloud.Dock = DockStyle.Bottom;
+        cloud.Controls.AddRange(
+        [
+            _cloudSearch,
+            ActionButton("searchCloudCurseForge", "Search CurseForge (Cloud)", AppPermission.ManageWorkshopMods, SearchCloudCurseForgeAsync),
+            ActionButton("installCloudCurseForge", "Install Selected", AppPermission.ManageWorkshopMods, InstallCloudCurseForgeAsync),
         ]);
         page.Controls.Add(_modFiles);
+        page.Controls.Add(cloud);
+        page.Controls.Add(_cloudMods);
+        if (ModInstallService.IsArkAscendedServer(_server))
+        {
+            UiTheme.StyleTextBox(_arkIds);
+            var ark = ButtonRow();
+            ark.Controls.AddRange([_arkIds, ActionButton("addArkIds", "Add ASA Mod IDs", AppPermission.ManageWorkshopMods, AddArkProjectIdsAsync)]);
+            page.Controls.Add(ark);
+        }
         page.Controls.Add(row);
         return page;
     }
@@ -768,19 +801,21 @@ public sealed class ServerDetailsForm : ElsatiaForm
         }
     }
 
-    private async Task SearchModsAsync()
+    private async Task SearchModsAsync(bool curseForge)
     {
         var platform = _platform!;
         await RunModWorkAsync("Search", async ct =>
         {
-            var hits = await _modManager.Modrinth.SearchAsync(_modSearch.Text.Trim(), ModManagerService.ProjectTypeFor(ManagedModKind.Mod), platform.Loader, platform.GameVersion, 0, ct);
+            var hits = curseForge
+                ? await _modManager.CurseForge.SearchAsync(_modSearch.Text.Trim(), ModManagerService.ProjectTypeFor(ManagedModKind.Mod), platform.Loader, platform.GameVersion, 0, ct)
+                : await _modManager.Modrinth.SearchAsync(_modSearch.Text.Trim(), ModManagerService.ProjectTypeFor(ManagedModKind.Mod), platform.Loader, platform.GameVersion, 0, ct);
             _searchResults.Rows.Clear();
             foreach (var hit in hits)
             {
                 var index = _searchResults.Rows.Add(hit.Title, hit.Author, hit.Downloads, hit.Description);
                 _searchResults.Rows[index].Tag = hit;
             }
-            return $"{hits.Count} mod(s) found for {platform.Loader} {platform.GameVersion}.";
+            return $"{hits.Count} mod(s) found on {(curseForge ? "CurseForge" : "Modrinth")} for {platform.Loader} {platform.GameVersion}.";
         });
     }
 
@@ -798,7 +833,10 @@ public sealed class ServerDetailsForm : ElsatiaForm
             var roots = new List<ModPlanItem>();
             foreach (var hit in hits)
             {
-                var versions = await _modManager.Modrinth.GetVersionsAsync(hit.ProjectId, ModManagerService.CompatibleLoaders(platform, ManagedModKind.Mod), platform.GameVersion, ct);
+                // CurseForge files are filtered by the server's own loader, as the plan does for their dependencies.
+                var versions = hit.Source == ManagedModSource.CurseForge
+                    ? await _modManager.CurseForge.GetFilesAsync(hit.ProjectId, platform.Loader, platform.GameVersion, ct)
+                    : await _modManager.Modrinth.GetVersionsAsync(hit.ProjectId, ModManagerService.CompatibleLoaders(platform, ManagedModKind.Mod), platform.GameVersion, ct);
                 var version = ModManagerService.PickBest(versions);
                 if (version == null)
                 {
@@ -850,6 +888,32 @@ public sealed class ServerDetailsForm : ElsatiaForm
     private async Task AdoptModsAsync()
     {
         await RunModWorkAsync("Adopt", async ct => $"{await _modManager.AdoptUnmanagedAsync(_server, Log, ct)} unmanaged file(s) adopted.");
+    }
+
+    private void SaveCurseForgeKey()
+    {
+        _modManager.CurseForge.SaveKey(_curseForgeKey.Text.Trim());
+        _curseForgeKey.Clear();
+        SetStatus(_modManager.CurseForge.IsConfigured ? "CurseForge API key saved." : "CurseForge API key removed.", UiTheme.Success);
+    }
+
+    private async Task ImportMrpackAsync()
+    {
+        using var dialog = new OpenFileDialog { Title = "Choose a Modrinth modpack", Filter = "Modrinth modpacks (*.mrpack)|*.mrpack|All files (*.*)|*.*" };
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+        var path = dialog.FileName;
+        var platform = _platform!;
+        await RunModWorkAsync("Modpack import", async ct =>
+        {
+            var info = ModManagerService.ReadMrpack(path);
+            Log($"{info.Name} {info.VersionId}: {info.Loader} {info.MinecraftVersion}, {info.ServerFileCount} server file(s), {info.SkippedClientFiles} client-only skipped.");
+            if ((info.Loader != platform.Loader || info.MinecraftVersion != platform.GameVersion) && MessageBox.Show(this, $"{info.Name} is for {info.Loader} {info.MinecraftVersion}; this server runs {platform.Loader} {platform.GameVersion}.\n\nImport anyway?", "Import modpack", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+                return "Modpack import cancelled.";
+            return $"Imported {await _modManager.ImportMrpackAsync(_server, path, Log, ct)} file(s) from {info.Name}.";
+        });
     }
 
     private async Task AddWorkshopItemAsync()
@@ -925,6 +989,74 @@ public sealed class ServerDetailsForm : ElsatiaForm
         {
             foreach (var mod in mods) await _host.Mods.RemoveModRecordAsync(_server, mod.Id, deleteFiles: true, ct);
             return $"{mods.Count} mod(s) removed.";
+        });
+    }
+
+    private async Task ExportModListAsync()
+    {
+        using var dialog = new SaveFileDialog { Title = "Export mod list", Filter = "Mod list packages (*.zip)|*.zip", FileName = ModManagerService.SafeFileName(_server.Name) + "-mods.zip" };
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+        var path = dialog.FileName;
+        await RunModWorkAsync("Export mod list", async ct =>
+        {
+            await new ModListTransferService(_host).ExportAsync(_server, _profile, path, Log, ct);
+            return "Mod list exported to " + path + ".";
+        });
+    }
+
+    private async Task ImportModListAsync()
+    {
+        using var dialog = new OpenFileDialog { Title = "Choose a mod list package", Filter = "Mod list packages (*.zip)|*.zip|All files (*.*)|*.*" };
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+        var path = dialog.FileName;
+        await RunModWorkAsync("Import mod list", async ct =>
+        {
+            var result = await new ModListTransferService(_host).ImportAsync(_server, path, WorkshopModImportMode.Merge, applyWorkshopAppId: true, Log, ct);
+            return $"Mod list imported: {result.WorkshopImported} Workshop item(s) added, {result.WorkshopUpdated} updated; {result.ManagedInstalled} mod(s) installed, {result.ManagedSkipped} skipped, {result.ManagedFailed} failed.";
+        });
+    }
+
+    private async Task AddArkProjectIdsAsync()
+    {
+        var ids = _arkIds.Text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        await RunModWorkAsync("ASA mod IDs", async ct =>
+        {
+            await _host.Mods.ConfigureArkAscendedProjectIdsAsync(_server, ids, ct);
+            _arkIds.Clear();
+            return "Launch argument: -mods=" + string.Join(",", _host.Mods.GetArkAscendedProjectIds(_server)) + ". ARK downloads these mods on the next start.";
+        });
+    }
+
+    /// <summary>CurseForge through the cloud relay needs a licensed, paired device; without one the service refuses.</summary>
+    private async Task SearchCloudCurseForgeAsync()
+    {
+        await RunModWorkAsync("CurseForge search", async ct =>
+        {
+            var mods = await _host.CurseForge.SearchModsAsync(_profile?.CurseForgeGameId ?? 0, _cloudSearch.Text.Trim(), ct);
+            _cloudMods.Rows.Clear();
+            foreach (var mod in mods) _cloudMods.Rows[_cloudMods.Rows.Add(mod.Name, mod.DownloadCount)].Tag = mod;
+            return $"{mods.Count} mod(s) found on CurseForge.";
+        });
+    }
+
+    private async Task InstallCloudCurseForgeAsync()
+    {
+        var mods = SelectedTags<CurseForgeMod>(_cloudMods);
+        await RunModWorkAsync("CurseForge install", async ct =>
+        {
+            foreach (var mod in mods)
+            {
+                var file = (await _host.CurseForge.GetFilesAsync(mod.Id, ct)).FirstOrDefault() ?? throw new InvalidOperationException(mod.Name + " has no downloadable file.");
+                var zip = await _host.CurseForge.DownloadFileAsync(file, null, ct);
+                await _host.Mods.InstallZipAsync(_server, zip, ModSourceType.CurseForgeManualZip, ct, mod.Name, file.FileName, curseForgeModId: mod.Id, curseForgeFileId: file.Id);
+            }
+            return $"{mods.Count} CurseForge mod(s) installed.";
         });
     }
 }

@@ -7,6 +7,9 @@ namespace ValnoVik.Services;
 /// </summary>
 public sealed class CurseForgeMod
 {
+    [JsonPropertyName("id")]
+    public int Id { get; set; }
+
     [JsonPropertyName("name")]
     public string Name { get; set; } = string.Empty;
 
