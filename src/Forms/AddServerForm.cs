@@ -156,7 +156,7 @@ namespace ValnoVik.Forms
             root.Controls.Add(note, 1, 12);
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
-            var ok = new Button { Text = "Create", DialogResult = DialogResult.OK, AutoSize = true };
+            var ok = new Button { Text = "Create", AutoSize = true };
             ok.Click += Create_Click;
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
             var scanPorts = new Button { Text = "Scan Ports", AutoSize = true };
@@ -777,6 +777,7 @@ namespace ValnoVik.Forms
             // Server is set only as the last step, so callers see a non-null value only when every
             // check above has passed.
             Server = server;
+            DialogResult = DialogResult.OK;
         }
 
         private sealed class PortRow
