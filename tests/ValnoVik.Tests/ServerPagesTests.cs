@@ -217,6 +217,39 @@ public class ServerPagesTests
     });
 
     [Fact]
+    public void AddServerRefusesAnUnsafeFolderAndSavesTheServerItCreates() => WithHost(host =>
+    {
+        using var dialogs = new Dialogs();
+        using var form = new AddServerForm(host.Profiles.All, host.Settings.DefaultServersPath, null, host.Repository.Servers);
+        form.Show();
+        T Field<T>(string name) => (T)typeof(AddServerForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
+        Field<ComboBox>("_gameCombo").SelectedItem = host.Profiles.Get("team-fortress-2");
+        Field<TextBox>("_nameBox").Text = "Added " + Guid.NewGuid().ToString("N")[..6];
+        var create = (Button)form.AcceptButton;
+
+        Field<TextBox>("_pathBox").Text = "/";
+        create.PerformClick();
+        Assert.Contains(dialogs.Seen, f => f.Text == "Unsafe Install Path");
+        Assert.Null(form.Server);
+        Assert.NotEqual(DialogResult.OK, form.DialogResult);
+
+        var folder = TestEnvironment.NewFolder("pages-added");
+        Field<TextBox>("_pathBox").Text = folder;
+        create.PerformClick();
+        Assert.Equal(DialogResult.OK, form.DialogResult);
+
+        // What the main window does after OK: upsert the new server and save.
+        host.Repository.UpsertServer(form.Server!);
+        AsyncBridge.RunSync(host.SaveAsync);
+        var reread = new JsonRepository(host.Paths);
+        reread.Load();
+        var saved = reread.GetServer(form.Server!.Id)!;
+        Assert.Equal("team-fortress-2", saved.GameId);
+        Assert.Equal(folder, saved.InstallPath);
+        Assert.Equal(host.Profiles.Get("team-fortress-2")!.DefaultPorts.Select(p => p.Key).OrderBy(k => k), saved.Ports.Keys.OrderBy(k => k));
+    });
+
+    [Fact]
     public void NotesAreSavedAndShownAgain() => WithHost(host =>
     {
         var server = AddServer(host, "team-fortress-2", "gamePort");
