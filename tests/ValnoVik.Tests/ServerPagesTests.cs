@@ -250,6 +250,37 @@ public class ServerPagesTests
     });
 
     [Fact]
+    public void SetupWizardInstallsCreatesAndStartsAServer() => WithHost(host =>
+    {
+        using var dialogs = new Dialogs();
+        using var form = new ServerSetupWizardForm(host);
+        form.Show();
+        T Field<T>(string name) => (T)typeof(ServerSetupWizardForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
+        Field<ListBox>("_gameList").SelectedItem = host.Profiles.Get("team-fortress-2");
+        Field<TextBox>("_nameBox").Text = "Wizard " + Guid.NewGuid().ToString("N")[..6];
+        Field<TextBox>("_pathBox").Text = TestEnvironment.NewFolder("pages-wizard");
+        foreach (DataGridViewRow row in Field<DataGridView>("_portsGrid").Rows) row.Cells["Port"].Value = FreePort().ToString();
+        Field<CheckBox>("_scheduleBox").Checked = false;
+
+        Field<Button>("_primary").PerformClick();
+        var result = Field<Label>("_result");
+        PumpUntil(() => !Field<bool>("_running") && form.CreatedServer != null && !result.Text.StartsWith("Setting up"), () => result.Text, 120);
+
+        var server = form.CreatedServer!;
+        try
+        {
+            Assert.Contains("is set up", result.Text);
+            Assert.Same(server, host.Repository.GetServer(server.Id));
+            Assert.True(File.Exists(Path.Combine(server.InstallPath, "srcds.exe")));
+            Assert.True(host.Processes.IsRunning(server.Id));
+        }
+        finally
+        {
+            AsyncBridge.RunSync(() => host.Processes.StopAsync(server, CancellationToken.None));
+        }
+    });
+
+    [Fact]
     public void NotesAreSavedAndShownAgain() => WithHost(host =>
     {
         var server = AddServer(host, "team-fortress-2", "gamePort");
