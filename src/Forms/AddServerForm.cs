@@ -613,9 +613,9 @@ namespace ValnoVik.Forms
             if (_gameCombo.SelectedItem is not GameProfile profile)
             {
                 MessageBox.Show(this, "Choose a game profile.", "Missing game", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                // Every early return resets DialogResult to None because the Create button carries
-                // DialogResult.OK; without the reset the dialog would close with OK and a null
-                // Server.
+                // Every early return keeps DialogResult at None, so the dialog stays open; OK is set
+                // only once Server is made (Mono applies a button's DialogResult after its Click
+                // handlers, so the Create button carries none).
                 DialogResult = DialogResult.None;
                 return;
             }
