@@ -323,7 +323,7 @@ public sealed class BackupService
         long available = 0;
         try
         {
-            var drive = Path.GetPathRoot(Path.GetFullPath(root));
+            var drive = Path.GetFullPath(root);
             if (!string.IsNullOrWhiteSpace(drive))
             {
                 available = new DriveInfo(drive).AvailableFreeSpace;

@@ -579,7 +579,7 @@ public sealed class MaintenanceService : IDisposable
             try
             {
                 // Free space is checked on the drive of the backup root; 2 GB is the fixed floor.
-                string? root = Path.GetPathRoot(Path.GetFullPath(_host.Backups.GetBackupRoot(server)));
+                string? root = Path.GetFullPath(_host.Backups.GetBackupRoot(server));
                 if (!string.IsNullOrWhiteSpace(root))
                 {
                     DriveInfo drive = new(root);

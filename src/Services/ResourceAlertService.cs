@@ -288,7 +288,7 @@ public sealed class ResourceAlertService
 
         try
         {
-            var root = Path.GetPathRoot(server.InstallPath);
+            var root = server.InstallPath;
             if (string.IsNullOrWhiteSpace(root))
             {
                 return null;

@@ -291,7 +291,7 @@ public sealed class ServerMigrationService {
         // Free space is measured on the drive of the nearest existing ancestor, because the
         // destination usually does not exist yet. Any failure here is only a warning, because
         // drives that cannot report capacity should not block the operation.
-        try { string? root = Path.GetPathRoot(Directory.Exists(destination) ? destination : FindExistingParent(destination)); if (!string.IsNullOrWhiteSpace(root)) { DriveInfo drive = new DriveInfo(root); if (drive.IsReady) { result.AvailableDestinationBytes = drive.AvailableFreeSpace; long required = AddSafetyMargin(result.SourceBytes); if (drive.AvailableFreeSpace < required) result.Errors.Add($"The destination needs at least {FormatBytes(required)} free, but only {FormatBytes(drive.AvailableFreeSpace)} is available."); } } } catch { result.Warnings.Add("Destination free space could not be measured. Network and removable drives may not report capacity."); }
+        try { string? root = Directory.Exists(destination) ? destination : FindExistingParent(destination); if (!string.IsNullOrWhiteSpace(root)) { DriveInfo drive = new DriveInfo(root); if (drive.IsReady) { result.AvailableDestinationBytes = drive.AvailableFreeSpace; long required = AddSafetyMargin(result.SourceBytes); if (drive.AvailableFreeSpace < required) result.Errors.Add($"The destination needs at least {FormatBytes(required)} free, but only {FormatBytes(drive.AvailableFreeSpace)} is available."); } } } catch { result.Warnings.Add("Destination free space could not be measured. Network and removable drives may not report capacity."); }
         return result;
     }
     private Dictionary<string, int> CreateConflictFreePorts(IReadOnlyDictionary<string, int> sourcePorts, int portOffset, string? excludedServerId) {
@@ -400,7 +400,7 @@ public sealed class ServerMigrationService {
     /// Only an IOException for too little space propagates. Errors from probing the drive are
     /// swallowed so that unmeasurable drives do not block the operation.
     /// </summary>
-    private static void EnsureFreeSpace(string destinationPath, long bytes, string description) { try { string? root = Path.GetPathRoot(FindExistingParent(destinationPath)); if (string.IsNullOrWhiteSpace(root)) return; DriveInfo drive = new DriveInfo(root); if (!drive.IsReady) return; long required = AddSafetyMargin(bytes); if (drive.AvailableFreeSpace < required) throw new IOException($"There is not enough free space for the {description}. Required: {FormatBytes(required)}. Available: {FormatBytes(drive.AvailableFreeSpace)}."); } catch (IOException) { throw; } catch { } }
+    private static void EnsureFreeSpace(string destinationPath, long bytes, string description) { try { string? root = FindExistingParent(destinationPath); if (string.IsNullOrWhiteSpace(root)) return; DriveInfo drive = new DriveInfo(root); if (!drive.IsReady) return; long required = AddSafetyMargin(bytes); if (drive.AvailableFreeSpace < required) throw new IOException($"There is not enough free space for the {description}. Required: {FormatBytes(required)}. Available: {FormatBytes(drive.AvailableFreeSpace)}."); } catch (IOException) { throw; } catch { } }
     /// <summary>
     /// The estimate adds 10% plus 64 MiB. For example, 1 GiB needs about 1.1 GiB + 64 MiB, and zero
     /// bytes still needs 64 MiB. The double result is capped at long.MaxValue so the cast cannot
