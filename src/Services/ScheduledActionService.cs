@@ -317,6 +317,7 @@ public sealed class ScheduledActionService : IDisposable
             ? Enum.GetValues<DayOfWeek>().ToList()
             : schedule.DaysOfWeek.Distinct().ToList();
         schedule.UpdatedAtUtc = DateTime.UtcNow;
+        if (schedule.CreatedAtUtc == default) schedule.CreatedAtUtc = schedule.UpdatedAtUtc;
     }
 
     /// <summary>
