@@ -691,6 +691,16 @@ public sealed class GameToolsForm : ObliForm
             await SatisfactoryApiClient.ClaimAsync(_server.Rcon, Name.Text, Pw.Text, _cts.Token);
             return "claimed. Save the same password in Player & RCON.";
         }, Confirm: true);
+        // The API's self-signed certificate is trusted only by its SHA-256, for this host and port.
+        var Pin = Field(Server, "Trusted certificate SHA-256", _server.Rcon.SatisfactoryCertificateSha256, 500);
+        Action(Server, "Trust certificate", async () =>
+        {
+            _server.Rcon.SatisfactoryCertificateSha256 = SatisfactoryTlsPolicy.NormalizePin(Pin.Text);
+            _server.Rcon.SatisfactoryCertificateHost = SatisfactoryTlsPolicy.Endpoint(_server.Rcon.Host, _server.Rcon.Port).IdnHost;
+            _server.Rcon.SatisfactoryCertificatePort = _server.Rcon.Port;
+            await SaveServerAsync();
+            return "trusted for " + _server.Rcon.SatisfactoryCertificateHost + ":" + _server.Rcon.Port + ".";
+        });
         Action(Server, "Health", () => RconAsync("health"));
         Action(Server, "State", () => RconAsync("state"));
         Action(Server, "Options", () => RconAsync("options"));

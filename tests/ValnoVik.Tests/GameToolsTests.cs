@@ -261,12 +261,12 @@ public class GameToolsTests
         var fingerprint = standIn.WaitForLine("certificate SHA-256 ").Split(new[] { "SHA-256 " }, StringSplitOptions.None)[1].TrimEnd(')');
         server.Rcon.Host = "localhost";
         server.Rcon.Port = server.Ports["gamePort"];
-        server.Rcon.SatisfactoryCertificateSha256 = fingerprint;
-        server.Rcon.SatisfactoryCertificateHost = "localhost";
-        server.Rcon.SatisfactoryCertificatePort = server.Ports["gamePort"];
         await rig.EnableRconAsync(server, "pioneer-secret");
         using var form = new GameToolsForm(rig.Host, server);
         form.Show();
+
+        Field(form, "Trusted certificate SHA-256").Text = fingerprint;
+        Assert.Equal($": trusted for localhost:{server.Ports["gamePort"]}.", await RunAsync(form, "Trust certificate"));
 
         Field(form, "Admin password (claim)").Text = "pioneer-secret";
         Assert.Equal(": claimed. Save the same password in Player & RCON.", await RunAsync(form, "Claim server"));
