@@ -52,6 +52,20 @@ public class PlayerToolsTests
     }
 
     [Fact]
+    public async Task A_source_server_lists_its_players_from_the_log_lines_and_kicks_by_name()
+    {
+        using var rig = new PlayerRig();
+        var server = await rig.AddServerAsync("team-fortress-2", "srcds.exe", "source");
+        var tools = rig.Host.PlayerTools;
+        await rig.StartAsync(server, "Heavy", "Scout");
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 2);
+
+        Assert.Equal(new[] { "Heavy", "Scout" }, tools.GetOnline(server.Id).Select(p => p.Name));
+        Assert.Equal("Sent via console: kick \"Scout\"", await tools.ExecuteAsync(server, PlayerAction.Kick, "Scout", "", "Olivia"));
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
+    }
+
+    [Fact]
     public async Task Minecraft_list_files_are_edited_while_the_server_is_stopped()
     {
         using var rig = new PlayerRig();
