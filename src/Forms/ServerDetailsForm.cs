@@ -899,12 +899,10 @@ public sealed class ServerDetailsForm : ElsatiaForm
 
     private async Task ImportMrpackAsync()
     {
-        using var dialog = new OpenFileDialog { Title = "Choose a Modrinth modpack", Filter = "Modrinth modpacks (*.mrpack)|*.mrpack|All files (*.*)|*.*" };
-        if (dialog.ShowDialog(this) != DialogResult.OK)
+        if (ChooseFile(new OpenFileDialog { Title = "Choose a Modrinth modpack", Filter = "Modrinth modpacks (*.mrpack)|*.mrpack|All files (*.*)|*.*" }) is not { } path)
         {
             return;
         }
-        var path = dialog.FileName;
         var platform = _platform!;
         await RunModWorkAsync("Modpack import", async ct =>
         {
@@ -971,14 +969,21 @@ public sealed class ServerDetailsForm : ElsatiaForm
         });
     }
 
+    /// <summary>The file chosen in the dialog, or null when it was cancelled.</summary>
+    private string? ChooseFile(FileDialog dialog)
+    {
+        using (dialog)
+        {
+            return dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null;
+        }
+    }
+
     private async Task InstallModZipAsync()
     {
-        using var dialog = new OpenFileDialog { Title = "Choose a mod zip", Filter = "Zip archives (*.zip)|*.zip|All files (*.*)|*.*" };
-        if (dialog.ShowDialog(this) != DialogResult.OK)
+        if (ChooseFile(new OpenFileDialog { Title = "Choose a mod zip", Filter = "Zip archives (*.zip)|*.zip|All files (*.*)|*.*" }) is not { } path)
         {
             return;
         }
-        var path = dialog.FileName;
         await RunModWorkAsync("Install mod", async ct => "Installed " + (await _host.Mods.InstallZipAsync(_server, path, ModSourceType.ManualZip, ct)).Name + ".");
     }
 
@@ -994,12 +999,10 @@ public sealed class ServerDetailsForm : ElsatiaForm
 
     private async Task ExportModListAsync()
     {
-        using var dialog = new SaveFileDialog { Title = "Export mod list", Filter = "Mod list packages (*.zip)|*.zip", FileName = ModManagerService.SafeFileName(_server.Name) + "-mods.zip" };
-        if (dialog.ShowDialog(this) != DialogResult.OK)
+        if (ChooseFile(new SaveFileDialog { Title = "Export mod list", Filter = "Mod list packages (*.zip)|*.zip", FileName = ModManagerService.SafeFileName(_server.Name) + "-mods.zip" }) is not { } path)
         {
             return;
         }
-        var path = dialog.FileName;
         await RunModWorkAsync("Export mod list", async ct =>
         {
             await new ModListTransferService(_host).ExportAsync(_server, _profile, path, Log, ct);
@@ -1009,12 +1012,10 @@ public sealed class ServerDetailsForm : ElsatiaForm
 
     private async Task ImportModListAsync()
     {
-        using var dialog = new OpenFileDialog { Title = "Choose a mod list package", Filter = "Mod list packages (*.zip)|*.zip|All files (*.*)|*.*" };
-        if (dialog.ShowDialog(this) != DialogResult.OK)
+        if (ChooseFile(new OpenFileDialog { Title = "Choose a mod list package", Filter = "Mod list packages (*.zip)|*.zip|All files (*.*)|*.*" }) is not { } path)
         {
             return;
         }
-        var path = dialog.FileName;
         await RunModWorkAsync("Import mod list", async ct =>
         {
             var result = await new ModListTransferService(_host).ImportAsync(_server, path, WorkshopModImportMode.Merge, applyWorkshopAppId: true, Log, ct);
