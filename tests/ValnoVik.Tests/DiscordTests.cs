@@ -543,9 +543,6 @@ public class DiscordTests
         }
     }
 
-    private static T Field<T>(Form form, string name) where T : Control =>
-        (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
-
     private static string TestConnection(DiscordBotForm form)
     {
         var result = Field<Label>(form, "_result");

@@ -9,14 +9,22 @@ namespace ValnoVik.Tests;
 [Collection("AppHost")]
 public class PlayerToolsTests
 {
+    /// <summary>A running stand-in server of the game, once the tools see every given player online.</summary>
+    private static async Task<(PlayerRig Rig, ServerInstance Server)> OnlineAsync(string gameId, string executable, string flavor, params string[] players)
+    {
+        var rig = new PlayerRig();
+        var server = await rig.AddServerAsync(gameId, executable, flavor);
+        await rig.StartAsync(server, players);
+        await UntilAsync(() => rig.Host.PlayerTools.GetOnline(server.Id).Count == players.Length);
+        return (rig, server);
+    }
+
     [Fact]
     public async Task The_online_list_and_the_history_follow_the_join_and_leave_lines()
     {
-        using var rig = new PlayerRig();
-        var server = await rig.AddServerAsync("minecraft-bedrock", "bedrock_server.exe", "bedrock");
+        var (rig, server) = await OnlineAsync("minecraft-bedrock", "bedrock_server.exe", "bedrock", "Steve 2535400000000001", "Alex 2535400000000002");
+        using var _ = rig;
         var tools = rig.Host.PlayerTools;
-        await rig.StartAsync(server, "Steve 2535400000000001", "Alex 2535400000000002");
-        await UntilAsync(() => tools.GetOnline(server.Id).Count == 2);
 
         Assert.Equal(new[] { ("Alex", "2535400000000002"), ("Steve", "2535400000000001") }, tools.GetOnline(server.Id).Select(p => (p.Name, p.Id)));
 
@@ -33,11 +41,9 @@ public class PlayerToolsTests
     [Fact]
     public async Task A_kick_and_an_allowlist_entry_go_through_the_console_and_into_the_history()
     {
-        using var rig = new PlayerRig();
-        var server = await rig.AddServerAsync("minecraft-bedrock", "bedrock_server.exe", "bedrock");
+        var (rig, server) = await OnlineAsync("minecraft-bedrock", "bedrock_server.exe", "bedrock", "Steve 2535400000000001");
+        using var _ = rig;
         var tools = rig.Host.PlayerTools;
-        await rig.StartAsync(server, "Steve 2535400000000001");
-        await UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
 
         var kicked = await tools.ExecuteAsync(server, PlayerAction.Kick, "Steve", "spawn camping", "Olivia");
         var allowed = await tools.ExecuteAsync(server, PlayerAction.WhitelistAdd, "Alex", "", "Olivia");
@@ -54,11 +60,9 @@ public class PlayerToolsTests
     [Fact]
     public async Task A_source_server_lists_its_players_from_the_log_lines_and_kicks_by_name()
     {
-        using var rig = new PlayerRig();
-        var server = await rig.AddServerAsync("team-fortress-2", "srcds.exe", "source");
+        var (rig, server) = await OnlineAsync("team-fortress-2", "srcds.exe", "source", "Heavy", "Scout");
+        using var _ = rig;
         var tools = rig.Host.PlayerTools;
-        await rig.StartAsync(server, "Heavy", "Scout");
-        await UntilAsync(() => tools.GetOnline(server.Id).Count == 2);
 
         Assert.Equal(new[] { "Heavy", "Scout" }, tools.GetOnline(server.Id).Select(p => p.Name));
         Assert.Equal("Sent via console: kick \"Scout\"", await tools.ExecuteAsync(server, PlayerAction.Kick, "Scout", "", "Olivia"));

@@ -208,19 +208,18 @@ public class ServerPagesTests
         using var dialogs = new Dialogs();
         using var form = new AddServerForm(host.Profiles.All, host.Settings.DefaultServersPath, null, host.Repository.Servers);
         form.Show();
-        T Field<T>(string name) => (T)typeof(AddServerForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
-        Field<ComboBox>("_gameCombo").SelectedItem = host.Profiles.Get("team-fortress-2");
-        Field<TextBox>("_nameBox").Text = "Added " + Guid.NewGuid().ToString("N")[..6];
+        Field<ComboBox>(form, "_gameCombo").SelectedItem = host.Profiles.Get("team-fortress-2");
+        Field<TextBox>(form, "_nameBox").Text = "Added " + Guid.NewGuid().ToString("N")[..6];
         var create = (Button)form.AcceptButton;
 
-        Field<TextBox>("_pathBox").Text = "/";
+        Field<TextBox>(form, "_pathBox").Text = "/";
         create.PerformClick();
         Assert.Contains(dialogs.Seen, f => f.Text == "Unsafe Install Path");
         Assert.Null(form.Server);
         Assert.NotEqual(DialogResult.OK, form.DialogResult);
 
         var folder = TestEnvironment.NewFolder("pages-added");
-        Field<TextBox>("_pathBox").Text = folder;
+        Field<TextBox>(form, "_pathBox").Text = folder;
         create.PerformClick();
         Assert.Equal(DialogResult.OK, form.DialogResult);
 
@@ -241,16 +240,15 @@ public class ServerPagesTests
         using var dialogs = new Dialogs();
         using var form = new ServerSetupWizardForm(host);
         form.Show();
-        T Field<T>(string name) => (T)typeof(ServerSetupWizardForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!;
-        Field<ListBox>("_gameList").SelectedItem = host.Profiles.Get("team-fortress-2");
-        Field<TextBox>("_nameBox").Text = "Wizard " + Guid.NewGuid().ToString("N")[..6];
-        Field<TextBox>("_pathBox").Text = TestEnvironment.NewFolder("pages-wizard");
-        foreach (DataGridViewRow row in Field<DataGridView>("_portsGrid").Rows) row.Cells["Port"].Value = FreePort().ToString();
-        Field<CheckBox>("_scheduleBox").Checked = false;
+        Field<ListBox>(form, "_gameList").SelectedItem = host.Profiles.Get("team-fortress-2");
+        Field<TextBox>(form, "_nameBox").Text = "Wizard " + Guid.NewGuid().ToString("N")[..6];
+        Field<TextBox>(form, "_pathBox").Text = TestEnvironment.NewFolder("pages-wizard");
+        foreach (DataGridViewRow row in Field<DataGridView>(form, "_portsGrid").Rows) row.Cells["Port"].Value = FreePort().ToString();
+        Field<CheckBox>(form, "_scheduleBox").Checked = false;
 
-        Field<Button>("_primary").PerformClick();
-        var result = Field<Label>("_result");
-        PumpUntil(() => !Field<bool>("_running") && form.CreatedServer != null && !result.Text.StartsWith("Setting up"), () => result.Text, 120);
+        Field<Button>(form, "_primary").PerformClick();
+        var result = Field<Label>(form, "_result");
+        PumpUntil(() => !Field<bool>(form, "_running") && form.CreatedServer != null && !result.Text.StartsWith("Setting up"), () => result.Text, 120);
 
         var server = form.CreatedServer!;
         try

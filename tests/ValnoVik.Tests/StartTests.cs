@@ -61,7 +61,7 @@ public class StartTests
     {
         using var form = new FeedbackForm();
         form.Show();
-        var controls = Flatten(form).ToList();
+        var controls = Descendants(form).ToList();
         controls.OfType<TextBox>().Single(box => box.Multiline).Text = "The grid is great.";
         controls.OfType<Button>().Single(button => button.Text == "Open Email Draft").PerformClick();
 
@@ -69,9 +69,6 @@ public class StartTests
         Assert.True(form.DialogResult == DialogResult.OK ||
             controls.OfType<Label>().Any(label => label.Text.StartsWith("No mail program could be opened") && label.Text.Contains(FeedbackService.FeedbackEmail)));
     }
-
-    private static IEnumerable<Control> Flatten(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Flatten(child)));
 
     [Fact]
     public void SettingsFormEditsInPlaceAndKeepsTheLogonEntryInStep()

@@ -27,6 +27,10 @@ internal static class FormTest
     public static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
         Descendants(root).OfType<T>().FirstOrDefault(match) ?? throw new InvalidOperationException("No matching " + typeof(T).Name);
 
+    /// <summary>A private field of a form (or any object), read by reflection.</summary>
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(owner)!;
+
     public static IEnumerable<Control> Descendants(Control control) =>
         control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
