@@ -54,7 +54,7 @@ namespace ValnoVik
             try
             {
                 using var host = new AppHost { SafeModeEnabled = safeMode };
-                host.Initialize();
+                host.Initialize(false);
                 var setupService = new FirstRunSetupService(host.Paths);
                 // Migration runs before ShouldRun so that setups completed under the old record
                 // are not asked again.

@@ -77,7 +77,7 @@ public sealed partial class MainForm
         toolbar.Controls.Add(CreateButton("Restore Previous Version", RestorePreviousVersion_Click, AppPermission.ManageSettings));
         toolbar.Controls.Add(CreateButton("Help", HelpReadme_Click, AppPermission.ManageSettings));
         toolbar.Controls.Add(CreateButton("About", About_Click));
-        toolbar.Controls.Add(CreateButton("Feedback", LeaveFeedback_Click, AppPermission.ManageUsers));
+        toolbar.Controls.Add(CreateButton("Feedback", LeaveFeedback_Click));
 
         var downloadStatus = new Panel { Dock = DockStyle.Top, Height = 44 };
         downloadStatus.Controls.Add(CreateDownloadStatusPanel());

@@ -134,6 +134,79 @@ public class StartHostTests
     }));
 
     [Fact]
+    public void AViewerOpensFeedback() => KeepingSettings(() => OnTestThread(() =>
+    {
+        using var host = NewHost();
+        var permissions = new PermissionService(TestEnvironment.NewFolder("viewer"));
+        AsyncBridge.RunSync(() => permissions.CreateUserAsync("owner", "The Owner", "correct horse", PermissionRole.Owner));
+        var viewer = AsyncBridge.RunSync(() => permissions.CreateUserAsync("viewer", "A Viewer", "correct horse", PermissionRole.Viewer));
+        var session = new DesktopSessionService(permissions);
+        Assert.True(session.TrySignInTrustedUser(viewer.Id));
+        using var recovery = new DesktopAccountRecoveryService(host, permissions);
+        using var main = new MainForm(host, session, recovery);
+        main.Show();
+
+        var opened = new List<string>();
+        using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+        closer.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(form => form != main && form.Visible).ToList())
+            {
+                opened.Add(dialog.GetType().Name);
+                dialog.Close();
+            }
+        };
+        closer.Start();
+        Find<Button>(main, (Button button) => button.Text == "Feedback").PerformClick();
+        closer.Stop();
+        Assert.Equal(new[] { "FeedbackForm" }, opened);
+    }));
+
+    [Fact]
+    public void TheLocalApiListensOnlyOnceTheSignInIsPassed() => KeepingSettings(() =>
+    {
+        int port;
+        using (var host = NewHost())
+        {
+            host.Settings.FirstRunSetupComplete = true;
+            host.Settings.ApiEnabled = true;
+            host.Settings.ApiBindAddress = "127.0.0.1";
+            host.Settings.ApiPort = port = StandInGameServer.FreePort();
+            host.Settings.ApiToken = AppSettings.CreateSecureToken();
+            AsyncBridge.RunSync(host.SaveAsync);
+        }
+        bool Listening()
+        {
+            try { using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }
+
+        // Program.Main itself, up to the sign-in form that the licence stand-in never lets past;
+        // closing that form ends the start.
+        var main = new Thread(() => typeof(AppHost).Assembly.GetType("ValnoVik.Program")!
+            .GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.Invoke(null, null));
+        main.SetApartmentState(ApartmentState.STA);
+        main.Start();
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        Form? signIn = null;
+        while (signIn is null && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(100);
+            signIn = Application.OpenForms.OfType<ServerManagerSignInForm>().FirstOrDefault(form => form.Visible);
+        }
+        Assert.NotNull(signIn);
+        for (var probe = 0; probe < 20; probe++, Thread.Sleep(100)) Assert.False(Listening());
+        signIn!.BeginInvoke(new Action(signIn.Close));
+        Assert.True(main.Join(TimeSpan.FromSeconds(30)));
+
+        // Past the sign-in, the start runs the services (built behind the licence here).
+        using var signedIn = NewHost();
+        Assert.False(Listening());
+        signedIn.StartRuntimeServices();
+        PumpUntil(Listening, seconds: 15);
+    });
+
+    [Fact]
     public void TheAgentSwitchesExitWithTheirCodes() => KeepingSettings(() =>
     {
         // What Program.Main does with the switches before any window.
