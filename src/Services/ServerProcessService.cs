@@ -311,6 +311,7 @@ public sealed class ServerProcessService : IDisposable
         line = ArkTools.ApplyLaunch(line, server);
         line = ValheimTools.ApplyLaunch(line, server);
         line = SourceGameTools.ApplyLaunch(line, server);
+        ArkClusterService.EnsureClusterDirectory(server);
         line = ArkClusterService.ApplyLaunchArguments(line, server);
         return line.Trim();
     }

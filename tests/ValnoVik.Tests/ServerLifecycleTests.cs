@@ -156,6 +156,43 @@ public class ServerLifecycleTests
     }
 
     [Fact]
+    public async Task ClusteredArkServersStartWithTheirSharedClusterFolder()
+    {
+        using var rig = new Rig();
+        var servers = new List<ServerInstance>();
+        foreach (var name in new[] { "Island", "Center" })
+        {
+            var server = new ServerInstance
+            {
+                GameId = "ark-survival-evolved",
+                Name = name,
+                InstallPath = TestEnvironment.NewFolder("ark"),
+                Ports = new(StringComparer.OrdinalIgnoreCase) { ["gamePort"] = FreeUdpPort(), ["queryPort"] = FreeUdpPort(), ["rconPort"] = StandInGameServer.FreePort() },
+            };
+            var executable = rig.Profiles.ResolveExecutable(rig.Profiles.Get(server.GameId)!, server);
+            Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
+            LayDownWrapper(executable);
+            // As Add Server does: the first server names a new cluster, the second joins it.
+            ArkClusterService.ConfigureCluster(server, "Valno Cluster", ArkClusterService.PveMode, null, rig.Paths.DataRoot,
+                ArkClusterService.GetExistingClusters(servers).FirstOrDefault());
+            rig.Repository.UpsertServer(server);
+            servers.Add(server);
+        }
+        var folder = ArkClusterService.GetClusterDirectory(servers[0]);
+        Assert.Equal(folder, ArkClusterService.GetClusterDirectory(servers[1]));
+        Assert.False(Directory.Exists(folder));
+
+        foreach (var server in servers)
+        {
+            await rig.Processes.StartAsync(server, CancellationToken.None);
+            var commandLine = File.ReadAllText($"/proc/{rig.Processes.TryGetProcess(server.Id)!.Id}/cmdline").Replace('\0', ' ');
+            Assert.Contains("-ClusterDirOverride=" + folder + " ", commandLine);
+        }
+        Assert.True(Directory.Exists(folder));
+        foreach (var server in servers) await rig.Processes.StopAsync(server, CancellationToken.None);
+    }
+
+    [Fact]
     public async Task AutoStartStartsOnlyTheMarkedServers()
     {
         using var rig = new Rig();
