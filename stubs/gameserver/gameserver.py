@@ -26,7 +26,8 @@ Settings (later sources win):
      joinFormat, leaveFormat, challenge
   5. environment variables:
      GAMESERVER_FLAVOR        source (default), minecraft, bedrock, rust, ark, palworld,
-                              sevendays, zomboid, valheim, factorio, terraria, satisfactory
+                              sevendays, zomboid, valheim, factorio, terraria, satisfactory,
+                              conan
      GAMESERVER_PORT          game port (default by flavor, e.g. 27015 / 25565)
      GAMESERVER_QUERY_PORT    UDP port answering A2S_INFO (default: the flavor's rule)
      GAMESERVER_RCON_PORT     TCP RCON port (default by flavor; rust, sevendays, valheim,
@@ -121,16 +122,17 @@ FLAVORS = {
     },
     "ark": {
         "port": 7777, "query": 27015, "rcon": 27020,
-        "prefix": "[{date2} {clock}] ",
+        "prefix": "[{ue}][  0]",
+        "event_prefix": "[{ue}][  0]{uegame}: ",
         "startup": ["Commandline: TheIsland?listen", "Primal Game Data Took 1.2 seconds"],
         "ready": "Full Startup: 12.3 seconds (BP compile: 0.0 seconds)",
-        "join": "{name} joined this ARK!",
-        "leave": "{name} left this ARK!",
+        "join": "{name} [UniqueNetId:{id} Platform:None] joined this ARK!",
+        "leave": "{name} [UniqueNetId:{id} Platform:None] left this ARK!",
         "list": "ark", "folder": "ark_survival_evolved", "game": "ARK: Survival Evolved", "appid": 346110,
     },
     "palworld": {
         "port": 8211, "query": 27015, "rcon": 25575,
-        "prefix": "[{date} {clock}] [LOG] ",
+        "prefix": "[{date2} {clock}] [LOG] ",
         "startup": ["Running Palworld dedicated server on :{port}"],
         "ready": "Game version is v0.3.11.0",
         "join": "{name} joined the server. (User id: steam_{id})",
@@ -143,9 +145,9 @@ FLAVORS = {
         "startup": ["INF Starting server", "INF Loading world"],
         "ready": "INF GameServer.LogOn successful",
         "join": "INF PlayerSpawnedInWorld (reason: JoinMultiplayer, position: 0, 60, 0): EntityID={userid}, "
-                "PltfmId='Steam_{id}', CrossId='EOS_{userid}', OwnerID='Steam_{id}', PlayerName='{name}'",
+                "PltfmId='Steam_{id}', CrossId='EOS_{userid}', OwnerID='Steam_{id}', PlayerName='{name}', ClientNumber='{userid}'",
         "leave": "INF Player disconnected: EntityID={userid}, PltfmId='Steam_{id}', CrossId='EOS_{userid}', "
-                 "OwnerID='Steam_{id}', PlayerName='{name}'",
+                 "OwnerID='Steam_{id}', PlayerName='{name}', ClientNumber='{userid}'",
         "list": "sevendays", "folder": "7DTD", "game": "7 Days To Die", "appid": 251570,
     },
     "zomboid": {
@@ -156,7 +158,8 @@ FLAVORS = {
         "join": 'ConnectionManager: [fully-connected] "" connection: guid={userid} ip={ip} steam-id={id} '
                 'access= username="{name}" connection-type="UDPRakNet"',
         "leave": 'ConnectionManager: [disconnect] "receive-disconnect" connection: guid={userid} ip={ip} '
-                 'steam-id={id} access= username="{name}" connection-type="Disconnected"',
+                 'steam-id={id} access= username="{name}" connection-type="Disconnected"\n'
+                 'Disconnected player "{name}" {id}',
         "list": "zomboid", "folder": "zomboid", "game": "Project Zomboid", "appid": 108600,
     },
     "valheim": {
@@ -192,8 +195,18 @@ FLAVORS = {
         "startup": ["LogInit: Build: ++FactoryGame+rel-main-1.0.0-CL-365306"],
         "ready": "LogNet: Server is listening on port {port}",
         "join": "LogNet: Join succeeded: {name}",
-        "leave": "LogNet: UChannel::Close: {name} closed",
+        "leave": "LogNet: UNetConnection::Close: [UNetConnection] RemoteAddr: {ip}:7777, Name: IpConnection_{userid}, "
+                 "Driver: GameNetDriver IpNetDriver_0, IsServer: YES, PC: BP_PlayerController_C_{userid}, UniqueId: {id}",
         "list": "source", "folder": "FactoryGame", "game": "Satisfactory", "appid": 526870,
+    },
+    "conan": {
+        "port": 7777, "query": 27015, "rcon": 25575,
+        "prefix": "[{ue}][  0]",
+        "startup": ["LogInit: Command Line: -log", "LogWorld: Bringing World /Game/Maps/ConanSandbox/ConanSandbox up for play"],
+        "ready": "LogGameState: Match State Changed from WaitingToStart to InProgress",
+        "join": "LogNet: Join succeeded: {name}",
+        "leave": "LogNet: Player disconnected: {name}",
+        "list": "source", "folder": "ConanSandbox", "game": "Conan Exiles", "appid": 440900,
     },
 }
 
@@ -260,6 +273,8 @@ class Server(object):
             "date2": now.strftime("%Y-%m-%d"), "date3": now.strftime("%m/%d/%Y"),
             "iso": now.strftime("%Y-%m-%dT%H:%M:%S"), "uptime": "%.3f" % (time.time() - self.started),
             "epoch": str(int(time.time() * 1000)),
+            "ue": now.strftime("%Y.%m.%d-%H.%M.%S:") + "%03d" % (now.microsecond // 1000),
+            "uegame": now.strftime("%Y.%m.%d_%H.%M.%S"),
         }
 
     def emit(self, text, event=False):
