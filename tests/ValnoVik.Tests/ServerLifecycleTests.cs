@@ -128,11 +128,12 @@ public class ServerLifecycleTests
     }
 
     [Fact]
-    public async Task UnexpectedExitIsACrashThatTheWatchdogRestarts()
+    public async Task AServerWithItsPresetKilledByItsPidIsACrashThatTheWatchdogRestarts()
     {
         using var rig = new Rig();
         var server = await rig.AddServerAsync("Charlie");
-        server.Settings["AutoRestartOnCrash"] = "true";
+        // As Add Server applies the preset that the profile offers; then a shorter cooldown.
+        GameServerPresetApplyService.Apply(server, rig.Profiles.Get("team-fortress-2")!.Presets.Single());
         server.Settings["CrashRestartCooldownSeconds"] = "5";
         rig.Repository.Settings.CrashRestartMaxBackoffSeconds = 5;
         using var watchdog = new ServerCrashWatchdogService(rig.Repository, rig.Processes, rig.Operations, rig.Events, rig.Repository.SaveAsync);
@@ -140,12 +141,12 @@ public class ServerLifecycleTests
         var firstPid = rig.Processes.TryGetProcess(server.Id)!.Id;
         await UntilAsync(() => Tail(rig, server).Any(l => l.Contains("Server started.")));
 
-        await rig.Processes.SendCommandAsync(server.Id, "stub-crash 3");
+        Process.GetProcessById(firstPid).Kill();
 
         await UntilAsync(() => server.Status == ServerStatus.Crashed);
         Assert.False(rig.Processes.IsRunning(server.Id));
         var exit = rig.ProcessEvents(server).Last();
-        Assert.Equal("Server exited with code 3.", exit.Message);
+        Assert.Equal("Server exited with code 137.", exit.Message);
         Assert.Equal("Error", exit.Severity);
 
         watchdog.Start();

@@ -232,6 +232,24 @@ public class ServerPagesTests
         Assert.Equal("team-fortress-2", saved.GameId);
         Assert.Equal(folder, saved.InstallPath);
         Assert.Equal(host.Profiles.Get("team-fortress-2")!.DefaultPorts.Select(p => p.Key).OrderBy(k => k), saved.Ports.Keys.OrderBy(k => k));
+        Assert.Equal(("True", true), (saved.Settings["AutoRestartOnCrash"], saved.Schedule.DailyBackupEnabled));
+    });
+
+    [Fact]
+    public void AddServerOffersEveryGameAPresetWithBackupsAndCrashRecovery() => WithHost(host =>
+    {
+        using var form = new AddServerForm(host.Profiles.All, host.Settings.DefaultServersPath, null, host.Repository.Servers);
+        form.Show();
+        var games = Field<ComboBox>(form, "_gameCombo");
+        var presets = Field<ComboBox>(form, "_presetCombo");
+
+        Assert.Equal(Directory.GetFiles(host.Paths.BuiltInProfiles, "*.json").Length, games.Items.Count);
+        foreach (GameProfile game in games.Items)
+        {
+            games.SelectedItem = game;
+            var preset = presets.SelectedItem as GameServerPreset;
+            Assert.True(presets.Enabled && preset is { EnableBackups: true, EnableCrashRecovery: true }, game.DisplayName + " offers no preset with backups and crash recovery.");
+        }
     });
 
     [Fact]
