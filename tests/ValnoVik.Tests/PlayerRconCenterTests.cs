@@ -41,6 +41,7 @@ internal sealed class PlayerRig : IDisposable
         if (flavor != "minecraft")
         {
             var wrapper = Path.Combine(install, executable);
+            Directory.CreateDirectory(Path.GetDirectoryName(wrapper)!);
             File.WriteAllText(wrapper, $"#!/bin/sh\nGAMESERVER_FLAVOR={flavor} GAMESERVER_STARTUP_DELAY=0 exec python3 '{StandInGameServer.Script}' \"$@\"\n");
             using var chmod = Process.Start(new ProcessStartInfo("chmod", "+x \"" + wrapper + "\"") { UseShellExecute = false })!;
             chmod.WaitForExit();

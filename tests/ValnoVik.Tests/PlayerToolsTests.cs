@@ -60,13 +60,37 @@ public class PlayerToolsTests
     [Fact]
     public async Task A_source_server_lists_its_players_from_the_log_lines_and_kicks_by_name()
     {
-        var (rig, server) = await OnlineAsync("team-fortress-2", "srcds.exe", "source", "Heavy", "Scout");
+        var (rig, server) = await OnlineAsync("team-fortress-2", "srcds.exe", "source", "Heavy 76561197960265730", "Scout 76561197960265731");
         using var _ = rig;
         var tools = rig.Host.PlayerTools;
 
-        Assert.Equal(new[] { "Heavy", "Scout" }, tools.GetOnline(server.Id).Select(p => p.Name));
+        Assert.Equal(new[] { ("Heavy", "STEAM_1:0:1"), ("Scout", "STEAM_1:1:1") }, tools.GetOnline(server.Id).Select(p => (p.Name, p.Id)));
         Assert.Equal("Sent via console: kick \"Scout\"", await tools.ExecuteAsync(server, PlayerAction.Kick, "Scout", "", "Olivia"));
         await UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
+    }
+
+    /// <summary>Each game's own join and leave lines, as its server prints them, and its kick command where it has one.</summary>
+    [Theory]
+    [InlineData("rust", "RustDedicated.exe", "rust", "76561198000000002", "kick \"Bob\" \"afk\"")]
+    [InlineData("seven-days-to-die", "7DaysToDieServer.exe", "sevendays", "Steam_76561198000000002", "kick \"Bob\" \"afk\"")]
+    [InlineData("ark-survival-ascended", "ShooterGame/Binaries/Win64/ArkAscendedServer.exe", "ark", "76561198000000002", "KickPlayer 76561198000000002")]
+    [InlineData("palworld", "PalServer.exe", "palworld", "steam_76561198000000002", "KickPlayer steam_76561198000000002")]
+    [InlineData("project-zomboid", "StartServer64.bat", "zomboid", "76561198000000002", "kickuser \"Bob\"")]
+    [InlineData("conan-exiles", "ConanSandboxServer.exe", "conan", "", null)]
+    public async Task Two_players_join_one_leaves_and_the_online_list_follows_them(string gameId, string executable, string flavor, string bobId, string? kick)
+    {
+        var (rig, server) = await OnlineAsync(gameId, executable, flavor, "Alice 76561198000000001", "Bob 76561198000000002");
+        using var _ = rig;
+        var tools = rig.Host.PlayerTools;
+        Assert.Equal(new[] { "Alice", "Bob" }, tools.GetOnline(server.Id).Select(p => p.Name));
+
+        await rig.Host.Processes.SendCommandAsync(server.Id, "stub-leave Alice");
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
+
+        Assert.Equal(("Bob", bobId), tools.GetOnline(server.Id).Select(p => (p.Name, p.Id)).Single());
+        if (kick == null) return;
+        Assert.Equal("Sent via console: " + kick, await tools.ExecuteAsync(server, PlayerAction.Kick, "Bob", "afk", "Olivia"));
+        await UntilAsync(() => tools.GetOnline(server.Id).Count == 0);
     }
 
     [Fact]
