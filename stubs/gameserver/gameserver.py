@@ -45,7 +45,8 @@ Settings (later sources win):
      GAMESERVER_BIND          address to listen on (default 127.0.0.1)
      GAMESERVER_STARTUP_DELAY seconds before the ready line (default 0.3)
      GAMESERVER_MC_VERSION, GAMESERVER_EXIT_WITH_PARENT   set by the Minecraft jar stand-in
-                              (version shown; exit when the jar's process goes away)
+                              (version shown; exit when the jar's process goes away); the
+                              second also by the .exe launcher of stubs/web/exe
 
 Console / RCON commands (case-insensitive, a leading "/" is dropped):
   list, players, status, ListPlayers, ShowPlayers, listplayers, lp, playing

@@ -30,7 +30,8 @@ Hosts and what they do:
   updates.servermanager.example, updates.example, api3.vendor.example   update manifests from
                          data/updates.json with packages zipped at start (true sha256 and size).
   api.github.com, github.com, objects.githubusercontent.com   releases from data/github.json,
-                         assets zipped at start.
+                         assets zipped at start; a file given as {"launcher": flavor} is a .exe
+                         built with mcs from exe/Launcher.cs that runs the game server stand-in.
   api.modrinth.com, cdn.modrinth.com, api.curseforge.com, edge.forgecdn.net   mod catalogues
                          from data/mods.json with jars built at start (mods.py).
   api.ipify.org, portchecker.io, and api.steampowered.com's GetServersAtAddress   the public
@@ -609,6 +610,7 @@ class GitHub(object):
         self.data = load("github.json")
         self.assets = {}   # asset id -> (name, bytes)
         self.releases = {}  # repo lower -> list of release dicts (API form)
+        self.launchers = {}  # flavor -> launcher .exe bytes (or None when mcs fails)
         next_id = 100000
         for repo, info in self.data.get("repos", {}).items():
             rels = []
@@ -617,8 +619,13 @@ class GitHub(object):
                 rel_id = next_id
                 assets = []
                 for a in r.get("assets", []):
+                    files = [(k, self.launcher(v["launcher"]) if isinstance(v, dict) else v.encode("utf-8"))
+                             for k, v in a.get("files", {}).items()]
+                    if any(data is None for _, data in files):
+                        log("WARNING: GitHub %s %s: no launcher built; the asset %s is left out" % (repo, r["tag"], a["name"]))
+                        continue
                     next_id += 1
-                    data = build_zip([(k, v.encode("utf-8")) for k, v in a.get("files", {}).items()])
+                    data = build_zip(files)
                     self.assets[next_id] = (a["name"], data)
                     assets.append({
                         "url": "https://api.github.com/repos/%s/releases/assets/%d" % (repo, next_id),
@@ -638,6 +645,32 @@ class GitHub(object):
             rels.sort(key=lambda x: x["published_at"], reverse=True)
             self.releases[repo.lower()] = rels
             log("GitHub %s: %d release(s)" % (repo, len(rels)))
+
+    def launcher(self, flavor):
+        """The .exe that exe/Launcher.cs compiles to (mcs) for this flavor of the game server stand-in, or None."""
+        if flavor in self.launchers:
+            return self.launchers[flavor]
+        self.launchers[flavor] = None
+        mcs = shutil.which("mcs")
+        if not mcs:
+            log("WARNING: mcs not found; GitHub assets with a launcher are left out")
+            return None
+        out = os.path.join(STATE, "launcher", flavor)
+        os.makedirs(out, exist_ok=True)
+        resources = {"flavor": flavor,
+                     "gameserver.path": os.path.realpath(os.path.join(HERE, "..", "gameserver", "gameserver.py"))}
+        for name, text in resources.items():
+            with open(os.path.join(out, name), "w", encoding="utf-8") as f:
+                f.write(text + "\n")
+        exe = os.path.join(out, "launcher.exe")
+        cmd = [mcs, "-nologo", "-out:" + exe] + ["-resource:%s,%s" % (os.path.join(out, n), n) for n in resources]
+        result = subprocess.run(cmd + [os.path.join(HERE, "exe", "Launcher.cs")], stdout=subprocess.PIPE, stderr=subprocess.STDOUT)
+        if result.returncode != 0:
+            log("WARNING: mcs failed: %s" % result.stdout.decode("utf-8", "replace"))
+            return None
+        with open(exe, "rb") as f:
+            self.launchers[flavor] = f.read()
+        return self.launchers[flavor]
 
     def repo(self, owner, name):
         return self.releases.get(("%s/%s" % (owner, name)).lower())

@@ -11,6 +11,7 @@ namespace ValnoVik.Tests;
 /// The installers and updaters against the stand-ins: SteamCMD (stubs/steamcmd) and the web
 /// stand-in's Mojang, GitHub, SteamCMD download and update-feed hosts.
 /// </summary>
+[Collection("AppHost")]
 public class InstallTests
 {
     private static readonly string SteamCmdStandIn = RepoPath("stubs", "steamcmd", "steamcmd.exe");
@@ -163,6 +164,18 @@ public class InstallTests
         Assert.Contains("SHA-256", error.Message);
         Assert.False(Directory.Exists(wrong.InstallPath));
         Assert.Equal(ServerStatus.Stopped, wrong.Status);
+    }
+
+    [Fact]
+    public async Task TShockIsInstalledFromItsGitHubReleaseThenStartsAndListsAPlayerWhoJoins()
+    {
+        using var rig = new PlayerRig();
+        var server = await rig.AddServerAsync("terraria-tshock");
+
+        await rig.StartAsync(server, "Guide");
+
+        await UntilAsync(() => rig.Host.PlayerTools.GetOnline(server.Id).Count == 1);
+        Assert.Equal("Guide", rig.Host.PlayerTools.GetOnline(server.Id).Single().Name);
     }
 
     [Fact]

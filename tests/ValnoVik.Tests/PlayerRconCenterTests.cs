@@ -32,15 +32,17 @@ internal sealed class PlayerRig : IDisposable
     }
 
     /// <summary>
-    /// A server whose executable is a wrapper running the stand-in in the given flavor; Minecraft
-    /// Java gets its server.jar through the host's installer (from the web stand-in) instead.
+    /// A server whose executable is a wrapper running the stand-in in the given flavor. With no
+    /// executable, and for Minecraft Java, the host's installer lays down its files as a user's
+    /// install does: the SteamCMD stand-in, a GitHub release or Mojang's server.jar.
     /// </summary>
-    public async Task<ServerInstance> AddServerAsync(string gameId, string executable, string flavor, Action<ServerInstance>? configure = null)
+    public async Task<ServerInstance> AddServerAsync(string gameId, string? executable = null, string? flavor = null, Action<ServerInstance>? configure = null)
     {
         var install = TestEnvironment.NewFolder(gameId);
-        if (flavor != "minecraft")
+        var wrapped = executable != null && flavor != "minecraft";
+        if (wrapped)
         {
-            var wrapper = Path.Combine(install, executable);
+            var wrapper = Path.Combine(install, executable!);
             File.WriteAllText(wrapper, $"#!/bin/sh\nGAMESERVER_FLAVOR={flavor} GAMESERVER_STARTUP_DELAY=0 exec python3 '{StandInGameServer.Script}' \"$@\"\n");
             using var chmod = Process.Start(new ProcessStartInfo("chmod", "+x \"" + wrapper + "\"") { UseShellExecute = false })!;
             chmod.WaitForExit();
@@ -56,6 +58,11 @@ internal sealed class PlayerRig : IDisposable
         };
         foreach (var pair in Host.Profiles.Get(gameId)!.DefaultSettings.Where(p => !server.Settings.ContainsKey(p.Key))) server.Settings[pair.Key] = pair.Value;
         configure?.Invoke(server);
+        if (!wrapped)
+        {
+            Host.Repository.Settings.SteamCmdPath = Path.Combine(StandInGameServer.RepositoryRoot, "stubs", "steamcmd", "steamcmd.exe");
+            await Host.GameInstaller.InstallOrUpdateAsync(server, Host.Profiles.Get(gameId)!, false, false);
+        }
         if (flavor != "minecraft")
         {
             // The stand-in's own settings file carries the ports for flavors whose launch line has none.
@@ -67,7 +74,6 @@ internal sealed class PlayerRig : IDisposable
         }
         else
         {
-            await Host.MinecraftJava.InstallOrUpdateAsync(server, Host.Profiles.Get(gameId)!, false, false);
             File.WriteAllText(Path.Combine(install, "eula.txt"), "eula=true\n");
             File.WriteAllText(Path.Combine(install, "server.properties"), $"server-port={port}\nquery.port={server.Ports["queryPort"]}\n");
         }
