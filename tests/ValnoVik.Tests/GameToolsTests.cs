@@ -128,7 +128,7 @@ public class GameToolsTests
     });
 
     [Fact]
-    public Task Rust_wipe_schedule_map_carbon_and_a_umod_plugin() => OnUi(async rig =>
+    public Task Rust_wipe_schedule_and_map() => OnUi(async rig =>
     {
         var server = await rig.AddServerAsync("rust", "RustDedicated", "rust");
         using var form = new GameToolsForm(rig.Host, server);
@@ -141,21 +141,34 @@ public class GameToolsTests
         Field(form, "Seed").Text = "12345";
         Field(form, "Size").Text = "4000";
         await RunAsync(form, "Save seed/size");
-        var carbon = await RunAsync(form, "Install/Update Carbon");
-        Field(form, "uMod plugin name (e.g. Kits)").Text = "Kits";
-        await RunAsync(form, "Install plugin");
 
         var saved = rig.Host.Repository.GetServer(server.Id)!;
         Assert.Equal("Weekly", saved.Settings["Rust.WipeCadence"]);
         Assert.Contains(DateTime.Parse(next.TrimStart(':', ' ').Replace(" (local)", "")).DayOfWeek, new[] { DayOfWeek.Monday, DayOfWeek.Thursday });
         Assert.Equal(("12345", "4000"), (saved.Settings["worldSeed"], saved.Settings["worldSize"]));
-        Assert.StartsWith(": Carbon: extracted 2 files (sha256 ", carbon);
-        Assert.Equal("Carbon", RustTools.DetectFramework(server));
-        Assert.Contains("namespace Oxide.Plugins", File.ReadAllText(Path.Combine(server.InstallPath, "carbon", "plugins", "Kits.cs")));
 
         Field(form, "Cadence (Off/ForcedMonthly/Weekly/Biweekly)").Text = "Off";
         await RunAsync(form, "Save settings");
         Assert.Equal(": Off", await RunAsync(form, "Show next wipe"));
+    });
+
+    [Theory]
+    [InlineData("Oxide", "oxide")]
+    [InlineData("Carbon", "carbon")]
+    public Task Rust_mod_framework_is_installed_detected_and_takes_a_umod_plugin(string framework, string folder) => OnUi(async rig =>
+    {
+        var server = await rig.AddServerAsync("rust");
+        using var form = new GameToolsForm(rig.Host, server);
+        form.Show();
+
+        var installed = await RunAsync(form, "Install/Update " + framework);
+        var detected = await RunAsync(form, "Detect");
+        Field(form, "uMod plugin name (e.g. Kits)").Text = "Kits";
+        await RunAsync(form, "Install plugin");
+
+        Assert.StartsWith($": {framework}: extracted ", installed);
+        Assert.Equal(": " + framework, detected);
+        Assert.Contains("namespace Oxide.Plugins", File.ReadAllText(Path.Combine(server.InstallPath, folder, "plugins", "Kits.cs")));
     });
 
     [Fact]

@@ -142,7 +142,7 @@ public class InstallTests
         // A GitHub release asset picked by pattern, checked against GitHub's digest; a preserved
         // file that exists is kept.
         var rust = AddServer(paths, repo, "rust");
-        var kept = Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Core.txt");
+        var kept = Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Core.dll");
         Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
         File.WriteAllText(kept, "mine");
         var rustProfile = new GameProfile
@@ -151,11 +151,11 @@ public class InstallTests
             InstallSource = new ExternalInstallSource
             {
                 GitHubRepo = "OxideMod/Oxide.Rust", AssetPattern = "Oxide.Rust.*", Extract = true, StripTopLevelFolder = false,
-                PreservePaths = ["RustDedicated_Data/Managed/Oxide.Core.txt"]
+                PreservePaths = ["RustDedicated_Data/Managed/Oxide.Core.dll"]
             }
         };
         await external.InstallOrUpdateAsync(rust, rustProfile, false, false);
-        Assert.True(File.Exists(Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Rust.txt")));
+        Assert.True(File.Exists(Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Rust.dll")));
         Assert.Equal("mine", File.ReadAllText(kept));
 
         var wrong = AddServer(paths, repo, "counter-strike-2");
