@@ -195,15 +195,14 @@ public class GameToolsTests
     [Fact]
     public Task Palworld_settings_reach_the_ini_and_the_rest_api_answers() => OnUi(async rig =>
     {
-        var server = await rig.AddServerAsync("palworld", "PalServer", "palworld");
-        File.WriteAllText(PalworldTools.DefaultsPath(server), "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(Difficulty=None,ExpRate=1.000000,PalCaptureRate=1.000000,ServerName=\"Default Palworld Server\",AdminPassword=\"\",RESTAPIEnabled=False,RESTAPIPort=8212)\n");
+        var server = await rig.AddServerAsync("palworld");
         await rig.EnableRconAsync(server, "admin-secret");
         using var form = new GameToolsForm(rig.Host, server);
         form.Show();
 
         await RunAsync(form, "Preset: Casual");
-        Assert.StartsWith(": ", await RunAsync(form, "Save + write ini"));
-        using var standIn = StandIn(server, "palworld", new Dictionary<string, string> { ["GAMESERVER_PLAYERS"] = "Lamball:76561198000000042", ["GAMESERVER_RCON_PORT"] = "0" });
+        Assert.Equal(": 5 overrides saved; restart to apply.", await RunAsync(form, "Save + write ini"));
+        await rig.StartAsync(server, "Lamball 76561198000000042");
         var players = await RunAsync(form, "Players (REST)");
 
         var ini = File.ReadAllText(PalworldTools.SettingsPath(server));
@@ -246,8 +245,7 @@ public class GameToolsTests
     [Fact]
     public Task Seven_days_serverconfig_is_edited_and_the_blood_moon_is_checked_over_telnet() => OnUi(async rig =>
     {
-        var server = await rig.AddServerAsync("seven-days-to-die", "7DaysToDieServer", "sevendays");
-        File.WriteAllText(SevenDaysTools.ConfigPath(server), $"<?xml version=\"1.0\"?>\n<ServerSettings>\n  <property name=\"ServerName\" value=\"Old name\"/>\n  <property name=\"BloodMoonFrequency\" value=\"7\"/>\n  <property name=\"TelnetEnabled\" value=\"true\"/>\n  <property name=\"TelnetPort\" value=\"{server.Ports["rconPort"]}\"/>\n  <property name=\"TelnetPassword\" value=\"telnet-secret\"/>\n</ServerSettings>\n");
+        var server = await rig.AddServerAsync("seven-days-to-die");
         await rig.EnableRconAsync(server, "telnet-secret");
         using var form = new GameToolsForm(rig.Host, server);
         form.Show();
@@ -256,14 +254,14 @@ public class GameToolsTests
         Assert.DoesNotContain(grid.Rows.Cast<DataGridViewRow>(), r => (string?)r.Cells[0].Value == "TelnetPassword");
         grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "ServerName").Cells[1].Value = "Horde Night";
         await RunAsync(form, "Save to file");
-        using var standIn = StandIn(server, "sevendays", new Dictionary<string, string> { ["GAMESERVER_GAMETIME"] = "Day 12, 09:00" });
+        await rig.StartAsync(server);
         var check = await RunAsync(form, "Check now");
 
         var config = File.ReadAllText(SevenDaysTools.ConfigPath(server));
         Assert.Contains("<property name=\"ServerName\" value=\"Horde Night\"", config);
+        Assert.Contains($"<property name=\"TelnetPort\" value=\"{server.Rcon.Port}\"", config);
         Assert.Contains("<property name=\"TelnetPassword\" value=\"telnet-secret\"", config);
-        Assert.StartsWith(": Day 12 09:0", check);
-        Assert.EndsWith("next blood moon in 2 day(s).", check);
+        Assert.Matches(@"^: Day 1 08:\d\d; next blood moon in 6 day\(s\)\.$", check);
     });
 
     [Fact]

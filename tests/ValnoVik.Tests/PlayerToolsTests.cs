@@ -152,12 +152,8 @@ public class GameToolsHooksTests
     public async Task A_seven_days_restart_is_postponed_during_the_blood_moon()
     {
         using var rig = new PlayerRig();
-        var server = await rig.AddServerAsync("seven-days-to-die", "7DaysToDieServer.exe", "sevendays", s =>
-        {
-            File.WriteAllText(Path.Combine(s.InstallPath, "serverconfig.xml"),
-                "<?xml version=\"1.0\"?>\n<ServerSettings>\n  <property name=\"ServerName\" value=\"Stand-in\"/>\n  <property name=\"BloodMoonFrequency\" value=\"7\"/>\n</ServerSettings>\n");
-            File.WriteAllText(Path.Combine(s.InstallPath, "stub-server.json"), "{\"gameTime\": \"Day 7, 22:00\"}");
-        });
+        var server = await rig.AddServerAsync("seven-days-to-die", configure: s =>
+            File.WriteAllText(Path.Combine(s.InstallPath, "stub-server.json"), "{\"gameTime\": \"Day 7, 22:00\"}"));
         await rig.EnableRconAsync(server, "telnet-secret");
         await rig.StartAsync(server);
 
