@@ -128,7 +128,7 @@ public class GameToolsTests
     });
 
     [Fact]
-    public Task Rust_wipe_schedule_map_carbon_and_a_umod_plugin() => OnUi(async rig =>
+    public Task Rust_wipe_schedule_and_map() => OnUi(async rig =>
     {
         var server = await rig.AddServerAsync("rust", "RustDedicated", "rust");
         using var form = new GameToolsForm(rig.Host, server);
@@ -141,21 +141,34 @@ public class GameToolsTests
         Field(form, "Seed").Text = "12345";
         Field(form, "Size").Text = "4000";
         await RunAsync(form, "Save seed/size");
-        var carbon = await RunAsync(form, "Install/Update Carbon");
-        Field(form, "uMod plugin name (e.g. Kits)").Text = "Kits";
-        await RunAsync(form, "Install plugin");
 
         var saved = rig.Host.Repository.GetServer(server.Id)!;
         Assert.Equal("Weekly", saved.Settings["Rust.WipeCadence"]);
         Assert.Contains(DateTime.Parse(next.TrimStart(':', ' ').Replace(" (local)", "")).DayOfWeek, new[] { DayOfWeek.Monday, DayOfWeek.Thursday });
         Assert.Equal(("12345", "4000"), (saved.Settings["worldSeed"], saved.Settings["worldSize"]));
-        Assert.StartsWith(": Carbon: extracted 2 files (sha256 ", carbon);
-        Assert.Equal("Carbon", RustTools.DetectFramework(server));
-        Assert.Contains("namespace Oxide.Plugins", File.ReadAllText(Path.Combine(server.InstallPath, "carbon", "plugins", "Kits.cs")));
 
         Field(form, "Cadence (Off/ForcedMonthly/Weekly/Biweekly)").Text = "Off";
         await RunAsync(form, "Save settings");
         Assert.Equal(": Off", await RunAsync(form, "Show next wipe"));
+    });
+
+    [Theory]
+    [InlineData("Oxide", "oxide")]
+    [InlineData("Carbon", "carbon")]
+    public Task Rust_mod_framework_is_installed_detected_and_takes_a_umod_plugin(string framework, string folder) => OnUi(async rig =>
+    {
+        var server = await rig.AddServerAsync("rust");
+        using var form = new GameToolsForm(rig.Host, server);
+        form.Show();
+
+        var installed = await RunAsync(form, "Install/Update " + framework);
+        var detected = await RunAsync(form, "Detect");
+        Field(form, "uMod plugin name (e.g. Kits)").Text = "Kits";
+        await RunAsync(form, "Install plugin");
+
+        Assert.StartsWith($": {framework}: extracted ", installed);
+        Assert.Equal(": " + framework, detected);
+        Assert.Contains("namespace Oxide.Plugins", File.ReadAllText(Path.Combine(server.InstallPath, folder, "plugins", "Kits.cs")));
     });
 
     [Fact]
@@ -182,15 +195,14 @@ public class GameToolsTests
     [Fact]
     public Task Palworld_settings_reach_the_ini_and_the_rest_api_answers() => OnUi(async rig =>
     {
-        var server = await rig.AddServerAsync("palworld", "PalServer", "palworld");
-        File.WriteAllText(PalworldTools.DefaultsPath(server), "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(Difficulty=None,ExpRate=1.000000,PalCaptureRate=1.000000,ServerName=\"Default Palworld Server\",AdminPassword=\"\",RESTAPIEnabled=False,RESTAPIPort=8212)\n");
+        var server = await rig.AddServerAsync("palworld");
         await rig.EnableRconAsync(server, "admin-secret");
         using var form = new GameToolsForm(rig.Host, server);
         form.Show();
 
         await RunAsync(form, "Preset: Casual");
-        Assert.StartsWith(": ", await RunAsync(form, "Save + write ini"));
-        using var standIn = StandIn(server, "palworld", new Dictionary<string, string> { ["GAMESERVER_PLAYERS"] = "Lamball:76561198000000042", ["GAMESERVER_RCON_PORT"] = "0" });
+        Assert.Equal(": 5 overrides saved; restart to apply.", await RunAsync(form, "Save + write ini"));
+        await rig.StartAsync(server, "Lamball 76561198000000042");
         var players = await RunAsync(form, "Players (REST)");
 
         var ini = File.ReadAllText(PalworldTools.SettingsPath(server));
@@ -233,8 +245,7 @@ public class GameToolsTests
     [Fact]
     public Task Seven_days_serverconfig_is_edited_and_the_blood_moon_is_checked_over_telnet() => OnUi(async rig =>
     {
-        var server = await rig.AddServerAsync("seven-days-to-die", "7DaysToDieServer", "sevendays");
-        File.WriteAllText(SevenDaysTools.ConfigPath(server), $"<?xml version=\"1.0\"?>\n<ServerSettings>\n  <property name=\"ServerName\" value=\"Old name\"/>\n  <property name=\"BloodMoonFrequency\" value=\"7\"/>\n  <property name=\"TelnetEnabled\" value=\"true\"/>\n  <property name=\"TelnetPort\" value=\"{server.Ports["rconPort"]}\"/>\n  <property name=\"TelnetPassword\" value=\"telnet-secret\"/>\n</ServerSettings>\n");
+        var server = await rig.AddServerAsync("seven-days-to-die");
         await rig.EnableRconAsync(server, "telnet-secret");
         using var form = new GameToolsForm(rig.Host, server);
         form.Show();
@@ -243,14 +254,14 @@ public class GameToolsTests
         Assert.DoesNotContain(grid.Rows.Cast<DataGridViewRow>(), r => (string?)r.Cells[0].Value == "TelnetPassword");
         grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "ServerName").Cells[1].Value = "Horde Night";
         await RunAsync(form, "Save to file");
-        using var standIn = StandIn(server, "sevendays", new Dictionary<string, string> { ["GAMESERVER_GAMETIME"] = "Day 12, 09:00" });
+        await rig.StartAsync(server);
         var check = await RunAsync(form, "Check now");
 
         var config = File.ReadAllText(SevenDaysTools.ConfigPath(server));
         Assert.Contains("<property name=\"ServerName\" value=\"Horde Night\"", config);
+        Assert.Contains($"<property name=\"TelnetPort\" value=\"{server.Rcon.Port}\"", config);
         Assert.Contains("<property name=\"TelnetPassword\" value=\"telnet-secret\"", config);
-        Assert.StartsWith(": Day 12 09:0", check);
-        Assert.EndsWith("next blood moon in 2 day(s).", check);
+        Assert.Matches(@"^: Day 1 08:\d\d; next blood moon in 6 day\(s\)\.$", check);
     });
 
     [Fact]

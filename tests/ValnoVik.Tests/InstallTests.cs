@@ -11,6 +11,7 @@ namespace ValnoVik.Tests;
 /// The installers and updaters against the stand-ins: SteamCMD (stubs/steamcmd) and the web
 /// stand-in's Mojang, GitHub, SteamCMD download and update-feed hosts.
 /// </summary>
+[Collection("AppHost")]
 public class InstallTests
 {
     private static readonly string SteamCmdStandIn = RepoPath("stubs", "steamcmd", "steamcmd.exe");
@@ -141,7 +142,7 @@ public class InstallTests
         // A GitHub release asset picked by pattern, checked against GitHub's digest; a preserved
         // file that exists is kept.
         var rust = AddServer(paths, repo, "rust");
-        var kept = Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Core.txt");
+        var kept = Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Core.dll");
         Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
         File.WriteAllText(kept, "mine");
         var rustProfile = new GameProfile
@@ -150,11 +151,11 @@ public class InstallTests
             InstallSource = new ExternalInstallSource
             {
                 GitHubRepo = "OxideMod/Oxide.Rust", AssetPattern = "Oxide.Rust.*", Extract = true, StripTopLevelFolder = false,
-                PreservePaths = ["RustDedicated_Data/Managed/Oxide.Core.txt"]
+                PreservePaths = ["RustDedicated_Data/Managed/Oxide.Core.dll"]
             }
         };
         await external.InstallOrUpdateAsync(rust, rustProfile, false, false);
-        Assert.True(File.Exists(Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Rust.txt")));
+        Assert.True(File.Exists(Path.Combine(rust.InstallPath, "RustDedicated_Data", "Managed", "Oxide.Rust.dll")));
         Assert.Equal("mine", File.ReadAllText(kept));
 
         var wrong = AddServer(paths, repo, "counter-strike-2");
@@ -163,6 +164,18 @@ public class InstallTests
         Assert.Contains("SHA-256", error.Message);
         Assert.False(Directory.Exists(wrong.InstallPath));
         Assert.Equal(ServerStatus.Stopped, wrong.Status);
+    }
+
+    [Fact]
+    public async Task TShockIsInstalledFromItsGitHubReleaseThenStartsAndListsAPlayerWhoJoins()
+    {
+        using var rig = new PlayerRig();
+        var server = await rig.AddServerAsync("terraria-tshock");
+
+        await rig.StartAsync(server, "Guide");
+
+        await UntilAsync(() => rig.Host.PlayerTools.GetOnline(server.Id).Count == 1);
+        Assert.Equal("Guide", rig.Host.PlayerTools.GetOnline(server.Id).Single().Name);
     }
 
     [Fact]
