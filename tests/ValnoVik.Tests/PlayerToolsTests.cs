@@ -57,20 +57,9 @@ public class PlayerToolsTests
         Assert.Equal("This game profile has no Ban command template.", tools.GetUnavailableReason(server, PlayerAction.Ban));
     }
 
-    [Fact]
-    public async Task A_source_server_lists_its_players_from_the_log_lines_and_kicks_by_name()
-    {
-        var (rig, server) = await OnlineAsync("team-fortress-2", "srcds.exe", "source", "Heavy 76561197960265730", "Scout 76561197960265731");
-        using var _ = rig;
-        var tools = rig.Host.PlayerTools;
-
-        Assert.Equal(new[] { ("Heavy", "STEAM_1:0:1"), ("Scout", "STEAM_1:1:1") }, tools.GetOnline(server.Id).Select(p => (p.Name, p.Id)));
-        Assert.Equal("Sent via console: kick \"Scout\"", await tools.ExecuteAsync(server, PlayerAction.Kick, "Scout", "", "Olivia"));
-        await UntilAsync(() => tools.GetOnline(server.Id).Count == 1);
-    }
-
     /// <summary>Each game's own join and leave lines, as its server prints them, and its kick command where it has one.</summary>
     [Theory]
+    [InlineData("team-fortress-2", "srcds.exe", "source", "STEAM_1:0:19867137", "kick \"Bob\"")]
     [InlineData("rust", "RustDedicated.exe", "rust", "76561198000000002", "kick \"Bob\" \"afk\"")]
     [InlineData("seven-days-to-die", "7DaysToDieServer.exe", "sevendays", "Steam_76561198000000002", "kick \"Bob\" \"afk\"")]
     [InlineData("ark-survival-ascended", "ShooterGame/Binaries/Win64/ArkAscendedServer.exe", "ark", "76561198000000002", "KickPlayer 76561198000000002")]
