@@ -278,7 +278,8 @@ public sealed class GameProfileTestService
 
     /// <summary>
     /// A server as the setup wizard makes one: the profile's settings, free ports laid out as the
-    /// profile's defaults, the first map, and a generated RCON password.
+    /// profile's defaults, the first map, and a generated RCON password, which is also the admin
+    /// password where the profile leaves that empty.
     /// </summary>
     private ServerInstance CreateTestServer(GameProfile profile, GameProfileTestOptions options, string installPath)
     {
@@ -299,11 +300,13 @@ public sealed class GameProfileTestService
         if (map is not null && !string.IsNullOrWhiteSpace(map.MapName)) server.Settings.TryAdd("mapName", map.MapName);
         var rconPassword = Guid.NewGuid().ToString("N").Substring(0, 16);
         server.Settings["rconPassword"] = rconPassword;
-        server.Settings.TryAdd("adminPassword", rconPassword);
+        if (!server.Settings.TryGetValue("adminPassword", out var adminPassword) || adminPassword.Length == 0) server.Settings["adminPassword"] = rconPassword;
         var bind = options.BindIp is "0.0.0.0" or "::" ? "127.0.0.1" : options.BindIp;
         server.Rcon = new RconSettings
         {
-            Enabled = profile.SupportsRconTest && profile.DefaultPorts.Any(port => port.Key.Equals("rconPort", StringComparison.OrdinalIgnoreCase)),
+            // On where the profile supports an RCON test, so that the start turns on what opens its
+            // ports (Palworld's REST API), as it does for a user's server.
+            Enabled = profile.SupportsRconTest,
             Host = bind,
             ProtectedPassword = SecretProtectionService.ProtectForStorage(rconPassword)
         };

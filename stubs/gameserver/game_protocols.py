@@ -4,12 +4,14 @@ Imported by gameserver.py, which calls install(Server).  Each protocol acts on t
 list and commands as the console and Source RCON:
 
   srcds server.cfg   source flavor without an RCON password set: rcon_password is read from
-                     <game>/cfg/server.cfg (the folder given by -game), as srcds does.
+                     <game>/cfg/server.cfg (the folder given by -game), as srcds does, or with no
+                     -game from game/csgo/cfg/server.cfg, as Counter-Strike 2 does.
   Rust WebRCON       rust flavor: the RCON port (+rcon.port, +rcon.password) takes a WebSocket at
                      ws://host:port/<password>.  A wrong password is refused in the handshake (401).
                      Each text message {"Identifier", "Message", "Name"} is run as a command and
                      answered {"Identifier", "Message", "Type", "Stacktrace"}, after a console echo
-                     frame with Identifier -1, as the real server broadcasts its log.
+                     frame with Identifier -1, as the real server broadcasts its log.  serverinfo
+                     (on every channel) answers the server's state as JSON.
   7 Days to Die      sevendays flavor: telnet on TelnetPort when serverconfig.xml (working
   telnet             directory) says TelnetEnabled=true, password TelnetPassword.  Password
                      prompt, "Logon successful.", then one command per line; "exit" ends.
@@ -51,7 +53,7 @@ WS_GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
 
 
 def install(server_class):
-    """Wraps Server.run (extra listeners), Server.execute (7DTD clock) and Server.rcon_client (WebRCON)."""
+    """Wraps Server.run (extra listeners), Server.execute (7DTD clock, Rust serverinfo) and Server.rcon_client (WebRCON)."""
     run, execute, rcon_client = server_class.run, server_class.execute, server_class.rcon_client
 
     def run_with_protocols(self):
@@ -78,6 +80,12 @@ def install(server_class):
                 return clock.text()
             if word == "version":
                 return "Game version: V 1.0 (b333) Compatibility Version: V 1.0"
+        if self.cfg["flavor"] == "rust" and word == "serverinfo":
+            with self.lock:
+                players = len(self.players)
+            return json.dumps({"Hostname": self.cfg["name"], "MaxPlayers": self.cfg["max_players"], "Players": players,
+                               "Queued": 0, "Joining": 0, "Map": self.cfg["map"],
+                               "Uptime": int(time.time() - self.started), "Restarting": False}, indent=2)
         return execute(self, line, source)
 
     def rcon_with_websocket(self, conn):
@@ -105,11 +113,12 @@ def install(server_class):
 
 
 def source_cfg_password():
-    """srcds reads rcon_password from <game>/cfg/server.cfg (the folder given by -game)."""
+    """srcds reads rcon_password from <game>/cfg/server.cfg (the folder given by -game); Counter-Strike 2,
+    started with no -game, from game/csgo/cfg/server.cfg."""
     args = sys.argv[1:]
     game = args[args.index("-game") + 1] if "-game" in args and args.index("-game") + 1 < len(args) else ""
     try:
-        with open(os.path.join(game, "cfg", "server.cfg"), "r", encoding="utf-8") as f:
+        with open(os.path.join(game or os.path.join("game", "csgo"), "cfg", "server.cfg"), "r", encoding="utf-8") as f:
             for line in f:
                 m = re.match(r'\s*rcon_password\s+"?([^"\r\n]*)"?', line)
                 if m:
@@ -302,6 +311,7 @@ def start_telnet(server):
             threading.Thread(target=telnet_client, args=(server, conn, addr, password), daemon=True).start()
 
     threading.Thread(target=accept_loop, daemon=True).start()
+    server.held.add(("tcp", port))
     server.emit("INF Started Telnet on %d" % port)
     return [sock.close]
 

@@ -5,31 +5,35 @@ Run as a server's executable: the program starts it with the profile's launch
 arguments, stdin/stdout piped, working directory = the install folder.  It prints
 start-up lines, player join/leave lines, reads console commands on stdin, answers
 Source RCON (Valve framing, also used by Minecraft) on the RCON port and A2S_INFO
-(with the S2C_CHALLENGE handshake) on the query port, keeps a player list that the
+(with the S2C_CHALLENGE handshake) on the query port, holds the game port with the
+protocols that the real server uses on it (and srcds' client port, Project Zomboid's
+direct port and Satisfactory's reliable port), keeps a player list that the
 commands act on, and exits on stop.  Python 3 standard library only.
 
 Settings (later sources win):
   1. defaults of the flavor
   2. server.properties in the working directory (minecraft flavor only:
-     server-port, query.port, enable-rcon, rcon.port, rcon.password, max-players, motd)
+     server-port, query.port, enable-rcon, rcon.port, rcon.password, max-players, motd);
+     serverconfig.xml's ServerPort (sevendays flavor only)
   3. command-line arguments, read loosely; unknown ones are ignored.  Prefixes -, --, +
      and forms "-port 27015", "-port=27015", "+rcon_password x", "-Port=7777" and ARK
      style "TheIsland?Port=7777?QueryPort=27015?RCONPort=27020?ServerAdminPassword=x"
      are understood.  Keys (case-insensitive): port, server-port, server.port, game_port,
      hostport; queryport, query_port, query.port, server.queryport, sv_queryport;
-     rconport, rcon_port, rcon.port; rcon_password, rconpassword, rcon.password,
-     serveradminpassword, adminpassword; maxplayers, max-players, sv_maxplayers,
-     server.maxplayers, players; hostname, servername, server.hostname, name,
+     rconport, rcon_port, rcon.port, rcon-port; rcon_password, rconpassword, rcon.password,
+     rcon-password, serveradminpassword, adminpassword; clientport; reliableport;
+     maxplayers, max-players, sv_maxplayers, server.maxplayers, players; hostname, servername, server.hostname, name,
      sessionname, motd; map, server.level; flavor.
   4. stub-server.json in the working directory, keys: flavor, port, queryPort, rconPort,
      rconPassword, maxPlayers, players, serverName, map, exitCode, crashAfter,
      joinFormat, leaveFormat, challenge
   5. environment variables:
-     GAMESERVER_FLAVOR        source (default), minecraft, bedrock, rust, ark, palworld,
-                              sevendays, zomboid, valheim, factorio, terraria, satisfactory,
-                              conan
+     GAMESERVER_FLAVOR        source (default), minecraft, bedrock, rust, ark, ark_ascended,
+                              palworld, sevendays, zomboid, valheim, factorio, terraria,
+                              satisfactory, conan
      GAMESERVER_PORT          game port (default by flavor, e.g. 27015 / 25565)
-     GAMESERVER_QUERY_PORT    UDP port answering A2S_INFO (default: the flavor's rule)
+     GAMESERVER_QUERY_PORT    UDP port answering A2S_INFO (default: the flavor's rule; ark_ascended,
+                              palworld, factorio, terraria and satisfactory have none)
      GAMESERVER_RCON_PORT     TCP RCON port (default by flavor; rust, sevendays, valheim,
                               bedrock, terraria and satisfactory have none, their tools speak
                               other protocols)
@@ -78,14 +82,14 @@ import uuid
 
 STEAM_BASE = 76561197960265728
 
-# Per-flavor behaviour: default ports, log prefix, start-up lines, join/leave lines,
-# the player-list format and the A2S identity.
+# Per-flavor behaviour: default ports (and the protocols that the real server listens with on its
+# game port), log prefix, start-up lines, join/leave lines, the player-list format and the A2S identity.
 FLAVORS = {
     "source": {
-        "port": 27015, "query": "port", "rcon": "port",
+        "port": 27015, "listen": "udp", "query": "port", "rcon": "port",
         "prefix": "",
         "event_prefix": "L {date} - {clock}: ",
-        "startup": ["Console initialized.", "Network: IP 127.0.0.1, mode MP, dedicated Yes, ports {port} SV / {port} CL",
+        "startup": ["Console initialized.", "Network: IP 127.0.0.1, mode MP, dedicated Yes, ports {port} SV / {client} CL",
                     "Initializing Steam libraries for secure Internet server", "Connection to Steam servers successful.",
                     "VAC secure mode is activated."],
         "ready": "Server is hibernating",
@@ -94,7 +98,7 @@ FLAVORS = {
         "list": "source", "folder": "cstrike", "game": "Counter-Strike: Source", "appid": 240,
     },
     "minecraft": {
-        "port": 25565, "query": "port", "rcon": 25575,
+        "port": 25565, "listen": "tcp", "query": "port", "rcon": 25575,
         "prefix": "[{clock}] [Server thread/INFO]: ",
         "startup": ["Starting minecraft server version {mcversion}", "Loading properties", "Default game type: SURVIVAL",
                     "Starting Minecraft server on *:{port}", 'Preparing level "world"'],
@@ -104,7 +108,7 @@ FLAVORS = {
         "list": "minecraft", "folder": "minecraft", "game": "Minecraft", "appid": 0,
     },
     "bedrock": {
-        "port": 19132, "query": "port", "rcon": None,
+        "port": 19132, "listen": "udp", "query": "port", "rcon": None,
         "prefix": "[{date2} {clock}:000 INFO] ",
         "startup": ["Starting Server", "Version: 1.21.2.02", "Level Name: Bedrock level", "IPv4 supported, port: {port}"],
         "ready": "Server started.",
@@ -113,7 +117,7 @@ FLAVORS = {
         "list": "bedrock", "folder": "bedrock", "game": "Minecraft Bedrock", "appid": 0,
     },
     "rust": {
-        "port": 28015, "query": 28017, "rcon": None,
+        "port": 28015, "listen": "udp", "query": 28017, "rcon": None,
         "prefix": "",
         "startup": ["Loading Prefab Bundle ", "Initializing 1 entity types", "Server startup complete"],
         "ready": "SteamServer Connected",
@@ -122,7 +126,7 @@ FLAVORS = {
         "list": "rust", "folder": "rust", "game": "Rust", "appid": 252490,
     },
     "ark": {
-        "port": 7777, "query": 27015, "rcon": 27020,
+        "port": 7777, "listen": "udp", "query": 27015, "rcon": 27020,
         "prefix": "[{ue}][  0]",
         "event_prefix": "[{ue}][  0]{uegame}: ",
         "startup": ["Commandline: TheIsland?listen", "Primal Game Data Took 1.2 seconds"],
@@ -132,7 +136,7 @@ FLAVORS = {
         "list": "ark", "folder": "ark_survival_evolved", "game": "ARK: Survival Evolved", "appid": 346110,
     },
     "palworld": {
-        "port": 8211, "query": 27015, "rcon": 25575,
+        "port": 8211, "listen": "udp", "query": None, "rcon": 25575,
         "prefix": "[{date2} {clock}] [LOG] ",
         "startup": ["Running Palworld dedicated server on :{port}"],
         "ready": "Game version is v0.3.11.0",
@@ -141,9 +145,9 @@ FLAVORS = {
         "list": "palworld", "folder": "Pal", "game": "Palworld", "appid": 1623730,
     },
     "sevendays": {
-        "port": 26900, "query": "port", "rcon": None,
+        "port": 26900, "listen": "udp+tcp", "query": "port", "rcon": None,
         "prefix": "{iso} {uptime} ",
-        "startup": ["INF Starting server", "INF Loading world"],
+        "startup": ["INF Starting server", "INF Loading world", "INF [Steamworks.NET] GameServer.Init successful"],
         "ready": "INF GameServer.LogOn successful",
         "join": "INF PlayerSpawnedInWorld (reason: JoinMultiplayer, position: 0, 60, 0): EntityID={userid}, "
                 "PltfmId='Steam_{id}', CrossId='EOS_{userid}', OwnerID='Steam_{id}', PlayerName='{name}', ClientNumber='{userid}'",
@@ -152,7 +156,7 @@ FLAVORS = {
         "list": "sevendays", "folder": "7DTD", "game": "7 Days To Die", "appid": 251570,
     },
     "zomboid": {
-        "port": 16261, "query": "port", "rcon": 27015,
+        "port": 16261, "listen": "udp", "query": "port", "rcon": 27015,
         "prefix": "LOG  : General     , {epoch}> ",
         "startup": ["server is listening on port {port}"],
         "ready": "*** SERVER STARTED ***",
@@ -164,7 +168,7 @@ FLAVORS = {
         "list": "zomboid", "folder": "zomboid", "game": "Project Zomboid", "appid": 108600,
     },
     "valheim": {
-        "port": 2456, "query": "port+1", "rcon": None,
+        "port": 2456, "listen": "udp", "query": "port+1", "rcon": None,
         "prefix": "{date3} {clock}: ",
         "startup": ["Valheim version: l-0.218.21", "Starting to load scene:start"],
         "ready": "Game server connected",
@@ -173,7 +177,7 @@ FLAVORS = {
         "list": "source", "folder": "valheim", "game": "Valheim", "appid": 892970,
     },
     "factorio": {
-        "port": 34197, "query": 27015, "rcon": 27015,
+        "port": 34197, "listen": "udp", "query": None, "rcon": 27015,
         "prefix": "{date} {clock} ",
         "startup": ["Info ServerMultiplayerManager.cpp: Matching server connection resumed"],
         "ready": "Info ServerMultiplayerManager.cpp: changing state from(CreatingGame) to(InGame)",
@@ -182,7 +186,7 @@ FLAVORS = {
         "list": "factorio", "folder": "factorio", "game": "Factorio", "appid": 427520,
     },
     "terraria": {
-        "port": 7777, "query": 27015, "rcon": None,
+        "port": 7777, "listen": "tcp", "query": None, "rcon": None,
         "prefix": "",
         "startup": ["Terraria Server v1.4.4.9", "Resetting game objects 100%", "Listening on port {port}"],
         "ready": "Type 'help' for a list of commands.",
@@ -191,7 +195,7 @@ FLAVORS = {
         "list": "terraria", "folder": "terraria", "game": "Terraria", "appid": 105600,
     },
     "satisfactory": {
-        "port": 7777, "query": 15777, "rcon": None,
+        "port": 7777, "listen": "udp", "query": None, "rcon": None,
         "prefix": "[{date2}-{clock}:000][  0]",
         "startup": ["LogInit: Build: ++FactoryGame+rel-main-1.0.0-CL-365306"],
         "ready": "LogNet: Server is listening on port {port}",
@@ -201,7 +205,7 @@ FLAVORS = {
         "list": "source", "folder": "FactoryGame", "game": "Satisfactory", "appid": 526870,
     },
     "conan": {
-        "port": 7777, "query": 27015, "rcon": 25575,
+        "port": 7777, "listen": "udp", "query": 27015, "rcon": 25575,
         "prefix": "[{ue}][  0]",
         "startup": ["LogInit: Command Line: -log", "LogWorld: Bringing World /Game/Maps/ConanSandbox/ConanSandbox up for play"],
         "ready": "LogGameState: Match State Changed from WaitingToStart to InProgress",
@@ -210,6 +214,8 @@ FLAVORS = {
         "list": "source", "folder": "ConanSandbox", "game": "Conan Exiles", "appid": 440900,
     },
 }
+# ARK: Survival Ascended has no Steam query port.
+FLAVORS["ark_ascended"] = dict(FLAVORS["ark"], query=None, game="ARK: Survival Ascended", appid=2430930)
 
 ALIASES = {
     "list": "list", "players": "list", "status": "list", "listplayers": "list", "showplayers": "list",
@@ -265,6 +271,7 @@ class Server(object):
         self.stopping = threading.Event()
         self.exit_code = 0
         self.challenges = {}
+        self.held = set()       # (protocol, port) held by the listeners of game_protocols.py
 
     # ------------------------------------------------------------------ output
     def _fields(self):
@@ -295,7 +302,8 @@ class Server(object):
     def fmt(self, template, player=None, reason=""):
         values = dict(self._fields())
         values.update({
-            "port": self.cfg["port"], "query": self.cfg["query_port"], "rcon": self.cfg["rcon_port"] or "",
+            "port": self.cfg["port"], "query": self.cfg["query_port"] or "", "rcon": self.cfg["rcon_port"] or "",
+            "client": self.cfg["client_port"] or "",
             "name": player.name if player else "", "id": player.id if player else "",
             "userid": player.userid if player else "", "ip": player.ip if player else "",
             "steam2": player.steam2() if player else "", "reason": reason or "Disconnect",
@@ -736,16 +744,31 @@ class Server(object):
             return 1
         if cfg["flavor"] == "minecraft":
             self.mc_load()
-        for line in self.flavor["startup"]:
-            self.emit(self.fmt(line))
 
         listeners = []
         try:
-            q = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-            q.bind((cfg["bind"], cfg["query_port"]))
-            q.settimeout(0.5)
-            listeners.append(q)
-            threading.Thread(target=self.query_loop, args=(q,), daemon=True).start()
+            if cfg["query_port"]:
+                q = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+                q.bind((cfg["bind"], cfg["query_port"]))
+                q.settimeout(0.5)
+                listeners.append(q)
+                threading.Thread(target=self.query_loop, args=(q,), daemon=True).start()
+            # The game port with the protocols that the real server uses on it, and its other ports,
+            # where another listener does not hold them already.
+            held = self.held | {("udp", cfg["query_port"]), ("tcp", cfg["rcon_port"] if cfg["rcon_password"] else None)}
+            for port, protocol in [(cfg["port"], p) for p in self.flavor["listen"].split("+")] + cfg["more_ports"]:
+                if (protocol, port) not in held:
+                    listeners.append(hold_port(cfg["bind"], port, protocol))
+            if cfg["flavor"] == "source":
+                # srcds takes the next free port when its client port is taken.
+                for offset in range(10):
+                    try:
+                        listeners.append(hold_port(cfg["bind"], cfg["client_port"] + offset, "udp"))
+                        cfg["client_port"] += offset
+                        break
+                    except OSError:
+                        if offset == 9:
+                            raise
             if cfg["rcon_port"] and cfg["rcon_password"]:
                 r = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
                 r.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
@@ -757,13 +780,15 @@ class Server(object):
             self.emit("ERROR: could not open port (%s): %s" % (e.__class__.__name__, e))
             self.emit("Couldn't allocate any server IP port")
             return 1
+        for line in self.flavor["startup"]:
+            self.emit(self.fmt(line))
 
         time.sleep(cfg["startup_delay"])
         self.emit(self.fmt(self.flavor["ready"]))
         if cfg["rcon_port"] and cfg["rcon_password"]:
             self.emit("RCON running on %s:%d" % (cfg["bind"], cfg["rcon_port"]))
-        self.emit("Server started. (stub flavor %s, game port %d, query port %d, rcon port %s, max players %d)"
-                  % (cfg["flavor"], cfg["port"], cfg["query_port"], cfg["rcon_port"] or "-", cfg["max_players"]))
+        self.emit("Server started. (stub flavor %s, game port %d, query port %s, rcon port %s, max players %d)"
+                  % (cfg["flavor"], cfg["port"], cfg["query_port"] or "-", cfg["rcon_port"] or "-", cfg["max_players"]))
 
         for entry in cfg["players"]:
             self.join(entry[0], entry[1])
@@ -799,6 +824,28 @@ class Server(object):
             reply = self.execute(raw.rstrip("\r\n"), source="console")
             if reply:
                 self.emit(reply)
+
+
+def hold_port(host, port, protocol):
+    """A port that the real server holds and the stand-in does not speak on: TCP connections are
+    taken and closed, UDP datagrams are left unread."""
+    if protocol == "tcp":
+        sock = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
+        sock.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+        sock.bind((host, port))
+        sock.listen(8)
+
+        def accept_loop():
+            while True:
+                try:
+                    sock.accept()[0].close()
+                except OSError:
+                    return
+        threading.Thread(target=accept_loop, daemon=True).start()
+        return sock
+    sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+    sock.bind((host, port))
+    return sock
 
 
 def packet(rid, rtype, body):
@@ -852,8 +899,9 @@ ARG_KEYS = {
     "port": "port", "server-port": "port", "game_port": "port", "gameport": "port", "hostport": "port",
     "queryport": "query_port", "query_port": "query_port", "query.port": "query_port", "sv_queryport": "query_port",
     "steamqueryport": "query_port",
-    "rconport": "rcon_port", "rcon_port": "rcon_port", "rcon.port": "rcon_port",
+    "rconport": "rcon_port", "rcon_port": "rcon_port", "rcon.port": "rcon_port", "rcon-port": "rcon_port",
     "rcon_password": "rcon_password", "rconpassword": "rcon_password", "rcon.password": "rcon_password",
+    "rcon-password": "rcon_password", "clientport": "client_port", "reliableport": "reliable_port",
     "serveradminpassword": "rcon_password", "adminpassword": "rcon_password",
     "maxplayers": "max_players", "max-players": "max_players", "sv_maxplayers": "max_players",
     "players": "max_players", "maxplayer": "max_players",
@@ -862,7 +910,7 @@ ARG_KEYS = {
     "server.port": "port", "server.queryport": "query_port", "server.maxplayers": "max_players",
     "server.hostname": "name", "server.level": "map",
 }
-INT_KEYS = ("port", "query_port", "rcon_port", "max_players")
+INT_KEYS = ("port", "query_port", "rcon_port", "max_players", "client_port", "reliable_port")
 
 
 def parse_args(argv):
@@ -946,6 +994,7 @@ def build_config(argv):
         flavor = "source"
     fl = FLAVORS[flavor]
     cfg = {"flavor": flavor, "port": fl["port"], "query_port": None, "rcon_port": None, "rcon_password": "",
+           "client_port": 27005, "reliable_port": 8888,
            "max_players": 16, "name": "ValnoVik stub server", "map": "de_dust2" if flavor == "source" else "world",
            "players": [], "exit_code": 1, "crash_after": None, "join_format": "", "leave_format": "",
            "challenge": True, "bind": "127.0.0.1", "startup_delay": 0.3}
@@ -963,8 +1012,11 @@ def build_config(argv):
             cfg["max_players"] = props["max-players"]
         if props.get("motd"):
             cfg["name"] = props["motd"]
+    if flavor == "sevendays":
+        cfg["port"] = game_protocols.serverconfig().get("ServerPort") or cfg["port"]
 
-    for key in ("port", "query_port", "rcon_port", "rcon_password", "max_players", "name", "map"):
+    for key in ("port", "query_port", "rcon_port", "rcon_password", "max_players", "name", "map", "client_port",
+                "reliable_port"):
         if key in args:
             cfg[key] = args[key]
 
@@ -1002,6 +1054,9 @@ def build_config(argv):
     if cfg["query_port"] is None:
         rule = fl["query"]
         cfg["query_port"] = cfg["port"] if rule == "port" else cfg["port"] + 1 if rule == "port+1" else rule
+    # Project Zomboid's direct UDP port follows its game port; Satisfactory's reliable port is TCP.
+    cfg["more_ports"] = {"zomboid": [(cfg["port"] + 1, "udp")],
+                         "satisfactory": [(cfg["reliable_port"], "tcp")]}.get(flavor, [])
     if cfg["rcon_port"] is None:
         rule = fl["rcon"]
         cfg["rcon_port"] = cfg["port"] if rule == "port" else rule

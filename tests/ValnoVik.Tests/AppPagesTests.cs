@@ -282,7 +282,7 @@ public class AppPagesTests
     }
 
     /// <summary>Runs the selected profile's test from the Profile Test Center and returns its steps.</summary>
-    private static Dictionary<string, (string Status, string Details)> RunProfileTest(AppHost host, string gameId, string testRoot)
+    private static Dictionary<string, (string Status, string Details)> RunProfileTest(AppHost host, string gameId, string testRoot, bool acceptEula = false)
     {
         using var form = new GameProfileTestCenterForm(host, null);
         form.Show();
@@ -291,6 +291,7 @@ public class AppPagesTests
         Find<TextBox>(form, "steamCmdPath").Text = SteamCmdStandIn;
         Find<TextBox>(form, "testRoot").Text = testRoot;
         Find<TextBox>(form, "bindIp").Text = "127.0.0.1";
+        Find<CheckBox>(form, "acceptMinecraftEula").Checked = acceptEula;
         Find<Button>(form, "run").PerformClick();
         PumpUntil(() => Find<Button>(form, "run").Enabled, seconds: 120);
         Assert.StartsWith("Overall: ", Find<Label>(form, "status").Text);
@@ -298,29 +299,40 @@ public class AppPagesTests
             .ToDictionary(row => (string)row.Cells["Step"].Value, row => ((string)row.Cells["Status"].Value, (string)row.Cells["Details"].Value));
     }
 
-    [Fact]
-    public void AProfileTestAgainstTheStandInsPassesEveryStep()
+    /// <summary>
+    /// A shipped profile's test, with the form's default options, passes on the stand-ins as on a
+    /// real server: every port of the profile is open. Satisfactory's RCON step warns, as it does
+    /// on a real server, since its HTTPS API's self-signed certificate is trusted per server.
+    /// </summary>
+    [Theory]
+    [InlineData("team-fortress-2", null)]
+    [InlineData("ark-survival-evolved", null)]
+    [InlineData("rust", null)]
+    [InlineData("seven-days-to-die", null)]
+    [InlineData("terraria", null)]
+    [InlineData("palworld", null)]
+    [InlineData("satisfactory", "RCON")]
+    [InlineData("factorio", null)]
+    [InlineData("counter-strike-2", null)]
+    [InlineData("minecraft-java", null)]
+    public void AShippedProfileTestedOnTheStandInsEndsAsOnARealServer(string gameId, string? warningStep) => OnTestThread(() =>
     {
-        var gameId = NewGameId("test");
-        var file = WriteProfile(new AppPaths().Profiles, gameId);
-        KeepingFiles(() => OnTestThread(() =>
-        {
-            using var host = NewHost();
-            var testRoot = TestEnvironment.NewFolder("profile-tests");
+        using var host = NewHost();
+        var testRoot = TestEnvironment.NewFolder("profile-tests");
 
-            var steps = RunProfileTest(host, gameId, testRoot);
+        var steps = RunProfileTest(host, gameId, testRoot, acceptEula: gameId == "minecraft-java");
 
-            Assert.Equal(new[] { "Validate profile", "Install test copy", "Generate configuration", "Start server", "Verify ports", "Steam query", "RCON", "Stop server" }, steps.Keys);
-            Assert.All(steps, step => Assert.True(step.Value.Status == "Passed", $"{step.Key}: {step.Value.Status} {step.Value.Details}"));
-            Assert.Contains("players 0/12", steps["Steam query"].Details);
-            // The report is kept, the test copy is not, and the server list never saw it.
-            var report = Assert.Single(Directory.GetFiles(Path.Combine(testRoot, "Reports"), "*.txt"));
-            Assert.Contains("Overall status: Passed", File.ReadAllText(report));
-            Assert.Contains("VAC secure mode is activated.", File.ReadAllText(report));
-            Assert.Equal(new[] { "Reports" }, Directory.GetDirectories(testRoot).Select(Path.GetFileName));
-            Assert.DoesNotContain(host.Repository.Servers, server => server.GameId == gameId);
-        }), file);
-    }
+        Assert.Equal("Passed", steps["Verify ports"].Status);
+        Assert.DoesNotContain("not open", steps["Verify ports"].Details);
+        Assert.All(steps, step => Assert.True(step.Value.Status is "Passed" or "Skipped" || step.Key == warningStep && step.Value.Status == "Warning",
+            $"{step.Key}: {step.Value.Status} {step.Value.Details}"));
+        // The report is kept, the test copy is not, and the server list never saw it.
+        var report = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(testRoot, "Reports"), "*.txt")));
+        Assert.Contains("Overall status: " + (warningStep is null ? "Passed" : "Warning"), report);
+        Assert.Contains(steps["Verify ports"].Details.Trim(), report);
+        Assert.Equal(new[] { "Reports" }, Directory.GetDirectories(testRoot).Select(Path.GetFileName));
+        Assert.DoesNotContain(host.Repository.Servers, server => server.GameId == gameId);
+    });
 
     [Fact]
     public void AProfileWithAMissingExecutableFailsAtTheStart()
