@@ -654,5 +654,6 @@ def start_satisfactory(server):
     context.load_cert_chain(cert, key)
     httpd.socket = context.wrap_socket(httpd.socket, server_side=True)
     threading.Thread(target=httpd.serve_forever, daemon=True).start()
+    server.held.add(("tcp", server.cfg["port"]))
     server.emit("LogHttpServer: HTTPS API listening on %d (certificate SHA-256 %s)" % (server.cfg["port"], fingerprint))
     return [httpd.shutdown, httpd.server_close]

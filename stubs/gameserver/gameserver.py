@@ -195,7 +195,7 @@ FLAVORS = {
         "list": "terraria", "folder": "terraria", "game": "Terraria", "appid": 105600,
     },
     "satisfactory": {
-        "port": 7777, "listen": "udp", "query": None, "rcon": None,
+        "port": 7777, "listen": "udp+tcp", "query": None, "rcon": None,
         "prefix": "[{date2}-{clock}:000][  0]",
         "startup": ["LogInit: Build: ++FactoryGame+rel-main-1.0.0-CL-365306"],
         "ready": "LogNet: Server is listening on port {port}",
@@ -748,8 +748,7 @@ class Server(object):
         listeners = []
         try:
             if cfg["query_port"]:
-                q = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-                q.bind((cfg["bind"], cfg["query_port"]))
+                q = open_port(cfg["bind"], cfg["query_port"], "udp")
                 q.settimeout(0.5)
                 listeners.append(q)
                 threading.Thread(target=self.query_loop, args=(q,), daemon=True).start()
@@ -758,22 +757,22 @@ class Server(object):
             held = self.held | {("udp", cfg["query_port"]), ("tcp", cfg["rcon_port"] if cfg["rcon_password"] else None)}
             for port, protocol in [(cfg["port"], p) for p in self.flavor["listen"].split("+")] + cfg["more_ports"]:
                 if (protocol, port) not in held:
-                    listeners.append(hold_port(cfg["bind"], port, protocol))
+                    listeners.append(open_port(cfg["bind"], port, protocol))
+                    if protocol == "tcp":
+                        # Held, not spoken on: connections are taken and closed.
+                        threading.Thread(target=close_connections, args=(listeners[-1],), daemon=True).start()
             if cfg["flavor"] == "source":
                 # srcds takes the next free port when its client port is taken.
                 for offset in range(10):
                     try:
-                        listeners.append(hold_port(cfg["bind"], cfg["client_port"] + offset, "udp"))
+                        listeners.append(open_port(cfg["bind"], cfg["client_port"] + offset, "udp"))
                         cfg["client_port"] += offset
                         break
                     except OSError:
                         if offset == 9:
                             raise
             if cfg["rcon_port"] and cfg["rcon_password"]:
-                r = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
-                r.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-                r.bind((cfg["bind"], cfg["rcon_port"]))
-                r.listen(8)
+                r = open_port(cfg["bind"], cfg["rcon_port"], "tcp")
                 listeners.append(r)
                 threading.Thread(target=self.rcon_loop, args=(r,), daemon=True).start()
         except OSError as e:
@@ -826,26 +825,23 @@ class Server(object):
                 self.emit(reply)
 
 
-def hold_port(host, port, protocol):
-    """A port that the real server holds and the stand-in does not speak on: TCP connections are
-    taken and closed, UDP datagrams are left unread."""
+def open_port(host, port, protocol):
+    """A socket bound to the port; a TCP one listens."""
+    sock = socket.socket(socket.AF_INET, socket.SOCK_STREAM if protocol == "tcp" else socket.SOCK_DGRAM)
     if protocol == "tcp":
-        sock = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
         sock.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-        sock.bind((host, port))
-        sock.listen(8)
-
-        def accept_loop():
-            while True:
-                try:
-                    sock.accept()[0].close()
-                except OSError:
-                    return
-        threading.Thread(target=accept_loop, daemon=True).start()
-        return sock
-    sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
     sock.bind((host, port))
+    if protocol == "tcp":
+        sock.listen(8)
     return sock
+
+
+def close_connections(sock):
+    while True:
+        try:
+            sock.accept()[0].close()
+        except OSError:
+            return
 
 
 def packet(rid, rtype, body):
