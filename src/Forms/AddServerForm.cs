@@ -506,12 +506,12 @@ namespace ValnoVik.Forms
 
         private static void ApplySelectedMap(ServerInstance server, GameMapProfile? map)
         {
-            // With no map selected, fixed world and map names are stored so these settings are
-            // never left unset.
+            // With no map selected, fixed world and map names are stored only where the profile
+            // gave none, so these settings are never left unset.
             if (map is null)
             {
-                server.Settings["worldName"] = "ElsatiaWorld";
-                server.Settings["mapName"] = "ElsatiaWorld";
+                server.Settings.TryAdd("worldName", "ElsatiaWorld");
+                server.Settings.TryAdd("mapName", "ElsatiaWorld");
                 return;
             }
 
