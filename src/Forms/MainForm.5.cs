@@ -519,6 +519,9 @@ README.md was not found beside the app, so this built-in help message was shown 
 
         private void RestorePreviousVersion_Click(object? sender, EventArgs e)
         {
+            if (!RequirePermission(AppPermission.ManageSettings))
+                return;
+
             try
             {
                 // A null candidate means no earlier update package has been kept, so there is
