@@ -55,7 +55,11 @@ internal sealed class StartupSplash : IDisposable
                 Font = new System.Drawing.Font("Segoe UI", 10f)
             });
             // Releases the constructor only once the window is actually on screen.
-            f.Shown += (_, _) => _ready.Set();
+            f.Shown += (_, _) =>
+            {
+                _ready.Set();
+                if (Volatile.Read(ref _disposed) != 0 && !f.IsDisposed) f.Close();
+            };
             _form = f;
             Application.Run(f);
         }
@@ -77,7 +81,7 @@ internal sealed class StartupSplash : IDisposable
         try
         {
             // Closing must run on the splash thread, so it is marshalled with BeginInvoke; a form
-            // with no handle yet is not closed here.
+            // with no handle yet is not closed here but closes itself once shown.
             if (_form is { IsDisposed: false, IsHandleCreated: true } f)
                 f.BeginInvoke(new Action(f.Close));
         }
