@@ -292,7 +292,8 @@ public sealed class AppHost : IDisposable
             }
             // The background agent may have loaded a now-stale copy of servers.json — pick
             // up anything that changed (notably new servers) before starting servers and schedules.
-            if (IsBackgroundAgent) Repository.ReloadIfChangedExternally();
+            try { if (IsBackgroundAgent) Repository.ReloadIfChangedExternally(); }
+            catch { lease.Dispose(); throw; }
             // The lease is published before the services start so that AutomationActive is already
             // true for the process service's owner check and for the retry timer.
             Interlocked.Exchange(ref _automationLease, lease);
