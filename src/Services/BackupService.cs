@@ -281,7 +281,7 @@ public sealed class BackupService
 
                 if (tooOld || outsideCount)
                 {
-                    if (index == 0)
+                    if (index == 0 || ReferenceEquals(file, newestValid))
                     {
                         continue;
                     }
@@ -964,8 +964,8 @@ public sealed class BackupService
 
     /// <summary>
     /// Read-only flags are cleared on top-level files because File.Delete refuses read-only files.
-    /// Subfolders are removed with a recursive delete, which does not clear those flags. A missing
-    /// folder is created so the extraction that follows has a target.
+    /// Files inside subfolders have their flags cleared too before each subfolder is removed with a
+    /// recursive delete. A missing folder is created so the extraction that follows has a target.
     /// </summary>
     private static void ClearDirectoryContents(string directory, CancellationToken cancellationToken)
     {
@@ -985,6 +985,11 @@ public sealed class BackupService
         foreach (var subdirectory in Directory.EnumerateDirectories(directory, "*", SearchOption.TopDirectoryOnly))
         {
             cancellationToken.ThrowIfCancellationRequested();
+            foreach (var nestedFile in Directory.EnumerateFiles(subdirectory, "*", SearchOption.AllDirectories))
+            {
+                File.SetAttributes(nestedFile, FileAttributes.Normal);
+            }
+
             Directory.Delete(subdirectory, recursive: true);
         }
     }
