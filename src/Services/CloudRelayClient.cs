@@ -99,6 +99,8 @@ public sealed class CloudRelayClient : IAsyncDisposable
                 // Reaching this line means the receive loop ended without an exception, so the
                 // next failure starts again from the minimum delay.
                 retrySeconds = _host.Settings.CloudRelay.ReconnectMinSeconds;
+                // A closed connection still waits the minimum delay before reconnecting.
+                await Task.Delay(TimeSpan.FromSeconds(retrySeconds), cancellationToken);
             }
             catch (OperationCanceledException)
             {
