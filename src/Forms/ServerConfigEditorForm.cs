@@ -192,7 +192,7 @@ public sealed class ServerConfigEditorForm : ElsatiaForm
                 File.WriteAllText(path, _text.Text);
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or FormatException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or FormatException or System.Xml.XmlException)
         {
             ShowError("Could not save " + path + ": " + ex.Message);
             return;

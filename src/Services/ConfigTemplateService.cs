@@ -1,4 +1,5 @@
 using ValnoVik.Models;
+using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -558,7 +559,10 @@ public sealed class ConfigTemplateService
             {
                 // A file that does not parse, or whose root is not an object, is replaced by an
                 // empty object, so its existing content is lost on save.
-                root = JsonNode.Parse(File.ReadAllText(configPath)) ?? new JsonObject();
+                root = JsonNode.Parse(
+                    File.ReadAllText(configPath),
+                    null,
+                    new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) ?? new JsonObject();
             }
             catch
             {
@@ -660,7 +664,7 @@ public sealed class ConfigTemplateService
         }
 
         if ((field.Type ?? string.Empty).Equals("Decimal", StringComparison.OrdinalIgnoreCase) &&
-            double.TryParse(value, out var doubleValue))
+            double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var doubleValue))
         {
             return JsonValue.Create(doubleValue);
         }
@@ -971,16 +975,8 @@ public sealed class ConfigTemplateService
 
         if (File.Exists(configPath))
         {
-            try
-            {
-                document = XDocument.Load(configPath);
-            }
-            catch
-            {
-                // An unreadable XML file is replaced by a new ServerSettings document, dropping
-                // its content.
-                document = CreateServerSettingsDocument();
-            }
+            // An unreadable XML file is left untouched and the error is passed to the caller.
+            document = XDocument.Load(configPath);
         }
         else
         {
