@@ -473,6 +473,11 @@ public sealed class DesktopSessionService
         bool changed;
         lock (_lock)
         {
+            if (_identity is null || _identity.UserId != identity.UserId)
+            {
+                return false;
+            }
+
             // Record equality compares id, username, display name and role.
             changed = !Equals(_identity, refreshedIdentity) || !_grantedPermissions.SetEquals(refreshedPermissions);
             _identity = refreshedIdentity;
