@@ -73,7 +73,7 @@ public static class ElsatiaRemoteFeedService {
         return new ElsatiaRemoteFeedInfo(false, "", "", "No Elsatia Remote release is published");
       }
       return new ElsatiaRemoteFeedInfo(true, version, publishedAt, "");
-    } catch (JsonException) {
+    } catch (Exception ex) when (ex is JsonException or InvalidOperationException) {
       return new ElsatiaRemoteFeedInfo(false, "", "", "Unreadable update feed");
     }
   }
