@@ -78,7 +78,10 @@ public static class DuneTools
         // An empty filter keeps every VM; otherwise a case-insensitive substring match on the name
         // decides.
         var filter = GameToolSupport.Setting(server, VmNameFilterKey, string.Empty);
-        return ParseVmJson(text).Where(v =>
+        // With -Compress the JSON is the single first line of stdout; stderr text follows it.
+        var jsonLine = text.Split('\n')[0].Trim();
+        if (!jsonLine.StartsWith('[') && !jsonLine.StartsWith('{')) jsonLine = string.Empty;
+        return ParseVmJson(jsonLine).Where(v =>
             filter.Length == 0 || v.Name.Contains(filter, StringComparison.OrdinalIgnoreCase)).ToList();
     }
 
