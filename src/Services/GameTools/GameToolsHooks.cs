@@ -289,10 +289,10 @@ public static class GameToolsHooks
 
     private static async Task RustWipeTickAsync(ServerInstance server, DateTime nowUtc, CancellationToken ct)
     {
-        // The lookup is shifted one minute back so that a slot whose time has just passed is still
-        // returned for the tick that lands on or right after it. Without that, the wipe window
+        // The lookup is shifted thirty minutes back so that a slot whose time has passed is still
+        // returned for any tick within the wipe window after it. Without that, the wipe window
         // below would never see zero or negative minutes.
-        var next = NextRustWipeUtc(server, nowUtc.AddMinutes(-1));
+        var next = NextRustWipeUtc(server, nowUtc.AddMinutes(-30));
         if (next is null) return;
         // Dedupe across managers: skip if a wipe for this slot already ran.
         var last = DateTime.TryParse(GameToolSupport.Setting(server, "Rust.LastWipeUtc"), null,
