@@ -9,7 +9,7 @@ namespace ValnoVik.Services.GameTools;
 public static class LuaSandboxVars
 {
     private static readonly Regex Assign =
-        new(@"^(?<indent>\s*)(?<key>[A-Za-z_][A-Za-z0-9_]*)\s*=\s*(?<value>[^{][^,]*?)\s*,\s*(?<comment>--.*)?$",
+        new(@"^(?<indent>\s*)(?<key>[A-Za-z_][A-Za-z0-9_]*)\s*=\s*(?<value>""(?:[^""\\]|\\.)*""|[^{][^,]*?)\s*,\s*(?<comment>--.*)?$",
             RegexOptions.Compiled);
     private static readonly Regex Open =
         new(@"^\s*(?<key>[A-Za-z_][A-Za-z0-9_]*)\s*=\s*\{\s*$", RegexOptions.Compiled);
@@ -85,6 +85,6 @@ public static class LuaSandboxVars
         }
         // Backslashes are escaped before quotes so the added escapes are not doubled; newlines
         // become spaces to keep the assignment on one line.
-        return "\"" + v.Trim('"').Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ") + "\"";
+        return "\"" + v.Trim('"').Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ") + "\"";
     }
 }
