@@ -43,8 +43,8 @@ public static class MinecraftTools
             // already been written when this throws.
             if (!JavaListFiles.Contains(file)) throw new InvalidOperationException("Unknown list file " + file);
             var merged = mirrorSource is not null
-                ? ReadList(Path.Combine(mirrorSource.InstallPath, file))
-                : MergeUnion(targets.Select(s => ReadList(Path.Combine(s.InstallPath, file))));
+                ? ReadListStrict(Path.Combine(mirrorSource.InstallPath, file))
+                : MergeUnion(targets.Select(s => ReadListStrict(Path.Combine(s.InstallPath, file))));
             var json = merged.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
             foreach (var target in targets)
             {
@@ -88,9 +88,19 @@ public static class MinecraftTools
     {
         if (!File.Exists(path)) return [];
         // A missing file, malformed JSON or a non-array root all read as an empty list. Mirroring
-        // from such a source therefore writes "[]" to every target.
+        // reads its lists with ReadListStrict instead.
         try { return JsonNode.Parse(File.ReadAllText(path)) as JsonArray ?? []; }
         catch { return []; }
+    }
+
+    /// <summary>Like ReadList, but an unreadable file or a non-array root throws instead of reading as empty.</summary>
+    private static JsonArray ReadListStrict(string path)
+    {
+        if (!File.Exists(path)) return [];
+        JsonNode? node;
+        try { node = JsonNode.Parse(File.ReadAllText(path)); }
+        catch (Exception ex) { throw new InvalidOperationException("Cannot read list file " + path, ex); }
+        return node as JsonArray ?? throw new InvalidOperationException("List file is not a JSON array: " + path);
     }
 
     /// <summary>Enables the vanilla RCON interface on a Java server.</summary>
