@@ -78,7 +78,7 @@ public static class RustTools
         {
             // Strict biweekly: step in 2-week strides from the *last* forced wipe, always landing on the chosen weekday.
             var last = ForcedWipeUtc(forced.AddMonths(-1).Year, forced.AddMonths(-1).Month);
-            while ((cadenceUtc - last).Days / 7 % 2 != 0) cadenceUtc = cadenceUtc.AddDays(7);
+            while ((cadenceUtc.Date - last.Date).Days / 7 % 2 != 0) cadenceUtc = cadenceUtc.AddDays(7);
         }
 
         // Whichever comes first is returned, so a forced wipe always overrides a later weekly
