@@ -233,7 +233,7 @@ public sealed class HealthCenterService : IDisposable
         var recent = (running.Count > 0 ? running[^1].T : DateTimeOffset.UtcNow) - TimeSpan.FromMinutes(30);
         // Needs at least 20 samples in the 30 minutes before the newest running sample, so a short
         // spike or sparse data never alerts.
-        var cpu = running.Where(p => p.T >= recent).Select(p => p.CpuAvg!.Value).ToList();
+        var cpu = running.Where(p => p.T >= recent && p.CpuAvg.HasValue).Select(p => p.CpuAvg!.Value).ToList();
         if (cpu.Count >= 20 && cpu.Average() >= HighCpuPercent)
             anomalies.Add(new HealthAnomaly
             {
