@@ -524,14 +524,17 @@ public sealed class LocalApiServer : IDisposable
                     var backupPath = _backups.ResolveBackupPath(server, backupKey);
 
                     // A running server is stopped first so the restore does not overwrite files
-                    // the process holds open; this stop does not go through the operation
-                    // coordinator.
-                    if (_processes.IsRunning(server.Id))
+                    // the process holds open; the stop and restore run as one coordinated
+                    // operation.
+                    await _operations.RunAsync(server, "Restore", async token =>
                     {
-                        await _processes.StopAsync(server, cancellationToken);
-                    }
+                        if (_processes.IsRunning(server.Id))
+                        {
+                            await _processes.StopAsync(server, token);
+                        }
 
-                    await _backups.RestoreBackupAsync(server, backupPath, cancellationToken);
+                        await _backups.RestoreBackupAsync(server, backupPath, token);
+                    }, cancellationToken);
                     await WriteJsonAsync(context, new { Ok = true, Status = server.Status.ToString() }, cancellationToken);
                     return;
                 }
