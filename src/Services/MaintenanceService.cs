@@ -864,7 +864,7 @@ public sealed class MaintenanceService : IDisposable
     }
 
     /// <summary>
-    /// Missing, empty or unreadable files all read as an empty list, so a corrupt file is
+    /// Missing, empty or malformed files all read as an empty list, so a corrupt file is
     /// overwritten by the next save instead of stopping the service.
     /// </summary>
     private static List<T> ReadListNoLock<T>(string path)
@@ -879,7 +879,7 @@ public sealed class MaintenanceService : IDisposable
                 ? []
                 : JsonSerializer.Deserialize<List<T>>(json, JsonOptions) ?? [];
         }
-        catch
+        catch (JsonException)
         {
             return [];
         }
