@@ -489,9 +489,9 @@ public sealed class ModManagerService
         foreach (var same in state.Mods.GroupBy(m => (m.Folder + "/" + m.FileName).ToLowerInvariant()).Where(g => g.Count() > 1))
             warnings.Add("Two entries point at the same file: " + same.Key);
 
-        // ToDictionary throws on a repeated project id, so two enabled entries of one project fail
-        // here even though the duplicate warning above was added.
-        var enabled = state.Mods.Where(m => m.Enabled && m.ProjectId.Length > 0).ToDictionary(m => m.ProjectId, m => m, StringComparer.Ordinal);
+        // Entries are grouped by project id first, so two enabled entries of one project keep the
+        // first one here and the duplicate warning above reports the rest.
+        var enabled = state.Mods.Where(m => m.Enabled && m.ProjectId.Length > 0).GroupBy(m => m.ProjectId, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         foreach (var entry in state.Mods.Where(m => m.Enabled))
         {
             foreach (var incompatible in entry.IncompatibleProjectIds)
@@ -1247,6 +1247,10 @@ public sealed class ModManagerService
         try
         {
             var state = Load(server);
+            // Older snapshots other than the chosen one are pruned first, so the snapshot below
+            // never pushes the chosen backup past the limit.
+            foreach (var old in new DirectoryInfo(BackupDir(server)).GetFiles("*.zip").Where(f => !string.Equals(f.FullName, full, StringComparison.OrdinalIgnoreCase)).OrderByDescending(f => f.Name).Skip(MaxBackups - 2))
+                TryDelete(old.FullName);
             // The current state is snapshotted first, so a rollback can itself be rolled back.
             CreateBackupLocked(server, state, "before-rollback");
             using (var zip = ZipFile.OpenRead(full))
