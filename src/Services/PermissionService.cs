@@ -113,7 +113,7 @@ public sealed class PermissionService
                 throw new InvalidOperationException("A user with that username already exists.");
             }
 
-            // When the list is empty, whether because the file is missing, blank or unreadable,
+            // When the list is empty, whether because the file is missing, blank or malformed,
             // the next account created must be an Owner. The system therefore always starts with
             // someone able to manage users.
             if (users.Count == 0 && role != PermissionRole.Owner)
@@ -541,10 +541,11 @@ public sealed class PermissionService
 
             return users;
         }
-        catch
+        catch (JsonException)
         {
-            // Any read or parse failure yields an empty list rather than an error. The next save
-            // then replaces the damaged file, which is why a copy is taken first.
+            // A parse failure yields an empty list rather than an error. The next save then
+            // replaces the damaged file, which is why a copy is taken first. A read failure, such
+            // as a locked file, is passed to the caller, so no save replaces a file it could not read.
             TryPreserveMalformedUsersFile();
             return new List<PermissionUserAccount>();
         }
