@@ -193,7 +193,7 @@ namespace ValnoVik.Services
 
             lock (_temporaryBanLock)
             {
-                var entries = ReadListNoLock<TemporaryBanEntry>(_host.Paths.TemporaryBansFile);
+                var entries = ReadListOrThrowNoLock<TemporaryBanEntry>(_host.Paths.TemporaryBansFile);
                 entries.Add(entry);
                 WriteListNoLock(_host.Paths.TemporaryBansFile, entries
                     .OrderByDescending(item => item.CreatedUtc)
@@ -209,7 +209,7 @@ namespace ValnoVik.Services
         {
             lock (_temporaryBanLock)
             {
-                var entries = ReadListNoLock<TemporaryBanEntry>(_host.Paths.TemporaryBansFile);
+                var entries = ReadListOrThrowNoLock<TemporaryBanEntry>(_host.Paths.TemporaryBansFile);
                 var entry = entries.FirstOrDefault(item => string.Equals(item.Id, entryId, StringComparison.OrdinalIgnoreCase));
                 if (entry is null)
                 {
@@ -359,7 +359,15 @@ namespace ValnoVik.Services
 
             lock (_presenceLock)
             {
-                var entries = ReadListNoLock<PlayerPresenceEntry>(_host.Paths.PlayerPresenceFile);
+                List<PlayerPresenceEntry> entries;
+                try
+                {
+                    entries = ReadListOrThrowNoLock<PlayerPresenceEntry>(_host.Paths.PlayerPresenceFile);
+                }
+                catch
+                {
+                    return;
+                }
                 entries.Add(entry);
                 WriteListNoLock(_host.Paths.PlayerPresenceFile, entries
                     .OrderByDescending(item => item.CreatedUtc)
@@ -372,7 +380,7 @@ namespace ValnoVik.Services
         {
             lock (_temporaryBanLock)
             {
-                var entries = ReadListNoLock<TemporaryBanEntry>(_host.Paths.TemporaryBansFile);
+                var entries = ReadListOrThrowNoLock<TemporaryBanEntry>(_host.Paths.TemporaryBansFile);
                 var index = entries.FindIndex(entry => string.Equals(entry.Id, updated.Id, StringComparison.OrdinalIgnoreCase));
                 if (index >= 0)
                 {
@@ -401,6 +409,16 @@ namespace ValnoVik.Services
             {
                 return [];
             }
+        }
+
+        private List<T> ReadListOrThrowNoLock<T>(string path)
+        {
+            if (!File.Exists(path))
+            {
+                return [];
+            }
+
+            return JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path), _jsonOptions) ?? [];
         }
 
         private void WriteListNoLock<T>(string path, List<T> entries)
@@ -676,7 +694,7 @@ namespace ValnoVik.Services
                 }
                 catch
                 {
-                    entries = [];
+                    return;
                 }
 
                 entries.Add(entry);
