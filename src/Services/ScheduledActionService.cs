@@ -284,9 +284,23 @@ public sealed class ScheduledActionService : IDisposable
                 Normalize(schedule);
             }
         }
-        catch
+        catch (Exception ex)
         {
             _schedules = [];
+            // Keep a copy of the unreadable file so that the next save does not destroy its contents.
+            try
+            {
+                if (File.Exists(_scheduleFile))
+                {
+                    File.Copy(_scheduleFile, _scheduleFile + ".corrupt-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"), overwrite: true);
+                }
+            }
+            catch (Exception copyEx)
+            {
+                _events.Add("system", "Schedule", "Could not keep a copy of the schedule file: " + copyEx.Message, "Error");
+            }
+
+            _events.Add("system", "Schedule", "Could not load schedules: " + ex.Message, "Error");
         }
     }
 
