@@ -18,6 +18,7 @@ public sealed class ScheduledTaskProfileService
     private readonly AppHost _host;
     private readonly string _profilesPath;
     private readonly object _lock = new();
+    private bool _lastLoadFailed;
 
     public ScheduledTaskProfileService(AppHost host)
     {
@@ -122,12 +123,32 @@ public sealed class ScheduledTaskProfileService
 
         // Runs happen outside the lock, because steps can take minutes and file access must not
         // wait on them. Each profile is looked up again by id, so one deleted in the meantime
-        // throws instead of running.
+        // fails and is logged instead of running.
         foreach (var profile in dueProfiles)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            await RunProfileAsync(profile.Id, log, cancellationToken);
+            try
+            {
+                await RunProfileAsync(profile.Id, log, cancellationToken);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                log?.Invoke($"Scheduled task failed: {profile.Name}. {exception.Message}");
+
+                lock (_lock)
+                {
+                    var profiles = LoadProfilesNoLock();
+                    var stored = profiles.FirstOrDefault(existing =>
+                        existing.Id.Equals(profile.Id, StringComparison.OrdinalIgnoreCase));
+
+                    if (stored is not null)
+                    {
+                        stored.NextRunUtc = CalculateNextRun(stored, DateTimeOffset.Now);
+                        SaveProfilesNoLock(profiles);
+                    }
+                }
+            }
         }
     }
 
@@ -516,6 +537,7 @@ public sealed class ScheduledTaskProfileService
 
     private List<ScheduledTaskProfile> LoadProfilesNoLock()
     {
+        _lastLoadFailed = false;
         try
         {
             if (!File.Exists(_profilesPath))
@@ -533,12 +555,18 @@ public sealed class ScheduledTaskProfileService
         }
         catch
         {
+            _lastLoadFailed = true;
             return [];
         }
     }
 
     private void SaveProfilesNoLock(List<ScheduledTaskProfile> profiles)
     {
+        if (_lastLoadFailed)
+        {
+            throw new InvalidOperationException("Scheduled task profiles could not be read, so they were not saved.");
+        }
+
         var json = JsonSerializer.Serialize(profiles, JsonOptions);
         // The file is rewritten in full and not atomically. A crash during the write leaves a file
         // that loads as empty.
