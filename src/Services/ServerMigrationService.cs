@@ -260,11 +260,12 @@ public sealed class ServerMigrationService {
         }
     }
     private async Task CopyDirectoryVerifiedAsync(string source, string destination, ServerMigrationPreflightResult preflight, IProgress<ServerMigrationProgress>? progress, CancellationToken cancellationToken) {
+        EnsureDestinationReady(destination);
         try { await Task.Run(() => {
             // The folder is scanned again because files may have changed since preflight, for
             // example while the server was being stopped. The preflight object is updated in
             // place, so the totals later reported in the result reflect what was actually copied.
-            EnsureDestinationReady(destination); SourceInventory inventory = BuildInventory(source, cancellationToken); if (inventory.Files.Count != preflight.SourceFiles || inventory.TotalBytes != preflight.SourceBytes) { preflight.SourceFiles = inventory.Files.Count; preflight.SourceBytes = inventory.TotalBytes; }
+            SourceInventory inventory = BuildInventory(source, cancellationToken); if (inventory.Files.Count != preflight.SourceFiles || inventory.TotalBytes != preflight.SourceBytes) { preflight.SourceFiles = inventory.Files.Count; preflight.SourceBytes = inventory.TotalBytes; }
             Directory.CreateDirectory(destination); long completedBytes = 0; int completedFiles = 0;
             foreach (SourceFile file in inventory.Files) {
                 // EnsurePathInsideRoot guards against a relative path that resolves outside the
