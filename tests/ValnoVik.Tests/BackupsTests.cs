@@ -138,6 +138,12 @@ public class BackupsTests : IDisposable
         await host.Backups.CleanupOldBackupsAsync(server, 2, 30);
         Assert.True(File.Exists(good));
         Assert.Contains(host.Events.ReadRecent(50, server.Id), e => e.Message == "Retention cleanup skipped because no recent backup passed validation.");
+
+        // The newest is corrupt and the only valid one is past the age limit: that one stays too.
+        File.Delete(flipped);
+        File.SetLastWriteTimeUtc(good, DateTime.UtcNow.AddDays(-40));
+        await host.Backups.CleanupOldBackupsAsync(server, 2, 30);
+        Assert.True(File.Exists(good));
     }
 
     [Fact]

@@ -152,6 +152,14 @@ public class GameToolsTests
         Assert.Equal(": Off", await RunAsync(form, "Show next wipe"));
     });
 
+    [Fact]
+    public void A_biweekly_rust_wipe_falls_two_weeks_after_the_forced_wipe()
+    {
+        var forced = RustTools.ForcedWipeUtc(2026, 1);
+        var next = RustTools.NextWipeUtc(RustWipeCadence.Biweekly, forced.AddHours(1), DayOfWeek.Thursday, new TimeOnly(14, 0), TimeZoneInfo.Utc);
+        Assert.Equal(forced.Date.AddDays(14).AddHours(14), next);
+    }
+
     [Theory]
     [InlineData("Oxide", "oxide")]
     [InlineData("Carbon", "carbon")]

@@ -150,6 +150,14 @@ public class ModsTests
         Assert.Equal(before, mods.Load(server).Mods.Select(m => m.FileName).OrderBy(n => n));
         Assert.Equal(before, Directory.GetFiles(Path.Combine(server.InstallPath, "mods")).Select(Path.GetFileName).OrderBy(n => n));
         Assert.Equal("before-rollback", Host.Value.HealthCenter.LastModBackup(server).Reason);
+
+        // Rolling back to the oldest of a full set of snapshots keeps that snapshot.
+        var folder = mods.BackupDir(server);
+        var oldest = Directory.GetFiles(folder, "*.zip").OrderBy(Path.GetFileName).First();
+        for (var i = Directory.GetFiles(folder, "*.zip").Length; i < 20; i++)
+            File.Copy(oldest, Path.Combine(folder, $"99990101-000000-{i:000}_copy.zip"));
+        await mods.RestoreBackupAsync(server, oldest, null, default);
+        Assert.True(File.Exists(oldest));
     }
 
     [Fact]

@@ -369,6 +369,21 @@ public class ServerPagesTests
     });
 
     [Fact]
+    public void ConfigEditorLeavesAnUnreadableXmlFileAsItIsAndSaysSo() => WithHost(host =>
+    {
+        var server = AddServer(host, "seven-days-to-die", "gamePort");
+        var xml = Path.Combine(server.InstallPath, "serverconfig.xml");
+        File.WriteAllText(xml, "<ServersSettings><property name=\"ServerName\" value=\"Kept\"/>");
+
+        using var form = new ServerConfigEditorForm(host, server, host.Profiles.Get("seven-days-to-die")!);
+        form.Show();
+        Find<Button>(form, "save").PerformClick();
+
+        Assert.StartsWith("Could not save " + xml, Find<Label>(form, "status").Text);
+        Assert.Equal("<ServersSettings><property name=\"ServerName\" value=\"Kept\"/>", File.ReadAllText(xml));
+    });
+
+    [Fact]
     public void StartIsRefusedWithTheCheckShownForAMissingExecutableOrAPortInUse() => WithHost(host =>
     {
         var server = AddServer(host, "team-fortress-2", "gamePort");
