@@ -120,13 +120,13 @@ public static class BackgroundAgentHost
             _host = host;
             _stopSignal = stopSignal;
             var menu = new ContextMenuStrip();
-            var statusItem = new ToolStripMenuItem("ValnoVik - background agent") { Enabled = false };
+            var titleItem = new ToolStripMenuItem("ValnoVik - background agent") { Enabled = false };
             _statusItem = new ToolStripMenuItem("Starting...") { Enabled = false };
             var openItem = new ToolStripMenuItem("Open ValnoVik");
             var stopItem = new ToolStripMenuItem("Stop background agent");
             openItem.Click += (_, _) => OpenMainWindow();
             stopItem.Click += (_, _) => ExitThread();
-            menu.Items.AddRange(new ToolStripItem[] { statusItem, _statusItem, new ToolStripSeparator(), openItem, stopItem });
+            menu.Items.AddRange(new ToolStripItem[] { titleItem, _statusItem, new ToolStripSeparator(), openItem, stopItem });
 
             _icon = new NotifyIcon
             {

@@ -243,7 +243,7 @@ public sealed class BackupService
         {
             var keepCount = Math.Max(1, maxBackupsToKeep);
             var maxAge = Math.Max(1, maxAgeDays);
-            var cutoffUtc = DateTime.Now.AddDays(-maxAge);
+            var cutoffLocal = DateTime.Now.AddDays(-maxAge);
             var files = Directory.Exists(GetServerBackupRoot(server))
                 ? Directory.EnumerateFiles(GetServerBackupRoot(server), "*.zip", SearchOption.TopDirectoryOnly)
                     .Select(path => new FileInfo(path))
@@ -275,8 +275,8 @@ public sealed class BackupService
                 cancellationToken.ThrowIfCancellationRequested();
                 var file = files[index];
                 // The cutoff comes from local time and is compared with the local LastWriteTime,
-                // so both sides are in the same time base despite the name.
-                var tooOld = file.LastWriteTime < cutoffUtc;
+                // so both sides are in the same time base.
+                var tooOld = file.LastWriteTime < cutoffLocal;
                 var outsideCount = index >= keepCount;
 
                 if (tooOld || outsideCount)

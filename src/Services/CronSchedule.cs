@@ -42,10 +42,10 @@ public sealed class CronSchedule
             Fill(parts[3], 1, 12, cron._months, MonthNames, 1);
 
             // Sunday accepts both 0 and 7.
-            bool[] sunday = new bool[8];
-            Fill(parts[4], 0, 7, sunday, DayNames);
-            for (int i = 0; i < 7; i++) cron._weekdays[i] = sunday[i];
-            if (sunday[7]) cron._weekdays[0] = true;
+            bool[] dayOfWeekValues = new bool[8];
+            Fill(parts[4], 0, 7, dayOfWeekValues, DayNames);
+            for (int i = 0; i < 7; i++) cron._weekdays[i] = dayOfWeekValues[i];
+            if (dayOfWeekValues[7]) cron._weekdays[0] = true;
 
             cron._dayRestricted = parts[2] != "*";
             cron._weekdayRestricted = parts[4] != "*";

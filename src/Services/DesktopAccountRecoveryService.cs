@@ -208,10 +208,10 @@ public sealed class DesktopAccountRecoveryService : IDisposable
             pending = current;
         }
 
-        var enteredBytes = SHA256.HashData(Encoding.UTF8.GetBytes(resetCode));
+        var enteredHash = SHA256.HashData(Encoding.UTF8.GetBytes(resetCode));
         // Comparison takes the same time wherever the hashes differ.
-        var codeMatches = CryptographicOperations.FixedTimeEquals(enteredBytes, pending.CodeHash);
-        CryptographicOperations.ZeroMemory(enteredBytes);
+        var codeMatches = CryptographicOperations.FixedTimeEquals(enteredHash, pending.CodeHash);
+        CryptographicOperations.ZeroMemory(enteredHash);
 
         if (!codeMatches)
         {

@@ -312,17 +312,16 @@ public sealed class DiscordBotService : IDisposable
             };
             commands.Add(WithSrv(new SlashCommandBuilder().WithName("say").WithDescription("Broadcast a message in-game"), true)
                 .AddOption("message", ApplicationCommandOptionType.String, "Message to broadcast", isRequired: true).Build());
-            var cmds = commands;
             if (_active.AllowModsCommand)
             {
-                cmds.Add(WithSrv(new SlashCommandBuilder().WithName("mods").WithDescription("List installed mods/plugins"), false).Build());
+                commands.Add(WithSrv(new SlashCommandBuilder().WithName("mods").WithDescription("List installed mods/plugins"), false).Build());
             }
 
             if (_active.AllowKickBan)
             {
                 foreach (var (name, desc) in new[] { ("kick", "Kick a player"), ("ban", "Ban a player") })
                 {
-                    cmds.Add(WithSrv(new SlashCommandBuilder().WithName(name).WithDescription(desc), true)
+                    commands.Add(WithSrv(new SlashCommandBuilder().WithName(name).WithDescription(desc), true)
                         .AddOption("player", ApplicationCommandOptionType.String, "Player name", isRequired: true, isAutocomplete: true)
                         .AddOption("reason", ApplicationCommandOptionType.String, "Reason", isRequired: false).Build());
                 }
@@ -330,7 +329,7 @@ public sealed class DiscordBotService : IDisposable
 
             // Bulk overwrite replaces the guild's whole command list. Disabling mods or kick/ban
             // in settings and restarting therefore removes those commands from the guild.
-            await guild.BulkOverwriteApplicationCommandAsync(cmds.ToArray()).ConfigureAwait(false);
+            await guild.BulkOverwriteApplicationCommandAsync(commands.ToArray()).ConfigureAwait(false);
 
             // Guild commands are invisible everywhere else. Clear command lists left on any
             // other guild (old or copied token) but leave those guilds' own bots untouched.
@@ -347,7 +346,7 @@ public sealed class DiscordBotService : IDisposable
                 }
             }
 
-            StatusText = $"Connected as {client.CurrentUser?.Username} in \"{guild.Name}\" ({cmds.Count} commands)";
+            StatusText = $"Connected as {client.CurrentUser?.Username} in \"{guild.Name}\" ({commands.Count} commands)";
             _host.Events.Add("system", EventType, StatusText);
         }
         catch (Exception ex)
@@ -931,15 +930,15 @@ public sealed class DiscordBotService : IDisposable
         // Optional mirror into a Discord channel, e.g. an admin-only #obli-audit channel. Only
         // from the bot's own guild, so a typoed ID cannot leak events into another server.
         if (!ulong.TryParse(_active.AuditChannelId?.Trim(), out var channelId)
-            || !ulong.TryParse(_active.GuildId?.Trim(), out var guildId2)
-            || (guildId.HasValue && guildId.Value != guildId2))
+            || !ulong.TryParse(_active.GuildId?.Trim(), out var configuredGuildId)
+            || (guildId.HasValue && guildId.Value != configuredGuildId))
         {
             return;
         }
 
         // The channel must be a text channel that belongs to the configured guild, so a channel ID
         // from another server the bot is in is ignored.
-        if (_client?.GetChannel(channelId) is not SocketTextChannel channel || channel.Guild.Id != guildId2)
+        if (_client?.GetChannel(channelId) is not SocketTextChannel channel || channel.Guild.Id != configuredGuildId)
         {
             return;
         }

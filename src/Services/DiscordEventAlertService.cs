@@ -702,12 +702,12 @@ public sealed class DiscordEventAlertService : IDisposable
                     }
                     continue;
                 }
-                string response;
+                string playerText;
                 try
                 {
                     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                     timeout.CancelAfter(TimeSpan.FromSeconds(10));
-                    response = await query.GetPlayerTextAsync(server, timeout.Token).ConfigureAwait(false);
+                    playerText = await query.GetPlayerTextAsync(server, timeout.Token).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -715,7 +715,7 @@ public sealed class DiscordEventAlertService : IDisposable
                 }
                 // Only the number before the first '/' is read as the current player count; a
                 // reply that doesn't parse is skipped and keeps the previous above/below state.
-                var readParts = (response ?? "").Split('/');
+                var readParts = (playerText ?? "").Split('/');
                 if (readParts.Length < 1 || !int.TryParse(readParts[0].Trim(), out var players))
                 {
                     continue;
@@ -732,7 +732,7 @@ public sealed class DiscordEventAlertService : IDisposable
                 if (above && !wasAbove)
                 {
                     Enqueue(DiscordEventKind.PlayerThreshold, server.Id, "Player threshold reached",
-                        $"{players} player(s) online ({response}); threshold is {settings.DiscordPlayerThreshold}.", "Players");
+                        $"{players} player(s) online ({playerText}); threshold is {settings.DiscordPlayerThreshold}.", "Players");
                 }
             }
         }

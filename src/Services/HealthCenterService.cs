@@ -221,8 +221,7 @@ public sealed class HealthCenterService : IDisposable
             .OrderBy(p => p.T)
             .ToList();
 
-        var ramGrowth = RamGrowthPercent(running);
-        if (ramGrowth is { } grew && grew >= MemoryGrowthAlertPercent)
+        if (RamGrowthPercent(running) is { } grew && grew >= MemoryGrowthAlertPercent)
             anomalies.Add(new HealthAnomaly
             {
                 Kind = "memory",

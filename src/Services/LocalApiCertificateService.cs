@@ -211,16 +211,16 @@ public static class LocalApiCertificateService
     {
         // Wraps a value as a PowerShell single-quoted literal. Doubling each quote keeps values
         // from ending the string early.
-        static string Q(string value) => "'" + value.Replace("'", "''") + "'";
+        static string QuotePowerShell(string value) => "'" + value.Replace("'", "''") + "'";
 
         // Earlier certificates with the same friendly name are listed before the new one is made.
         // They are deleted only after the binding succeeds, so a failed binding leaves them in
         // place.
         return $@"$ErrorActionPreference = 'Stop'
-$resultPath = {Q(resultPath)}
+$resultPath = {QuotePowerShell(resultPath)}
 try {{
-    $ip = {Q(ip)}
-    $friendly = {Q(FriendlyName)}
+    $ip = {QuotePowerShell(ip)}
+    $friendly = {QuotePowerShell(FriendlyName)}
     $previous = @(Get-ChildItem Cert:\LocalMachine\My | Where-Object {{ $_.FriendlyName -eq $friendly }})
     $cert = New-SelfSignedCertificate `
         -Subject ""CN=ValnoVik Local API ($ip)"" `
@@ -231,7 +231,7 @@ try {{
         -KeyUsage DigitalSignature, KeyEncipherment `
         -NotAfter (Get-Date).AddYears(5) `
         -TextExtension @(""2.5.29.17={{text}}IPAddress=$ip&DNS=localhost&DNS=$env:COMPUTERNAME"", '2.5.29.37={{text}}1.3.6.1.5.5.7.3.1')
-    & {Q(configureScript)} -BindAddress $ip -Port {port} -CertificateThumbprint $cert.Thumbprint -WindowsUser {Q(windowsUser)} -ReplaceExisting
+    & {QuotePowerShell(configureScript)} -BindAddress $ip -Port {port} -CertificateThumbprint $cert.Thumbprint -WindowsUser {QuotePowerShell(windowsUser)} -ReplaceExisting
     foreach ($old in $previous) {{
         if ($old.Thumbprint -ne $cert.Thumbprint) {{
             try {{ Remove-Item -LiteralPath (""Cert:\LocalMachine\My\"" + $old.Thumbprint) -DeleteKey -ErrorAction Stop }} catch {{ }}

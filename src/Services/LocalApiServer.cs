@@ -439,10 +439,10 @@ public sealed class LocalApiServer : IDisposable
                 return;
             }
 
-            if (segments is ["api", "schedules", var globalScheduleId2, "toggle"] && method == "POST")
+            if (segments is ["api", "schedules", var toggledScheduleId, "toggle"] && method == "POST")
             {
                 var toggleRequest = await ReadJsonAsync<ToggleScheduleRequest>(context.Request, cancellationToken);
-                var toggled = _schedules.ToggleSchedule(globalScheduleId2, toggleRequest?.Enabled);
+                var toggled = _schedules.ToggleSchedule(toggledScheduleId, toggleRequest?.Enabled);
                 await WriteJsonAsync(context, BuildScheduleDto(toggled), cancellationToken);
                 return;
             }
@@ -1147,7 +1147,7 @@ public sealed class LocalApiServer : IDisposable
                     // Uploads bypass the JSON body limit and use their own 512 MiB (536,870,912
                     // bytes) declared-length limit. A request without a declared length passes
                     // this check and is streamed straight to the file manager.
-                    if (context.Request.ContentLength64 > 536_870_912L)
+                    if (context.Request.ContentLength64 > ServerFileManagerService.MaxUploadBytes)
                         throw new ApiRequestTooLargeException();
                     await _fileManager.WriteStreamAsync(server, path, context.Request.InputStream, cancellationToken);
                     await WriteJsonAsync(context, new { Ok = true }, cancellationToken);

@@ -95,14 +95,14 @@ public sealed class ModListTransferService
         {
             // ARK: Survival Ascended servers export no Workshop app ID or Workshop list. Their
             // mods travel only as managed items.
-            bool gameBananaOnly = ModInstallService.IsArkAscendedServer(server);
+            bool arkAscendedOnly = ModInstallService.IsArkAscendedServer(server);
             var package = new ModListPackage
             {
                 GameId = server.GameId,
                 GameName = profile?.DisplayName ?? server.GameId,
                 SourceServerName = server.Name,
-                WorkshopAppId = gameBananaOnly ? string.Empty : _workshop.GetWorkshopAppId(server),
-                WorkshopMods = gameBananaOnly
+                WorkshopAppId = arkAscendedOnly ? string.Empty : _workshop.GetWorkshopAppId(server),
+                WorkshopMods = arkAscendedOnly
                     ? new List<WorkshopModPackageItem>()
                     : _workshop.GetMods(server)
                         .Where(mod => !string.IsNullOrWhiteSpace(mod.WorkshopId))

@@ -394,8 +394,8 @@ public sealed class ModManagerService
                 var name = Directory.EnumerateFiles(fabricDir, "*-server.jar").FirstOrDefault();
                 // A file named "1.20.1-server.jar" yields "1.20.1"; the first matching file is
                 // used.
-                var match2 = Regex.Match(Path.GetFileName(name) ?? "", @"(\d+\.\d+(\.\d+)?)-server\.jar$");
-                if (match2.Success) return (match2.Groups[1].Value, ".fabric folder");
+                var fabricJarMatch = Regex.Match(Path.GetFileName(name) ?? "", @"(\d+\.\d+(\.\d+)?)-server\.jar$");
+                if (fabricJarMatch.Success) return (fabricJarMatch.Groups[1].Value, ".fabric folder");
             }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
@@ -1228,8 +1228,8 @@ public sealed class ModManagerService
                 var stem = Path.GetFileNameWithoutExtension(f.Name);
                 // The first '_' separates the timestamp from the reason; a name without one, or
                 // one starting with '_', gives an empty reason.
-                var us = stem.IndexOf('_');
-                return new ModBackupInfo(f.FullName, f.LastWriteTime, f.Length, us > 0 ? stem[(us + 1)..] : "");
+                var underscoreIndex = stem.IndexOf('_');
+                return new ModBackupInfo(f.FullName, f.LastWriteTime, f.Length, underscoreIndex > 0 ? stem[(underscoreIndex + 1)..] : "");
             }).ToList();
     }
 
@@ -1284,9 +1284,9 @@ public sealed class ModManagerService
                     // folders.txt nothing is cleared and the restore only overwrites.
                     foreach (var folder in foldersText.SplitTrimmed('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
-                        var full2 = ResolveInside(server, folder, "");
-                        if (Directory.Exists(full2))
-                            foreach (var file in Directory.EnumerateFiles(full2).Where(f => ManagedExtensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase)))
+                        var folderFullPath = ResolveInside(server, folder, "");
+                        if (Directory.Exists(folderFullPath))
+                            foreach (var file in Directory.EnumerateFiles(folderFullPath).Where(f => ManagedExtensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase)))
                                 File.Delete(file);
                     }
                     foreach (var (src, target) in pending)

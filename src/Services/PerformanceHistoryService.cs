@@ -177,13 +177,13 @@ public sealed class PerformanceHistoryService : IDisposable
 
     public static void ExportCsv(string path, string serverName, IReadOnlyList<PerformancePoint> points)
     {
-        static string N(double? v) => v?.ToString("0.##", CultureInfo.InvariantCulture) ?? "";
+        static string FormatNumber(double? v) => v?.ToString("0.##", CultureInfo.InvariantCulture) ?? "";
         var name = serverName.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? "\"" + serverName.Replace("\"", "\"\"") + "\"" : serverName;
         var csv = new StringBuilder();
         csv.AppendLine("Server,Time (UTC),Up %,CPU avg %,CPU max %,RAM avg MB,RAM max MB,Players avg,Players max,Max players");
         foreach (var p in points)
             csv.AppendLine(string.Join(",", name, p.T.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-                N(p.Up * 100), N(p.CpuAvg), N(p.CpuMax), N(p.RamAvg), N(p.RamMax), N(p.PlayersAvg), N(p.PlayersMax),
+                FormatNumber(p.Up * 100), FormatNumber(p.CpuAvg), FormatNumber(p.CpuMax), FormatNumber(p.RamAvg), FormatNumber(p.RamMax), FormatNumber(p.PlayersAvg), FormatNumber(p.PlayersMax),
                 p.MaxPlayers?.ToString(CultureInfo.InvariantCulture) ?? ""));
         File.WriteAllText(path, csv.ToString(), new UTF8Encoding(false));
     }

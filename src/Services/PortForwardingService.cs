@@ -457,7 +457,7 @@ public sealed class PortForwardingService : IDisposable
         if (udpPorts.Count > 0)
         {
             var profile = _host.Profiles.Get(server.GameId);
-            var steamChecked = false;
+            var listedOnSteam = false;
             // The Steam master query runs only for games with a Steam or Workshop app id;
             // otherwise the UDP ports fall through to the unverifiable note.
             if (profile is { SteamAppId: > 0 } or { WorkshopAppId: > 0 })
@@ -478,12 +478,12 @@ public sealed class PortForwardingService : IDisposable
                             if (udpPorts.Contains(gamePort) ||
                                 udpPorts.Any(p => addr.EndsWith(":" + p, StringComparison.Ordinal)))
                             {
-                                steamChecked = true;
+                                listedOnSteam = true;
                                 lines.Add($"UDP {gamePort}: listed on the Steam master server at {addr} (players can find it).");
                             }
                         }
                     }
-                    if (!steamChecked)
+                    if (!listedOnSteam)
                     {
                         lines.Add("Steam master server: no server from this IP on the configured ports is listed yet (it can take a few minutes after start, and only works while the server is running).");
                     }
@@ -493,7 +493,7 @@ public sealed class PortForwardingService : IDisposable
                     lines.Add("Steam master check failed: " + ex.Message);
                 }
             }
-            if (!steamChecked)
+            if (!listedOnSteam)
             {
                 lines.Add("UDP " + string.Join(", ", udpPorts) + ": cannot be verified from outside without a relay (UDP has no handshake). Ask a friend to connect, or check the router's UPnP table.");
             }

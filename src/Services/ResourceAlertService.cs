@@ -325,7 +325,7 @@ public sealed class ResourceAlertService
         var sample = ProcessMetricsSampler.Shared.Sample(process);
         return sample.IsRunning && sample.HasCpuBaseline
             ? sample.CpuPercent
-            : (double?)null;
+            : null;
     }
 
     private async Task<ResourceAlertCheckResult?> EvaluateThresholdAsync(

@@ -608,9 +608,9 @@ public sealed class ScheduledTaskProfileService
 
         // The cron result is local wall-clock time, so the offset is looked up for that instant.
         // This keeps the next run correct across a daylight-saving change.
-        var unspecified = DateTime.SpecifyKind(next.Value, DateTimeKind.Local);
-        var offset = TimeZoneInfo.Local.GetUtcOffset(unspecified);
-        return new DateTimeOffset(unspecified, offset);
+        var localNext = DateTime.SpecifyKind(next.Value, DateTimeKind.Local);
+        var offset = TimeZoneInfo.Local.GetUtcOffset(localNext);
+        return new DateTimeOffset(localNext, offset);
     }
 
     private static DateTimeOffset CalculateNextIntervalRun(ScheduledTaskProfile profile, DateTimeOffset fromLocal)

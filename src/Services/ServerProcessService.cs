@@ -564,7 +564,7 @@ public sealed class ServerProcessService : IDisposable
                 catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception) { }
             }
 
-            Task.WaitAll(running.Select(tracked => (Task)tracked.Exited.Task).ToArray(), TimeSpan.FromSeconds(10));
+            Task.WaitAll(running.Select(tracked => tracked.Exited.Task).ToArray(), TimeSpan.FromSeconds(10));
         }
 
         _disposed.Cancel();

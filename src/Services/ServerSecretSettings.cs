@@ -76,30 +76,30 @@ public static class ServerSecretSettings
 
         // The key list is copied first because entries are reassigned inside the loop, which would
         // invalidate a live enumerator.
-        foreach (var marker in server.Settings.Keys.ToList())
+        foreach (var key in server.Settings.Keys.ToList())
         {
-            var raw = server.Settings[marker] ?? string.Empty;
+            var raw = server.Settings[key] ?? string.Empty;
             // Any value carrying the envelope is unwrapped whatever its key, so a protected value
             // under a key no longer counted as secret still decrypts.
             if (IsProtected(raw))
             {
                 if (SecretProtectionService.TryUnprotectRawFromStorage(raw, out var cleartext))
                 {
-                    server.Settings[marker] = cleartext;
+                    server.Settings[key] = cleartext;
                     continue;
                 }
 
                 // Clearing leaves an empty value rather than the envelope, so the next save writes
                 // nothing for this key instead of re-saving ciphertext it cannot read.
-                server.Settings[marker] = string.Empty;
+                server.Settings[key] = string.Empty;
                 warnings?.Add(
-                    $"The saved value of '{marker}' for server '{server.Name}' could not be decrypted for this Windows user and was cleared. Re-enter it.");
+                    $"The saved value of '{key}' for server '{server.Name}' could not be decrypted for this Windows user and was cleared. Re-enter it.");
                 continue;
             }
 
             // Only non-empty cleartext under a secret key marks the file for re-saving; empty
             // values need no encryption.
-            if (raw.Length > 0 && IsSecretKey(marker))
+            if (raw.Length > 0 && IsSecretKey(key))
             {
                 legacyFoundOnDisk = true;
             }

@@ -563,15 +563,15 @@ public sealed class ServerSetupWizardService
 
         // Only servers in Captured process mode get console steps, since broadcast and save
         // commands need a live console.
-        var persistent = string.Equals(profile.ProcessMode, "Captured", StringComparison.OrdinalIgnoreCase);
+        var hasCapturedConsole = string.Equals(profile.ProcessMode, "Captured", StringComparison.OrdinalIgnoreCase);
         var steps = new List<ScheduledTaskProfileStep>();
-        if (persistent && !string.IsNullOrWhiteSpace(profile.BroadcastCommandTemplate))
+        if (hasCapturedConsole && !string.IsNullOrWhiteSpace(profile.BroadcastCommandTemplate))
         {
             steps.Add(new ScheduledTaskProfileStep { Type = ScheduledTaskStepType.BroadcastMessage, Name = "Warn players", Value = "Server restarting in 5 minutes for daily maintenance." });
             // The 300-second wait matches the five minutes in the warning text.
             steps.Add(new ScheduledTaskProfileStep { Type = ScheduledTaskStepType.WaitSeconds, Name = "Wait 5 minutes", Value = "300" });
         }
-        if (persistent && !string.IsNullOrWhiteSpace(profile.SaveCommand))
+        if (hasCapturedConsole && !string.IsNullOrWhiteSpace(profile.SaveCommand))
         {
             steps.Add(new ScheduledTaskProfileStep { Type = ScheduledTaskStepType.SaveWorld, Name = "Save world" });
             steps.Add(new ScheduledTaskProfileStep { Type = ScheduledTaskStepType.WaitSeconds, Name = "Wait for save", Value = "15" });

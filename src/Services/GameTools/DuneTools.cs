@@ -60,7 +60,7 @@ public static class DuneTools
         // ConvertTo-Json emits an object (not an array) for a single VM;
         // ParseVmJson accepts both.  If the Hyper-V module is not loadable,
         // the process exits non-zero, which is surfaced as an error.
-        var output = await RunAsync("powershell.exe",
+        var (exit, text) = await RunAsync("powershell.exe",
             new[]
             {
                 "-NoProfile", "-NonInteractive", "-Command",
@@ -69,7 +69,6 @@ public static class DuneTools
             server.InstallPath, TimeSpan.FromSeconds(30), ct).ConfigureAwait(false);
         // Output is stdout followed by stderr, so the error text shown below holds whatever
         // PowerShell wrote to either stream.
-        var (exit, text) = output;
         if (exit != 0)
         {
             throw new InvalidOperationException(

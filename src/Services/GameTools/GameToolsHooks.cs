@@ -265,11 +265,11 @@ public static class GameToolsHooks
                     await ZomboidModTickAsync(server, CancellationToken.None).ConfigureAwait(false);
             }
         }
-        catch (Exception ex) { QuietLogSafe(ex); }
+        catch (Exception ex) { IgnoreTickFailure(ex); }
         finally { Interlocked.Exchange(ref _ticking, 0); }
     }
 
-    private static void QuietLogSafe(Exception ex)
+    private static void IgnoreTickFailure(Exception ex)
     {
         // The tick loop has no server context.
         try { _ = ex; } catch { }

@@ -202,17 +202,17 @@ public static class MinecraftTools
                 if (!File.Exists(manifest)) continue;
                 try
                 {
-                    var root2 = JsonNode.Parse(File.ReadAllText(manifest),
+                    var manifestJson = JsonNode.Parse(File.ReadAllText(manifest),
                         documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-                    var uuid = root2?["header"]?["uuid"]?.ToString() ?? string.Empty;
+                    var uuid = manifestJson?["header"]?["uuid"]?.ToString() ?? string.Empty;
                     // A missing version array defaults to 1.0.0. A non-integer element throws and
                     // is caught below, which skips the whole pack.
-                    var version = (root2?["header"]?["version"] as JsonArray)?.Select(v => v?.GetValue<int>() ?? 0).ToArray()
+                    var version = (manifestJson?["header"]?["version"] as JsonArray)?.Select(v => v?.GetValue<int>() ?? 0).ToArray()
                                   ?? [1, 0, 0];
                     // Activation is matched on the header uuid alone, case-insensitively,
                     // regardless of version.
                     var isActive = active.Any(e => string.Equals(e?["pack_id"]?.ToString(), uuid, StringComparison.OrdinalIgnoreCase));
-                    result.Add(new BedrockPack(sub, root2?["header"]?["name"]?.ToString() ?? Path.GetFileName(sub),
+                    result.Add(new BedrockPack(sub, manifestJson?["header"]?["name"]?.ToString() ?? Path.GetFileName(sub),
                                                uuid, version, type, isActive));
                 }
                 catch { /* unreadable manifest */ }
