@@ -606,7 +606,7 @@ public sealed class FirstRunSetupWizardForm : Form
 
         _serverListBox.Dock = DockStyle.Top;
         _serverListBox.Height = 280;
-        _serverListBox.BackColor = Color.FromArgb(2, 6, 23);
+        _serverListBox.BackColor = UiTheme.InputBackground;
         _serverListBox.ForeColor = UiTheme.Text;
         _serverListBox.BorderStyle = BorderStyle.FixedSingle;
 
@@ -652,7 +652,7 @@ public sealed class FirstRunSetupWizardForm : Form
         _readinessList.FullRowSelect = true;
         _readinessList.GridLines = true;
         _readinessList.HideSelection = false;
-        _readinessList.BackColor = Color.FromArgb(2, 6, 23);
+        _readinessList.BackColor = UiTheme.InputBackground;
         _readinessList.ForeColor = UiTheme.Text;
         _readinessList.Columns.Add("Check", 220);
         _readinessList.Columns.Add("Status", 100);
@@ -680,7 +680,7 @@ public sealed class FirstRunSetupWizardForm : Form
 
         _summaryBox.Dock = DockStyle.Fill;
         _summaryBox.ReadOnly = true;
-        _summaryBox.BackColor = Color.FromArgb(2, 6, 23);
+        _summaryBox.BackColor = UiTheme.InputBackground;
         _summaryBox.ForeColor = UiTheme.Text;
         _summaryBox.BorderStyle = BorderStyle.FixedSingle;
         _summaryBox.Font = new Font("Consolas", 10F);
@@ -698,15 +698,15 @@ public sealed class FirstRunSetupWizardForm : Form
         // This is true only when progress was saved earlier and setup was neither completed nor
         // skipped, which means the user is resuming an unfinished run. Only in that case do the
         // saved wizard values take precedence over the live settings.
-        var staleCompletedSetup = _state.LastSavedUtc.HasValue && !_openedAfterSetup;
+        var resumingUnfinishedSetup = _state.LastSavedUtc.HasValue && !_openedAfterSetup;
         // FirstNonEmpty picks the first value that is not blank, in priority order. For a resumed
         // run the order is saved state, then app settings, then Control Center settings. Otherwise
         // an empty string takes the first slot, so app settings win. Example: state "", settings
         // "D:\\steamcmd\\steamcmd.exe" gives the settings path.
-        var steamCmd = FirstNonEmpty(staleCompletedSetup ? _state.SteamCmdPath : string.Empty, _host.Settings.SteamCmdPath, control.SteamCmdPath);
-        var servers = FirstNonEmpty(staleCompletedSetup ? _state.DefaultServersPath : string.Empty, _host.Settings.DefaultServersPath, control.DefaultServersFolder);
-        var backups = FirstNonEmpty(staleCompletedSetup ? _state.DefaultBackupPath : string.Empty, _host.Settings.DefaultBackupPath, control.DefaultBackupFolder);
-        var exports = FirstNonEmpty(staleCompletedSetup ? _state.DefaultExportPath : string.Empty, _host.Settings.DefaultExportPath, control.DefaultExportFolder);
+        var steamCmd = FirstNonEmpty(resumingUnfinishedSetup ? _state.SteamCmdPath : string.Empty, _host.Settings.SteamCmdPath, control.SteamCmdPath);
+        var servers = FirstNonEmpty(resumingUnfinishedSetup ? _state.DefaultServersPath : string.Empty, _host.Settings.DefaultServersPath, control.DefaultServersFolder);
+        var backups = FirstNonEmpty(resumingUnfinishedSetup ? _state.DefaultBackupPath : string.Empty, _host.Settings.DefaultBackupPath, control.DefaultBackupFolder);
+        var exports = FirstNonEmpty(resumingUnfinishedSetup ? _state.DefaultExportPath : string.Empty, _host.Settings.DefaultExportPath, control.DefaultExportFolder);
 
         _steamCmdPathBox.Text = steamCmd;
         _serversFolderBox.Text = servers;
@@ -719,17 +719,17 @@ public sealed class FirstRunSetupWizardForm : Form
         // would otherwise break the wizard while it loads.
         _backupCountBox.Value = ClampDecimal(_host.Settings.BackupRetentionMaxBackupsPerServer, _backupCountBox.Minimum, _backupCountBox.Maximum);
         _backupAgeBox.Value = ClampDecimal(_host.Settings.BackupRetentionMaxAgeDays, _backupAgeBox.Minimum, _backupAgeBox.Maximum);
-        _resourceAlertsLaunchBox.Checked = staleCompletedSetup ? _state.StartResourceAlertsOnLaunch : _host.Settings.StartResourceAlertsOnLaunch;
-        _scheduledTasksLaunchBox.Checked = staleCompletedSetup ? _state.StartScheduledTasksOnLaunch : _host.Settings.StartScheduledTasksOnLaunch;
-        _confirmStartStopBox.Checked = staleCompletedSetup ? _state.ConfirmStartStopActions : _host.Settings.ConfirmStartStopActions;
-        _confirmDangerousBox.Checked = staleCompletedSetup ? _state.ConfirmDangerousActions : _host.Settings.ConfirmDangerousActions;
+        _resourceAlertsLaunchBox.Checked = resumingUnfinishedSetup ? _state.StartResourceAlertsOnLaunch : _host.Settings.StartResourceAlertsOnLaunch;
+        _scheduledTasksLaunchBox.Checked = resumingUnfinishedSetup ? _state.StartScheduledTasksOnLaunch : _host.Settings.StartScheduledTasksOnLaunch;
+        _confirmStartStopBox.Checked = resumingUnfinishedSetup ? _state.ConfirmStartStopActions : _host.Settings.ConfirmStartStopActions;
+        _confirmDangerousBox.Checked = resumingUnfinishedSetup ? _state.ConfirmDangerousActions : _host.Settings.ConfirmDangerousActions;
 
-        _resourceAlertsEnabledBox.Checked = staleCompletedSetup ? _state.EnableResourceAlerts : resources.Enabled;
+        _resourceAlertsEnabledBox.Checked = resumingUnfinishedSetup ? _state.EnableResourceAlerts : resources.Enabled;
         _cpuThresholdBox.Value = ClampDecimal(resources.CpuThresholdPercent, _cpuThresholdBox.Minimum, _cpuThresholdBox.Maximum);
         _ramThresholdBox.Value = ClampDecimal(resources.RamThresholdMb, _ramThresholdBox.Minimum, _ramThresholdBox.Maximum);
         _diskThresholdBox.Value = ClampDecimal(resources.DiskFreeThresholdGb, _diskThresholdBox.Minimum, _diskThresholdBox.Maximum);
         _alertIntervalBox.Value = ClampDecimal(resources.CheckIntervalSeconds, _alertIntervalBox.Minimum, _alertIntervalBox.Maximum);
-        _discordAlertsBox.Checked = staleCompletedSetup ? _state.EnableDiscordAlerts : alerts.DiscordEnabled;
+        _discordAlertsBox.Checked = resumingUnfinishedSetup ? _state.EnableDiscordAlerts : alerts.DiscordEnabled;
         // The webhook is always loaded from alert settings and never from setup state, because the
         // state file holds no secrets.
         _discordWebhookBox.Text = alerts.DiscordWebhookUrl;
@@ -737,7 +737,7 @@ public sealed class FirstRunSetupWizardForm : Form
             ? "Webhook is configured but has not been tested in this session."
             : "Discord delivery is optional.";
 
-        _enableLocalApiBox.Checked = staleCompletedSetup ? _state.EnableLocalApi : _host.Settings.ApiEnabled;
+        _enableLocalApiBox.Checked = resumingUnfinishedSetup ? _state.EnableLocalApi : _host.Settings.ApiEnabled;
         _apiPortBox.Value = ClampDecimal(_host.Settings.ApiPort, _apiPortBox.Minimum, _apiPortBox.Maximum);
 
         // "owner" is only a suggested default. The display name defaults to the Windows account
@@ -1838,7 +1838,7 @@ public sealed class FirstRunSetupWizardForm : Form
         // Minimum and Maximum are set first, so the clamp is checked against the new bounds.
         box.Value = Math.Clamp(value, minimum, maximum);
         box.Width = 110;
-        box.BackColor = Color.FromArgb(2, 6, 23);
+        box.BackColor = UiTheme.InputBackground;
         box.ForeColor = UiTheme.Text;
     }
 

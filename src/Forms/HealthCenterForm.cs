@@ -158,10 +158,7 @@ namespace ValnoVik.Forms
             var lines = new List<string> { $"{r.Server.Name}  ({r.Server.GameId})  -  {r.OverallSeverity}", "" };
             if (r.CrashLoop)
             {
-                // The threshold of 3 is written as a literal here, while the window comes from
-                // HealthCenterService. If the service's crash count changes, this text has to
-                // change with it.
-                lines.Add($"CRASH LOOP: {r.CrashesLastHour} crashes in the last hour ({3}+ within {HealthCenterService.CrashLoopWindow.TotalMinutes:0} min).");
+                lines.Add($"CRASH LOOP: {r.CrashesLastHour} crashes in the last hour ({HealthCenterService.CrashLoopThreshold}+ within {HealthCenterService.CrashLoopWindow.TotalMinutes:0} min).");
                 lines.Add(r.LastModBackup is null
                     ? "No mod backup exists, so there is nothing to roll back automatically. Check the crash log in Live Console / Crash Diagnostics."
                     : $"Suggested fix: stop the server and press \"Roll back last mod change\" (backup from {r.LastModBackup.CreatedLocal:g}: {r.LastModBackup.Reason}).");

@@ -551,8 +551,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private ServerInstance? GetSelectedServer()
     {
-        var grid = _serverGrid;
-        var row = grid.CurrentRow?.DataBoundItem as ServerRow;
+        var row = _serverGrid.CurrentRow?.DataBoundItem as ServerRow;
         return row == null ? null : _host.Repository.GetServer(row.Id);
     }
 

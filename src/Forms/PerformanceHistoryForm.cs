@@ -168,8 +168,8 @@ public sealed class PerformanceHistoryForm : ElsatiaForm
         _stats.Text = $"Uptime {stats.UptimePercent:0.0}%   |   Players avg {F(stats.PlayersAvg, "0.0")}  peak {F(stats.PlayersPeak, "0")}"
             + $"   |   CPU avg {F(stats.CpuAvg, "0.0")}%  peak {F(stats.CpuPeak, "0.0")}%   |   RAM avg {F(stats.RamAvg, "0")} MB  peak {F(stats.RamPeak, "0")} MB"
             + (_showMarkers.Checked ? $"\r\n{crashes} crash(es), {restarts} restart(s) in range   |   {stats.Points} data points" : $"\r\n{stats.Points} data points");
-        // The status line is always overwritten here, so an error text set by a failed read on
-        // line 117 is replaced in the same refresh and never stays visible.
+        // The status line is always overwritten here, so an error text set by a failed read above
+        // is replaced in the same refresh and never stays visible.
         _status.Text = _host.AutomationActive
             ? "Sampling every 30 s in this process. Raw 24 h, 5-minute averages 30 days, hourly 1 year."
             : "This window is not the automation owner; samples are recorded by the background agent (or the process holding automation).";

@@ -21,7 +21,7 @@ internal static class UiSafe
         {
         }
         // The owning control was already disposed while the work was running.
-        catch (ObjectDisposedException) when (owner as Control is { IsDisposed: true })
+        catch (ObjectDisposedException) when (owner is Control { IsDisposed: true })
         {
         }
         catch (Exception ex)

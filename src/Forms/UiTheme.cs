@@ -178,7 +178,7 @@ public static class UiTheme
         button.Padding = new Padding(9, 4, 9, 4);
         button.FlatAppearance.BorderColor = Border;
         // Same RGB as Border, so on hover the fill merges with the outline.
-        button.FlatAppearance.MouseOverBackColor = Color.FromArgb(51, 65, 85);
+        button.FlatAppearance.MouseOverBackColor = Border;
         button.FlatAppearance.MouseDownBackColor = Color.FromArgb(71, 85, 105);
     }
 
