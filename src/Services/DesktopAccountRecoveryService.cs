@@ -208,10 +208,10 @@ public sealed class DesktopAccountRecoveryService : IDisposable
             pending = current;
         }
 
-        var enteredBytes = SHA256.HashData(Encoding.UTF8.GetBytes(resetCode));
+        var enteredHash = SHA256.HashData(Encoding.UTF8.GetBytes(resetCode));
         // Comparison takes the same time wherever the hashes differ.
-        var codeMatches = CryptographicOperations.FixedTimeEquals(enteredBytes, pending.CodeHash);
-        CryptographicOperations.ZeroMemory(enteredBytes);
+        var codeMatches = CryptographicOperations.FixedTimeEquals(enteredHash, pending.CodeHash);
+        CryptographicOperations.ZeroMemory(enteredHash);
 
         if (!codeMatches)
         {
@@ -473,6 +473,11 @@ public sealed class DesktopSessionService
         bool changed;
         lock (_lock)
         {
+            if (_identity is null || _identity.UserId != identity.UserId)
+            {
+                return false;
+            }
+
             // Record equality compares id, username, display name and role.
             changed = !Equals(_identity, refreshedIdentity) || !_grantedPermissions.SetEquals(refreshedPermissions);
             _identity = refreshedIdentity;

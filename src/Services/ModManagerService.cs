@@ -394,8 +394,8 @@ public sealed class ModManagerService
                 var name = Directory.EnumerateFiles(fabricDir, "*-server.jar").FirstOrDefault();
                 // A file named "1.20.1-server.jar" yields "1.20.1"; the first matching file is
                 // used.
-                var match2 = Regex.Match(Path.GetFileName(name) ?? "", @"(\d+\.\d+(\.\d+)?)-server\.jar$");
-                if (match2.Success) return (match2.Groups[1].Value, ".fabric folder");
+                var fabricJarMatch = Regex.Match(Path.GetFileName(name) ?? "", @"(\d+\.\d+(\.\d+)?)-server\.jar$");
+                if (fabricJarMatch.Success) return (fabricJarMatch.Groups[1].Value, ".fabric folder");
             }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
@@ -489,9 +489,9 @@ public sealed class ModManagerService
         foreach (var same in state.Mods.GroupBy(m => (m.Folder + "/" + m.FileName).ToLowerInvariant()).Where(g => g.Count() > 1))
             warnings.Add("Two entries point at the same file: " + same.Key);
 
-        // ToDictionary throws on a repeated project id, so two enabled entries of one project fail
-        // here even though the duplicate warning above was added.
-        var enabled = state.Mods.Where(m => m.Enabled && m.ProjectId.Length > 0).ToDictionary(m => m.ProjectId, m => m, StringComparer.Ordinal);
+        // Entries are grouped by project id first, so two enabled entries of one project keep the
+        // first one here and the duplicate warning above reports the rest.
+        var enabled = state.Mods.Where(m => m.Enabled && m.ProjectId.Length > 0).GroupBy(m => m.ProjectId, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         foreach (var entry in state.Mods.Where(m => m.Enabled))
         {
             foreach (var incompatible in entry.IncompatibleProjectIds)
@@ -1228,8 +1228,8 @@ public sealed class ModManagerService
                 var stem = Path.GetFileNameWithoutExtension(f.Name);
                 // The first '_' separates the timestamp from the reason; a name without one, or
                 // one starting with '_', gives an empty reason.
-                var us = stem.IndexOf('_');
-                return new ModBackupInfo(f.FullName, f.LastWriteTime, f.Length, us > 0 ? stem[(us + 1)..] : "");
+                var underscoreIndex = stem.IndexOf('_');
+                return new ModBackupInfo(f.FullName, f.LastWriteTime, f.Length, underscoreIndex > 0 ? stem[(underscoreIndex + 1)..] : "");
             }).ToList();
     }
 
@@ -1247,6 +1247,10 @@ public sealed class ModManagerService
         try
         {
             var state = Load(server);
+            // Older snapshots other than the chosen one are pruned first, so the snapshot below
+            // never pushes the chosen backup past the limit.
+            foreach (var old in new DirectoryInfo(BackupDir(server)).GetFiles("*.zip").Where(f => !string.Equals(f.FullName, full, StringComparison.OrdinalIgnoreCase)).OrderByDescending(f => f.Name).Skip(MaxBackups - 2))
+                TryDelete(old.FullName);
             // The current state is snapshotted first, so a rollback can itself be rolled back.
             CreateBackupLocked(server, state, "before-rollback");
             using (var zip = ZipFile.OpenRead(full))
@@ -1280,9 +1284,9 @@ public sealed class ModManagerService
                     // folders.txt nothing is cleared and the restore only overwrites.
                     foreach (var folder in foldersText.SplitTrimmed('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
-                        var full2 = ResolveInside(server, folder, "");
-                        if (Directory.Exists(full2))
-                            foreach (var file in Directory.EnumerateFiles(full2).Where(f => ManagedExtensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase)))
+                        var folderFullPath = ResolveInside(server, folder, "");
+                        if (Directory.Exists(folderFullPath))
+                            foreach (var file in Directory.EnumerateFiles(folderFullPath).Where(f => ManagedExtensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase)))
                                 File.Delete(file);
                     }
                     foreach (var (src, target) in pending)

@@ -43,8 +43,8 @@ public static class MinecraftTools
             // already been written when this throws.
             if (!JavaListFiles.Contains(file)) throw new InvalidOperationException("Unknown list file " + file);
             var merged = mirrorSource is not null
-                ? ReadList(Path.Combine(mirrorSource.InstallPath, file))
-                : MergeUnion(targets.Select(s => ReadList(Path.Combine(s.InstallPath, file))));
+                ? ReadListStrict(Path.Combine(mirrorSource.InstallPath, file))
+                : MergeUnion(targets.Select(s => ReadListStrict(Path.Combine(s.InstallPath, file))));
             var json = merged.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
             foreach (var target in targets)
             {
@@ -88,9 +88,19 @@ public static class MinecraftTools
     {
         if (!File.Exists(path)) return [];
         // A missing file, malformed JSON or a non-array root all read as an empty list. Mirroring
-        // from such a source therefore writes "[]" to every target.
+        // reads its lists with ReadListStrict instead.
         try { return JsonNode.Parse(File.ReadAllText(path)) as JsonArray ?? []; }
         catch { return []; }
+    }
+
+    /// <summary>Like ReadList, but an unreadable file or a non-array root throws instead of reading as empty.</summary>
+    private static JsonArray ReadListStrict(string path)
+    {
+        if (!File.Exists(path)) return [];
+        JsonNode? node;
+        try { node = JsonNode.Parse(File.ReadAllText(path)); }
+        catch (Exception ex) { throw new InvalidOperationException("Cannot read list file " + path, ex); }
+        return node as JsonArray ?? throw new InvalidOperationException("List file is not a JSON array: " + path);
     }
 
     /// <summary>Enables the vanilla RCON interface on a Java server.</summary>
@@ -192,17 +202,17 @@ public static class MinecraftTools
                 if (!File.Exists(manifest)) continue;
                 try
                 {
-                    var root2 = JsonNode.Parse(File.ReadAllText(manifest),
+                    var manifestJson = JsonNode.Parse(File.ReadAllText(manifest),
                         documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-                    var uuid = root2?["header"]?["uuid"]?.ToString() ?? string.Empty;
+                    var uuid = manifestJson?["header"]?["uuid"]?.ToString() ?? string.Empty;
                     // A missing version array defaults to 1.0.0. A non-integer element throws and
                     // is caught below, which skips the whole pack.
-                    var version = (root2?["header"]?["version"] as JsonArray)?.Select(v => v?.GetValue<int>() ?? 0).ToArray()
+                    var version = (manifestJson?["header"]?["version"] as JsonArray)?.Select(v => v?.GetValue<int>() ?? 0).ToArray()
                                   ?? [1, 0, 0];
                     // Activation is matched on the header uuid alone, case-insensitively,
                     // regardless of version.
                     var isActive = active.Any(e => string.Equals(e?["pack_id"]?.ToString(), uuid, StringComparison.OrdinalIgnoreCase));
-                    result.Add(new BedrockPack(sub, root2?["header"]?["name"]?.ToString() ?? Path.GetFileName(sub),
+                    result.Add(new BedrockPack(sub, manifestJson?["header"]?["name"]?.ToString() ?? Path.GetFileName(sub),
                                                uuid, version, type, isActive));
                 }
                 catch { /* unreadable manifest */ }
