@@ -396,14 +396,9 @@ namespace ValnoVik.Services
 
         private List<T> ReadListNoLock<T>(string path)
         {
-            if (!File.Exists(path))
-            {
-                return [];
-            }
-
             try
             {
-                return JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path), _jsonOptions) ?? [];
+                return ReadListOrThrowNoLock<T>(path);
             }
             catch
             {
@@ -688,9 +683,7 @@ namespace ValnoVik.Services
                 List<RconAuditEntry> entries;
                 try
                 {
-                    entries = File.Exists(_host.Paths.RconAuditFile)
-                        ? JsonSerializer.Deserialize<List<RconAuditEntry>>(File.ReadAllText(_host.Paths.RconAuditFile), _jsonOptions) ?? []
-                        : [];
+                    entries = ReadListOrThrowNoLock<RconAuditEntry>(_host.Paths.RconAuditFile);
                 }
                 catch
                 {

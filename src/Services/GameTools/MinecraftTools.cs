@@ -86,10 +86,9 @@ public static class MinecraftTools
 
     public static JsonArray ReadList(string path)
     {
-        if (!File.Exists(path)) return [];
         // A missing file, malformed JSON or a non-array root all read as an empty list. Mirroring
         // reads its lists with ReadListStrict instead.
-        try { return JsonNode.Parse(File.ReadAllText(path)) as JsonArray ?? []; }
+        try { return ReadListStrict(path); }
         catch { return []; }
     }
 
