@@ -788,8 +788,13 @@ public sealed class FirstRunSetupWizardForm : Form
         if (_pageIndex == FirstServerPage) RefreshServerList();
         // Readiness is posted through BeginInvoke so it runs after the page switch has been
         // painted and ShowPage has returned. Running it inline would start async work in the
-        // middle of navigation.
-        if (_pageIndex == ReadinessPage) BeginInvoke(() => _ = RunReadinessAsync());
+        // middle of navigation. A first run resumed at this page calls ShowPage from the
+        // constructor, before the window exists, so there readiness runs once it is shown.
+        if (_pageIndex == ReadinessPage)
+        {
+            if (IsHandleCreated) BeginInvoke(() => _ = RunReadinessAsync());
+            else Shown += (_, _) => _ = RunReadinessAsync();
+        }
         if (_pageIndex == FinishPage) RenderSummary();
 
         // Progress is saved only during a first run. A wizard reopened after setup must not
