@@ -300,6 +300,20 @@ public class PlayerRconCenterTests
     }
 
     [Fact]
+    public void A_hand_broken_shared_ban_file_is_not_saved_over_by_a_new_ban()
+    {
+        var file = Path.Combine(TestEnvironment.NewFolder("shared-bans"), "shared-bans.json");
+        var broken = "[{\"Name\":\"Griefer\",\"Reason\":\"griefing\"},";
+        File.WriteAllText(file, broken);
+        var bans = new SharedBanListService(file);
+
+        Assert.Empty(bans.GetAll());
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => bans.AddOrUpdate("Cheater", "aimbot", "Olivia Owner"));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => bans.Remove("Griefer"));
+        Assert.Equal(broken, File.ReadAllText(file));
+    }
+
+    [Fact]
     public async Task Whitelist_broadcast_and_a_console_command_are_sent_answered_and_audited()
     {
         await PlayerRig.OnUiThreadAsync(async () =>

@@ -27,9 +27,7 @@ public sealed class SharedBanListService
             {
                 // A missing file and malformed JSON both yield an empty list; other IO errors
                 // propagate.
-                return File.Exists(_file)
-                    ? JsonSerializer.Deserialize<List<PlayerListEntry>>(File.ReadAllText(_file)) ?? new List<PlayerListEntry>()
-                    : new List<PlayerListEntry>();
+                return ReadAllOrThrow();
             }
             catch (JsonException)
             {
@@ -37,6 +35,15 @@ public sealed class SharedBanListService
             }
         }
     }
+
+    /// <summary>
+    /// The changes read through this, so a malformed file throws instead of being saved over with
+    /// a list that lost every ban.
+    /// </summary>
+    private List<PlayerListEntry> ReadAllOrThrow() =>
+        File.Exists(_file)
+            ? JsonSerializer.Deserialize<List<PlayerListEntry>>(File.ReadAllText(_file)) ?? new List<PlayerListEntry>()
+            : new List<PlayerListEntry>();
 
     /// <summary>
     /// Player names are matched case-insensitively after trimming, so re-adding a name replaces its
@@ -49,8 +56,7 @@ public sealed class SharedBanListService
 
         lock (_sync)
         {
-            // The lock is re-entrant, so GetAll can take it again inside this block.
-            var all = GetAll();
+            var all = ReadAllOrThrow();
             all.RemoveAll(e => string.Equals(e.Name, player, StringComparison.OrdinalIgnoreCase));
             all.Add(new PlayerListEntry { Name = player, Reason = (reason ?? "").Trim(), AddedBy = addedBy ?? "" });
             Save(all);
@@ -62,7 +68,7 @@ public sealed class SharedBanListService
     {
         lock (_sync)
         {
-            var all = GetAll();
+            var all = ReadAllOrThrow();
             var removed = all.RemoveAll(e => string.Equals(e.Name, (player ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
             // Nothing is written when no entry matched, leaving the file untouched.
             if (removed > 0) Save(all);
