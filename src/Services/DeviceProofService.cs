@@ -127,17 +127,21 @@ public static class DeviceProofService
             return;
         }
 
-        // Import overwrites the key, then checks the result; a mismatched bundle leaves all three
-        // fields empty so the next EnsureKeyPair creates a new pair, or throws if paired.
+        // Import overwrites the key, then checks the result; a mismatched bundle puts the current
+        // key back as it was, so a working key is kept, and a missing one is left for the next
+        // EnsureKeyPair to create.
+        var (currentKeyId, currentPublicKey, currentPrivateKey, currentBoundUtc) =
+            (settings.DeviceKeyId, settings.DevicePublicKey, settings.ProtectedDevicePrivateKey, settings.DeviceProofBoundUtc);
         settings.DeviceKeyId = keyId.Trim().ToUpperInvariant();
         settings.DevicePublicKey = publicKey.Trim();
         settings.ProtectedDevicePrivateKey = SecretProtectionService.ProtectForStorage(privateKeyBase64.Trim());
         settings.DeviceProofBoundUtc = null;
         if (!TryValidateStoredKeyPair(settings))
         {
-            settings.DeviceKeyId = string.Empty;
-            settings.DevicePublicKey = string.Empty;
-            settings.ProtectedDevicePrivateKey = string.Empty;
+            settings.DeviceKeyId = currentKeyId;
+            settings.DevicePublicKey = currentPublicKey;
+            settings.ProtectedDevicePrivateKey = currentPrivateKey;
+            settings.DeviceProofBoundUtc = currentBoundUtc;
         }
     }
 

@@ -188,6 +188,22 @@ public class CloudTests
         }
     }
 
+    [Fact]
+    public void AMismatchedBundleKeyLeavesThisPcsWorkingDeviceKeyInPlace()
+    {
+        var device = new CloudRelaySettings();
+        DeviceProofService.EnsureKeyPair(device);
+        var (keyId, publicKey, privateKey) = (device.DeviceKeyId, device.DevicePublicKey, device.ProtectedDevicePrivateKey);
+        var other = new CloudRelaySettings();
+        DeviceProofService.EnsureKeyPair(other);
+
+        DeviceProofService.ImportPrivateKeyFromBundle(device, other.DeviceKeyId, other.DevicePublicKey, DeviceProofService.ExportPrivateKeyForBundle(device));
+
+        Assert.Equal((keyId, publicKey, privateKey), (device.DeviceKeyId, device.DevicePublicKey, device.ProtectedDevicePrivateKey));
+        Assert.False(DeviceProofService.EnsureKeyPair(device));
+        Assert.True(DeviceProofService.VerifyPayload("ping", DeviceProofService.SignPayload("ping", device), device));
+    }
+
     private static AppHost NewHost()
     {
         var host = new AppHost();
