@@ -7,10 +7,10 @@ using ValnoVik.Services;
 namespace ValnoVik.Tests;
 
 /// <summary>
-/// The app pages of the main window (Control Center, users and permissions, game profiles, the
-/// profile test center), built behind the licence checks as the main window opens them. The
-/// profile tests run the SteamCMD stand-in (stubs/steamcmd), which lays down the game server
-/// stand-in. Files written into the shared data folder are put back.
+/// The app pages of the main window (Control Center, the first-run wizard, users and permissions,
+/// game profiles, the profile test center), built behind the licence checks as the main window
+/// opens them. The profile tests run the SteamCMD stand-in (stubs/steamcmd), which lays down the
+/// game server stand-in. Files written into the shared data folder are put back.
 /// </summary>
 [Collection("AppHost")]
 public class AppPagesTests
@@ -92,6 +92,22 @@ public class AppPagesTests
             Assert.True(Directory.Exists(Path.Combine(folders, "exports")));
         }), paths.SettingsFile, paths.ControlCenterSettingsFile);
     }
+
+    [Fact]
+    public void AFirstRunResumedAtTheReadinessStepOpensThereAndRunsItsChecks() => OnTestThread(() =>
+    {
+        using var host = NewHost();
+        var setup = new FirstRunSetupService(new AppPaths(TestEnvironment.NewFolder("first-run")));
+        setup.SaveProgress(new FirstRunSetupState { CurrentStep = 6 });
+        using var wizard = new FirstRunSetupWizardForm(host, setup);
+        wizard.Show();
+
+        var checks = Field<ListView>(wizard, "_readinessList");
+        PumpUntil(() => checks.Items.Count > 0, () => Field<Label>(wizard, "_readinessSummaryLabel").Text);
+        Assert.Equal("Step 7 of 8", Field<Label>(wizard, "_statusLabel").Text);
+        Assert.Contains(checks.Items.Cast<ListViewItem>(), item => item.Text == "SteamCMD");
+        wizard.DialogResult = DialogResult.Cancel;
+    });
 
     [Fact]
     public void AModeratorIsCreatedAndSignsInWithTheOwnerActionsLocked() => OnTestThread(() =>

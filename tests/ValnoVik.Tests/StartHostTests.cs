@@ -134,22 +134,6 @@ public class StartHostTests
     }));
 
     [Fact]
-    public void AFirstRunResumedAtTheReadinessStepOpensThereAndRunsItsChecks() => KeepingSettings(() => OnTestThread(() =>
-    {
-        using var host = NewHost();
-        var setup = new FirstRunSetupService(new AppPaths(TestEnvironment.NewFolder("first-run")));
-        setup.SaveProgress(new FirstRunSetupState { CurrentStep = 6 });
-        using var wizard = new FirstRunSetupWizardForm(host, setup);
-        wizard.Show();
-
-        var checks = Field<ListView>(wizard, "_readinessList");
-        PumpUntil(() => checks.Items.Count > 0, () => Field<Label>(wizard, "_readinessSummaryLabel").Text);
-        Assert.Equal("Step 7 of 8", Field<Label>(wizard, "_statusLabel").Text);
-        Assert.Contains(checks.Items.Cast<ListViewItem>(), item => item.Text == "SteamCMD");
-        wizard.DialogResult = DialogResult.Cancel;
-    }));
-
-    [Fact]
     public void AViewerOpensFeedback() => KeepingSettings(() => OnTestThread(() =>
     {
         using var host = NewHost();
